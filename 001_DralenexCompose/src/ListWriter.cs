@@ -1,0 +1,11 @@
+using System.Web.UI;
+using Dralenex.Compose.List;
+using Dralenex.Compose;
+using Dralenex.System;
+
+namespace Dralenex.Compose
+{
+    public partial class ListWriter : ReportWriter
+    {
+    }
+}

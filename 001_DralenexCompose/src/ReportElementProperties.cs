@@ -1,0 +1,12 @@
+using Dralenex.System;
+using Dralenex.System.Data;
+
+namespace Dralenex.Compose
+{
+    /// <summary>
+    /// Common base, so Report fields accept any report element type.
+    /// </summary>
+    public class ReportElementProperties : TemplateProperties
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Dralenex.System;
+
+namespace Dralenex.Select.Query.ScriptFunctions
+{
+  /// <summary>
+  /// A column of the script functions query, with the same settings as any query column.
+  /// </summary>
+  [TemplateAttribute("Select.Query.ScriptFunctions/Column", InterpreterType = typeof(DataTemplateInterpreter))]
+  public sealed class ColumnProperties : Select.Query.ColumnProperties
+  { }
+}

@@ -1,0 +1,12 @@
+namespace Dralenex.System
+{
+	/// <summary>
+	/// Has no members beyond a constructor.
+	/// </summary>
+	public class ConfigurationBrokerManager
+	{
+		public ConfigurationBrokerManager()
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Dralenex.System
+{
+	public interface IConfigurationValidator
+	{
+		void DefineConfigurationValidators (string property, Action <string, ConfigurationValidator> define);
+	}
+}

@@ -1,0 +1,9 @@
+using System.Collections.Specialized;
+
+namespace Dralenex.System
+{
+    public interface IDralenexExceptionContext
+    {
+        NameValueCollection GetExceptionContext ();
+    }
+}

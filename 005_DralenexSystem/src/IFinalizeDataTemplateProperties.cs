@@ -1,0 +1,7 @@
+namespace Dralenex.System
+{
+    public interface IFinalizeDataTemplateProperties
+    {
+        void Finalize (Template template, ITemplateContext context);
+    }
+}

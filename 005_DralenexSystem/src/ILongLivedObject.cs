@@ -1,0 +1,9 @@
+namespace Dralenex.System
+{
+    public interface ILongLivedObject
+    {
+        string GetName ();
+
+        void Purge ();
+    }
+}

@@ -1,0 +1,12 @@
+using System.Web;
+
+namespace Dralenex.System
+{
+	public interface IRequiresBrowser
+	{
+		HttpBrowserCapabilities Browser
+		{
+			set;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Dralenex.System
+{
+	public interface IRequiresHttpHandler
+	{
+		HttpHandler HttpHandler
+		{
+			set;
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using System.Web;
+
+namespace Dralenex.System
+{
+	public interface IRequiresRequest
+	{
+		HttpRequest Request
+		{
+			set;
+		}
+	}
+}

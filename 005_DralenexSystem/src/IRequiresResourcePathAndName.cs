@@ -1,0 +1,10 @@
+namespace Dralenex.System
+{
+	public interface IRequiresResourcePathAndName
+	{
+		string ResourcePathAndName
+		{
+			set;
+		}
+	}
+}

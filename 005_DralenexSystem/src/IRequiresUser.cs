@@ -1,0 +1,10 @@
+namespace Dralenex.System
+{
+	public interface IRequiresUser
+	{
+		User User
+		{
+			set;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Dralenex.System
+{
+	public interface IScriptClosureParameterValues
+	{
+		object this [int index]
+		{
+			get;
+		}
+	}
+}

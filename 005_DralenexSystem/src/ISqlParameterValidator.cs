@@ -1,0 +1,7 @@
+namespace Dralenex.System
+{
+	public interface ISqlParameterValidator
+	{
+		void Validate (int parameterSetIndex);
+	}
+}

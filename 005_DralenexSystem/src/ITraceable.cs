@@ -1,0 +1,9 @@
+using System.Xml;
+
+namespace Dralenex.System
+{
+    public interface ITraceable
+    {
+        void WriteTrace (XmlTextWriter xml, string name);
+    }
+}

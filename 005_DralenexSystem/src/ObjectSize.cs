@@ -1,0 +1,9 @@
+namespace Dralenex.System
+{
+	public enum ObjectSize : int
+	{
+		Small,
+		Large,
+		VeryLarge
+	}
+}

@@ -1,0 +1,4 @@
+namespace Dralenex.System
+{
+    public delegate void PurgeLongLivedObject(ILongLivedObject purgeObject);
+}

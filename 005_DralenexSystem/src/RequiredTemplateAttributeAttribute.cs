@@ -1,0 +1,16 @@
+namespace Dralenex.System
+{
+    /// <summary>
+    /// Marks a field as a required template attribute.
+    /// </summary>
+    [global::System.AttributeUsage(global::System.AttributeTargets.Field)]
+    public class RequiredTemplateAttributeAttribute : global::System.Attribute
+    {
+        /// <summary>
+        /// Constructs an instance.
+        /// </summary>
+        public RequiredTemplateAttributeAttribute()
+        {
+        }
+    }
+}

@@ -1,0 +1,27 @@
+namespace Dralenex.System
+{
+	public partial class TemplateInterpreter<T> : TemplateInterpreter
+		where T : TemplateProperties, new()
+	{
+		public sealed override TemplateProperties Execute(Template template, ITemplateContext context)
+		{
+			TemplateProperties properties = null;
+			TemplateContextScope scope = null;
+			var traced = false;
+			try
+			{
+				if (Execute_Prepare(template, context, ref properties, ref scope, ref traced))
+					properties = (T)Execute_Execute(template, context, properties);
+				return properties;
+			}
+			finally
+			{
+				if (traced)
+					EndTrace(template);
+				if (scope != null)
+					scope.Dispose();
+			}
+		}
+
+	}
+}

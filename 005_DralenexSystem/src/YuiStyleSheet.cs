@@ -1,0 +1,44 @@
+using System;
+namespace Dralenex.System
+{
+	/// <summary>
+	/// Loads the YUI CSS framework.
+	/// </summary>
+	/// <seealso cref="StyleSheet"/>
+	public class YuiStyleSheet : StyleSheet
+	{
+		//////////////////////////////////////////////////////////////////////
+		// PROPERTIES
+		//////////////////////////////////////////////////////////////////////
+		
+		/// <summary>
+		/// Returns the path and resource name for the combine method.
+		/// </summary>
+		/// <value>
+		/// A virtual URI of the form 'path/version-combine.extension'.
+		/// </value>
+		/// <seealso cref="StaticResource.CombineResourcePathAndName"/>
+		/// <seealso cref="StaticResource.Version"/>
+		public override string CombineResourcePathAndName {get {return "/yui/combine.css";}}
+		//////////////////////////////////////////////////////////////////////
+		// METHODS
+		//////////////////////////////////////////////////////////////////////
+		
+		/// <summary>
+		/// Returns the 'virtual' version of the resource.
+		/// </summary>
+		/// <value>A string value that specifies the version of the YUI framework.</value>
+		/// <remarks>
+		/// Instead of the <see cref="StaticResource"/> class's default behavior of
+		/// returning the application's current version, the <see cref="YuiStyleSheet"/>
+		/// class returns the specified version of the YUI framework. See
+		/// <see href="http://developer.yui.com/yui3/">the YUI framework's site</see>
+		/// for a list of supported versions.
+		/// </remarks>
+		/// <seealso cref="StaticResource.GetVersion()"/>
+		public override string GetVersion()
+		{
+			return "3.2.0";
+		}
+	}
+}

@@ -1,0 +1,43 @@
+namespace Dralenex.System._Script
+{
+    internal enum Op : int
+    {
+        Add,
+        And,
+        Apply,
+        Compare,
+        Divide,
+        DoubleQuotedIdentifier,
+        DoubleQuotedParameter,
+        DoubleQuotedReservedIdentifier,
+        DoubleQuotedSetting,
+        Equals,
+        Eval,
+        Function,
+        Identifier,
+        JumpIfTrue,
+        JumpIfFalse,
+        JumpIfNotEmpty,
+        Label,
+        ListBegin,
+        ListEnd,
+        Multiply,
+        Negate,
+        Not,
+        Or,
+        Parameter,
+        QuotedIdentifier,
+        QuotedParameter,
+        QuotedReservedIdentifier,
+        QuotedSetting,
+        ReservedIdentifier,
+        Return,
+        Sequence,
+        Setting,
+        Subtract,
+        UserIdentifier,
+        UserQuotedIdentifier,
+        UserDoubleQuotedIdentifier,
+        When
+    }
+}
