@@ -275,7 +275,7 @@ namespace Dralenex.Host
 			if (context.Response.StatusCode == 200 && context.Items["AspNetCachedResponse"] != null)
 			{
 				aspNetCachedResponse = new AspNetCachedResponse(context.Response, (MemoryStream)context.Items["AspNetCachedResponse"]);
-				context.Cache.Insert(context.Request.Url.PathAndQuery, aspNetCachedResponse, null, Cache.NoAbsoluteExpiration, new System.TimeSpan(1, 0, 0));
+				context.Cache.Insert(context.Request.Url.PathAndQuery, aspNetCachedResponse, null, Cache.NoAbsoluteExpiration, new global::System.TimeSpan(1, 0, 0));
 			}
 		}
 

@@ -166,7 +166,7 @@ namespace Dralenex.Host
 				{
 					request = new HostWorkerRequest(relatedResourceUrl, cookies.Values);
 					var context = new HttpContext(request);
-					context.Items["Identity"] = System.Security.Principal.WindowsIdentity.GetCurrent();
+					context.Items["Identity"] = global::System.Security.Principal.WindowsIdentity.GetCurrent();
 					// Resources that fail or return no stream are left out of the archive and not
 					// cached, so a later call tries them again.
 					if (!Host.ProcessRequest(rootFilePath, rootUrlPath, context, handleException) || request.ResponseStream == null)
