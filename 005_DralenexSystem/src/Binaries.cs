@@ -20,7 +20,7 @@ namespace Dralenex.System
 			
 			string binPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase.Substring(8));
 			string sitePath = binPath.Substring(0, binPath.LastIndexOfAny(new char[] {Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar}));
-			string datappPath = this.Root.FilePath;
+			string datappPath = Root.FilePath;
 			
 			List<string> includeFiles = new List<string>( new string[] {
 				"About", "Build", "Configure", "Datapp", "Dynamic", "Error", "Source",

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using DataView;
+using static Dralenex.System.DataView;
 
 namespace Dralenex.System
 {

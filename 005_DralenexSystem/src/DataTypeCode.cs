@@ -8,6 +8,13 @@ namespace Dralenex.System
 		String = 1,
 		Number = 2,
 		Boolean = 3,
-		Date = 4
+		Date = 4,
+		// Other names callers use for the same codes (DataType maps decimal to Number).
+		Character = String,
+		Decimal = Number,
+		// Label types that the layout writer puts out by name, so each keeps a value of its own.
+		DateTime = 5,
+		Float64 = 6,
+		Type = 7
 	}
 }

@@ -2045,6 +2045,34 @@ namespace Dralenex.System
                 _Values.AddRange(values);
             }
 
+            /// <summary>
+            /// Appends one value, reusing the key of an equal value already added (until append
+            /// mode turns on, as in MultiValueColumnDataBuilder.Add).
+            /// </summary>
+            public void Add(T value)
+            {
+                int key;
+
+                if (_Append)
+                {
+                    _Values.Add(value);
+                    key = _Values.Count - 1;
+                }
+                else if (!_ValuesIndex.TryGetValue(value, out key))
+                {
+                    _ValuesIndex.Add(value, _Values.Count);
+                    _Values.Add(value);
+                    key = _Values.Count - 1;
+
+                    if (_Values.Count == 65536
+                        && _Values.Count > (_Keys.Count * 0.9))
+                        // over 90% of the rows are unique - it's probably not worth it to consolidate further
+                        _Append = true;
+                }
+
+                _Keys.Add(key);
+            }
+
             public void AddNull()
             {
                 _Keys.Add(-1);

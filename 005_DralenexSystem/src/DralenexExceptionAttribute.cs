@@ -10,6 +10,10 @@ namespace Dralenex.System
         public readonly string Reason, Action;
         public Type[] ExceptionTypes;
 
+        public DralenexExceptionAttribute()
+        {
+        }
+
         public DralenexExceptionAttribute(string action, params Type[] exceptionTypes)
         {
             this.Action = action;

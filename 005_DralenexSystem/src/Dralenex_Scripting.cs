@@ -350,7 +350,7 @@ namespace Dralenex.System._Script
                       else
                       {
                         if (user != null)
-                          instructions.Add(((ScriptTerminal)expression.FirstChild).Definition == "%" ? Op.QuotedUserIdentifier : Op.DoubleQuotedUserIdentifier);
+                          instructions.Add(((ScriptTerminal)expression.FirstChild).Definition == "%" ? Op.UserQuotedIdentifier : Op.UserDoubleQuotedIdentifier);
                         else
                           instructions.Add(((ScriptTerminal)expression.FirstChild).Definition == "%" ? Op.QuotedIdentifier : Op.DoubleQuotedIdentifier);
                         instructions.Add(identifier);
@@ -358,7 +358,7 @@ namespace Dralenex.System._Script
                   else
                   {
                     if (user != null)
-                      instructions.Add(((ScriptTerminal)expression.FirstChild).Definition == "%" ? Op.QuotedUserIdentifier : Op.DoubleQuotedUserIdentifier);
+                      instructions.Add(((ScriptTerminal)expression.FirstChild).Definition == "%" ? Op.UserQuotedIdentifier : Op.UserDoubleQuotedIdentifier);
                     else
                       instructions.Add(((ScriptTerminal)expression.FirstChild).Definition == "%" ? Op.QuotedIdentifier : Op.DoubleQuotedIdentifier);
                     instructions.Add(identifier);

@@ -461,7 +461,7 @@ namespace Dralenex.System {
 			return stringBuilder.ToString();
 		}
 
-		public virtual void Write(String s) {
+		public override void Write(String s) {
 			// ContentLength counts UTF-16 characters, not encoded bytes, in both modes.
 			this._ContentLength += s.Length;
 			// Every 131072 characters the client connection is checked, so a large page stops
@@ -499,6 +499,19 @@ namespace Dralenex.System {
 		public void Write(HttpTextWriter http) {
 			foreach (var line in http._Content)
 				this.Write(line.ToString());
+		}
+
+		/// <summary>
+		/// A writer that is not a text writer is written out and its bytes are read as UTF-8.
+		/// </summary>
+		public void Write(HttpWriter http) {
+			if (http is HttpTextWriter)
+				this.Write((HttpTextWriter)http);
+			else
+				using (var stream = new MemoryStream()) {
+					http.WriteTo(stream);
+					this.Write(Encoding.UTF8.GetString(stream.ToArray()));
+				}
 		}
 
 		public WriteHttp WriteDelegate {
@@ -596,6 +609,10 @@ namespace Dralenex.System {
 
 		public ImmutableObjectInitializer CreateInitializer() {
 			return this._CreateInitializer(true);
+		}
+
+		protected virtual ImmutableObjectInitializer _CreateInitializer(bool initialized) {
+			return new Initializer<ImmutableObjectWithInitializer>(this, initialized);
 		}
 
 		public class Initializer<T> : ImmutableObjectInitializer

@@ -185,7 +185,7 @@ namespace Dralenex.System
       }
     }
 
-    public void Write( string s )
+    public override void Write( string s )
     {
       if ( s == null )
       {

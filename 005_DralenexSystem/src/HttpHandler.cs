@@ -1,6 +1,5 @@
 #region Using directives
 
-using Dralenex.System.Aspects;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -199,7 +199,7 @@ namespace Dralenex.System
         else
         {
           string url = HttpHandler.Version( _Configuration, _Context, _User, link.HRef );
-          this.Write( "<link href=\"" + this.Root.AppendPath( url ) + "\" rel=\"" + link.Rel + "\" type=\"" + link.Type + "\"" + ( this.Xhtml ? " /" : "" ) + ">", true );
+          this.Write( "<link href=\"" + Root.AppendPath( url ) + "\" rel=\"" + link.Rel + "\" type=\"" + link.Type + "\"" + ( this.Xhtml ? " /" : "" ) + ">", true );
           this.AddRelatedResource( url );
         }
       }
@@ -221,7 +221,7 @@ namespace Dralenex.System
           string url = urlGroups[ i ].Count > 1 ? resourcePaths[ i ] + "?" + String.Join( "&", urlGroups[ i ].ConvertAll<string>( s => HttpUtility.QueryStringEncode( s ) ).ToArray() ) : urlGroups[ i ][ 0 ];
           // Absolute external URLs are left alone, and relative ones are resolved against the
           // application root.
-          this.Write( "<link href=\"" + ( url.StartsWith( "http://" ) || url.StartsWith( "https://" ) ? url : this.Root.AppendPath( url ) ) + "\" rel=\"stylesheet\" type=\"text/css\"" + ( this.Xhtml ? " /" : "" ) + ">", true );
+          this.Write( "<link href=\"" + ( url.StartsWith( "http://" ) || url.StartsWith( "https://" ) ? url : Root.AppendPath( url ) ) + "\" rel=\"stylesheet\" type=\"text/css\"" + ( this.Xhtml ? " /" : "" ) + ">", true );
           this.AddRelatedResource( url );
         }
       }
@@ -318,7 +318,7 @@ namespace Dralenex.System
       for ( int i = 0; i < resourcePaths.Count; i++ )
       {
         string url = urlGroups[ i ].Count > 1 ? resourcePaths[ i ] + "?" + String.Join( "&", urlGroups[ i ].ConvertAll<string>( s => HttpUtility.QueryStringEncode( s ) ).ToArray() ) : urlGroups[ i ][ 0 ];
-        this.Write( "<script src=\"" + ( url.StartsWith( "http://" ) || url.StartsWith( "https://" ) ? url : this.Root.AppendPath( url ) ) + "\" type=\"text/javascript\"></script>", true );
+        this.Write( "<script src=\"" + ( url.StartsWith( "http://" ) || url.StartsWith( "https://" ) ? url : Root.AppendPath( url ) ) + "\" type=\"text/javascript\"></script>", true );
         this.AddRelatedResource( url );
       }
     }
@@ -514,7 +514,7 @@ namespace Dralenex.System
             this.Write( "<script type=\"text/javascript\">", true );
             this.Write( "var YUI_config, Y, __ROOT__, __t__;", true );
             this.Write( "__t__ = new Date().getTime();", true );
-            this.Write( "__ROOT__ = '" + this.Root.URLPath + "';", true );
+            this.Write( "__ROOT__ = '" + Root.URLPath + "';", true );
             this.Write( "YUI_config = {", true );
             if ( configuration.Settings[ "YUI3DebugEnabled" ] != null && configuration.Settings[ "YUI3DebugEnabled" ].Equals( "Y", StringComparison.OrdinalIgnoreCase ) )
             {
@@ -591,7 +591,7 @@ namespace Dralenex.System
           this.Write( "<script type=\"text/javascript\">", true );
           this.Write( "var YUI_config, Y, __ROOT__, __t__;", true );
           this.Write( "__t__ = new Date().getTime();", true );
-          this.Write( "__ROOT__ = '" + this.Root.URLPath + "';", true );
+          this.Write( "__ROOT__ = '" + Root.URLPath + "';", true );
           this.Write( "YUI_config = {", true );
           if ( configuration.Settings[ "YUI3DebugEnabled" ] != null && configuration.Settings[ "YUI3DebugEnabled" ].Equals( "Y", StringComparison.OrdinalIgnoreCase ) )
           {

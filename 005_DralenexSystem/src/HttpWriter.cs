@@ -68,6 +68,8 @@ namespace Dralenex.System
         }
 
 
+        public virtual void Write(string s) { throw new NotSupportedException(); }
+
         public virtual bool Compressible { get { return this._ContentType.StartsWith("text/", StringComparison.Ordinal); } }
 
         public virtual int ContentLength { get { throw new NotSupportedException(); } }

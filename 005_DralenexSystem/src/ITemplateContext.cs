@@ -4,7 +4,7 @@ namespace Dralenex.System
 {
 	public interface ITemplateContext : IScriptContext, global::System.ICloneable
 	{
-		object this [string name, bool @private]
+		object this [string name, bool localOnly]
 		{
 			get;
 		}

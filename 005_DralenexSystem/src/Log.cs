@@ -271,7 +271,7 @@ namespace Dralenex.System
     /// Dropping the instances means the next StartSession for a user builds a fresh one with the
     /// connections then given.
     /// </summary>
-    public static void Purge(object state)
+    public static void Purge(object state = null)
     {
       lock (__SmartInspectsLock)
         __SmartInspects.Clear();

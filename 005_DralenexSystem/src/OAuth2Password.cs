@@ -156,7 +156,7 @@ namespace Dralenex.System
 			lock (OAuth2Password.__PasswordsLock)
 			{
 				// Load and save the whole Passwords.xml file as a DOM.
-				string passwords_path = this.Root.AppendPath(@"\Passwords.xml");
+				string passwords_path = Root.AppendPath(@"\Passwords.xml");
 				XmlDocument xml_document = new XmlDocument();
 				xml_document.Load(passwords_path);
 				XmlNamespaceManager namespace_manager = new XmlNamespaceManager(xml_document.NameTable);

@@ -4,6 +4,8 @@ namespace Dralenex.System
 	{
 		Small,
 		Large,
-		VeryLarge
+		VeryLarge,
+		// LongLivedObjectManager keeps three size classes; a medium object is kept with the large ones.
+		Medium = Large
 	}
 }

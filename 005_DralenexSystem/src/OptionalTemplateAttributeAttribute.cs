@@ -3,7 +3,7 @@ namespace Dralenex.System
     /// <summary>
     /// Marks a field as an optional template attribute.
     /// </summary>
-    [global::System.AttributeUsage(global::System.AttributeTargets.Field)]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Field | global::System.AttributeTargets.Property)]
     public class OptionalTemplateAttributeAttribute : global::System.Attribute
     {
         /// <summary>
@@ -12,5 +12,12 @@ namespace Dralenex.System
         public OptionalTemplateAttributeAttribute()
         {
         }
+    }
+
+    /// <summary>
+    /// Short form of <see cref="OptionalTemplateAttributeAttribute"/>.
+    /// </summary>
+    public class OptionalTemplate : OptionalTemplateAttributeAttribute
+    {
     }
 }

@@ -3,7 +3,7 @@ namespace Dralenex.System
     /// <summary>
     /// Marks a field as a required template attribute.
     /// </summary>
-    [global::System.AttributeUsage(global::System.AttributeTargets.Field)]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Field | global::System.AttributeTargets.Property)]
     public class RequiredTemplateAttributeAttribute : global::System.Attribute
     {
         /// <summary>
@@ -12,5 +12,12 @@ namespace Dralenex.System
         public RequiredTemplateAttributeAttribute()
         {
         }
+    }
+
+    /// <summary>
+    /// Short form of <see cref="RequiredTemplateAttributeAttribute"/>.
+    /// </summary>
+    public class RequiredTemplate : RequiredTemplateAttributeAttribute
+    {
     }
 }

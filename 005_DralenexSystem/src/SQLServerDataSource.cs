@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using PostSharp.Aspects;
-using Dralenex.Aspects;
 
 namespace Dralenex.System
 {

@@ -9,7 +9,7 @@ namespace Dralenex.System
 	{
 		private object[] _Parameters;
 		
-		public ScriptClosureParameterValues(object[] parameters)
+		public ScriptClosureParameterValues(params object[] parameters)
 		{
 			this._Parameters = parameters;
 		}

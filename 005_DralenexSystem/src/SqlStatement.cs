@@ -452,5 +452,14 @@ namespace Dralenex.System
 		{
 			return _Sql.ToString();
 		}
+
+		/// <summary>
+		/// Returns the command string for the data source and parameter set; the base statement
+		/// has no dialect to apply, so it returns its text as is.
+		/// </summary>
+		public virtual string ToString(DataSource ds, int parameterSetIndex, object parametersContext)
+		{
+			return ToString();
+		}
 	}
 }

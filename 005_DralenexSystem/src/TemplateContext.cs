@@ -35,13 +35,13 @@ namespace Dralenex.System
       }
     }
 
-    public object this[string name, bool @private]
+    public object this[string name, bool localOnly]
     {
       set
       {
         if (name != null)
         {
-          _Context.SetValue(new TemplateContextValue() { Name = name, Value = value, Private = @private });
+          _Context.SetValue(new TemplateContextValue() { Name = name, Value = value, Private = localOnly });
         }
       }
     }

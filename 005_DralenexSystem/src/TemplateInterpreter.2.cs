@@ -10,7 +10,7 @@ namespace Dralenex.System
 			var traced = false;
 			try
 			{
-				if (Execute_Prepare(template, context, ref properties, ref scope, ref traced))
+				if (Prepare(template, context, ref properties, ref scope, ref traced))
 					properties = (T)Execute_Execute(template, context, properties);
 				return properties;
 			}
@@ -23,5 +23,15 @@ namespace Dralenex.System
 			}
 		}
 
+		public virtual T Execute(Template template, T properties, ITemplateContext context)
+		{
+			return properties;
+		}
+
+		[DralenexException]
+		private TemplateProperties Execute_Execute(Template template, ITemplateContext context, TemplateProperties properties)
+		{
+			return Execute(template, (T)properties, context);
+		}
 	}
 }

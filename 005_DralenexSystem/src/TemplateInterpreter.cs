@@ -855,6 +855,25 @@ namespace Dralenex.System
         #endregion
         #region Public Methods
 
+        public virtual TemplateProperties Execute(Template template, ITemplateContext context)
+        {
+            TemplateProperties properties = null;
+            TemplateContextScope scope = null;
+            var traced = false;
+            try
+            {
+                Prepare(template, context, ref properties, ref scope, ref traced);
+                return properties;
+            }
+            finally
+            {
+                if (traced)
+                    EndTrace(template);
+                if (scope != null)
+                    scope.Dispose();
+            }
+        }
+
         public void EndTrace(Template template)
         {
             Log.LeaveMethod("<" + template.Name  + ">");

@@ -9,8 +9,6 @@ using System.Diagnostics;
 using System.Xml;
 using System.Xml.Schema;
 using System.Diagnostics.CodeAnalysis;
-using Dralenex.Data;
-using Dralenex.Serialize;
 
 namespace Dralenex.System
 {
@@ -784,7 +782,7 @@ namespace Dralenex.System
                 // now parse the object graph into a template
                 Template template = new Template();
 
-                Template.Initializer initialize = template.CreateInitializer();
+                Template.Initializer initialize = (Template.Initializer)template.CreateInitializer();
                 initialize.Name = element.Name;
                 initialize.When = when;
                 initialize.Access = scope;

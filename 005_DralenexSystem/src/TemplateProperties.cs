@@ -107,7 +107,7 @@ namespace Dralenex.System {
 
       #region " CheckAttribute "
 
-      [AttributeUsage(AttributeTargets.Field)]
+      [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
       [Serializable]
       public class CheckAttribute : LocationInterceptionAspect, IInstanceScopedAspect {
 
@@ -117,6 +117,8 @@ namespace Dralenex.System {
         private FieldInfo                                  _FieldInfo;
 
         private bool                                       _Checked;
+
+        public AttributeScopes                             Scope;
 
         public virtual bool Check(TemplateProperties properties, object value) {
           return true;
@@ -216,7 +218,7 @@ namespace Dralenex.System {
 
       #region " ScriptsAttribute "
 
-      [AttributeUsage(AttributeTargets.Field)]
+      [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
       [Serializable]
       public sealed class ScriptsAttribute : LocationInterceptionAspect, IInstanceScopedAspect {
 

@@ -27,7 +27,7 @@ namespace Dralenex.System
 				if (trace.Color == null)
 					Log.Message(message);
 				else
-					Log.Message(message, Color.FromName(trace.Color));
+					Log.Message(message, global::System.Drawing.Color.FromName(trace.Color));
 
 				return trace;
 			}

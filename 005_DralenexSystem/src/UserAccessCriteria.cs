@@ -33,7 +33,7 @@ namespace Dralenex.System
 
 		#region IEnumerable Members
 
-		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+		global::System.Collections.IEnumerator global::System.Collections.IEnumerable.GetEnumerator()
 		{
 			return this.GetEnumerator();
 		}

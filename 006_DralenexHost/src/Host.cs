@@ -61,9 +61,7 @@ namespace Dralenex.Host
 			int helpLevel)
 		{
 			// Load extensions.
-			var currentCodeBase = Assembly.GetExecutingAssembly().CodeBase;
-			currentCodeBase = currentCodeBase.Substring("file:///".Length);
-			currentCodeBase = currentCodeBase.Replace('/', '\\');
+			var currentCodeBase = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
 			currentCodeBase = Path.GetDirectoryName(currentCodeBase);
 
 			// Loads every DLL next to this assembly by simple name, so the Type.GetType lookups

@@ -169,7 +169,7 @@ namespace Dralenex.Host
 					context.Items["Identity"] = global::System.Security.Principal.WindowsIdentity.GetCurrent();
 					// Resources that fail or return no stream are left out of the archive and not
 					// cached, so a later call tries them again.
-					if (!Host.ProcessRequest(rootFilePath, rootUrlPath, context, handleException) || request.ResponseStream == null)
+					if (!Host.ProcessRequest(rootUrlPath, rootFilePath, context, handleException) || request.ResponseStream == null)
 						continue;
 
 					__CachedRequests.Add(relatedResourceUrl, request);

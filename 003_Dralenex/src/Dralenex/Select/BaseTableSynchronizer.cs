@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using Dralenex.System;
-using Dralenex.System.Configuration;
+using static Dralenex.System.Configuration;
 using Dralenex.Select;
 using Dralenex.Select.Util;
 using Dralenex.Select.Update;
@@ -61,14 +61,14 @@ namespace Dralenex.Select
         {
             private DataCursor _SourceDataCursor;
             List<Insert> _Inserts;
-            BaseTable.ConstraintProperties _Constraint;
+            Dralenex.Select.Update.BaseTable.ConstraintProperties _Constraint;
             DateTime _Timestamp;
 
             public InsertParameterProvider
             (
                 DataCursor sourceDataCursor,
                 List<Insert> inserts,
-                BaseTable.ConstraintProperties constraint,
+                Dralenex.Select.Update.BaseTable.ConstraintProperties constraint,
                 DateTime timestamp
             )
             {
@@ -120,14 +120,14 @@ namespace Dralenex.Select
         {
             private DataCursor _SourceDataCursor;
             List<Update> _Updates;
-            BaseTable.ConstraintProperties _Constraint;
+            Dralenex.Select.Update.BaseTable.ConstraintProperties _Constraint;
             DateTime _Timestamp;
 
             public UpdateParameterProvider
             (
                 DataCursor sourceDataCursor,
                 List<Update> updates,
-                BaseTable.ConstraintProperties constraint,
+                Dralenex.Select.Update.BaseTable.ConstraintProperties constraint,
                 DateTime timestamp
             )
             {
@@ -172,12 +172,12 @@ namespace Dralenex.Select
         private class DeleteParameterProvider : ISqlParameterProvider, ISqlParameterValidator
         {
             List<Delete> _Deletes;
-            BaseTable.ConstraintProperties _Constraint;
+            Dralenex.Select.Update.BaseTable.ConstraintProperties _Constraint;
 
             public DeleteParameterProvider
             (
                 List<Delete> deletes,
-                BaseTable.ConstraintProperties constraint
+                Dralenex.Select.Update.BaseTable.ConstraintProperties constraint
             )
             {
                 _Deletes = deletes;
@@ -223,14 +223,14 @@ namespace Dralenex.Select
         {
             private DataCursor _SourceDataCursor;
             List<Replace> _Replaces;
-            BaseTable.ConstraintProperties _Constraint;
+            Dralenex.Select.Update.BaseTable.ConstraintProperties _Constraint;
             DateTime _Timestamp;
 
             public ReplaceParameterProvider
             (
                 DataCursor sourceDataCursor,
                 List<Replace> replaces,
-                BaseTable.ConstraintProperties constraint,
+                Dralenex.Select.Update.BaseTable.ConstraintProperties constraint,
                 DateTime timestamp
             )
             {
@@ -343,7 +343,7 @@ namespace Dralenex.Select
                     // Key columns are looked up by name in the old reader. Updatable non-key
                     // columns are mapped in both the new data and the old reader, so index i in
                     // the two lists refers to the same column.
-                    foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
+                    foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
                         if (column.Key)
                         {
                             keyColumnNames.Add(column.Name);
@@ -501,7 +501,7 @@ namespace Dralenex.Select
 
                             oldColumnNumbers = new List<Int32>();
 
-                            foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
+                            foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
                                 if (column.Key)
                                     oldColumnNumbers.Add(oldDataReader.GetOrdinal(column.Name));
 
@@ -564,7 +564,7 @@ namespace Dralenex.Select
             separator = " WHERE ";
             ordinal = 0;
 
-            foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
+            foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
             {
                 if (column.Key)
                 {
@@ -597,7 +597,7 @@ namespace Dralenex.Select
 
             // Every configured column is inserted from the new-data column with the same name,
             // plus the timestamp column when one is configured.
-            foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
+            foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
             {
                 columnList.Add(column.Name);
                 parameterList.Add(":P" + newDataCursor.Columns.IndexOf(column.Name) + ":");
@@ -632,7 +632,7 @@ namespace Dralenex.Select
 
             separator = "";
 
-            foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
+            foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
             {
                 stmt.Sql(SqlStatement.ContinueLine, separator, dc.DataSource.DelimitIdentifier(column.Name), " = :P", newDataCursor.Columns.IndexOf(column.Name), ":");
 
@@ -652,7 +652,7 @@ namespace Dralenex.Select
 
             ordinal = 0;
 
-            foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
+            foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
             {
                 if (column.Key)
                 {
@@ -679,7 +679,7 @@ namespace Dralenex.Select
         /// </summary>
         private void ExecuteUpdates(DataContext dc, DataCursor newDataCursor, List<Update> updates)
         {
-            foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
+            foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
             {
                 if (!column.Key && column.Updatable)
                 {
@@ -710,7 +710,7 @@ namespace Dralenex.Select
 
                         separator = " WHERE ";
 
-                        foreach (BaseTable.ColumnProperties baseTableColumn in _BaseTable.Columns)
+                        foreach (Dralenex.Select.Update.BaseTable.ColumnProperties baseTableColumn in _BaseTable.Columns)
                         {
                             if (baseTableColumn.Key)
                             {
@@ -759,7 +759,7 @@ namespace Dralenex.Select
 
                     separator = "";
 
-                    foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
+                    foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
                     {
                         if (!column.Key && column.Updatable)
                         {
@@ -778,7 +778,7 @@ namespace Dralenex.Select
 
                     separator = " WHERE ";
 
-                    foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
+                    foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
                     {
                         if (column.Key)
                         {
@@ -825,7 +825,7 @@ namespace Dralenex.Select
                 columnList = new List<String>();
                 filterList = new List<String>();
 
-                foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
+                foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
                 {
                     DataRow schemaRow;
 

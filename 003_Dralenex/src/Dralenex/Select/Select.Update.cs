@@ -5,7 +5,7 @@ using System.Web;
 using System.Web.Mail;
 using System.Text;
 using Dralenex.System;
-using Dralenex.System.Configuration;
+using static Dralenex.System.Configuration;
 
 namespace Dralenex.Select
 {
@@ -664,6 +664,27 @@ namespace Dralenex.Select.Update.BaseTable.Constraint
 					throw new UserException("Constraint", msg.ToString());
 				}
 			}
+		}
+		
+		[
+			Template("Select.Update.BaseTable.Constraint.Access/Column", InterpreterType = typeof(System.DataTemplateInterpreter))
+		]
+		public class ColumnProperties : TemplateProperties
+		{	
+			[RequiredTemplateAttribute]
+			public string Name;
+			
+			[OptionalTemplateAttribute]
+			public string References;
+		}
+		
+		[
+			Template("Select.Update.BaseTable.Constraint.Access/AccessColumn", InterpreterType = typeof(System.DataTemplateInterpreter))
+		]
+		public class AccessColumnProperties : TemplateProperties
+		{	
+			[RequiredTemplateAttribute]
+			public string References;
 		}
 	}
 }

@@ -1,6 +1,6 @@
 using System;
 using Dralenex.System;
-using Dralenex.System.TemplateProperties.Checked;
+using static Dralenex.System.TemplateProperties.Checked;
 
 namespace Dralenex.Select.Query
 {

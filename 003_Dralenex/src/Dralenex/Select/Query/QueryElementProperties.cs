@@ -98,7 +98,7 @@ namespace Dralenex.Select.Query
 		{
 			// The query's current Results become the cached data, and the query is then rerun
 			// against that cache so filters and selection apply.
-			var cachedQuery = LongLivedObjectManager.Add(new CachedQuery(key, (DataBuffer)query.Results), ObjectSize.Medium) as CachedQuery;
+			var cachedQuery = LongLivedObjectManager.Add(new CachedQuery(key, (DataBuffer)query.Results), ObjectSize.Large) as CachedQuery;
 			
 			cachedQuery.Execute(template, query, context, columns);
 			
@@ -165,7 +165,7 @@ namespace Dralenex.Select.Query
 			{
 				var cachedQuery = __Cache[key];
 
-				LongLivedObjectManager.Remove(cachedQuery, ObjectSize.Small, ObjectSize.Medium);
+				LongLivedObjectManager.Remove(cachedQuery, ObjectSize.Small, ObjectSize.Large);
 
 				__Cache.Remove(key);
 			}

@@ -37,7 +37,7 @@ namespace Dralenex.Select.Query
         DataBufferBuilder dataBufferBuilder = new DataBufferBuilder(
           new List<string>(columnNames), // Include a List for each column...
           new List<DataType>(columnTypes),
-          scriptFunctions.Columns.ConvertAll(delegate (ScriptFunctions.ColumnProperties v) { return (Select.Query.ColumnProperties) v; }),
+          scriptFunctions.Columns.ConvertAll(delegate (ScriptFunctions.ColumnProperties v) { return (Dralenex.Select.Query.ColumnProperties) v; }),
           scriptFunctions.DefaultSelect,
           scriptFunctions.AutoSelect,
           scriptFunctions.AutoFilter,

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Net.SourceForge.Koogra.Excel2007;
 using Net.SourceForge.Koogra.Excel2007.OX;
-using Dralenex.Select.Connection;
 using Dralenex.Select.Query.XlsxFile;
 using Dralenex.Select.Util;
 using Dralenex.System;

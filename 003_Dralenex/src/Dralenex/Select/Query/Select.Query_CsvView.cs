@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using Dralenex;
 using Dralenex.System;
-using Dralenex.System.DataStream;
+using static Dralenex.System.DataStream;
 using Dralenex.Select.Query.CsvView;
 using Dralenex.Select.Util;
 
@@ -79,9 +79,9 @@ namespace Dralenex.Select.Query
                     // Only files with a header row go through the cached stream; files without one
                     // get a fresh reader on every run.
                     if (csvView.FirstRowContainsFieldNames)
-                        dataStream = TabDelimitedFile.GetCachedDataStream(csvView.PathAndFileName);
+                        dataStream = DataStream.TabDelimitedFile.GetCachedDataStream(csvView.PathAndFileName);
                     else
-                        dataStream = new TabDelimitedFile(csvView.PathAndFileName, csvView.FirstRowContainsFieldNames);
+                        dataStream = new DataStream.TabDelimitedFile(csvView.PathAndFileName, csvView.FirstRowContainsFieldNames);
                 }
                 else
                 {
@@ -90,9 +90,9 @@ namespace Dralenex.Select.Query
                     byte delimiter = (byte)csvView.Delimiter[0];
 
                     if (csvView.FirstRowContainsFieldNames)
-                        dataStream = CsvFile.GetCachedDataStream(csvView.PathAndFileName, delimiter);
+                        dataStream = DataStream.CsvFile.GetCachedDataStream(csvView.PathAndFileName, delimiter);
                     else
-                        dataStream = new CsvFile(csvView.PathAndFileName, csvView.FirstRowContainsFieldNames, delimiter);
+                        dataStream = new DataStream.CsvFile(csvView.PathAndFileName, csvView.FirstRowContainsFieldNames, delimiter);
                 }
 
                 DataView dataView = dataStream.Load();

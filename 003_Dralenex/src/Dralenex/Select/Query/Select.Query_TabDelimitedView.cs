@@ -1,6 +1,6 @@
 using Dralenex;
 using Dralenex.System;
-using Dralenex.System.DataStream;
+using static Dralenex.System.DataStream;
 using CsvView = Dralenex.Select.Query.CsvView;
 
 namespace Dralenex.Select.Query

@@ -4,7 +4,6 @@ using System.IO;
 using Net.SourceForge.Koogra.Excel;
 using Net.SourceForge.Koogra.Excel.ValueTypes;
 using Dralenex.System;
-using Dralenex.Select.Data;
 using Dralenex.Select.Query.XlsFile;
 using Dralenex.Select.Util;
 

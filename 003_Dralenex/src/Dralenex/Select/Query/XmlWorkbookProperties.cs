@@ -32,10 +32,10 @@ namespace Dralenex.Select.Query
                 if (string.IsNullOrEmpty(xmlWorkbook.Path)) { throw new ApplicationException("Path is empty."); }
                 if (string.IsNullOrEmpty(xmlWorkbook.FileName)) { throw new ApplicationException("FileName is empty."); }
                 
-                if (!Directory.Exists(xmlWorkbook.Path)) { throw new ApplicationException("Path '" + xmlWorkbook.Path + "' does not exist."); }
+                if (!global::System.IO.Directory.Exists(xmlWorkbook.Path)) { throw new ApplicationException("Path '" + xmlWorkbook.Path + "' does not exist."); }
                 // Checked first so that a missing file gives a message naming both the file and
                 // the folder, instead of failing inside the XML load.
-                if (Directory.GetFiles(xmlWorkbook.Path, xmlWorkbook.FileName).Length == 0) { throw new ApplicationException("File '" + xmlWorkbook.FileName + "' does not exist in path '" + xmlWorkbook.Path + "'."); }
+                if (global::System.IO.Directory.GetFiles(xmlWorkbook.Path, xmlWorkbook.FileName).Length == 0) { throw new ApplicationException("File '" + xmlWorkbook.FileName + "' does not exist in path '" + xmlWorkbook.Path + "'."); }
                 
                 // extract schema
                 

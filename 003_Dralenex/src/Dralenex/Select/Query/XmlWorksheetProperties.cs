@@ -37,8 +37,8 @@ namespace Dralenex.Select.Query
                 // loaded.
                 if (string.IsNullOrEmpty(xmlWorksheet.WorksheetName)) { throw new ApplicationException("WorksheetName is empty."); }
                 
-                if (!Directory.Exists(xmlWorksheet.Path)) { throw new ApplicationException("Path '" + xmlWorksheet.Path + "' does not exist."); }
-                if (Directory.GetFiles(xmlWorksheet.Path, xmlWorksheet.FileName).Length == 0) { throw new ApplicationException("File '" + xmlWorksheet.FileName + "' does not exist in path '" + xmlWorksheet.Path + "'."); }
+                if (!global::System.IO.Directory.Exists(xmlWorksheet.Path)) { throw new ApplicationException("Path '" + xmlWorksheet.Path + "' does not exist."); }
+                if (global::System.IO.Directory.GetFiles(xmlWorksheet.Path, xmlWorksheet.FileName).Length == 0) { throw new ApplicationException("File '" + xmlWorksheet.FileName + "' does not exist in path '" + xmlWorksheet.Path + "'."); }
                 
                 // extract schema and data
                 
@@ -88,7 +88,7 @@ namespace Dralenex.Select.Query
                 // Each cell-backed column takes three consecutive slots: value, _Index and
                 // _NamedRange. The load loop writes them at columnCount * 3 + 0, + 1 and + 2, so
                 // this filter must stay the same as the one used there.
-                foreach (Select.Query.XmlWorksheet.ColumnProperties column in xmlWorksheet.Columns)
+                foreach (Dralenex.Select.Query.XmlWorksheet.ColumnProperties column in xmlWorksheet.Columns)
                 {
                     // SourceName takes precedence over Name everywhere in this query.
                     string sourceName = column.SourceName ?? column.Name;
@@ -128,7 +128,7 @@ namespace Dralenex.Select.Query
                 // layout.
                 for (int i = 0; i < initialColumns.Count; i++)
                 {
-                    Select.Query.XmlWorksheet.ColumnProperties column = xmlWorksheet.Columns.Find(delegate (Select.Query.XmlWorksheet.ColumnProperties candidate) { return (candidate.SourceName ?? candidate.Name) == initialColumns[i].Name; });
+                    Dralenex.Select.Query.XmlWorksheet.ColumnProperties column = xmlWorksheet.Columns.Find(delegate (Dralenex.Select.Query.XmlWorksheet.ColumnProperties candidate) { return (candidate.SourceName ?? candidate.Name) == initialColumns[i].Name; });
                     
                     if (column != null && initialColumns[i] != column)
                     {
@@ -189,7 +189,7 @@ namespace Dralenex.Select.Query
                         int columnCount = 0;
                         int columnOffset = 0;
                         
-                        foreach (Select.Query.XmlWorksheet.ColumnProperties column in xmlWorksheet.Columns)
+                        foreach (Dralenex.Select.Query.XmlWorksheet.ColumnProperties column in xmlWorksheet.Columns)
                         {
                             string outputName = column.SourceName ?? column.Name;
                             // The cell scan restarts for each column, so the position restarts at
@@ -368,7 +368,9 @@ namespace Dralenex.Select.Query
 	                
                     DataSource.NormalizeRow(row, xmlWorksheet.Trim);
                     
-	            } while (dataBufferBuilder.LoadData(row));
+	                if (!dataBufferBuilder.LoadData(row))
+	                    break;
+	            } while (true);
                 
                 // Results are replaced by the second pass, which includes the gap columns.
                 dataBufferBuilder.EndLoadData(out xmlWorksheet.Results,

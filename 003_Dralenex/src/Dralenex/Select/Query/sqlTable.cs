@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.Common;
 using Dralenex;
 using Dralenex.System;
-using Dralenex.System.TemplateProperties.Checked;
+using static Dralenex.System.TemplateProperties.Checked;
 
 namespace Dralenex.Select.Query
 {

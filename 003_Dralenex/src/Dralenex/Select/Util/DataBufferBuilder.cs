@@ -606,7 +606,7 @@ namespace Dralenex.Select.Util
       }
     }
 
-    public bool LoadData(object[] sourceRow)
+    public bool LoadData(params object[] sourceRow)
     {
       return this.LoadData(sourceRow, false);
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using Dralenex.System;
-using Dralenex.System.DataView.Select;
+using static Dralenex.System.DataView.Select;
 
 namespace Dralenex.Select.Util
 {
@@ -506,7 +506,7 @@ namespace Dralenex.Select.Util
 				
 				switch(_DataType.Code)
 				{
-					case DataTypeCode.Character:
+					case DataTypeCode.String:
 						// Character comparison uses the configured string comparer, not ordinal
 						// order.
 						return Dralenex.System.Configuration.StringComparer.Compare(_Value, o);
@@ -548,7 +548,7 @@ namespace Dralenex.Select.Util
 				
 				switch(_DataType.Code)
 				{
-					case DataTypeCode.Character:
+					case DataTypeCode.String:
 						if(_Value is Pattern)
 						{
 							return((Pattern)_Value).Matches(Convert.ToString(o));
@@ -636,7 +636,7 @@ namespace Dralenex.Select.Util
 					{
 						switch(_DataType.Code)
 						{
-							case DataTypeCode.Character:
+							case DataTypeCode.String:
 								_Value = this.ToString();
 								break;
 	

@@ -1,7 +1,7 @@
 #region Using Directives
 
 using Dralenex.System;
-using Dralenex.System.DataView;
+using static Dralenex.System.DataView;
 using System;
 using System.Collections;
 using System.Collections.Generic;

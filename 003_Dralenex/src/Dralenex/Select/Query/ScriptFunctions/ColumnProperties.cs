@@ -6,6 +6,6 @@ namespace Dralenex.Select.Query.ScriptFunctions
   /// A column of the script functions query, with the same settings as any query column.
   /// </summary>
   [TemplateAttribute("Select.Query.ScriptFunctions/Column", InterpreterType = typeof(DataTemplateInterpreter))]
-  public sealed class ColumnProperties : Select.Query.ColumnProperties
+  public sealed class ColumnProperties : Dralenex.Select.Query.ColumnProperties
   { }
 }

@@ -1,5 +1,4 @@
 using Dralenex.System;
-using Dralenex.Select.Data;
 using Dralenex.Select.Query.TabDelimitedFile;
 
 namespace Dralenex.Select.Query.TabDelimitedFile
@@ -9,7 +8,7 @@ namespace Dralenex.Select.Query.TabDelimitedFile
   /// </summary>
 
   [ Template( "Select.Query.TabDelimitedFile/Column", InterpreterType = typeof( DataTemplateInterpreter ) ) ]
-  public class ColumnProperties : Select.Query.ColumnProperties
+  public class ColumnProperties : Dralenex.Select.Query.ColumnProperties
   {
     /// <summary>
     /// DecimalPlaces specifies the number of decimal places for a numeric column.

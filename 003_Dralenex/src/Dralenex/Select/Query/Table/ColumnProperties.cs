@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Dralenex.System;
-using Dralenex.Select.Data;
 using Dralenex.Select.Query.Table;
 
 namespace Dralenex.Select.Query.Table
@@ -14,7 +13,7 @@ namespace Dralenex.Select.Query.Table
 
   [ Template( "Select.Query.Table/Column", InterpreterType = typeof( DataTemplateInterpreter ) ) ]
   [ ProhibitedTemplateAttributes( "SourceName" ) ]
-  public class ColumnProperties : Select.Query.ColumnProperties
+  public class ColumnProperties : Dralenex.Select.Query.ColumnProperties
   {
     /// <summary>
     /// Row values for this column, in row order. Index n is the value for row n. A null or shorter

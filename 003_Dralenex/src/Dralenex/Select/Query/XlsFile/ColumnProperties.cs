@@ -1,5 +1,4 @@
 using Dralenex.System;
-using Dralenex.Select.Data;
 using Dralenex.Select.Query.XlsFile;
 
 namespace Dralenex.Select.Query.XlsFile
@@ -8,7 +7,7 @@ namespace Dralenex.Select.Query.XlsFile
   /// A column within an <see cref="XlsFileProperties">XlsFile</see> element.
   /// </summary>
   [ Template( "Select.Query.XlsFile/Column", InterpreterType = typeof( DataTemplateInterpreter ) ) ]
-  public class ColumnProperties : Select.Query.ColumnProperties
+  public class ColumnProperties : Dralenex.Select.Query.ColumnProperties
   {
   }
 }

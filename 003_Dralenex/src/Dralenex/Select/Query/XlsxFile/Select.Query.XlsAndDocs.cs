@@ -6,12 +6,11 @@ using Dralenex.Select.Query.XlsFile;
 using Dralenex.Select.Query.XlsxFile;
 using Dralenex.System;
 using Dralenex.Select.Util;
-using Dralenex.Select.Connection;
 
 namespace Dralenex.Select.Query.XlsxFile
 {
     [Template("Select.Query.XlsxFile/Column", InterpreterType = typeof(DataTemplateInterpreter))]
-    public class ColumnProperties : Select.Query.ColumnProperties
+    public class ColumnProperties : Dralenex.Select.Query.ColumnProperties
     {
     }
 }

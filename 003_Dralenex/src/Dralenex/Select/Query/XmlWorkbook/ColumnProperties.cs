@@ -7,7 +7,7 @@ namespace Dralenex.Select.Query.XmlWorkbook
     /// A column of the workbook query; it adds nothing to the base column.
     /// </summary>
     [Template("Select.Query.XmlWorkbook/Column", InterpreterType = typeof(DataTemplateInterpreter))]
-    public class ColumnProperties : Select.Query.ColumnProperties
+    public class ColumnProperties : Dralenex.Select.Query.ColumnProperties
     {
     }
 }

@@ -22,7 +22,8 @@ namespace Net.SourceForge.Koogra.Excel2007.OX
 		[XmlEnum("inlineStr")]
 			InlineString,
 		[XmlEnum("s")]
-			SharedString
+			SharedString,
+		Double
 	}
 
 	#endregion
