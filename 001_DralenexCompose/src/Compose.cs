@@ -87,7 +87,7 @@ namespace Dralenex.Compose
                     var beginTrace = false;
                     try
                     {
-                        Prepare(template, context, out properties, out scope, out beginTrace);
+                        Prepare(template, context, ref properties, ref scope, ref beginTrace);
                         return properties;
                     }
                     finally

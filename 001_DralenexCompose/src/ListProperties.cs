@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using System.Web;
 using Dralenex.System;
+using HttpWriter = Dralenex.System.HttpWriter;
 using Dralenex.Compose.List;
 using ceTe.DynamicPDF;
 using ceTe.DynamicPDF.Cells;
@@ -79,7 +81,7 @@ namespace Dralenex.Compose
                   scope["$ValueAlignment"] = list.ValueAlignment ?? "left";
 
                   // Children run only after the writer and links are set up.
-                  list.Items = ExecuteChildren<ListElementProperties>( template, context );
+                  list.Items = ExecuteChildren<ListElementProperties>( template, context ).ToList();
 
                   ListWriter.Html.WriteList( list, context );
                }
@@ -88,7 +90,7 @@ namespace Dralenex.Compose
                   list.Http = new HttpTextWriter( context.HttpContext, "text/css" );
                   scope["$HttpWriter"] = list.Http;
 
-                  list.Items = ExecuteChildren<ListElementProperties>( template, context );
+                  list.Items = ExecuteChildren<ListElementProperties>( template, context ).ToList();
 
                   ListWriter.Css.WriteList( list, context );
                }
@@ -98,7 +100,7 @@ namespace Dralenex.Compose
                   scope["$HttpWriter"] = list.Http;
                   scope["$ValueAlignment"] = list.ValueAlignment ?? "left";
 
-                  list.Items = ExecuteChildren<ListElementProperties>( template, context );
+                  list.Items = ExecuteChildren<ListElementProperties>( template, context ).ToList();
 
                   ListWriter.Pdf.WriteList( list, context );
                }

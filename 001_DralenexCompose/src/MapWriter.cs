@@ -10,6 +10,7 @@ using System.Xml;
 using Dralenex.Compose.Map;
 using Dralenex.Compose.Map.Criteria;
 using Dralenex.System;
+using HttpWriter = Dralenex.System.HttpWriter;
 
 namespace Dralenex.Compose
 {
@@ -700,6 +701,11 @@ namespace Dralenex.Compose
 				set { _Configuration = value; }
 			}
 
+			public string GetVersion()
+			{
+				return null;
+			}
+
 			private static string __Encode(object o)
 			{
 				if (o == null) return "";
@@ -757,7 +763,7 @@ namespace Dralenex.Compose
 							Url drillDownLink = new Url(rowNumbers.Count == 1 && layer.ItemDrillDownLink != null ? layer.ItemDrillDownLink : layer.DrillDownLink);
 							drillDownLink.QueryString[layer.DrillDownParameterName] = String.Join(",", arguments);
 
-							throw new HttpRedirectException(drillDownLink.ToString().AppendPath());
+							throw new HttpRedirectException(Root.AppendPath(drillDownLink.ToString()));
 						}
 					}
 
@@ -973,7 +979,7 @@ namespace Dralenex.Compose
 
 			public void WriteMap()
 			{
-				this.Write("<div class=\"" + CssClass("map") + " dock-fill\" style=\"width: 100%; height: 100%\" data-tile-url=\"" + "/compose/map/html.sys;Tile".AppendPath() + "\" data-link-url=\"" + "/compose/map/html.sys;Link".AppendPath() + "\" data-handle-key=\"" + Context.HandleKey + "\" data-handle=\"" + Dralenex.System.HttpUtility.QueryStringEncode(_Context.Handle) + "\" data-bounds=\"" + _Context.MapData[0].Bounds.Left + "," + _Context.MapData[0].Bounds.Top + "," + _Context.MapData[0].Bounds.Right + "," + _Context.MapData[0].Bounds.Bottom + "\" data-latitude=\"" + _Context.Map.Latitude + "\" data-longitude=\"" + _Context.Map.Longitude + "\" data-zoom=\"" + _Context.Map.Zoom + "\">", Indent.Indent);
+				this.Write("<div class=\"" + CssClass("map") + " dock-fill\" style=\"width: 100%; height: 100%\" data-tile-url=\"" + Root.AppendPath("/compose/map/html.sys;Tile") + "\" data-link-url=\"" + Root.AppendPath("/compose/map/html.sys;Link") + "\" data-handle-key=\"" + Context.HandleKey + "\" data-handle=\"" + Dralenex.System.HttpUtility.QueryStringEncode(_Context.Handle) + "\" data-bounds=\"" + _Context.MapData[0].Bounds.Left + "," + _Context.MapData[0].Bounds.Top + "," + _Context.MapData[0].Bounds.Right + "," + _Context.MapData[0].Bounds.Bottom + "\" data-latitude=\"" + _Context.Map.Latitude + "\" data-longitude=\"" + _Context.Map.Longitude + "\" data-zoom=\"" + _Context.Map.Zoom + "\">", Indent.Indent);
 				this.Write("<div id=\"googleMap\" style=\"width: 100%; height: 100%\"></div>");
 				this.Write("</div>", Indent.Unindent);
 			}
@@ -1053,7 +1059,7 @@ namespace Dralenex.Compose
 
 				if (initialResponse)
 				{
-					this.Write("<span" + (YuiVersion == 2 ? " id=\"report-statistics\"" : "") + " class=\"" + CssClass("statistics") + " async\" data-content-url=\"" + ("/compose/html.sys;Statistics?__Map=" + Dralenex.System.HttpUtility.QueryStringEncode(_Context.Handle)).AppendPath() + "\">&nbsp;</span>");
+					this.Write("<span" + (YuiVersion == 2 ? " id=\"report-statistics\"" : "") + " class=\"" + CssClass("statistics") + " async\" data-content-url=\"" + Root.AppendPath("/compose/html.sys;Statistics?__Map=" + Dralenex.System.HttpUtility.QueryStringEncode(_Context.Handle)) + "\">&nbsp;</span>");
 				}
 				else
 				{

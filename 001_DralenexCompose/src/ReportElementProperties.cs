@@ -1,5 +1,4 @@
 using Dralenex.System;
-using Dralenex.System.Data;
 
 namespace Dralenex.Compose
 {

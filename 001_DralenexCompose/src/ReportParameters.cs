@@ -4,9 +4,7 @@ using System.Web;
 using Dralenex;
 using Dralenex.Compose.Report.Group;
 using Dralenex.Select.Query;
-using Dralenex.Select.Query.Filter;
 using Dralenex.System;
-using Dralenex.System.Data;
 
 namespace Dralenex.Compose
 {

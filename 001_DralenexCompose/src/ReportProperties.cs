@@ -8,10 +8,8 @@ using Dralenex.Compose.Report;
 using Dralenex.Compose.Report.DataSet;
 using Dralenex.Compose.Report.Group;
 using Dralenex.System;
-using Dralenex.System.Data;
 using Dralenex.Select;
 using Dralenex.Select.Query;
-using Dralenex.Select.Query.Filter;
 
 namespace Dralenex.Compose
 {

@@ -11,7 +11,7 @@ namespace Dralenex.Xml
 {
     public class Source : Dralenex.System.Source
     {
-        public override HttpWriter ProcessRequest()
+        public override Dralenex.System.HttpWriter ProcessRequest()
         {
             DynamicProperties DynamicProperties;
 
@@ -29,7 +29,7 @@ namespace Dralenex.Xml
                 Context.Configuration = Configuration;
                 Context.Form = new NameValueCollection();
                 Context.HttpHandler = HttpHandler;
-                Context.QueryString = HttpUtility.ParseQueryString(DynamicUri.Query);
+                Context.QueryString = Dralenex.System.HttpUtility.ParseQueryString(DynamicUri.Query);
                 Context.ResourcePathAndName = DynamicUri.AbsolutePath;
                 Context.User = User;
 

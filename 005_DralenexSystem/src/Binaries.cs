@@ -18,7 +18,7 @@ namespace Dralenex.System
 		{
 			HttpBinaryWriter http = new HttpBinaryWriter(this.HttpContext, "application/octet-stream");
 			
-			string binPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase.Substring(8));
+			string binPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 			string sitePath = binPath.Substring(0, binPath.LastIndexOfAny(new char[] {Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar}));
 			string datappPath = Root.FilePath;
 			

@@ -57,13 +57,13 @@ namespace Dralenex.System
 			XmlElement dataSourcesElement = (XmlElement)this._ConfigurationDocument.DocumentElement.SelectSingleNode("ss:DataSources", this._ConfigurationNamespaceManager);
 			if (dataSourcesElement == null)
 			{
-				dataSourcesElement = this._ConfigurationDocument.CreateElement("DataSources", "http://vendor.example/suite/configuration");
+				dataSourcesElement = this._ConfigurationDocument.CreateElement("DataSources", "http://telvato.com/suite/configuration");
 				this._ConfigurationDocument.DocumentElement.InsertAfter(dataSourcesElement, null);
 			}
 			XmlElement dataSourceElement = (XmlElement)dataSourcesElement.SelectSingleNode("ss:DataSource[@Name='" + name + "']", this._ConfigurationNamespaceManager);
 			if (dataSourceElement == null)
 			{
-				dataSourceElement = this._ConfigurationDocument.CreateElement("DataSource", "http://vendor.example/suite/configuration");
+				dataSourceElement = this._ConfigurationDocument.CreateElement("DataSource", "http://telvato.com/suite/configuration");
 				dataSourceElement.SetAttribute("Name", name);
 				dataSourcesElement.AppendChild(dataSourceElement);
 			}
@@ -126,31 +126,31 @@ namespace Dralenex.System
 
 		private void _Initialize()
 		{
-			this._ConfigurationFilePathAndName = Root.AppendPath(@"\Configuration.xml");
+			this._ConfigurationFilePathAndName = Path.Combine(Root.FilePath, "Configuration.xml");
 			this._ConfigurationDocument = new XmlDocument();
 			if (!File.Exists(this._ConfigurationFilePathAndName))
 			{
-				this._ConfigurationDocument.LoadXml("<Configuration xmlns=\"http://vendor.example/suite/configuration\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://vendor.example/suite Configuration.xsd\"></Configuration>");
+				this._ConfigurationDocument.LoadXml("<Configuration xmlns=\"http://telvato.com/suite/configuration\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://telvato.com/suite Configuration.xsd\"></Configuration>");
 			}
 			else
 			{
 				this._ConfigurationDocument.Load(this._ConfigurationFilePathAndName);
 			}
 			this._ConfigurationNamespaceManager = new XmlNamespaceManager(this._ConfigurationDocument.NameTable);
-			this._ConfigurationNamespaceManager.AddNamespace("ss", "http://vendor.example/suite/configuration");
+			this._ConfigurationNamespaceManager.AddNamespace("ss", "http://telvato.com/suite/configuration");
 
-			this._PasswordsFilePathAndName = Root.AppendPath(@"\Passwords.xml");
+			this._PasswordsFilePathAndName = Path.Combine(Root.FilePath, "Passwords.xml");
 			this._PasswordsDocument = new XmlDocument();
 			if (!File.Exists(this._PasswordsFilePathAndName))
 			{
-				this._PasswordsDocument.LoadXml("<Passwords xmlns=\"http://vendor.example/suite/passwords\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://vendor.example/suite Passwords.xsd\"></Passwords>");
+				this._PasswordsDocument.LoadXml("<Passwords xmlns=\"http://telvato.com/suite/passwords\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://telvato.com/suite Passwords.xsd\"></Passwords>");
 			}
 			else
 			{
 				this._PasswordsDocument.Load(this._PasswordsFilePathAndName);
 			}
 			this._PasswordsNamespaceManager = new XmlNamespaceManager(this._PasswordsDocument.NameTable);
-			this._PasswordsNamespaceManager.AddNamespace("ss", "http://vendor.example/suite/passwords");
+			this._PasswordsNamespaceManager.AddNamespace("ss", "http://telvato.com/suite/passwords");
 		}
 
 		private XmlElement _PreviousSibling(XmlElement element, XmlNamespaceManager namespaceManager, params string[] names)
@@ -189,13 +189,13 @@ namespace Dralenex.System
 			XmlElement settingsElement = (XmlElement)this._ConfigurationDocument.DocumentElement.SelectSingleNode("ss:Settings", this._ConfigurationNamespaceManager);
 			if (settingsElement == null)
 			{
-				settingsElement = this._ConfigurationDocument.CreateElement("Settings", "http://vendor.example/suite/configuration");
+				settingsElement = this._ConfigurationDocument.CreateElement("Settings", "http://telvato.com/suite/configuration");
 				this._ConfigurationDocument.DocumentElement.InsertAfter(settingsElement, this._PreviousSibling(this._ConfigurationDocument.DocumentElement, this._ConfigurationNamespaceManager, "ss:DataSources"));
 			}
 			XmlElement settingElement = (XmlElement)settingsElement.SelectSingleNode("ss:Setting[@Name='" + name + "']", this._ConfigurationNamespaceManager);
 			if (settingElement == null)
 			{
-				settingElement = this._ConfigurationDocument.CreateElement("Setting", "http://vendor.example/suite/configuration");
+				settingElement = this._ConfigurationDocument.CreateElement("Setting", "http://telvato.com/suite/configuration");
 				settingElement.SetAttribute("Name", name);
 				settingsElement.AppendChild(settingElement);
 			}
@@ -250,7 +250,7 @@ namespace Dralenex.System
 			}
 			if (passwordElement == null)
 			{
-				passwordElement = this._PasswordsDocument.CreateElement((type != "Plain" ? type : "") + "Password", "http://vendor.example/suite/passwords");
+				passwordElement = this._PasswordsDocument.CreateElement((type != "Plain" ? type : "") + "Password", "http://telvato.com/suite/passwords");
 				passwordElement.SetAttribute("Name", name);
 				this._PasswordsDocument.DocumentElement.AppendChild(passwordElement);
 			}

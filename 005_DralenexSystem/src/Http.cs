@@ -584,7 +584,7 @@ namespace Dralenex.System {
 		public HttpWriter ProcessRequest() {
 			var http = new HttpTextWriter(this._HttpContext, "text/plain");
 			var lastModified = DateTime.MinValue;
-			var directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase.Substring(8));
+			var directory = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 			foreach (var file in Directory.GetFiles(directory)) {
 				// Custom files, .config files and .vshost. host files are left out, so local
 				// settings do not change the reported date.

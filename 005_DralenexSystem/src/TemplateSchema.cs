@@ -144,8 +144,8 @@ namespace Dralenex.System
 			{
 				xsd.WriteStartElement("xs", "schema", "http://www.w3.org/2001/XMLSchema");
 				xsd.WriteAttributeString("id", "Template");
-				xsd.WriteAttributeString("xmlns", "http://suite.example/suite");
-				xsd.WriteAttributeString("targetNamespace", "http://suite.example/suite");
+				xsd.WriteAttributeString("xmlns", "http://telvato.com/suite");
+				xsd.WriteAttributeString("targetNamespace", "http://telvato.com/suite");
 				xsd.WriteAttributeString("elementFormDefault", "qualified");
 				xsd.WriteAttributeString("xmlns", "xs", null, "http://www.w3.org/2001/XMLSchema");
 				

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Dralenex.System;
-using Dralenex.Compose.RS.Document;
 using Dralenex.Compose.RS.Report;
 
 namespace Dralenex.Compose.RS

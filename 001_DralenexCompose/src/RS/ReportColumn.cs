@@ -7,7 +7,6 @@ using System.Xml;
 using Dralenex;
 using Dralenex.Compose.RS.Report;
 using Dralenex.Compose.RS.Report.Column;
-using Dralenex.Compose.RS.Report.Parameter;
 using Dralenex.System;
 
 namespace Dralenex.Compose.RS

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using Dralenex.Compose.RS.Report;
-using Dralenex.Compose.RS.Report.Columns;
 using Dralenex.Compose.RS.Report.Criteria;
 using Dralenex.Compose.RS.Report.Group;
 using Dralenex.System;

@@ -7,11 +7,10 @@ using System.Text;
 using System.Web;
 using System.Web.SessionState;
 
-using Dralenex.Compose.RS.Expressions;
-using Dralenex.Data;
 using Dralenex.System;
 
 using HttpUtility = Dralenex.System.HttpUtility;
+using HttpWriter = Dralenex.System.HttpWriter;
 
 namespace Dralenex.Compose.RS {
 	/// <summary>
@@ -86,7 +85,7 @@ namespace Dralenex.Compose.RS {
 							// The page is rewound before writing because it is shared through the
 							// restored context and may have been read by an earlier request.
 							page.Reset();
-							_Context.Columns.WritePage<Html>(this, page, columnIndex);
+							_Context.Columns.WritePage(this, page, columnIndex);
 							WriteIndexDOM();
 						}
 					}
@@ -114,6 +113,10 @@ namespace Dralenex.Compose.RS {
 				set {
 					_Configuration = value;
 				}
+			}
+
+			public string GetVersion() {
+				return null;
 			}
 
 			static string __Encode(object o) {
@@ -357,7 +360,7 @@ namespace Dralenex.Compose.RS {
 							Write("<div class=\"" + CssClass("column-titles") + "\">&nbsp;</div>");
 						}
 						else {
-							_Context.Columns.WriteTitles<Html>(this, CssClass("column-titles"));
+							_Context.Columns.WriteTitles(this, CssClass("column-titles"));
 						}
 					}
 				}
@@ -472,7 +475,7 @@ namespace Dralenex.Compose.RS {
 							Write("</div>", Indent.Unindent);
 						}
 						else if (pageNumber <= _Context.Pages.Count) {
-							_Context.Columns.WritePage<Html>(this, _Context.Pages[pageNumber - 1]);
+							_Context.Columns.WritePage(this, _Context.Pages[pageNumber - 1]);
 						}
 						else {
 							Write("<div class=\"" + CssClass("page") + (YuiVersion >= 3 ? " -page" + pageNumber.ToString() : "") + "\" style=\"height: 100%; width: 100%; overflow-x: hidden; overflow-y: scroll\">", Indent.Indent);

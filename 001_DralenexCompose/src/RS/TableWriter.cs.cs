@@ -6,6 +6,7 @@ using System.Text;
 using System.Web;
 using Dralenex;
 using Dralenex.System;
+using HttpUtility = System.Web.HttpUtility;
 
 namespace Dralenex.Compose.RS {
   public sealed partial class TableWriter {
@@ -272,7 +273,7 @@ namespace Dralenex.Compose.RS {
         }
         else {
           http.Write("      xAxis: {");
-          http.Write("        categories: " + CombineHighChartsXAxisCategories(categories));
+          http.Write("        categories: " + __CombineHighChartsXAxisCategories(categories));
           http.Write("      },");
         }
         
@@ -297,7 +298,7 @@ namespace Dralenex.Compose.RS {
             http.Write(", ");
           }
 
-          http.Write("        " + BuildHighChartsSeriesData(seriesValues[i], x.GetDataType()));
+          http.Write("        " + __BuildHighChartsSeriesData(seriesValues[i], x.GetDataType()));
         }
 
         http.Write("]");

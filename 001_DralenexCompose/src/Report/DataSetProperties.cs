@@ -4,10 +4,8 @@ using System.Web;
 using Dralenex;
 using Dralenex.Compose.Report.DataSet;
 using Dralenex.System;
-using Dralenex.System.Data;
 using Dralenex.Select;
 using Dralenex.Select.Query;
-using Dralenex.Select.Query.Filter;
 
 namespace Dralenex.Compose.Report
 {

@@ -5,7 +5,6 @@ using System.Web;
 using Dralenex;
 using Dralenex.Compose.Report.Group;
 using Dralenex.System;
-using Dralenex.System.Data;
 
 namespace Dralenex.Compose.Report
 {

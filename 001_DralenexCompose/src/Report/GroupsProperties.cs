@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Dralenex.System;
 using Dralenex.Compose.RS;
-using Dralenex.Compose.RS.Document;
 
 namespace Dralenex.Compose.Report
 {

@@ -23,7 +23,7 @@ namespace Dralenex.System._Configuration
       {
         var xmlDocument = resourceObject.Object.ToXmlDocument();
         var xmlNamespaceManager = new XmlNamespaceManager(xmlDocument.NameTable);
-        xmlNamespaceManager.AddNamespace("ss", "http://dralenexsystems.com/suite/configuration");
+        xmlNamespaceManager.AddNamespace("ss", "http://telvato.com/suite/configuration");
 
         var scripts = (XmlElement)xmlDocument.DocumentElement.SelectSingleNode("ss:Scripts", xmlNamespaceManager);
         if (scripts != null)

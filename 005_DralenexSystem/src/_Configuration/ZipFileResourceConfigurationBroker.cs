@@ -17,7 +17,7 @@ namespace Dralenex.System._Configuration
 		public ZipFileResourceConfigurationBroker(Configuration configuration) : base(configuration)
 		{
 			_Resources = new Dictionary<string, List<ConfiguredObject<IResource>>>(StringComparer.OrdinalIgnoreCase);
-			string applicationPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase.Substring(8));
+			string applicationPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 			// Zips under the application folder are read before those under Root.FilePath, so each
 			// key's list holds them first.
 			foreach (FileInfo fileInfo in new DirectoryInfo(applicationPath).GetFiles("*.zip", SearchOption.AllDirectories))

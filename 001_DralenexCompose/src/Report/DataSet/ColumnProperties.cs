@@ -1,7 +1,6 @@
 using System;
 using Dralenex.Compose.Report.DataSet.Column;
 using Dralenex.System;
-using Dralenex.System.Data;
 
 namespace Dralenex.Compose.Report.DataSet
 {

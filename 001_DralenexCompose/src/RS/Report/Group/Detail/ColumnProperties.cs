@@ -57,9 +57,9 @@ namespace Dralenex.Compose.RS.Report.Group.Detail
                 }
                 // The match ignores case, so "search" and "SEARCH" also build the search link;
                 // other PredefinedLink values are left to other code.
-                if (PredefinedLink.Equals("Search", System.StringComparison.OrdinalIgnoreCase))
+                if (PredefinedLink.Equals("Search", global::System.StringComparison.OrdinalIgnoreCase))
                 {
-                    System.Text.StringBuilder parameters = new System.Text.StringBuilder();
+                    global::System.Text.StringBuilder parameters = new global::System.Text.StringBuilder();
                     for (int index = 0; index < PredefinedLinkParameters.Count; index++)
                     {
                         // Null parameters are skipped entirely, so they add neither a value nor a
