@@ -3,7 +3,7 @@ namespace Dralenex.System
     /// <summary>
     /// Marks a field as an optional template attribute.
     /// </summary>
-    [global::System.AttributeUsage(global::System.AttributeTargets.Field | global::System.AttributeTargets.Property)]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Field)]
     public class OptionalTemplateAttributeAttribute : global::System.Attribute
     {
         /// <summary>

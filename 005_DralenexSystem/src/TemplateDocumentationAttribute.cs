@@ -3,7 +3,7 @@ namespace Dralenex.System
     /// <summary>
     /// Contains the documentation of a template or template attribute.
     /// </summary>
-    [global::System.AttributeUsage(global::System.AttributeTargets.Class | global::System.AttributeTargets.Field | global::System.AttributeTargets.Property)]
+    [global::System.AttributeUsage(global::System.AttributeTargets.Class | global::System.AttributeTargets.Field)]
     public class TemplateDocumentationAttribute : global::System.Attribute
     {
         /// <summary>

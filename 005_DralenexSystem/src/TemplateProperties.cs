@@ -107,7 +107,7 @@ namespace Dralenex.System {
 
       #region " CheckAttribute "
 
-      [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
+      [AttributeUsage(AttributeTargets.Field)]
       [Serializable]
       public class CheckAttribute : LocationInterceptionAspect, IInstanceScopedAspect {
 
@@ -218,7 +218,7 @@ namespace Dralenex.System {
 
       #region " ScriptsAttribute "
 
-      [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
+      [AttributeUsage(AttributeTargets.Field)]
       [Serializable]
       public sealed class ScriptsAttribute : LocationInterceptionAspect, IInstanceScopedAspect {
 

@@ -63,11 +63,7 @@ namespace Dralenex.Tutorial {
         [RequiredTemplateAttribute]
         [TemplateDocumentation("A numeric value that specifies how many times the enclosed templates will execute.")]
         [Checked.Scripts]
-        public int Times {
-            get { return times; }
-            set { times = value; }
-        }
-        private int times;
+        public int Times;
 
         [OptionalTemplateAttribute]
         [TemplateDocumentation("An identifier. The value starts at 1 and is incremented each time the enclosed templates are executed.")]
@@ -103,11 +99,7 @@ namespace Dralenex.Tutorial {
         [RequiredTemplateAttribute]
         [TemplateDocumentation("A list of values. The enclosed templates will be executed for each item in the list.")]
         [Checked.NotNull]
-        public global::System.Collections.Generic.List<ScriptValue> Items {
-            get { return items; }
-            set { items = value; }
-        }
-        private global::System.Collections.Generic.List<ScriptValue> items;
+        public global::System.Collections.Generic.List<ScriptValue> Items;
 
         [RequiredTemplateAttribute]
         [TemplateDocumentation("An identifier. The value is set to each item in the items list as the enclosed templates are executed.")]

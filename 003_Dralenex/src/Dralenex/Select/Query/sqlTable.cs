@@ -28,11 +28,11 @@ namespace Dralenex.Select.Query
       [RequiredTemplateAttribute]
       [NotNull]
       [DataSourceExists]
-      public string DataSource { get; set; }
+      public string DataSource;
 
       [RequiredTemplateAttribute]
       [NotNull]
-      public string Name { get; set; }
+      public string Name;
 
       #endregion
 
