@@ -52,6 +52,7 @@ namespace Dralenex.Tests
 		public string RedirectUrl;
 		public byte[] Bytes;
 		public string Error;
+		public string Reason;
 
 		public string Text
 		{
@@ -71,7 +72,11 @@ namespace Dralenex.Tests
 			var request = new HostWorkerRequest(url, cookies);
 			var context = new HttpContext(request);
 			var response = new Response();
-			Host.Host.ProcessRequest("/", HttpRuntime.AppDomainAppPath, context, exception => response.Error = exception.ToString());
+			Host.Host.ProcessRequest("/", HttpRuntime.AppDomainAppPath, context, exception =>
+			{
+				response.Error = exception.ToString();
+				response.Reason = (string)exception.Data["Reason"];
+			});
 			response.Status = request.StatusCode;
 			response.ContentType = request.ContentType?.ToString();
 			response.RedirectUrl = request.RedirectUrl;
