@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Web;
@@ -40,7 +41,20 @@ namespace Dralenex.Tests
 
 		public Response Get(string url, params string[] cookies)
 		{
-			return _Host.Get(url, cookies);
+			return _Host.Request("GET", url, cookies, null, null);
+		}
+
+		/// <summary>
+		/// Posts a form body ("name=value&amp;name=value", URL-encoded) with the given cookies and "Name: value" headers.
+		/// </summary>
+		public Response Post(string url, string form, string[] cookies = null, params string[] headers)
+		{
+			return _Host.Request("POST", url, cookies ?? new string[0], headers, form);
+		}
+
+		public Response Get(string url, string[] cookies, params string[] headers)
+		{
+			return _Host.Request("GET", url, cookies, headers, null);
 		}
 	}
 
@@ -51,6 +65,7 @@ namespace Dralenex.Tests
 		public string ContentType;
 		public string RedirectUrl;
 		public byte[] Bytes;
+		public string[] Cookies;
 		public string Error;
 		public string Reason;
 
@@ -67,9 +82,9 @@ namespace Dralenex.Tests
 			return null;
 		}
 
-		public Response Get(string url, string[] cookies)
+		public Response Request(string method, string url, string[] cookies, string[] headers, string form)
 		{
-			var request = new HostWorkerRequest(url, cookies);
+			var request = new TestWorkerRequest(method, url, cookies, headers, form);
 			var context = new HttpContext(request);
 			var response = new Response();
 			Host.Host.ProcessRequest("/", HttpRuntime.AppDomainAppPath, context, exception =>
@@ -81,7 +96,73 @@ namespace Dralenex.Tests
 			response.ContentType = request.ContentType?.ToString();
 			response.RedirectUrl = request.RedirectUrl;
 			response.Bytes = request.ResponseStream.ToArray();
+			response.Cookies = new List<string>(request.ResponseCookies).ToArray();
 			return response;
+		}
+	}
+
+	/// <summary>
+	/// The host's own worker request with a verb, "Name: value" headers and a URL-encoded form body added.
+	/// </summary>
+	sealed class TestWorkerRequest : HostWorkerRequest
+	{
+		readonly string _Method;
+		readonly string[] _Headers;
+		readonly byte[] _Form;
+
+		public TestWorkerRequest(string method, string url, string[] cookies, string[] headers, string form) : base(url, cookies)
+		{
+			_Method = method;
+			_Headers = headers ?? new string[0];
+			_Form = form == null ? null : Encoding.UTF8.GetBytes(form);
+		}
+
+		public override string GetHttpVerbName()
+		{
+			return _Method;
+		}
+
+		public override byte[] GetPreloadedEntityBody()
+		{
+			return _Form ?? base.GetPreloadedEntityBody();
+		}
+
+		public override bool IsEntireEntityBodyIsPreloaded()
+		{
+			return true;
+		}
+
+		public override string GetKnownRequestHeader(int index)
+		{
+			if (_Form != null && index == HeaderContentType)
+				return "application/x-www-form-urlencoded";
+			if (_Form != null && index == HeaderContentLength)
+				return _Form.Length.ToString();
+			var name = GetKnownRequestHeaderName(index);
+			foreach (var header in _Headers)
+				if (header.StartsWith(name + ":", StringComparison.OrdinalIgnoreCase))
+					return header.Substring(name.Length + 1).Trim();
+			return base.GetKnownRequestHeader(index);
+		}
+
+		public override string GetUnknownRequestHeader(string name)
+		{
+			foreach (var header in _Headers)
+				if (header.StartsWith(name + ":", StringComparison.OrdinalIgnoreCase))
+					return header.Substring(name.Length + 1).Trim();
+			return null;
+		}
+
+		public override string[][] GetUnknownRequestHeaders()
+		{
+			var headers = new List<string[]>();
+			foreach (var header in _Headers)
+			{
+				var name = header.Substring(0, header.IndexOf(':'));
+				if (GetKnownRequestHeaderIndex(name) < 0)
+					headers.Add(new[] { name, header.Substring(name.Length + 1).Trim() });
+			}
+			return headers.ToArray();
 		}
 	}
 }
