@@ -195,7 +195,7 @@ namespace Dralenex.Application
 			if (handler != null)
 			{
 				IHttpResponse response = handler.CreateResponse(Configuration, Context, url.ResourcePathAndName, url.QueryString, new NameValueCollection(), User);
-				HttpTextWriter writer = response.ProcessRequest();
+				Dralenex.System.HttpWriter writer = response.ProcessRequest();
 				Write(writer);
 			}
 

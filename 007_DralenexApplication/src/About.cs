@@ -25,7 +25,7 @@ namespace Dralenex.Application
             set { _HttpContext = value; }
         }
 
-        public HttpWriter ProcessRequest()
+        public Dralenex.System.HttpWriter ProcessRequest()
         {
             HttpHtmlWriter writer = new HttpHtmlWriter(_HttpContext);
             writer.Write("Copyright (C) 2006-" + DateTime.Today.Year.ToString() + " Contoso Software, LLC. All rights reserved.");

@@ -15,7 +15,7 @@ namespace Dralenex.Application
         public override void Authenticate(System.Configuration configuration, HttpContext context, ref System.User user)
         {
             base.Authenticate(configuration, context, ref user);
-            if (user == System.AccessControl.AnonymousUser)
+            if (user == AnonymousUser)
             {
                 if (configuration.Settings["AuthenticationType"] != null && configuration.Settings["AuthenticationType"].Equals("Fixed", StringComparison.OrdinalIgnoreCase))
                 {

@@ -24,7 +24,7 @@ namespace Dralenex.Application
             set { _HttpContext = value; }
         }
 
-        public virtual HttpWriter ProcessRequest()
+        public virtual Dralenex.System.HttpWriter ProcessRequest()
         {
             return null;
         }

@@ -1,7 +1,7 @@
 using System.Web.Caching;
 using Dralenex;
 using Dralenex.System;
-using Dralenex.System.Xml;
+using static Dralenex.System.Xml;
 using Dralenex.Select;
 
 

@@ -31,7 +31,7 @@ namespace Dralenex.Application
             set { _HttpContext = value; }
         }
 
-        public virtual HttpWriter ProcessRequest()
+        public virtual Dralenex.System.HttpWriter ProcessRequest()
         {
             string url = null;
             string redirectUrl = null;
@@ -65,7 +65,7 @@ namespace Dralenex.Application
             context.Configuration = _Configuration;
             context.Form = new NameValueCollection();
             context.HttpHandler = httpHandler;
-            context.QueryString = HttpUtility.ParseQueryString(uri.Query);
+            context.QueryString = Dralenex.System.HttpUtility.ParseQueryString(uri.Query);
             context.ResourcePathAndName = uri.AbsolutePath;
             context.User = _User;
 
@@ -83,9 +83,7 @@ namespace Dralenex.Application
             else
                 throw new UserException("Check", "Url '" + url + "' does not perform a task.");
 
-            string currentDirectory = System.Reflection.Assembly.GetExecutingAssembly().CodeBase;
-            currentDirectory = currentDirectory.Substring("file:///".Length);
-            currentDirectory = currentDirectory.Replace('/', '\\');
+            string currentDirectory = new Uri(global::System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath;
             currentDirectory = Path.GetDirectoryName(currentDirectory);
 
             string cookieList = "";
@@ -95,7 +93,7 @@ namespace Dralenex.Application
                     cookieList += "&";
                 cookieList += (_HttpContext.Request.Cookies[i].Name + "=" + _HttpContext.Request.Cookies[i].Value).Replace("&", "%26");
             }
-            System.Diagnostics.Process.Start(currentDirectory + "\\ss.exe", QuoteArgument(url) + " nul " + QuoteArgument(cookieList));
+            global::System.Diagnostics.Process.Start(Path.Combine(currentDirectory, "ss.exe"), QuoteArgument(url) + " nul " + QuoteArgument(cookieList));
 
             if (redirectUrl != null)
                 throw new HttpRedirectException(Root.AppendPath(redirectUrl));

@@ -8,6 +8,7 @@ using Dralenex.Present.Form;
 using Dralenex.Present.Util;
 using Dralenex.System;
 using Dralenex.Xml;
+using ElementProperties = Dralenex.Present.Form.ElementProperties;
 
 namespace Dralenex.Present
 {

@@ -16,7 +16,7 @@ namespace Dralenex.Present
   /// read from the template.
   /// </summary>
   [Template("Present/Form.Synchronize")]
-  [TemplateChildren(new Type[] { typeof(Form.ElementProperties), typeof(Form.ButtonProperties), typeof(Form.ContextProperties), typeof(SynchronizeForm.KeyProperties), typeof(SynchronizeForm.AttributesProperties), typeof(BaseTable.ConstraintProperties) })]
+  [TemplateChildren(new Type[] { typeof(Form.ElementProperties), typeof(Form.ButtonProperties), typeof(Form.ContextProperties), typeof(SynchronizeForm.KeyProperties), typeof(SynchronizeForm.AttributesProperties), typeof(Dralenex.Select.Update.BaseTable.ConstraintProperties) })]
   [ProhibitedTemplateAttributes("NavigateUrl")]
   public class SynchronizeFormProperties : FormProperties
   {
@@ -494,7 +494,7 @@ namespace Dralenex.Present
 
         // The template's own constraints are serialized into the same Constraint element, so this
         // call must come before that element is closed.
-        ExecuteChild<BaseTable.ConstraintProperties>(template, context, new SerializeTemplateInterpreter(xmlWriter, false));
+        ExecuteChild<Dralenex.Select.Update.BaseTable.ConstraintProperties>(template, context, new SerializeTemplateInterpreter(xmlWriter, false));
 
         xmlWriter.WriteEndElement();
 

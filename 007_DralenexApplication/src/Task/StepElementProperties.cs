@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Dralenex.Select;
 using Dralenex.System;
-using Dralenex.System.XPath;
 
 namespace Dralenex.Application.Task
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Dralenex.Select;
 using Dralenex.System;
-using Dralenex.System.XPath;
 
 namespace Dralenex.Application.Task
 {

@@ -103,7 +103,7 @@ namespace Dralenex.Present.Form
 
 				// Properties is replaced with a fresh dictionary, so only the required flag
 				// reaches the client configuration.
-				calendarBuilder . Properties = new System . Collections . Generic . Dictionary<string, object> ();
+				calendarBuilder . Properties = new global::System . Collections . Generic . Dictionary<string, object> ();
 				calendarBuilder . Properties [ "required" ] = calendarBuilder . Required;
 
 				return calendarBuilder;

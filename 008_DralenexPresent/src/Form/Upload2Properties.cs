@@ -70,7 +70,7 @@ namespace Dralenex.Present.Form
 							
 							if (extension.Equals(".zip", StringComparison.OrdinalIgnoreCase))
 							{
-								using (var zip = new ZipFile(path))
+								using (var zip = new Ionic.Zip.ZipFile(path))
 								{
 									if (zip.Entries.Count == 1)
 									{

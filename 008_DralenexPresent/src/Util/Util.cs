@@ -3,7 +3,6 @@ using System.CodeDom;
 using System.Web.UI;
 
 using Dralenex;
-using Dralenex.Util;
 
 namespace Dralenex.Present.Util
 {

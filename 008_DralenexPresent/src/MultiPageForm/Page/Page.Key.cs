@@ -11,7 +11,7 @@ namespace Dralenex.Present.MultiPageForm.Page {
     public List<Page.AttributeProperties> Attributes;
 
     public string XPathPredicate() {
-      System.Text.StringBuilder predicate = new System.Text.StringBuilder();
+      global::System.Text.StringBuilder predicate = new global::System.Text.StringBuilder();
       foreach (Page.AttributeProperties attribute in Attributes) {
         if (predicate.Length > 0)
           predicate.Append(" and ");
