@@ -11,7 +11,8 @@ namespace Dralenex.Tests
 		{
 			public readonly Site Site = new Site(
 				"hello.xml", Template("<Repeat Times='3' Identifier='i'><Print>{Tutorial.Hello(i)}</Print></Repeat>"),
-				"bad.xml", Template("<Repeat Times=\"{'x'}\"><Print>a</Print></Repeat>"));
+				"bad.xml", Template("<Repeat Times=\"{'x'}\"><Print>a</Print></Repeat>"),
+				"styles/a.css", "body { color: red }");
 
 			static string Template(string body)
 			{
@@ -37,6 +38,17 @@ namespace Dralenex.Tests
 			Assert.StartsWith("text/html", html.ContentType);
 			Assert.Contains("<body", html.Text);
 			Assert.Contains("Hello, 1!Hello, 2!Hello, 3!", html.Text);
+		}
+
+		[Fact]
+		public void SiteConfigurationMapsStaticResourcesAndSystemUrls()
+		{
+			var css = _Site.Get("/styles/a.css");
+			Assert.StartsWith("text/css", css.ContentType);
+			Assert.Equal("body { color: red }", css.Text);
+			var logout = _Site.Get("/logout.sys");
+			Assert.Equal(303, logout.Status);
+			Assert.Equal("/home.html", logout.RedirectUrl);
 		}
 
 		[Fact]

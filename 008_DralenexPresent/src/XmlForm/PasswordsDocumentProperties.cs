@@ -41,7 +41,7 @@ namespace Dralenex.Present.XmlForm
       {
         DefaultNamespacePrefix = "ss";
       }
-      DefaultNamespaceUri = "http://dralenexsystems.com/suite/passwords";
+      DefaultNamespaceUri = "http://telvato.com/suite/passwords";
       SchemaPath = Root.FilePath;
       SchemaFileName = "Passwords.xsd";
     }
