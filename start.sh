@@ -7,7 +7,7 @@ PORT=${PORT:-8080}
 SITE=$PWD/site
 dotnet build Dralenex.sln -nologo -v q >&2
 mkdir -p "$SITE/bin"
-cp build/Debug/*.dll "$SITE/bin/"
+cp build/Debug/*.dll build/Debug/ss.exe build/Debug/ss.exe.config "$SITE/bin/"
 run=$(mktemp -d)
 mkdir -p "$run/temp"
 cat > "$run/nginx.conf" <<CONF
