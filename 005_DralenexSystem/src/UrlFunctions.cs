@@ -166,8 +166,7 @@ namespace Dralenex.System {
 		public static ScriptValue GetPath (ScriptValue url) {
 			if (url.IsNull)
 				return ScriptValue.Null;
-			// Returns the path and name together, the same as GetPathAndName.
-			return url.AsUrl ().ResourcePathAndName;
+			return url.AsUrl ().ResourcePath;
 		}
 
 		[ReturnType ("String")]
