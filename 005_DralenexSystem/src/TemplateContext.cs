@@ -200,8 +200,8 @@ namespace Dralenex.System
     }
 
     /// <summary>
-    /// Copies the lists but not the entries in them. _ScopeStartIndex is not copied and stays 0, so
-    /// the clone's scoped values are unreachable until new ones are set.
+    /// Copies the lists but not the entries in them, and the scope index, so the clone sees the
+    /// values visible here.
     /// </summary>
     public object Clone()
     {
@@ -228,6 +228,7 @@ namespace Dralenex.System
       {
         clone._Watches.Add(watch);
       }
+      clone._ScopeStartIndex = _ScopeStartIndex;
       return clone;
     }
 

@@ -98,7 +98,7 @@ namespace Dralenex.Application.Sql
             // The cast to string tests whether an index name was supplied; without one only the
             // item variable is set.
             if ((string)statements.IndexIdentifier != null) { scope[statements.IndexIdentifier] = index; }
-            scope[statements.Identifier] = item;
+            scope[statements.Identifier] = item.AsObject();
             // Children run once per item in the same scope, so each iteration overwrites the
             // previous item and index values.
             ExecuteChildren<SqlElementProperties>(template, context);

@@ -139,13 +139,13 @@ namespace Dralenex.Application.Task
           }
 
           //If the response should be saved and the response is a RootTemplateProperties object
-          if (step.ResponsePath != null && response.GetType() == typeof(RootTemplateProperties))
+          if (step.ResponsePath != null && response is RootTemplateProperties)
           {
             //Obtain a reference to the root properties element
             RootTemplateProperties rootProperties = (RootTemplateProperties)response;
 
             //Obtain the response file name
-            string responseFileName = Path.Combine(step.ResponsePath, step.ResponseFileName ?? Path.GetFileName(step.Url.Replace('/', '\\')));
+            string responseFileName = Path.Combine(step.ResponsePath, step.ResponseFileName ?? Path.GetFileName(step.Url));
 
             //If the response is not a file result then write it to the response file name
             if (rootProperties.Http.FilePathAndName == null)
