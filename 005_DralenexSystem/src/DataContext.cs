@@ -403,7 +403,7 @@ namespace Dralenex.System
 			// case.
 			object o = DBNull.Value;
 			Execute(sql, ref o);
-			if (o != DBNull.Value) n = (int)o;
+			if (o != DBNull.Value) n = Convert.ToInt32(o);
 		}
 
 		public void Execute(SqlStatement sql, ref string s)
