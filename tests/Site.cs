@@ -56,6 +56,14 @@ namespace Dralenex.Tests
 		{
 			return _Host.Request("GET", url, cookies, headers, null);
 		}
+
+		/// <summary>
+		/// Posts a body the test builds (a multipart upload, for example) with its content type.
+		/// </summary>
+		public Response Post(string url, byte[] body, string contentType)
+		{
+			return _Host.Request("POST", url, new string[0], new[] { "Content-Type: " + contentType }, null, body);
+		}
 	}
 
 	[Serializable]
@@ -82,9 +90,9 @@ namespace Dralenex.Tests
 			return null;
 		}
 
-		public Response Request(string method, string url, string[] cookies, string[] headers, string form)
+		public Response Request(string method, string url, string[] cookies, string[] headers, string form, byte[] body = null)
 		{
-			var request = new TestWorkerRequest(method, url, cookies, headers, form);
+			var request = new TestWorkerRequest(method, url, cookies, headers, form, body);
 			var context = new HttpContext(request);
 			var response = new Response();
 			Host.Host.ProcessRequest("/", HttpRuntime.AppDomainAppPath, context, exception =>
@@ -110,11 +118,11 @@ namespace Dralenex.Tests
 		readonly string[] _Headers;
 		readonly byte[] _Form;
 
-		public TestWorkerRequest(string method, string url, string[] cookies, string[] headers, string form) : base(url, cookies)
+		public TestWorkerRequest(string method, string url, string[] cookies, string[] headers, string form, byte[] body = null) : base(url, cookies)
 		{
 			_Method = method;
 			_Headers = headers ?? new string[0];
-			_Form = form == null ? null : Encoding.UTF8.GetBytes(form);
+			_Form = form == null ? body : Encoding.UTF8.GetBytes(form);
 		}
 
 		public override string GetHttpVerbName()
@@ -135,7 +143,7 @@ namespace Dralenex.Tests
 		public override string GetKnownRequestHeader(int index)
 		{
 			if (_Form != null && index == HeaderContentType)
-				return "application/x-www-form-urlencoded";
+				return GetUnknownRequestHeader("Content-Type") ?? "application/x-www-form-urlencoded";
 			if (_Form != null && index == HeaderContentLength)
 				return _Form.Length.ToString();
 			var name = GetKnownRequestHeaderName(index);

@@ -15,9 +15,9 @@ namespace Dralenex.Application
 
             HttpCookie cookie = context.HttpContext.Request.Cookies["Dralenex/LoginRedirectUrl"];
             if (cookie != null && !string.IsNullOrEmpty(cookie.Value))
-                Url = new ScriptClosure(cookie.Value);
+                Url = new ScriptClosure((Script)cookie.Value, context);
             else
-                Url = new ScriptClosure(context.Configuration.Settings["DefaultPage"]);
+                Url = new ScriptClosure((Script)context.Configuration.Settings["DefaultPage"], context);
         }
     }
 }

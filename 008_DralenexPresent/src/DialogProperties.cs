@@ -322,10 +322,7 @@ namespace Dralenex.Present
             }
             else
             {
-                if (formButtons.Count > 0)
-                {
-                    html.DivEnd();
-                }
+                html.DivEnd();
             }
         }
 

@@ -206,6 +206,11 @@ namespace Dralenex.Present.Form
 				html.DivEnd();
 			}
 
+			if( help != null )
+			{
+				WriteHelp( html, help.Value, builder != null );
+			}
+
 			// Close the internal div inside the cell
 			html.DivEnd();
 

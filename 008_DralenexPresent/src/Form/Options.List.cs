@@ -8,7 +8,7 @@ using Dralenex.Present.Util;
 namespace Dralenex.Present.Form
 {
 	[Template("Present.Form/Options.DropDownList")]
-	[TemplateChildren(typeof(HelpProperties), typeof(OptionProperties))]
+	[TemplateChildren(typeof(HelpProperties), typeof(OptionElementProperties))]
 	public class DropDownListOptionsProperties : OptionsInputProperties
 	{
 		[OptionalTemplateAttribute]

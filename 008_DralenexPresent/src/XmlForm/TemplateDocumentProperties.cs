@@ -23,8 +23,8 @@ namespace Dralenex.Present.XmlForm
 				if (!String.IsNullOrEmpty(Template.ResourcePath))
 				{
 					// Forward slashes in the resource path are converted to the platform separator
-					// before appending to Root.
-					Path = Root.AppendPath(Template.ResourcePath.Replace('/', global::System.IO.Path.DirectorySeparatorChar));
+					// before appending to the file root.
+					Path = Root.FilePath + Template.ResourcePath.Replace('/', global::System.IO.Path.DirectorySeparatorChar);
 				}
 				else
 				{
