@@ -110,7 +110,8 @@ namespace Dralenex.Tests
 	}
 
 	/// <summary>
-	/// The host's own worker request with a verb, "Name: value" headers and a URL-encoded form body added.
+	/// The host's own worker request with a verb, "Name: value" headers and a URL-encoded form body (or a body of
+	/// the type its Content-Type header names) added.
 	/// </summary>
 	sealed class TestWorkerRequest : HostWorkerRequest
 	{
