@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.IO.Compression;
+using System.Text;
 using Xunit;
 
 namespace Dralenex.Tests
@@ -16,8 +18,38 @@ namespace Dralenex.Tests
 			public readonly Site Site = new Site(
 				"Configuration.xml", Configuration("<Setting Name='LogEnabled' Value='Y'/><Setting Name='LogConnections' Value='text(filename=/tmp/data10.log)'/>", ""),
 				"data/people.csv", "Name,Age,City\nAnn,30,Oslo\nBob,25,Rome\nCyd,41,Oslo\n",
+				"data/people.tab", "Name\tCity\nZoë\tOslo\n",
+				"data/lines.csv", "a title line\nName,Age\n#a comment\nAnn,\nBob,25\n",
+				"data/fixed.txt", "Ann030\nBob025\n",
+				"data/people.xml", "<People><Person Name='Ann' Age='30'/><Person Name='Bob' Age='25'/></People>",
+				"data/book.xml", "<?xml version='1.0'?><Workbook xmlns='urn:schemas-microsoft-com:office:spreadsheet' xmlns:ss='urn:schemas-microsoft-com:office:spreadsheet'>"
+					+ "<Worksheet ss:Name='People'><Table><Row><Cell><Data ss:Type='String'>Ann</Data></Cell><Cell><Data ss:Type='Number'>30</Data></Cell></Row>"
+					+ "<Row><Cell><Data ss:Type='String'>Bob</Data></Cell><Cell><Data ss:Type='Number'>25</Data></Cell></Row></Table></Worksheet>"
+					+ "<Worksheet ss:Name='Empty'/></Workbook>",
 				"csv.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='Age' Type='Number'/><Column Name='City'/></CsvFile>"),
-				"table.xml", Select("<Table><Column Name='A' Values='{{1, 2, 3}}' Type='Number'/><Column Name='B' Values=\"{{'x', 'y', 'z'}}\"/></Table>"));
+				"lines.xml", Select("<CsvFile " + Data + " FileName='lines.csv' FirstRowContainsFieldNames='Y' StartRowNumber='2' LineFilter=\"{String.Left(Line, 1) != '#'}\">"
+					+ "<AutoCorrect><Column Name='Age' Type='Number' MissingValue='0'/></AutoCorrect></CsvFile>"),
+				"tab.xml", Select("<TabDelimitedFile " + Data + " FileName='people.tab' FirstRowContainsFieldNames='Y' Encoding='utf-8'/>"),
+				"tabascii.xml", Select("<TabDelimitedFile " + Data + " FileName='people.tab' FirstRowContainsFieldNames='Y'/>"),
+				"csvview.xml", Select("<CsvView " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='City' Sort='Y'/></CsvView>"),
+				"tabview.xml", Select("<TabDelimitedView " + Data + " FileName='people.tab' FirstRowContainsFieldNames='Y'/>"),
+				"fixed.xml", Select("<FixedWidthFile " + Data + " FileName='fixed.txt'><Column Name='Name' Width='3'/><Column Name='Age' Width='3' Type='Number'/><Column Name='Filler' Width='1'/></FixedWidthFile>"),
+				"xls.xml", Select("<XlsFile " + Data + " FileName='people.xls' FirstRowContainsFieldNames='Y'/>"),
+				"xlssheets.xml", Select("<XlsFile.Worksheets " + Data + " FileName='people.xls'/>"),
+				"xlsx.xml", Select("<XlsxFile " + Data + " FileName='people.xlsx' FirstRowContainsFieldNames='Y' InferDataTypes='Y'/>"),
+				"xlsxtext.xml", Select("<XlsxFile " + Data + " FileName='people.xlsx' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='Born'/></XlsxFile>"),
+				"xlsxsheets.xml", Select("<XlsxFile.Worksheets " + Data + " FileName='people.xlsx'/>"),
+				"xmlbook.xml", Select("<XmlWorkbook " + Data + " FileName='book.xml'/>"),
+				"xmlsheet.xml", Select("<XmlWorksheet " + Data + " FileName='book.xml' WorksheetName='People'><Column Name='Name' Index='1'/><Column Name='Age' Index='2' Type='Number'/></XmlWorksheet>"),
+				"xmlfile.xml", Select("<Xml " + Data + " FileName='people.xml' XPath='/People/Person'><Column Name='Name'/><Column Name='Age' Type='Number'/></Xml>"),
+				"directory.xml", Select("<Directory " + Data + " DefaultSelect='N'><Column Name='FileName' Select='Y' Filters='people.*' Sort='Y'/></Directory>"),
+				"table.xml", Select("<Table><Column Name='A' Values='{{1, 2, 3}}' Type='Number'/><Column Name='B' Values=\"{{'x', 'y', 'z'}}\"/></Table>"),
+				"list.xml", Select("<List Name='Fruit' Values=\"{{'pear', 'apple'}}\" Sort='Y'/>"),
+				"handlers.xml", Select("<HttpHandlers DefaultSelect='N'><Column Name='ID' Select='Y' Filters='Logout'/><Column Name='Url' Select='Y'/></HttpHandlers>"),
+				"settings.xml", Select("<Configuration.Settings><Column Name='Name' Filters='DefaultPage'/><Column Name='Value'/></Configuration.Settings>"),
+				"functions.xml", Select("<ScriptFunctions DefaultSelect='N'><Column Name='Namespace' Select='Y' Filters='Tutorial'/><Column Name='Name' Select='Y'/></ScriptFunctions>"),
+				"reuse.xml", Select("<Select Url='/csv.xml'><Column Name='Name'/><Column Name='Age' Filters='28..'/></Select>"),
+				"first.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Script.Select Url='/csv.xml'/><Query><List Name='First' Values='{{Name, Age}}'/></Query></Select></Template>");
 
 			/// <summary>
 			/// The shipped site/Configuration.xml with the given settings and data sources added.
@@ -32,6 +64,12 @@ namespace Dralenex.Tests
 			public static string Select(string query)
 			{
 				return "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query>" + query + "</Query></Select></Template>";
+			}
+
+			public DataSite()
+			{
+				foreach (var file in Directory.GetFiles(Path.Combine(Repo.Root, "tests", "data", "data")))
+					File.Copy(file, Path.Combine(Site.Root, "data", Path.GetFileName(file)));
 			}
 		}
 
@@ -48,16 +86,103 @@ namespace Dralenex.Tests
 			return response.Text;
 		}
 
-		[Fact]
-		public void CsvFile()
+		string Csv(string url)
 		{
-			Assert.Equal("Name,Age,City\r\nAnn,30,Oslo\r\nBob,25,Rome\r\nCyd,41,Oslo\r\n", Ok(_Site.Get("/csv.csv")));
+			return Ok(_Site.Get(url)).Replace("\r\n", "|");
 		}
 
 		[Fact]
-		public void Table()
+		public void CsvFile()
 		{
-			Assert.Equal("A,B\r\n1,x\r\n2,y\r\n3,z\r\n", Ok(_Site.Get("/table.csv")));
+			Assert.Equal("Name,Age,City|Ann,30,Oslo|Bob,25,Rome|Cyd,41,Oslo|", Csv("/csv.csv"));
+		}
+
+		[Fact]
+		public void CsvFileStartsAtARowFiltersLinesAndCorrectsMissingValues()
+		{
+			Assert.Equal("Name,Age|Ann,0|Bob,25|", Csv("/lines.csv"));
+		}
+
+		[Fact]
+		public void TabDelimitedFileReadsItsEncoding()
+		{
+			Assert.Equal("Name,City|Zoë,Oslo|", Csv("/tab.csv"));
+			Assert.Equal("Name,City|Zo??,Oslo|", Csv("/tabascii.csv"));
+		}
+
+		[Fact]
+		public void CsvViewAndTabDelimitedView()
+		{
+			Assert.Equal("Name,City|Ann,Oslo|Cyd,Oslo|Bob,Rome|", Csv("/csvview.csv"));
+			Assert.Equal("Name,City|Zoë,Oslo|", Csv("/tabview.csv"));
+		}
+
+		[Fact]
+		public void FixedWidthFile()
+		{
+			Assert.Equal("Name,Age|Ann,30|Bob,25|", Csv("/fixed.csv"));
+		}
+
+		[Fact]
+		public void XlsFileAndItsWorksheets()
+		{
+			Assert.Equal("Name,Age,Born|Ann,30,05/01/1994|Bob,25,12/31/1999|", Csv("/xls.csv"));
+			Assert.Equal("Worksheet|People|Notes|", Csv("/xlssheets.csv"));
+		}
+
+		[Fact]
+		public void XlsxFileAndItsWorksheets()
+		{
+			Assert.Equal("Name,Age,Born|Ann,30,05/01/1994|Bob,25,12/31/1999|", Csv("/xlsx.csv"));
+			// Without type inference a cell is text, in its number format where oleaut32.dll formats it (Windows).
+			Assert.Matches("^Name,Born\\|Ann,(34455|1994-05-01)\\|", Csv("/xlsxtext.csv"));
+			Assert.Equal("Worksheet|People|Notes|", Csv("/xlsxsheets.csv"));
+		}
+
+		[Fact]
+		public void XmlWorkbookAndWorksheet()
+		{
+			Assert.Equal("WorksheetName,RowCount,ColumnCount|People,2,0|Empty,0,0|", Csv("/xmlbook.csv"));
+			Assert.Equal("Name,Age|Ann,30|Bob,25|", Csv("/xmlsheet.csv"));
+		}
+
+		[Fact]
+		public void XmlFile()
+		{
+			Assert.Equal("Name,Age|Ann,30|Bob,25|", Csv("/xmlfile.csv"));
+		}
+
+		[Fact]
+		public void Directory_()
+		{
+			Assert.Equal("FileName|people.csv|people.tab|people.xls|people.xlsx|people.xml|", Csv("/directory.csv"));
+		}
+
+		[Fact]
+		public void TableAndList()
+		{
+			Assert.Equal("A,B|1,x|2,y|3,z|", Csv("/table.csv"));
+			Assert.Equal("Fruit|apple|pear|", Csv("/list.csv"));
+		}
+
+		[Fact]
+		public void EngineMetadata()
+		{
+			Assert.Equal("ID,Url|Logout,/logout.sys|", Csv("/handlers.csv"));
+			Assert.Equal("Name,Value|DefaultPage,/home.html|", Csv("/settings.csv"));
+			Assert.Equal("Namespace,Name|Tutorial,Tutorial.Hello|", Csv("/functions.csv"));
+		}
+
+		[Fact]
+		public void SelectReusesAnotherSelect()
+		{
+			Assert.Equal("Name,Age|Ann,30|Cyd,41|", Csv("/reuse.csv"));
+		}
+
+		[Fact]
+		public void ScriptSelectBindsTheFirstRow()
+		{
+			Assert.Equal("First|Ann|30|", Csv("/first.csv"));
 		}
 	}
 }

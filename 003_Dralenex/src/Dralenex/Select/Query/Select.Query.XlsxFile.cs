@@ -399,8 +399,8 @@ namespace Dralenex.Select.Query
                         object arg1 = value;
                         string arg2 = null;
                         // A negative result is a failed HRESULT. In that case the raw cell text is
-                        // returned instead of the formatted text.
-                        int result = VarFormat(ref arg1, format, 0, 0, 0, ref arg2);
+                        // returned instead of the formatted text, as it is off Windows, where there is no oleaut32.dll.
+                        int result = Environment.OSVersion.Platform == PlatformID.Win32NT ? VarFormat(ref arg1, format, 0, 0, 0, ref arg2) : -1;
 
                         if (result < 0)
                             return value;
