@@ -44,6 +44,10 @@ namespace Dralenex.Tests
 				"xmlfile.xml", Select("<Xml " + Data + " FileName='people.xml' XPath='/People/Person'><Column Name='Name'/><Column Name='Age' Type='Number'/></Xml>"),
 				"directory.xml", Select("<Directory " + Data + " DefaultSelect='N'><Column Name='FileName' Select='Y' Filters='people.*' Sort='Y'/></Directory>"),
 				"table.xml", Select("<Table><Column Name='A' Values='{{1, 2, 3}}' Type='Number'/><Column Name='B' Values=\"{{'x', 'y', 'z'}}\"/></Table>"),
+				"places.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query><Table>"
+					+ "<Column Name='Place' Values=\"{{'Oslo', 'R&amp;D'}}\"/><Column Name='Lat' Type='Number' Values='{{59.9, 41.9}}' Tags='Map.Latitude'/>"
+					+ "<Column Name='Lon' Type='Number' Values='{{10.7, 12.5}}' Tags='Map.Longitude'/></Table></Query>"
+					+ "<Schema Title='Places'><Column Name='Place' Title='Where'/></Schema></Select></Template>",
 				"list.xml", Select("<List Name='Fruit' Values=\"{{'pear', 'apple'}}\" Sort='Y'/>"),
 				"handlers.xml", Select("<HttpHandlers DefaultSelect='N'><Column Name='ID' Select='Y' Filters='Logout'/><Column Name='Url' Select='Y'/></HttpHandlers>"),
 				"settings.xml", Select("<Configuration.Settings><Column Name='Name' Filters='DefaultPage'/><Column Name='Value'/></Configuration.Settings>"),
@@ -163,6 +167,41 @@ namespace Dralenex.Tests
 		{
 			Assert.Equal("A,B|1,x|2,y|3,z|", Csv("/table.csv"));
 			Assert.Equal("Fruit|apple|pear|", Csv("/list.csv"));
+		}
+
+		[Fact]
+		public void OutputsAsHtmlCsvXmlXlsJsonAndText()
+		{
+			var html = _Site.Get("/places.html");
+			Assert.StartsWith("text/html", html.ContentType);
+			Assert.Contains("<table class=\"select\"><tr><td>Place<td>Lat<td>Lon<tr><td>Oslo<td>59.9<td>10.7<tr><td>R&amp;D<td>41.9<td>12.5</table>", Ok(html));
+			Assert.Contains("<Dataset>\r\n  <Row>\r\n    <Place>Oslo</Place>\r\n    <Lat>59.9</Lat>", Ok(_Site.Get("/places.csv~xml")).Replace("\n", "\r\n").Replace("\r\r", "\r"));
+			var xls = Ok(_Site.Get("/places.xls"));
+			Assert.Contains("<ss:Data ss:Type=\"String\" x:Ticked=\"1\">R&amp;D</ss:Data>", xls.Replace("<Data", "<ss:Data").Replace("</Data", "</ss:Data"));
+			var json = _Site.Get("/places.json");
+			Assert.Equal("text/javascript", json.ContentType.Split(';')[0]);
+			Assert.Equal("{\"columns\": [\"Place\", \"Lat\", \"Lon\"], \"rows\": [[\"Oslo\", 59.9, 10.7], [\"R&D\", 41.9, 12.5]]}", Ok(json).Trim());
+			Assert.Equal(Ok(json), Ok(_Site.Get("/places.js")));
+			Assert.Equal("Oslo59.910.7|R&D41.912.5|", Csv("/places.txt"));
+			Assert.Equal("2 rows selected", Ok(_Site.Get("/places.nul")).Trim());
+		}
+
+		[Fact]
+		public void OutputsAsKmlAndSchema()
+		{
+			var kml = Ok(_Site.Get("/places.kml"));
+			Assert.Contains("<coordinates>10.7,59.9,0</coordinates>", kml);
+			Assert.Contains("<SimpleData name=\"Place\">R&amp;D</SimpleData>", kml);
+			Assert.Equal(kml, Ok(_Site.Get("/places.kmz")));
+			Assert.Contains("[[10.7,59.9,0]]", Ok(_Site.Get("/places.kml~json")));
+			var schema = Ok(_Site.Get("/places.schema"));
+			Assert.Contains("<Schema Access=\"AllUsers\" Title=\"Places\">", schema);
+			Assert.Contains("<Column Name=\"Place\" Type=\"String\" Title=\"Where\" Assist=\"N\" />", schema);
+			Assert.Contains("<Column Name=\"Lat\" Type=\"Number\" Tags=\"Map.Latitude\" />", schema);
+			// A nested .xml Select hands its rows to the caller (see SelectReusesAnotherSelect); asked for itself it writes CSV text.
+			var xml = _Site.Get("/places.xml");
+			Assert.Equal("text/plain", xml.ContentType.Split(';')[0]);
+			Assert.Equal(Ok(_Site.Get("/places.csv")), Ok(xml));
 		}
 
 		[Fact]

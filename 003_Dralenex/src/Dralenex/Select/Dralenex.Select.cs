@@ -646,9 +646,8 @@ namespace Dralenex.Select
 							if (cursor[latitudeColumn] != null && cursor[longitudeColumn] != null)
 							{
 								writer.WriteStartElement("Point");
-								// The coordinate text puts the latitude column first, then
-								// longitude, then an altitude of 0.
-								writer.WriteElementString("coordinates", cursor[latitudeColumn].ToString() + "," + cursor[longitudeColumn].ToString() + ",0");
+								// KML coordinates are longitude, latitude, then an altitude of 0.
+								writer.WriteElementString("coordinates", cursor[longitudeColumn].ToString() + "," + cursor[latitudeColumn].ToString() + ",0");
 								writer.WriteEndElement();
 							}
 						}
