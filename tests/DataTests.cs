@@ -13,10 +13,26 @@ namespace Dralenex.Tests
 		/// </summary>
 		const string Data = "Path=\"{String.Join('', {System.RootFilePath(), '/data'})}\"";
 
+		const string Database = "Server=127.0.0.1;Port=3306;Database=dralenex;User Id=dralenex;Password=dralenex";
+
+		/// <summary>
+		/// Runs SQL on the test database (MariaDB, .ci/run starts it).
+		/// </summary>
+		static void Sql(string sql)
+		{
+			using (var connection = new MySql.Data.MySqlClient.MySqlConnection(Database))
+			{
+				connection.Open();
+				new MySql.Data.MySqlClient.MySqlCommand(sql, connection).ExecuteNonQuery();
+			}
+		}
+
 		public class DataSite
 		{
 			public readonly Site Site = new Site(
-				"Configuration.xml", Configuration("<Setting Name='LogEnabled' Value='Y'/><Setting Name='LogConnections' Value='text(filename=/tmp/data10.log)'/>", ""),
+				"Configuration.xml", Configuration("<Setting Name='LogEnabled' Value='Y'/><Setting Name='LogConnections' Value='text(filename=/tmp/data10.log)'/>",
+					"<DataProviders><DataProvider Name='MySql.Data' Assembly='MySql.Data' ConnectionType='MySql.Data.MySqlClient.MySqlConnection' ConnectionStringBuilderType='MySql.Data.MySqlClient.MySqlConnectionStringBuilder'/></DataProviders>"
+					+ "<DataSources><DataSource Name='db' Type='MySQL' Provider='MySql.Data' ConnectionString='" + Database + "'/></DataSources>"),
 				"data/people.csv", "Name,Age,City\nAnn,30,Oslo\nBob,25,Rome\nCyd,41,Oslo\n",
 				"data/people.tab", "Name\tCity\nZoë\tOslo\n",
 				"data/lines.csv", "a title line\nName,Age\n#a comment\nAnn,\nBob,25\n",
@@ -48,6 +64,9 @@ namespace Dralenex.Tests
 					+ "<Column Name='Place' Values=\"{{'Oslo', 'R&amp;D'}}\"/><Column Name='Lat' Type='Number' Values='{{59.9, 41.9}}' Tags='Map.Latitude'/>"
 					+ "<Column Name='Lon' Type='Number' Values='{{10.7, 12.5}}' Tags='Map.Longitude'/></Table></Query>"
 					+ "<Schema Title='Places'><Column Name='Place' Title='Where'/></Schema></Select></Template>",
+				"sqltable.xml", Select("<SqlTable DataSource='db' Name='data_people'><Column Name='Name' Sort='Y'/><Column Name='Age'/></SqlTable>"),
+				"native.xml", Select("<NativeSql DataSource='db'>SELECT Name, Age FROM data_people WHERE Age &gt; :MinAge: ORDER BY Name</NativeSql>"),
+				"nativename.xml", Select("<NativeSql DataSource='db'>SELECT Age FROM data_people WHERE Name = :Who:</NativeSql>"),
 				"list.xml", Select("<List Name='Fruit' Values=\"{{'pear', 'apple'}}\" Sort='Y'/>"),
 				"handlers.xml", Select("<HttpHandlers DefaultSelect='N'><Column Name='ID' Select='Y' Filters='Logout'/><Column Name='Url' Select='Y'/></HttpHandlers>"),
 				"settings.xml", Select("<Configuration.Settings><Column Name='Name' Filters='DefaultPage'/><Column Name='Value'/></Configuration.Settings>"),
@@ -72,6 +91,8 @@ namespace Dralenex.Tests
 
 			public DataSite()
 			{
+				Sql("DROP TABLE IF EXISTS data_people; CREATE TABLE data_people (Id INT PRIMARY KEY, Name VARCHAR(20), Age INT);"
+					+ "INSERT INTO data_people VALUES (1, 'Cyd', 41), (2, 'Ann', 30), (3, 'Bob', 25)");
 				foreach (var file in Directory.GetFiles(Path.Combine(Repo.Root, "tests", "data", "data")))
 					File.Copy(file, Path.Combine(Site.Root, "data", Path.GetFileName(file)));
 			}
@@ -160,6 +181,21 @@ namespace Dralenex.Tests
 		public void Directory_()
 		{
 			Assert.Equal("FileName|people.csv|people.tab|people.xls|people.xlsx|people.xml|", Csv("/directory.csv"));
+		}
+
+		[Fact]
+		public void SqlTableOnMariaDb()
+		{
+			Assert.Equal("Name,Age|Ann,30|Bob,25|Cyd,41|", Csv("/sqltable.csv"));
+		}
+
+		[Fact]
+		public void NativeSqlBindsItsParameter()
+		{
+			Assert.Equal("Name,Age|Ann,30|Cyd,41|", Csv("/native.csv?MinAge=28"));
+			// The value is bound, not spliced into the text: a quote in it matches nothing.
+			Assert.Equal("Age|", Csv("/nativename.csv?Who=" + Uri.EscapeDataString("Ann' OR 'x'='x")));
+			Assert.Equal("Age|30|", Csv("/nativename.csv?Who=Ann"));
 		}
 
 		[Fact]
