@@ -63,10 +63,17 @@ namespace Dralenex.Tests
 				"places.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query><Table>"
 					+ "<Column Name='Place' Values=\"{{'Oslo', 'R&amp;D'}}\"/><Column Name='Lat' Type='Number' Values='{{59.9, 41.9}}' Tags='Map.Latitude'/>"
 					+ "<Column Name='Lon' Type='Number' Values='{{10.7, 12.5}}' Tags='Map.Longitude'/></Table></Query>"
-					+ "<Schema Title='Places'><Column Name='Place' Title='Where'/></Schema></Select></Template>",
+					+ "<Schema Title='Places'><Column Name='Place' Title='Where'/><Link Name='Map' Url=\"{'/map.html'}\"/></Schema></Select></Template>",
 				"sqltable.xml", Select("<SqlTable DataSource='db' Name='data_people'><Column Name='Name' Sort='Y'/><Column Name='Age'/></SqlTable>"),
 				"native.xml", Select("<NativeSql DataSource='db'>SELECT Name, Age FROM data_people WHERE Age &gt; :MinAge: ORDER BY Name</NativeSql>"),
 				"nativename.xml", Select("<NativeSql DataSource='db'>SELECT Age FROM data_people WHERE Name = :Who:</NativeSql>"),
+				"functions-db.xml", Select("<List Name='Result' Values=\"{{Select.DataSourceExists('db'), Select.TableExists('db', 'dralenex', 'data_people'), Select.TableExists('db', 'dralenex', 'data_none'), "
+					+ "Select.ViewExists('db', 'dralenex', 'data_view'), Select.TableColumnExists('db', 'dralenex', 'data_people', 'Age'), String.Join(' ', Select.GetTableNames('db', 'dralenex', 'data_pe%')), "
+					+ "String.Join(' ', Select.GetViewNames('db', 'dralenex', 'data_v%')), Select.AggregateValue('db', 'dralenex', 'data_people', 'MAX', 'Age', null, null), "
+					+ "String.Join(' ', Select.GetColumnNames('/csv.xml')), String.Join(' ', Select.GetSchemaLinkNames('/places.xml'))}}\"/>"),
+				"sync.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Synchronize><Query><Table><Column Name='Id' Type='Number' Values='{{1, 3}}'/><Column Name='Name' Values=\"{{'new', 'add'}}\"/></Table></Query>"
+					+ "<Update DataSource='db'><BaseTable Name='data_sync' Action='InsertUpdate'><Column Name='Id' Key='Y'/><Column Name='Name'/></BaseTable></Update></Synchronize></Template>",
+				"runsync.xml", Select("<List Name='Result' Values=\"{{['/sync.xml']}}\"/>"),
 				"list.xml", Select("<List Name='Fruit' Values=\"{{'pear', 'apple'}}\" Sort='Y'/>"),
 				"handlers.xml", Select("<HttpHandlers DefaultSelect='N'><Column Name='ID' Select='Y' Filters='Logout'/><Column Name='Url' Select='Y'/></HttpHandlers>"),
 				"settings.xml", Select("<Configuration.Settings><Column Name='Name' Filters='DefaultPage'/><Column Name='Value'/></Configuration.Settings>"),
@@ -92,7 +99,9 @@ namespace Dralenex.Tests
 			public DataSite()
 			{
 				Sql("DROP TABLE IF EXISTS data_people; CREATE TABLE data_people (Id INT PRIMARY KEY, Name VARCHAR(20), Age INT);"
-					+ "INSERT INTO data_people VALUES (1, 'Cyd', 41), (2, 'Ann', 30), (3, 'Bob', 25)");
+					+ "INSERT INTO data_people VALUES (1, 'Cyd', 41), (2, 'Ann', 30), (3, 'Bob', 25);"
+					+ "CREATE OR REPLACE VIEW data_view AS SELECT Name FROM data_people;"
+					+ "DROP TABLE IF EXISTS data_sync; CREATE TABLE data_sync (Id INT PRIMARY KEY, Name VARCHAR(20)); INSERT INTO data_sync VALUES (1, 'old'), (2, 'gone')");
 				foreach (var file in Directory.GetFiles(Path.Combine(Repo.Root, "tests", "data", "data")))
 					File.Copy(file, Path.Combine(Site.Root, "data", Path.GetFileName(file)));
 			}
@@ -196,6 +205,27 @@ namespace Dralenex.Tests
 			// The value is bound, not spliced into the text: a quote in it matches nothing.
 			Assert.Equal("Age|", Csv("/nativename.csv?Who=" + Uri.EscapeDataString("Ann' OR 'x'='x")));
 			Assert.Equal("Age|30|", Csv("/nativename.csv?Who=Ann"));
+		}
+
+		[Fact]
+		public void SynchronizeWritesTheRowsIntoATable()
+		{
+			Ok(_Site.Get("/runsync.csv"));
+			using (var connection = new MySql.Data.MySqlClient.MySqlConnection(Database))
+			{
+				connection.Open();
+				var reader = new MySql.Data.MySqlClient.MySqlCommand("SELECT Id, Name FROM data_sync ORDER BY Id", connection).ExecuteReader();
+				var rows = "";
+				while (reader.Read())
+					rows += reader[0] + "=" + reader[1] + " ";
+				Assert.Equal("1=new 2=gone 3=add ", rows);
+			}
+		}
+
+		[Fact]
+		public void SelectFunctionsReadTablesViewsColumnsAndLinks()
+		{
+			Assert.Equal("Result|Y|Y|N|Y|Y|data_people|data_view|41|Name Age City|Map|", Csv("/functions-db.csv"));
 		}
 
 		[Fact]
