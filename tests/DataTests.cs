@@ -27,10 +27,15 @@ namespace Dralenex.Tests
 			}
 		}
 
+		/// <summary>
+		/// The engine's log (LogEnabled): a failed request answers 500 and logs its exception here.
+		/// </summary>
+		static readonly string Log = Path.Combine(Path.GetTempPath(), "dralenex-data-" + Guid.NewGuid().ToString("N") + ".log");
+
 		public class DataSite
 		{
 			public readonly Site Site = new Site(
-				"Configuration.xml", Configuration("<Setting Name='LogEnabled' Value='Y'/><Setting Name='LogConnections' Value='text(filename=/tmp/data10.log)'/>",
+				"Configuration.xml", Configuration("<Setting Name='LogEnabled' Value='Y'/><Setting Name='DataGovernorMaximumCellCount' Value='1000'/><Setting Name='LogConnections' Value='text(filename=" + Log + ")'/>",
 					"<DataProviders><DataProvider Name='MySql.Data' Assembly='MySql.Data' ConnectionType='MySql.Data.MySqlClient.MySqlConnection' ConnectionStringBuilderType='MySql.Data.MySqlClient.MySqlConnectionStringBuilder'/></DataProviders>"
 					+ "<DataSources><DataSource Name='db' Type='MySQL' Provider='MySql.Data' ConnectionString='" + Database + "'/></DataSources>"),
 				"data/people.csv", "Name,Age,City\nAnn,30,Oslo\nBob,25,Rome\nCyd,41,Oslo\n",
@@ -74,6 +79,23 @@ namespace Dralenex.Tests
 				"sync.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Synchronize><Query><Table><Column Name='Id' Type='Number' Values='{{1, 3}}'/><Column Name='Name' Values=\"{{'new', 'add'}}\"/></Table></Query>"
 					+ "<Update DataSource='db'><BaseTable Name='data_sync' Action='InsertUpdate'><Column Name='Id' Key='Y'/><Column Name='Name'/></BaseTable></Update></Synchronize></Template>",
 				"runsync.xml", Select("<List Name='Result' Values=\"{{['/sync.xml']}}\"/>"),
+				"group.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' Group='Y'><Column Name='City' Sort='Y'/><Column Name='Age' Type='Number' Sum='Y'/></CsvFile>"),
+				"rowfilter.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' RowFilter='{Age &gt; 26}'><Column Name='Name'/><Column Name='Age' Type='Number'/></CsvFile>"),
+				"filters.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name' Filters=\"{{'A*', '!*n', 'Bob'}}\"/><Column Name='Age' Type='Number' Filters='..30'/></CsvFile>"),
+				"transpose.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' TransposeColumns='Y' RowLimit='3'><Column Name='Name'/>"
+					+ "<Column Name='Field' TransposeName='Y' Filters=\"{{'Age', 'City'}}\"/><Column Name='Value' TransposeValue='Y'/></CsvFile>"),
+				"sample.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' SampleOnly='Y' SampleSize='2'/>"),
+				"auto.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' AutoSelect='Y' AutoSort='Y' AutoFilter='Y'><Column Name='Name'/><Column Name='Age' Type='Number'/><Column Name='City'/></CsvFile>"),
+				"access.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' UserAccessCriteriaType='Region'/>"),
+				"cached.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' Cacheable='Y' AutoFilter='Y'><Column Name='Name'/><Column Name='City'/></CsvFile>"),
+				"data/watched.csv", "A\n1\n",
+				"watched.xml", Select("<CsvView " + Data + " FileName='watched.csv' FirstRowContainsFieldNames='Y'/>"),
+				"governor.xml", Select("<List Name='N' Values='{1..1200}'/>"),
+				"missing.xml", Select("<CsvFile " + Data + " FileName='missing.csv'/>"),
+				"badfilter.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Age' Type='Number' Filters='old'/></CsvFile>"),
+				"nosource.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Synchronize><Query><List Name='Id' Values='{{1}}'/></Query>"
+					+ "<Update DataSource='nope'><BaseTable Name='data_sync'><Column Name='Id' Key='Y'/></BaseTable></Update></Synchronize></Template>",
+				"runnosource.xml", Select("<List Name='Result' Values=\"{{['/nosource.xml']}}\"/>"),
 				"list.xml", Select("<List Name='Fruit' Values=\"{{'pear', 'apple'}}\" Sort='Y'/>"),
 				"handlers.xml", Select("<HttpHandlers DefaultSelect='N'><Column Name='ID' Select='Y' Filters='Logout'/><Column Name='Url' Select='Y'/></HttpHandlers>"),
 				"settings.xml", Select("<Configuration.Settings><Column Name='Name' Filters='DefaultPage'/><Column Name='Value'/></Configuration.Settings>"),
@@ -118,6 +140,16 @@ namespace Dralenex.Tests
 		{
 			Assert.True(response.Status == 200, response.Status + " " + response.Error + response.Text);
 			return response.Text;
+		}
+
+		/// <summary>
+		/// Requests a URL that fails and returns what the engine logged of it.
+		/// </summary>
+		string Error(string url)
+		{
+			var length = File.Exists(Log) ? new FileInfo(Log).Length : 0;
+			Assert.Equal(500, _Site.Get(url).Status);
+			return File.ReadAllText(Log).Substring((int)length);
 		}
 
 		string Csv(string url)
@@ -226,6 +258,64 @@ namespace Dralenex.Tests
 		public void SelectFunctionsReadTablesViewsColumnsAndLinks()
 		{
 			Assert.Equal("Result|Y|Y|N|Y|Y|data_people|data_view|41|Name Age City|Map|", Csv("/functions-db.csv"));
+		}
+
+		[Fact]
+		public void GroupAndSum()
+		{
+			Assert.Equal("City,Age|Oslo,71|Rome,25|", Csv("/group.csv"));
+		}
+
+		[Fact]
+		public void RowFilterAndFilters()
+		{
+			Assert.Equal("Name,Age|Ann,30|Cyd,41|", Csv("/rowfilter.csv"));
+			// Name: A* or Bob but not ending in n; Age: up to 30.
+			Assert.Equal("Name,Age|Bob,25|", Csv("/filters.csv"));
+		}
+
+		[Fact]
+		public void TransposeSampleAndAutoQueryString()
+		{
+			Assert.Equal("Name,Field,Value|Ann,Age,30|Ann,City,Oslo|Bob,Age,25|", Csv("/transpose.csv"));
+			Assert.Equal("Name,Age,City|Ann,30,Oslo|Bob,25,Rome|", Csv("/sample.csv"));
+			Assert.Equal("Name,Age|Cyd,41|Ann,30|", Csv("/auto.csv?City=Oslo&Select=" + Uri.EscapeDataString("{'Name', 'Age'}") + "&Sort=Age&SortDescending=Age"));
+		}
+
+		[Fact]
+		public void UserAccessCriteriaOfAnotherTypeGrantNoRows()
+		{
+			Assert.Equal("Name,Age,City|", Csv("/access.csv"));
+		}
+
+		[Fact]
+		public void CacheableQueriesAndAViewInvalidatedWhenItsFileChanges()
+		{
+			Assert.Equal("Name,City|Ann,Oslo|Cyd,Oslo|", Csv("/cached.csv?City=Oslo"));
+			Assert.Equal("Name,City|Bob,Rome|", Csv("/cached.csv?City=Rome"));
+			Assert.Equal("A|1|", Csv("/watched.csv"));
+			File.WriteAllText(Path.Combine(_Site.Root, "data", "watched.csv"), "A\n2\n");
+			var text = "";
+			for (var i = 0; i < 50 && text != "A|2|"; i++)
+			{
+				global::System.Threading.Thread.Sleep(100);
+				text = Csv("/watched.csv");
+			}
+			Assert.Equal("A|2|", text);
+		}
+
+		[Fact]
+		public void DataGovernorStopsARequestOverItsCellCount()
+		{
+			Assert.Contains("DataGovernorException", Error("/governor.csv"));
+		}
+
+		[Fact]
+		public void ErrorsOfAMissingFileABadFilterAndAnUnknownDataSource()
+		{
+			Assert.Contains("FileNotFoundException: Could not find file", Error("/missing.csv"));
+			Assert.Contains("'old' is not a valid Number value.", Error("/badfilter.csv"));
+			Assert.Contains("Data source 'nope' is not defined.", Error("/runnosource.csv"));
 		}
 
 		[Fact]
