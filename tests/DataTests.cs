@@ -96,9 +96,14 @@ namespace Dralenex.Tests
 				"nosource.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Synchronize><Query><List Name='Id' Values='{{1}}'/></Query>"
 					+ "<Update DataSource='nope'><BaseTable Name='data_sync'><Column Name='Id' Key='Y'/></BaseTable></Update></Synchronize></Template>",
 				"runnosource.xml", Select("<List Name='Result' Values=\"{{['/nosource.xml']}}\"/>"),
+				"merged.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query><List Name='X' Values=\"{{'a', 'b'}}\"/></Query><Query><List Name='X' Values=\"{{'c'}}\"/></Query></Select></Template>",
+				"nested.xml", Select("<Table><Column Name='Town' Values=\"{{'Rome', 'Oslo'}}\"/></Table><Query><CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='City' Filters='{{Town}}'/></CsvFile></Query>"),
 				"list.xml", Select("<List Name='Fruit' Values=\"{{'pear', 'apple'}}\" Sort='Y'/>"),
 				"handlers.xml", Select("<HttpHandlers DefaultSelect='N'><Column Name='ID' Select='Y' Filters='Logout'/><Column Name='Url' Select='Y'/></HttpHandlers>"),
 				"settings.xml", Select("<Configuration.Settings><Column Name='Name' Filters='DefaultPage'/><Column Name='Value'/></Configuration.Settings>"),
+				"Passwords.xml", "<Passwords xmlns='http://telvato.com/suite/passwords'><Password Name='mail' Value='secret'/><MaskedPassword Name='db' Value='x'/></Passwords>",
+				"passwordlist.xml", Select("<Configuration.Passwords><Column Name='Name' Sort='Y'/><Column Name='Type'/></Configuration.Passwords>"),
+				"datasources.xml", Select("<Configuration.DataSources DefaultSelect='N'><Column Name='Name' Select='Y'/><Column Name='Type' Select='Y'/></Configuration.DataSources>"),
 				"functions.xml", Select("<ScriptFunctions DefaultSelect='N'><Column Name='Namespace' Select='Y' Filters='Tutorial'/><Column Name='Name' Select='Y'/></ScriptFunctions>"),
 				"reuse.xml", Select("<Select Url='/csv.xml'><Column Name='Name'/><Column Name='Age' Filters='28..'/></Select>"),
 				"first.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Script.Select Url='/csv.xml'/><Query><List Name='First' Values='{{Name, Age}}'/></Query></Select></Template>");
@@ -319,6 +324,13 @@ namespace Dralenex.Tests
 		}
 
 		[Fact]
+		public void QueriesMergeAndNestPerRow()
+		{
+			Assert.Equal("X|a|b|c|", Csv("/merged.csv"));
+			Assert.Equal("Name,City|Bob,Rome|Ann,Oslo|Cyd,Oslo|", Csv("/nested.csv"));
+		}
+
+		[Fact]
 		public void TableAndList()
 		{
 			Assert.Equal("A,B|1,x|2,y|3,z|", Csv("/table.csv"));
@@ -365,6 +377,8 @@ namespace Dralenex.Tests
 		{
 			Assert.Equal("ID,Url|Logout,/logout.sys|", Csv("/handlers.csv"));
 			Assert.Equal("Name,Value|DefaultPage,/home.html|", Csv("/settings.csv"));
+			Assert.Equal("Name,Type|db,MySQL|", Csv("/datasources.csv"));
+			Assert.Equal("Name,Type|db,Masked|mail,Plain|", Csv("/passwordlist.csv"));
 			Assert.Equal("Namespace,Name|Tutorial,Tutorial.Hello|", Csv("/functions.csv"));
 		}
 
