@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
-using System.Text;
 using Xunit;
 
 namespace Dralenex.Tests
@@ -32,7 +30,7 @@ namespace Dralenex.Tests
 		/// </summary>
 		static readonly string Log = Path.Combine(Path.GetTempPath(), "dralenex-data-" + Guid.NewGuid().ToString("N") + ".log");
 
-		public class DataSite
+		public class DataSite : IDisposable
 		{
 			public readonly Site Site = new Site(
 				"Configuration.xml", Configuration("<Setting Name='LogEnabled' Value='Y'/><Setting Name='DataGovernorMaximumCellCount' Value='1000'/><Setting Name='LogConnections' Value='text(filename=" + Log + ")'/>",
@@ -115,7 +113,7 @@ namespace Dralenex.Tests
 			{
 				var text = File.ReadAllText(Path.Combine(Repo.Root, "site", "Configuration.xml"));
 				text = text.Replace("<Settings>", "<Settings>" + settings);
-				return dataSources == "" ? text : text.Replace("</Configuration>", dataSources + "</Configuration>");
+				return text.Replace("</Configuration>", dataSources + "</Configuration>");
 			}
 
 			public static string Select(string query)
@@ -131,6 +129,11 @@ namespace Dralenex.Tests
 					+ "DROP TABLE IF EXISTS data_sync; CREATE TABLE data_sync (Id INT PRIMARY KEY, Name VARCHAR(20)); INSERT INTO data_sync VALUES (1, 'old'), (2, 'gone')");
 				foreach (var file in Directory.GetFiles(Path.Combine(Repo.Root, "tests", "data", "data")))
 					File.Copy(file, Path.Combine(Site.Root, "data", Path.GetFileName(file)));
+			}
+
+			public void Dispose()
+			{
+				Sql("DROP VIEW data_view; DROP TABLE data_people; DROP TABLE data_sync");
 			}
 		}
 
@@ -224,7 +227,7 @@ namespace Dralenex.Tests
 		}
 
 		[Fact]
-		public void Directory_()
+		public void DirectoryListsItsFiles()
 		{
 			Assert.Equal("FileName|people.csv|people.tab|people.xls|people.xlsx|people.xml|", Csv("/directory.csv"));
 		}
@@ -343,9 +346,10 @@ namespace Dralenex.Tests
 			var html = _Site.Get("/places.html");
 			Assert.StartsWith("text/html", html.ContentType);
 			Assert.Contains("<table class=\"select\"><tr><td>Place<td>Lat<td>Lon<tr><td>Oslo<td>59.9<td>10.7<tr><td>R&amp;D<td>41.9<td>12.5</table>", Ok(html));
-			Assert.Contains("<Dataset>\r\n  <Row>\r\n    <Place>Oslo</Place>\r\n    <Lat>59.9</Lat>", Ok(_Site.Get("/places.csv~xml")).Replace("\n", "\r\n").Replace("\r\r", "\r"));
-			var xls = Ok(_Site.Get("/places.xls"));
-			Assert.Contains("<ss:Data ss:Type=\"String\" x:Ticked=\"1\">R&amp;D</ss:Data>", xls.Replace("<Data", "<ss:Data").Replace("</Data", "</ss:Data"));
+			Assert.Contains("<Dataset>|  <Row>|    <Place>Oslo</Place>|    <Lat>59.9</Lat>", Csv("/places.csv~xml").Replace("\n", "|"));
+			var xls = Csv("/places.xls").Replace("\n", "|");
+			Assert.Contains("<Worksheet ss:Name=\"Sheet1\">", xls);
+			Assert.Contains("<Data ss:Type=\"String\" x:Ticked=\"1\">R&amp;D</Data>|        </Cell>|        <Cell>|          <Data ss:Type=\"Number\">41.9</Data>", xls);
 			var json = _Site.Get("/places.json");
 			Assert.Equal("text/javascript", json.ContentType.Split(';')[0]);
 			Assert.Equal("{\"columns\": [\"Place\", \"Lat\", \"Lon\"], \"rows\": [[\"Oslo\", 59.9, 10.7], [\"R&D\", 41.9, 12.5]]}", Ok(json).Trim());
