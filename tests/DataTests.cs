@@ -134,6 +134,7 @@ namespace Dralenex.Tests
 			public void Dispose()
 			{
 				Sql("DROP VIEW data_view; DROP TABLE data_people; DROP TABLE data_sync");
+				File.Delete(Log);
 			}
 		}
 
