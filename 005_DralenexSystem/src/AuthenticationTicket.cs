@@ -220,9 +220,7 @@ namespace Dralenex.System
     /// </summary>
     public void Renew()
     {
-      // Sets RenewedOn to one day ahead, not to now, which extends the activity window checked in
-      // Authenticate.
-      lock (_Lock) _RenewedOn = DateTime.Now.AddDays(1);
+      lock (_Lock) _RenewedOn = DateTime.Now;
     }
 
     /// <summary>

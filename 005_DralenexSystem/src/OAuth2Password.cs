@@ -134,7 +134,7 @@ namespace Dralenex.System
 				"<client-id>",
 				"<client-secret>",
 				"https://accounts.google.com/o/oauth2/auth",
-				"https://accounts.google.com/o/oauth2/token"));
+				global::System.Configuration.ConfigurationManager.AppSettings["OAuth2GoogleAuthorizationUrl"] ?? "https://accounts.google.com/o/oauth2/token"));
 		}
 		
 		private void _Update(OAuth2Tokens oauth2Tokens, string passwordElementXPath)
@@ -156,7 +156,7 @@ namespace Dralenex.System
 			lock (OAuth2Password.__PasswordsLock)
 			{
 				// Load and save the whole Passwords.xml file as a DOM.
-				string passwords_path = Root.AppendPath(@"\Passwords.xml");
+				string passwords_path = global::System.IO.Path.Combine(Root.FilePath, "Passwords.xml");
 				XmlDocument xml_document = new XmlDocument();
 				xml_document.Load(passwords_path);
 				XmlNamespaceManager namespace_manager = new XmlNamespaceManager(xml_document.NameTable);

@@ -16,9 +16,7 @@ namespace Dralenex.System
 
     public override bool Compare(string plainPassword)
     {
-      // DPAPI output is not the same on each call, so this comparison can return false even for
-      // the right password.
-      return Compare((Password)ProtectedPassword.Create(plainPassword));
+      return Decrypt() == (plainPassword ?? "");
     }
 
     public static ProtectedPassword Create(string plainPassword)

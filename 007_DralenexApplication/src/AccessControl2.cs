@@ -372,7 +372,7 @@ namespace Dralenex.Application
 
 				foreach (DataRow passwordsRow in passwordsTable.Rows)
 				{
-					if ((string)passwordsRow["Password"] == StringFunctions.Hash((ScriptValue)(newPassword + (string)passwordsRow["Salt"]), (ScriptValue)(string)passwordsRow["Algorithm"]).AsString())
+					if ((string)passwordsRow["Password"] == StringFunctions.Hash((ScriptValue)(newPassword + passwordsRow["Salt"]), (ScriptValue)(passwordsRow["Algorithm"] as string)).AsString())
 					{
 						return false;
 					}
