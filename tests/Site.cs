@@ -127,6 +127,14 @@ namespace Dralenex.Tests
 			return _Form ?? base.GetPreloadedEntityBody();
 		}
 
+		/// <summary>
+		/// A browser on this machine: the host's own request gives its URL's host name, "localhost", here.
+		/// </summary>
+		public override string GetRemoteAddress()
+		{
+			return "127.0.0.1";
+		}
+
 		public override bool IsEntireEntityBodyIsPreloaded()
 		{
 			return true;

@@ -212,6 +212,15 @@ namespace Dralenex.Host
 			return base.GetKnownRequestHeader(index);
 		}
 
+		/// <summary>
+		/// Mono chunks an HTTP/1.1 response unless the gateway is CGI, and then sends unbuffered
+		/// writes without their chunk sizes; as CGI, they arrive whole.
+		/// </summary>
+		public override string GetServerVariable(string name)
+		{
+			return name == "GATEWAY_INTERFACE" ? "CGI/1.1" : null;
+		}
+
 		public override string GetLocalAddress()
 		{
 			return _Uri.Host;
@@ -220,6 +229,14 @@ namespace Dralenex.Host
 		public override int GetLocalPort()
 		{
 			return _Uri.Port;
+		}
+
+		/// <summary>
+		/// .NET's default is the URI path; Mono's is null, which fails every read of the server variables.
+		/// </summary>
+		public override string GetFilePath()
+		{
+			return GetUriPath();
 		}
 
 		public override byte[] GetPreloadedEntityBody()
