@@ -83,7 +83,7 @@ namespace Dralenex.Tests
 					"access/users/select.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query><Table AutoFilter='Y'><Column Name='UserId' Values=\"{{'admin', 'other'}}\"/>"
 						+ "<Column Name='Access' Values=\"{{'Admins, Staff', 'Nobody'}}\"/><Column Name='Email' Values=\"{{'admin@example.org', 'other@example.org'}}\"/></Table></Query></Select></Template>",
 					"whoami.xml", Security.Template("Admins", "<Print>{User.Id}</Print><Print>{User.Email}</Print>"),
-					"secret.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Parameters AllowAny='N'/><Tutorial><Print>{Password.GetPassword(Name)}</Print></Tutorial></Template>",
+					"secret.xml", Security.Template("AllUsers", "<Print>{Password.GetPassword(Name)}</Print>"),
 					"drive.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query><CsvFile Url='" + Tokens.Url + "drive.csv' UrlPassword='drive' Path='" + Path.GetTempPath() + "' FileName='drive-" + Guid.NewGuid().ToString("N") + ".csv' FirstRowContainsFieldNames='Y'/></Query></Select></Template>",
 					"error.xml", Security.Template("AllUsers", "<Print>{Exception.Type}</Print><Print>{Exception.Message}</Print>"));
 			}
