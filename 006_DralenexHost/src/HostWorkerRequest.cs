@@ -231,6 +231,14 @@ namespace Dralenex.Host
 			return _Uri.Port;
 		}
 
+		/// <summary>
+		/// .NET's default is the URI path; Mono's is null, which fails every read of the server variables.
+		/// </summary>
+		public override string GetFilePath()
+		{
+			return GetUriPath();
+		}
+
 		public override byte[] GetPreloadedEntityBody()
 		{
 			return _RequestBody;
