@@ -56,6 +56,14 @@ namespace Dralenex.Tests
 		{
 			return _Host.Request("GET", url, cookies, headers, null);
 		}
+
+		/// <summary>
+		/// Sends a request with any verb (PUT, DELETE...) and "Name: value" headers.
+		/// </summary>
+		public Response Send(string method, string url, params string[] headers)
+		{
+			return _Host.Request(method, url, new string[0], headers, null);
+		}
 	}
 
 	[Serializable]
@@ -63,6 +71,7 @@ namespace Dralenex.Tests
 	{
 		public int Status;
 		public string ContentType;
+		public string CacheControl;
 		public string RedirectUrl;
 		public byte[] Bytes;
 		public string[] Cookies;
@@ -87,13 +96,17 @@ namespace Dralenex.Tests
 			var request = new TestWorkerRequest(method, url, cookies, headers, form);
 			var context = new HttpContext(request);
 			var response = new Response();
+			// As ASP.NET does, the request's context is the current one while it runs.
+			HttpContext.Current = context;
 			Host.Host.ProcessRequest("/", HttpRuntime.AppDomainAppPath, context, exception =>
 			{
 				response.Error = exception.ToString();
 				response.Reason = (string)exception.Data["Reason"];
 			});
+			HttpContext.Current = null;
 			response.Status = request.StatusCode;
 			response.ContentType = request.ContentType?.ToString();
+			response.CacheControl = request.CacheControl;
 			response.RedirectUrl = request.RedirectUrl;
 			response.Bytes = request.ResponseStream.ToArray();
 			response.Cookies = new List<string>(request.ResponseCookies).ToArray();
@@ -120,6 +133,30 @@ namespace Dralenex.Tests
 		public override string GetHttpVerbName()
 		{
 			return _Method;
+		}
+
+		/// <summary>
+		/// The path, its application and their folders, as an ASP.NET host gives them (Mono's base answers
+		/// null, which its configuration lookups through the current context can't take).
+		/// </summary>
+		public override string GetFilePath()
+		{
+			return GetUriPath();
+		}
+
+		public override string GetAppPath()
+		{
+			return "/";
+		}
+
+		public override string GetAppPathTranslated()
+		{
+			return HttpRuntime.AppDomainAppPath;
+		}
+
+		public override string MapPath(string virtualPath)
+		{
+			return Path.Combine(HttpRuntime.AppDomainAppPath, virtualPath.TrimStart('/'));
 		}
 
 		public override byte[] GetPreloadedEntityBody()

@@ -147,7 +147,7 @@ namespace Dralenex.Xml
                 // being joined under the root; an empty path means the root itself.
                 if (!string.IsNullOrEmpty(this.Template.ResourcePath))
                 {
-                    this.Path = Dralenex.System.Root.AppendPath(this.Template.ResourcePath.Replace('/', global::System.IO.Path.DirectorySeparatorChar));
+                    this.Path = Dralenex.System.Root.FilePath + this.Template.ResourcePath.Replace('/', global::System.IO.Path.DirectorySeparatorChar);
                 }
                 else
                 {

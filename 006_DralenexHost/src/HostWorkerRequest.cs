@@ -250,7 +250,7 @@ namespace Dralenex.Host
 
 		public override string GetUriPath()
 		{
-			return _Uri.AbsolutePath;
+			return _Uri.LocalPath;
 		}
 
 		public override bool IsEntireEntityBodyIsPreloaded()

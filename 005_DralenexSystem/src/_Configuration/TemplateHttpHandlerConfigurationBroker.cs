@@ -101,7 +101,7 @@ namespace Dralenex.System._Configuration
 									// The first argument is true unless AllowAny is "False" or
 									// "N", so any other non-empty text counts as true, as does an
 									// absent value.
-									templateHttpHandlerBuilder.Parameters = new TemplateHttpHandler.TemplateParameters(!string.IsNullOrEmpty(allowAny) ? allowAny.Equals("False", StringComparison.OrdinalIgnoreCase) || allowAny.Equals("N", StringComparison.OrdinalIgnoreCase) : true, !string.IsNullOrEmpty(parametersScalar) ? parametersScalar.Equals("True", StringComparison.OrdinalIgnoreCase) || parametersScalar.Equals("Y", StringComparison.OrdinalIgnoreCase) : false, list);
+									templateHttpHandlerBuilder.Parameters = new TemplateHttpHandler.TemplateParameters(!string.IsNullOrEmpty(allowAny) ? !allowAny.Equals("False", StringComparison.OrdinalIgnoreCase) && !allowAny.Equals("N", StringComparison.OrdinalIgnoreCase) : true, !string.IsNullOrEmpty(parametersScalar) ? parametersScalar.Equals("True", StringComparison.OrdinalIgnoreCase) || parametersScalar.Equals("Y", StringComparison.OrdinalIgnoreCase) : false, list);
 								}
 								else
 									templateHttpHandlerBuilder.Parameters = new TemplateHttpHandler.TemplateParameters(true, false, null);
