@@ -10,7 +10,7 @@ using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using Dralenex.Host;
-using Ionic.Zip;
+using ZipFile = Ionic.Zip.ZipFile;
 using Xunit;
 
 namespace Dralenex.Tests
@@ -329,6 +329,121 @@ namespace Dralenex.Tests
 			{
 				listener.Stop();
 			}
+		}
+	}
+}
+
+namespace Dralenex.Tests
+{
+	/// <summary>
+	/// Static resources (root, embedded, zip; combined, versioned, resized), the Binaries package and the Reset handler.
+	/// </summary>
+	public class StaticResourceTests : IClassFixture<StaticResourceTests.StaticSite>
+	{
+		// A 4x2 red PNG.
+		const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAIAAADwyuo0AAAAEElEQVR4nGP4z8AARwzIHABvqgf5gNwAKAAAAABJRU5ErkJggg==";
+
+		public class StaticSite
+		{
+			public readonly Site Site = new Site(root =>
+				{
+					File.WriteAllBytes(Path.Combine(root, "images", "red.png"), Convert.FromBase64String(Png));
+					using (var zip = new ZipFile())
+					{
+						zip.AddEntry("packed/z.js", Encoding.ASCII.GetBytes("var z = 26;"));
+						zip.Save(Path.Combine(root, "pack.zip"));
+					}
+				},
+				"Configuration.xml", Hosting.Configuration("",
+					Hosting.Handler("Xsd", "/[^?]*.xsd", "Dralenex.System.Xml, Dralenex.System", "Cacheable='Y'") +
+					Hosting.Handler("Binaries", "/binaries.zip", "Dralenex.System.Binaries, Dralenex.System") +
+					Hosting.Handler("Reset", "/reset.sys", "Dralenex.System.Reset, Dralenex.System")),
+				"images/keep.txt", "",
+				"a.js", "var a = 1;",
+				"styles/b.css", "b { }",
+				"web.config.default", "<configuration />",
+				"dralenexgov.exe", "host",
+				"bin/Custom.txt", "custom",
+				"bin/notes.txt", "notes",
+				"bin/x.pdb", "symbols",
+				"cached.xml", Hosting.Tutorial("<Print>{String.Unique()}</Print>").Replace("Access='AllUsers'", "Access='AllUsers' Cacheable='Y'"),
+				"usecached.xml", Hosting.Tutorial("<Print>{['/cached.txt']}</Print>"));
+		}
+
+		readonly Site _Site;
+
+		public StaticResourceTests(StaticSite site)
+		{
+			_Site = site.Site;
+		}
+
+		[Fact]
+		public void StaticResourcesComeFromRootEmbeddedAndZipFiles()
+		{
+			Assert.Equal("var a = 1;", _Site.Get("/a.js").Text);
+			Assert.Equal("var z = 26;", _Site.Get("/packed/z.js").Text);
+			var xsd = _Site.Get("/Configuration.xsd?1");
+			Assert.StartsWith("text/xml", xsd.ContentType);
+			Assert.Contains("http://telvato.com/suite/configuration", xsd.Text);
+			Assert.Equal("private, max-age=3600", xsd.CacheControl);
+			Assert.Equal(404, _Site.Get("/none.js").Status);
+		}
+
+		[Fact]
+		public void CombinedResourcesComeInOneResponse()
+		{
+			var combined = _Site.Get("/combine.js?/a.js&/packed/z.js?2");
+			Assert.StartsWith("text/javascript", combined.ContentType);
+			Assert.Equal("var a = 1;\nvar z = 26;\n", combined.Text);
+			Assert.Equal(404, _Site.Get("/combine.js?/a.js&/none.js").Status);
+			Assert.Equal(404, _Site.Get("/combine.js?/a.js&/styles/b.css").Status);
+		}
+
+		[Fact]
+		public void ImagesAreResized()
+		{
+			var original = _Site.Get("/images/red.png");
+			Assert.Equal("image/png", original.ContentType);
+			Assert.Equal(Convert.FromBase64String(Png), original.Bytes);
+			var half = _Site.Get("/images/red.png?Width=2");
+			Assert.Equal("image/png", half.ContentType);
+			Assert.Equal(new[] { 2, 1 }, Size(half.Bytes));
+			Assert.Equal(new[] { 4, 2 }, Size(_Site.Get("/images/red.png?Width=9").Bytes));
+			Assert.Equal(new[] { 2, 1 }, Size(_Site.Get("/images/red.png?Height=1").Bytes));
+		}
+
+		static int[] Size(byte[] png)
+		{
+			return new[] { png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19], png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23] };
+		}
+
+		[Fact]
+		public void BinariesZipHoldsTheDeploymentPackage()
+		{
+			var response = _Site.Get("/binaries.zip");
+			Assert.Equal("application/octet-stream", response.ContentType);
+			using (var zip = ZipFile.Read(new MemoryStream(response.Bytes)))
+			{
+				var names = zip.Entries.Select(e => e.FileName).ToList();
+				Assert.Contains("bin/Dralenex.System.dll", names);
+				Assert.Contains("bin/notes.txt", names);
+				Assert.DoesNotContain("bin/Custom.txt", names);
+				Assert.DoesNotContain("bin/x.pdb", names);
+				Assert.Contains("dralenexgov.exe", names);
+				Assert.Contains("Template.xsd", names);
+				var config = new MemoryStream();
+				zip["web.config"].Extract(config);
+				Assert.Equal("<configuration />", Encoding.UTF8.GetString(config.ToArray()).TrimStart('\uFEFF'));
+			}
+		}
+
+		[Fact]
+		public void ResetDropsTheServerCache()
+		{
+			var first = _Site.Get("/usecached.txt").Text;
+			Assert.Equal(first, _Site.Get("/usecached.txt").Text);
+			Assert.Equal(200, _Site.Get("/reset.sys").Status);
+			Assert.NotEqual(first, _Site.Get("/usecached.txt").Text);
 		}
 	}
 }

@@ -17,7 +17,14 @@ namespace Dralenex.Tests
 		public readonly string Root;
 		readonly SiteHost _Host;
 
-		public Site(params string[] pathsAndTexts)
+		public Site(params string[] pathsAndTexts) : this(null, pathsAndTexts)
+		{
+		}
+
+		/// <summary>
+		/// A site whose folder the caller also lays (binary files...) before it starts.
+		/// </summary>
+		public Site(Action<string> lay, params string[] pathsAndTexts)
 		{
 			Root = Path.Combine(Path.GetTempPath(), "dralenex-" + Guid.NewGuid().ToString("N"));
 			var bin = Directory.CreateDirectory(Path.Combine(Root, "bin")).FullName;
@@ -29,6 +36,7 @@ namespace Dralenex.Tests
 			File.Copy(typeof(SiteHost).Assembly.Location, Path.Combine(bin, Path.GetFileName(typeof(SiteHost).Assembly.Location)));
 			for (var i = 0; i < pathsAndTexts.Length; i += 2)
 				Write(pathsAndTexts[i], pathsAndTexts[i + 1]);
+			lay?.Invoke(Root);
 			_Host = (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", Root);
 		}
 

@@ -48,18 +48,18 @@ namespace Dralenex.System
 						zip.AddFile(filePathAndName, "\\bin");
 					}
 				}
-				if (File.Exists(sitePath + "\\web.config.default")) {
+				if (File.Exists(sitePath + "/web.config.default")) {
 					string text = null;
-					using (StreamReader file = File.OpenText(sitePath + "\\web.config.default")) {
+					using (StreamReader file = File.OpenText(sitePath + "/web.config.default")) {
 						text = file.ReadToEnd();
 					}
 					zip.AddEntry("\\web.config", text);
 				} else {
-					zip.AddFile(sitePath + "\\web.config", "\\");
+					zip.AddFile(sitePath + "/web.config", "\\");
 				}
-				zip.AddFile(sitePath + "\\" + Initializer.Version.ToLower().Replace("/", "") + ".exe", "\\");
-				if (File.Exists(datappPath + "\\helloworld.xml")) {
-					zip.AddFile(datappPath + "\\helloworld.xml", "\\");
+				zip.AddFile(sitePath + "/" + Initializer.Version.ToLower().Replace("/", "") + ".exe", "\\");
+				if (File.Exists(datappPath + "/helloworld.xml")) {
+					zip.AddFile(datappPath + "/helloworld.xml", "\\");
 				}
 				zip.AddEntry("\\Template.xsd", TemplateSchema.Xsd);
 				zip.Save(http.GetStream());

@@ -248,6 +248,15 @@ namespace Dralenex.Host
 			return 0;
 		}
 
+		/// <summary>
+		/// Mono frames only buffered output in chunks and sends unbuffered output bare under the same
+		/// chunked header; as a CGI gateway, every response comes whole.
+		/// </summary>
+		public override string GetServerVariable(string name)
+		{
+			return name == "GATEWAY_INTERFACE" ? "CGI/1.1" : base.GetServerVariable(name);
+		}
+
 		public override string GetUriPath()
 		{
 			return _Uri.LocalPath;
