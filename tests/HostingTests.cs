@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using System.Xml;
 using Dralenex.Host;
 using ZipFile = Ionic.Zip.ZipFile;
 using Xunit;
@@ -88,7 +89,7 @@ namespace Dralenex.Tests
 						Hosting.Handler("Version", "/version.sys", "Dralenex.System.Version, Dralenex.System") +
 						Hosting.Handler("About", "/about.html", "Dralenex.Application.About, Dralenex.Application") +
 						Hosting.Handler("IFrame", "/iframe.html", "Dralenex.System.IFrame, Dralenex.System") +
-						Hosting.Handler("Forbidden", "/forbidden.sys", "Dralenex.System.HttpForbiddenError, Dralenex.System") +
+						Hosting.Handler("Unauthorized", "/unauthorized.sys", "Dralenex.System.HttpUnauthorizedError, Dralenex.System") +
 						Hosting.Handler("Schema", "/Template.xsd", "Dralenex.System.TemplateSchema, Dralenex.System") +
 						Hosting.Handler("Documentation", "/documentation[^?]*.html", "Dralenex.System.Documentation, Dralenex.System") +
 						Hosting.Handler("Source", "/source.html", "Dralenex.Xml.Source, Dralenex.Xml") +
@@ -147,7 +148,7 @@ namespace Dralenex.Tests
 			Assert.Equal(302, spaced.Status);
 			Assert.Equal("/hel_lo.txt?a=1", spaced.RedirectUrl);
 			Assert.Equal(403, _Site.Get("/hello").Status);
-			Assert.Equal(403, _Site.Get("/forbidden.sys").Status);
+			Assert.Equal(401, _Site.Get("/unauthorized.sys").Status);
 			Assert.Equal(404, _Site.Get("/hello.pdf").Status);
 			Assert.Equal(404, _Site.Get("/version.sys;Nothing").Status);
 			Assert.Equal(200, _Site.Send("HEAD", "/hello.txt").Status);
@@ -269,6 +270,7 @@ namespace Dralenex.Tests
 			Assert.Equal("generated", _Site.Get("/fromurl.txt").Text.Trim());
 			Assert.Contains("&lt;Print&gt;made 6&lt;/Print&gt;", _Site.Get("/source.html?Template=/dynamic.xml&DynamicUrl=%2fdynamic.txt%3fq%3d5").Text);
 			Assert.Contains("&lt;Print&gt;Hello&lt;/Print&gt;", _Site.Get("/source.html?Template=/hello.xml").Text);
+			Assert.Contains("href=\"/source.html?Template=/dynamic.xml&amp;DynamicUrl=/dynamic.html?Frame.Style%3dDralenex%26q%3d2\"", _Site.Get("/dynamic.html?Frame.Style=Dralenex&q=2").Text);
 			Assert.Equal("NotFound: No template was found for '/none.xml'.", _Site.Get(_Site.Get("/source.html?Template=/none.xml").RedirectUrl).Text.Trim());
 		}
 
@@ -444,6 +446,204 @@ namespace Dralenex.Tests
 			Assert.Equal(first, _Site.Get("/usecached.txt").Text);
 			Assert.Equal(200, _Site.Get("/reset.sys").Status);
 			Assert.NotEqual(first, _Site.Get("/usecached.txt").Text);
+		}
+	}
+}
+
+namespace Dralenex.Tests
+{
+	/// <summary>
+	/// Alert mail on unhandled errors, taken by a pickup folder.
+	/// </summary>
+	public class AlertTests : IClassFixture<AlertTests.AlertSite>
+	{
+		public class AlertSite
+		{
+			public readonly string Pickup = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dralenex-pickup-" + Guid.NewGuid().ToString("N"))).FullName;
+			public readonly Site Site;
+
+			public AlertSite()
+			{
+				Site = new Site(
+					"Configuration.xml", Hosting.Configuration(
+						Hosting.Setting("AlertEnabled", "Y") + Hosting.Setting("NotifyFromAddress", "admin@example.org") +
+						Hosting.Setting("NotifyCopyAddresses", "ops@example.org") + Hosting.Setting("NotifyPickupPath", Pickup),
+						Hosting.Handler("Throw", "/throw.sys", "Dralenex.System.ThrowDralenexException, Dralenex.System"),
+						"\n  <UserExceptionHandlers>\n    <UserExceptionHandler Type='Exception' Url='/sorry.txt' />\n  </UserExceptionHandlers>"),
+					"sorry.xml", Hosting.Tutorial("<Print>sorry</Print>"),
+					"bad.xml", Hosting.Tutorial("<Repeat Times=\"{'x'}\"><Print>a</Print></Repeat>"),
+					"checked.xml", Hosting.Tutorial("<Check Identifier='q' Required='True'/><Print>{q}</Print>"));
+			}
+		}
+
+		readonly AlertSite _Fixture;
+
+		public AlertTests(AlertSite site)
+		{
+			_Fixture = site;
+		}
+
+		string[] Mails(string subject)
+		{
+			return Directory.GetFiles(_Fixture.Pickup).Select(File.ReadAllText).Where(m => m.Contains("Subject: " + subject)).ToArray();
+		}
+
+		[Fact]
+		public void UnhandledErrorsAreMailedAndShownAsUserExceptions()
+		{
+			var failed = _Fixture.Site.Get("/throw.sys?a=1");
+			Assert.Equal(303, failed.Status);
+			Assert.StartsWith("/sorry.txt?__Exception=", failed.RedirectUrl);
+			var mails = Mails("Internal Server Error");
+			Assert.Equal(2, mails.Length);
+			Assert.Single(mails, m => m.Contains("To: admin@example.org"));
+			Assert.Single(mails, m => m.Contains("To: ops@example.org"));
+			Assert.Equal(303, _Fixture.Site.Get("/bad.txt").Status);
+			Assert.Equal(2, Mails("Dralenex Exception").Length);
+			var files = Directory.GetFiles(_Fixture.Pickup).Length;
+			Assert.Equal("an unhandled user exception", _Fixture.Site.Get("/checked.txt").Reason);
+			Assert.Equal(files, Directory.GetFiles(_Fixture.Pickup).Length);
+		}
+	}
+
+	/// <summary>
+	/// AspNetHost's error page and the replay of an engine exception. AspNetHost serves requests only behind its licence
+	/// check, which stays; its error page is what it hands Host.ProcessRequest as the exception handler, and that is what
+	/// these requests use in a host of their own over the site.
+	/// </summary>
+	public class ErrorPageTests : IClassFixture<ErrorPageTests.ErrorSite>
+	{
+		public class ErrorSite
+		{
+			public readonly Site Site = new Site(
+				"Configuration.xml", Hosting.Configuration("",
+					Hosting.Handler("Throw", "/throw.sys", "Dralenex.System.ThrowDralenexException, Dralenex.System")),
+				"bad.xml", Hosting.Tutorial("<Repeat Times=\"{'x'}\"><Print>a</Print></Repeat>"));
+			public readonly ErrorPageHost Host;
+
+			public ErrorSite()
+			{
+				Host = (ErrorPageHost)ApplicationHost.CreateApplicationHost(typeof(ErrorPageHost), "/", Site.Root);
+			}
+		}
+
+		readonly ErrorPageHost _Host;
+
+		public ErrorPageTests(ErrorSite site)
+		{
+			_Host = site.Host;
+		}
+
+		[Fact]
+		public void ErrorPageShowsMessagesDetailsAndAMailLink()
+		{
+			var page = _Host.Request("/bad.txt")[0];
+			Assert.Contains("<body style=\"background-color: #B4E0B5\">", page);
+			Assert.Contains("The system cannot process this request due to an invalid template attribute.</span>", page);
+			Assert.Contains("Messages:<br>\n&nbsp;&bull;&nbsp;&nbsp;An error occurred while evaluating an attribute script.<br>", page);
+			Assert.Matches("&nbsp;&bull;&nbsp;&nbsp;<b>[^<]*cannot be converted to a number[^<]*</b><br>", page);
+			Assert.Contains("Details:<br>", page);
+			Assert.Contains("<a href=\"mailto:?Subject=http%3a%2f%2flocalhost%2fbad.txt&Body=The%20system%20cannot%20process%20this%20request%20due%20to%20an%20invalid%20template%20attribute.%0d%0a", page);
+			Assert.Contains(">\nEmail this error\n</a>", page);
+		}
+
+		[Fact]
+		public void ThrowDralenexExceptionReplaysAnEngineException()
+		{
+			var handle = _Host.Request("/bad.txt")[1];
+			var replay = _Host.Request("/throw.sys?__Exception=" + handle);
+			Assert.Equal(handle, replay[1]);
+			Assert.Contains("due to an invalid template attribute.", replay[0]);
+		}
+	}
+
+	/// <summary>
+	/// Runs a request as AspNetHost does once past its licence check: engine errors go to AspNetHost's own error page.
+	/// Answers the page and the handle of the engine exception, if any.
+	/// </summary>
+	public sealed class ErrorPageHost : MarshalByRefObject
+	{
+		public override object InitializeLifetimeService()
+		{
+			return null;
+		}
+
+		public string[] Request(string url)
+		{
+			var request = new TestWorkerRequest("GET", url, new string[0], null, null);
+			var context = new HttpContext(request);
+			var errorPage = (Host.Host.HandleException)Delegate.CreateDelegate(typeof(Host.Host.HandleException),
+				typeof(Host.Host).Assembly.GetType("Dralenex.Host.AspNetHost").GetMethod("__HandleException", BindingFlags.NonPublic | BindingFlags.Static));
+			string handle = null;
+			HttpContext.Current = context;
+			Host.Host.ProcessRequest("/", HttpRuntime.AppDomainAppPath, context, exception =>
+			{
+				handle = (exception as Dralenex.System.DralenexException)?.Handle;
+				errorPage(exception);
+			});
+			context.Response.Flush();
+			HttpContext.Current = null;
+			return new[] { Encoding.UTF8.GetString(request.ResponseStream.ToArray()), handle };
+		}
+	}
+
+	/// <summary>
+	/// Configure writing Configuration.xml and Passwords.xml, and configuration reloaded on a file change.
+	/// </summary>
+	public class ConfigureTests : IClassFixture<ConfigureTests.ConfigureSite>
+	{
+		public class ConfigureSite
+		{
+			public readonly Site Site = new Site(
+				"Configuration.xml", Hosting.Configuration("",
+					Hosting.Handler("Configure", "/configure.sys", "Dralenex.System.Configure, Dralenex.System"),
+					"\n  <DataProviders>\n    <DataProvider Name='System.Data.Odbc' Assembly='System.Data, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089' ConnectionType='System.Data.Odbc.OdbcConnection' ConnectionStringBuilderType='System.Data.Odbc.OdbcConnectionStringBuilder' />\n  </DataProviders>"),
+				"greet.xml", Hosting.Tutorial("<Print>{Settings.Greeting}</Print>"),
+				"changing.xml", Hosting.Tutorial("<Print>before</Print>"));
+		}
+
+		readonly Site _Site;
+
+		public ConfigureTests(ConfigureSite site)
+		{
+			_Site = site.Site;
+		}
+
+		[Fact]
+		public void ConfigureWritesSettingsDataSourcesAndPasswords()
+		{
+			Assert.Equal(200, _Site.Post("/configure.sys;Setting", "Name=Greeting&Value=Hi").Status);
+			Assert.Equal("Hi", Hosting.Until(() => _Site.Get("/greet.txt"), r => r.Text.Trim() == "Hi").Text.Trim());
+			var redirected = _Site.Post("/configure.sys;DataSource?RedirectUrl=/greet.html", "Name=Main&ConnectionString=Dsn%3Dmain&Type=Odbc&TransactionIsolationLevel=Serializable");
+			Assert.Equal(303, redirected.Status);
+			Assert.Equal("/greet.html", redirected.RedirectUrl);
+			Assert.Equal(200, _Site.Post("/configure.sys;Password", "Name=Db&Password=secret&Type=Hashed").Status);
+			var configuration = new XmlDocument();
+			configuration.Load(Path.Combine(_Site.Root, "Configuration.xml"));
+			var first = (XmlElement)configuration.DocumentElement.FirstChild;
+			Assert.Equal("DataSources", first.LocalName);
+			Assert.Equal("Dsn=main", ((XmlElement)first.FirstChild).GetAttribute("ConnectionString"));
+			Assert.Equal("Settings", first.NextSibling.LocalName);
+			var passwords = new XmlDocument();
+			passwords.Load(Path.Combine(_Site.Root, "Passwords.xml"));
+			var password = (XmlElement)passwords.DocumentElement.FirstChild;
+			Assert.Equal("HashedPassword", password.LocalName);
+			Assert.NotEqual("", password.GetAttribute("Salt"));
+			Assert.NotEqual("secret", password.GetAttribute("Value"));
+			var missing = _Site.Post("/configure.sys;Setting", "Value=x");
+			Assert.Equal("an unhandled user exception", missing.Reason);
+			Assert.Contains("Name is required.", missing.Error);
+			Assert.Contains("Type is not valid.", _Site.Post("/configure.sys;Password", "Name=Db&Password=x&Type=Clear").Error);
+		}
+
+		[Fact]
+		public void ChangedFilesReloadTheConfiguration()
+		{
+			Assert.Equal("before", _Site.Get("/changing.txt").Text.Trim());
+			_Site.Write("changing.xml", Hosting.Tutorial("<Print>after</Print>"));
+			Assert.Equal("after", Hosting.Until(() => _Site.Get("/changing.txt"), r => r.Text.Trim() == "after").Text.Trim());
+			_Site.Write("added.xml", Hosting.Tutorial("<Print>added</Print>"));
+			Assert.Equal("added", Hosting.Until(() => _Site.Get("/added.txt"), r => r.Status == 200).Text.Trim());
 		}
 	}
 }
