@@ -72,6 +72,14 @@ namespace Dralenex.Tests
 		{
 			return _Host.Request(method, url, new string[0], headers, null);
 		}
+
+		/// <summary>
+		/// Posts a body the test builds (a multipart upload, for example) with its content type.
+		/// </summary>
+		public Response Post(string url, byte[] body, string contentType)
+		{
+			return _Host.Request("POST", url, new string[0], new[] { "Content-Type: " + contentType }, null, body);
+		}
 	}
 
 	[Serializable]
@@ -99,9 +107,9 @@ namespace Dralenex.Tests
 			return null;
 		}
 
-		public Response Request(string method, string url, string[] cookies, string[] headers, string form)
+		public Response Request(string method, string url, string[] cookies, string[] headers, string form, byte[] body = null)
 		{
-			var request = new TestWorkerRequest(method, url, cookies, headers, form);
+			var request = new TestWorkerRequest(method, url, cookies, headers, form, body);
 			var context = new HttpContext(request);
 			var response = new Response();
 			// As ASP.NET does, the request's context is the current one while it runs.
@@ -123,7 +131,8 @@ namespace Dralenex.Tests
 	}
 
 	/// <summary>
-	/// The host's own worker request with a verb, "Name: value" headers and a URL-encoded form body added.
+	/// The host's own worker request with a verb, "Name: value" headers and a URL-encoded form body (or a body of
+	/// the type its Content-Type header names) added.
 	/// </summary>
 	sealed class TestWorkerRequest : HostWorkerRequest
 	{
@@ -131,11 +140,11 @@ namespace Dralenex.Tests
 		readonly string[] _Headers;
 		readonly byte[] _Form;
 
-		public TestWorkerRequest(string method, string url, string[] cookies, string[] headers, string form) : base(url, cookies)
+		public TestWorkerRequest(string method, string url, string[] cookies, string[] headers, string form, byte[] body = null) : base(url, cookies)
 		{
 			_Method = method;
 			_Headers = headers ?? new string[0];
-			_Form = form == null ? null : Encoding.UTF8.GetBytes(form);
+			_Form = form == null ? body : Encoding.UTF8.GetBytes(form);
 		}
 
 		public override string GetHttpVerbName()
@@ -144,14 +153,9 @@ namespace Dralenex.Tests
 		}
 
 		/// <summary>
-		/// The path, its application and their folders, as an ASP.NET host gives them (Mono's base answers
-		/// null, which its configuration lookups through the current context can't take).
+		/// The application and its folder, as an ASP.NET host gives them (Mono's base answers null, which its
+		/// configuration lookups through the current context can't take).
 		/// </summary>
-		public override string GetFilePath()
-		{
-			return GetUriPath();
-		}
-
 		public override string GetAppPath()
 		{
 			return "/";
@@ -172,6 +176,14 @@ namespace Dralenex.Tests
 			return _Form ?? base.GetPreloadedEntityBody();
 		}
 
+		/// <summary>
+		/// A browser on this machine: the host's own request gives its URL's host name, "localhost", here.
+		/// </summary>
+		public override string GetRemoteAddress()
+		{
+			return "127.0.0.1";
+		}
+
 		public override bool IsEntireEntityBodyIsPreloaded()
 		{
 			return true;
@@ -180,7 +192,7 @@ namespace Dralenex.Tests
 		public override string GetKnownRequestHeader(int index)
 		{
 			if (_Form != null && index == HeaderContentType)
-				return "application/x-www-form-urlencoded";
+				return GetUnknownRequestHeader("Content-Type") ?? "application/x-www-form-urlencoded";
 			if (_Form != null && index == HeaderContentLength)
 				return _Form.Length.ToString();
 			var name = GetKnownRequestHeaderName(index);
