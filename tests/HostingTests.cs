@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -10,7 +9,6 @@ using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using System.Xml;
-using Dralenex.Host;
 using ZipFile = Ionic.Zip.ZipFile;
 using Xunit;
 
@@ -50,11 +48,6 @@ namespace Dralenex.Tests
 			return "<HttpHandler ID='" + id + "' Url='" + url + "' ResponseType='" + type + "' Access='AllUsers' " + more + "/>";
 		}
 
-		public static string[] Lines(Response response)
-		{
-			return response.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-		}
-
 		/// <summary>
 		/// Asks until the answer passes (a file change reaches the engine through a file watcher).
 		/// </summary>
@@ -72,7 +65,7 @@ namespace Dralenex.Tests
 
 	public class HostingTests : IClassFixture<HostingTests.HostingSite>
 	{
-		public class HostingSite
+		public class HostingSite : IDisposable
 		{
 			public readonly string DataFile = Path.GetTempFileName();
 			public readonly string LogFile = Path.GetTempFileName();
@@ -108,7 +101,7 @@ namespace Dralenex.Tests
 					"go.xml", Hosting.Template("", "<Redirect Url='/hello.html?b=2'/>"),
 					"away.xml", Hosting.Template("", "<Redirect Url='http://example.org/x.html?c=3' ForwardExtension='False' ForwardQueryString='False'/>"),
 					"items.xml", Hosting.Template("", "<Xml><Element Name='items'><Element Name='item'><Attribute Name='n' Value='{1 + 1}'/><Text>one</Text></Element><Element Name='item'><Attribute Name='n' Value='3'/><Text>two</Text></Element></Element></Xml>"),
-					"itemcount.xml", Hosting.Tutorial("<Print>{['/items.xml']}</Print>"),
+					"useitems.xml", Hosting.Tutorial("<Print>{['/items.xml']}</Print>"),
 					"inc.xml", "<a><b x='1'>first</b><b x='2'>second</b></a>",
 					"include.xml", Hosting.Template("", "<Dynamic><Element Name='Tutorial'><Element Name='Print'><Include FileName='inc.xml' XPath='/a/b[2]/text()'/></Element></Element></Dynamic>"),
 					"includetemplate.xml", Hosting.Template("", "<Dynamic><Element Name='Tutorial'><Include.Template Url='/hello.xml' XPath='//ss:Print' XPathNamespacePrefix='ss'/></Element></Dynamic>"),
@@ -125,6 +118,12 @@ namespace Dralenex.Tests
 					"high.xml", Hosting.Template("Url='/named/page.txt' Priority='1'", "<Tutorial><Print>high</Print></Tutorial>"),
 					"remote.xml", Hosting.Tutorial("<Script.XmlSelectNodes Url='http://127.0.0.1:" + Port + "/data.xml?x=1' XPath='/r/v'><Attribute Name='k' Identifier='k'/></Script.XmlSelectNodes><Print>{k}</Print>"),
 					"gzip.xml", Hosting.Tutorial("<Print>zipped text</Print>").Replace("Access='AllUsers'", "Access='AllUsers' Cacheable='Y'"));
+			}
+
+			public void Dispose()
+			{
+				File.Delete(DataFile);
+				File.Delete(LogFile);
 			}
 		}
 
@@ -244,7 +243,7 @@ namespace Dralenex.Tests
 		[Fact]
 		public void XmlTemplateAnswersExecuteUrl()
 		{
-			var text = _Site.Get("/itemcount.txt").Text;
+			var text = _Site.Get("/useitems.txt").Text;
 			Assert.Contains("<item n=\"2\">one</item>", text);
 			Assert.Contains("<item n=\"3\">two</item>", text);
 		}
@@ -268,6 +267,7 @@ namespace Dralenex.Tests
 		{
 			Assert.Equal("made 3", _Site.Get("/dynamic.txt?q=2").Text.Trim());
 			Assert.Equal("generated", _Site.Get("/fromurl.txt").Text.Trim());
+			Assert.Equal(404, _Site.Get("/fromurl.pdf").Status);
 			Assert.Contains("&lt;Print&gt;made 6&lt;/Print&gt;", _Site.Get("/source.html?Template=/dynamic.xml&DynamicUrl=%2fdynamic.txt%3fq%3d5").Text);
 			Assert.Contains("&lt;Print&gt;Hello&lt;/Print&gt;", _Site.Get("/source.html?Template=/hello.xml").Text);
 			Assert.Contains("href=\"/source.html?Template=/dynamic.xml&amp;DynamicUrl=/dynamic.html?Frame.Style%3dDralenex%26q%3d2\"", _Site.Get("/dynamic.html?Frame.Style=Dralenex&q=2").Text);
@@ -457,7 +457,7 @@ namespace Dralenex.Tests
 	/// </summary>
 	public class AlertTests : IClassFixture<AlertTests.AlertSite>
 	{
-		public class AlertSite
+		public class AlertSite : IDisposable
 		{
 			public readonly string Pickup = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dralenex-pickup-" + Guid.NewGuid().ToString("N"))).FullName;
 			public readonly Site Site;
@@ -473,6 +473,11 @@ namespace Dralenex.Tests
 					"sorry.xml", Hosting.Tutorial("<Print>sorry</Print>"),
 					"bad.xml", Hosting.Tutorial("<Repeat Times=\"{'x'}\"><Print>a</Print></Repeat>"),
 					"checked.xml", Hosting.Tutorial("<Check Identifier='q' Required='True'/><Print>{q}</Print>"));
+			}
+
+			public void Dispose()
+			{
+				Directory.Delete(Pickup, true);
 			}
 		}
 
@@ -498,6 +503,7 @@ namespace Dralenex.Tests
 			Assert.Equal(2, mails.Length);
 			Assert.Single(mails, m => m.Contains("To: admin@example.org"));
 			Assert.Single(mails, m => m.Contains("To: ops@example.org"));
+			Assert.All(mails, m => Assert.Contains("<tr><td width=\"15%\">Path and Name<td width=\"85%\">/throw.sys", m));
 			Assert.Equal(303, _Fixture.Site.Get("/bad.txt").Status);
 			Assert.Equal(2, Mails("Dralenex Exception").Length);
 			var files = Directory.GetFiles(_Fixture.Pickup).Length;
