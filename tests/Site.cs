@@ -17,7 +17,14 @@ namespace Dralenex.Tests
 		public readonly string Root;
 		readonly SiteHost _Host;
 
-		public Site(params string[] pathsAndTexts)
+		public Site(params string[] pathsAndTexts) : this(null, pathsAndTexts)
+		{
+		}
+
+		/// <summary>
+		/// A site whose folder the caller also lays (binary files...) before it starts.
+		/// </summary>
+		public Site(Action<string> lay, params string[] pathsAndTexts)
 		{
 			Root = Path.Combine(Path.GetTempPath(), "dralenex-" + Guid.NewGuid().ToString("N"));
 			var bin = Directory.CreateDirectory(Path.Combine(Root, "bin")).FullName;
@@ -29,6 +36,7 @@ namespace Dralenex.Tests
 			File.Copy(typeof(SiteHost).Assembly.Location, Path.Combine(bin, Path.GetFileName(typeof(SiteHost).Assembly.Location)));
 			for (var i = 0; i < pathsAndTexts.Length; i += 2)
 				Write(pathsAndTexts[i], pathsAndTexts[i + 1]);
+			lay?.Invoke(Root);
 			_Host = (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", Root);
 		}
 
@@ -58,6 +66,14 @@ namespace Dralenex.Tests
 		}
 
 		/// <summary>
+		/// Sends a request with any verb (PUT, DELETE...) and "Name: value" headers.
+		/// </summary>
+		public Response Send(string method, string url, params string[] headers)
+		{
+			return _Host.Request(method, url, new string[0], headers, null);
+		}
+
+		/// <summary>
 		/// Posts a body the test builds (a multipart upload, for example) with its content type.
 		/// </summary>
 		public Response Post(string url, byte[] body, string contentType)
@@ -71,6 +87,7 @@ namespace Dralenex.Tests
 	{
 		public int Status;
 		public string ContentType;
+		public string CacheControl;
 		public string RedirectUrl;
 		public byte[] Bytes;
 		public string[] Cookies;
@@ -95,13 +112,17 @@ namespace Dralenex.Tests
 			var request = new TestWorkerRequest(method, url, cookies, headers, form, body);
 			var context = new HttpContext(request);
 			var response = new Response();
+			// As ASP.NET does, the request's context is the current one while it runs.
+			HttpContext.Current = context;
 			Host.Host.ProcessRequest("/", HttpRuntime.AppDomainAppPath, context, exception =>
 			{
 				response.Error = exception.ToString();
 				response.Reason = (string)exception.Data["Reason"];
 			});
+			HttpContext.Current = null;
 			response.Status = request.StatusCode;
 			response.ContentType = request.ContentType?.ToString();
+			response.CacheControl = request.CacheControl;
 			response.RedirectUrl = request.RedirectUrl;
 			response.Bytes = request.ResponseStream.ToArray();
 			response.Cookies = new List<string>(request.ResponseCookies).ToArray();
@@ -129,6 +150,25 @@ namespace Dralenex.Tests
 		public override string GetHttpVerbName()
 		{
 			return _Method;
+		}
+
+		/// <summary>
+		/// The application and its folder, as an ASP.NET host gives them (Mono's base answers null, which its
+		/// configuration lookups through the current context can't take).
+		/// </summary>
+		public override string GetAppPath()
+		{
+			return "/";
+		}
+
+		public override string GetAppPathTranslated()
+		{
+			return HttpRuntime.AppDomainAppPath;
+		}
+
+		public override string MapPath(string virtualPath)
+		{
+			return Path.Combine(HttpRuntime.AppDomainAppPath, virtualPath.TrimStart('/'));
 		}
 
 		public override byte[] GetPreloadedEntityBody()
