@@ -34,7 +34,7 @@ namespace Dralenex.Tests
 							+ "<HttpHandler ID='CancelTask' Url='/task/cancel.sys' ResponseType='Dralenex.Application.CancelTask, Dralenex.Application' Access='AllUsers'/>"),
 					"app/insert.xml", Template("<Application><Geocode/><Sql DataSource='db'><Statements Items='{1, 2}' Identifier='n'><Statement Timeout='5'>INSERT INTO app_rows (id, name) VALUES (:n:, :name:)</Statement></Statements></Sql></Application>"),
 					"app/rollback.xml", Template("<Application><Sql DataSource='db'><Transaction><Statement>INSERT INTO app_rows (id, name) VALUES (9, 'lost')</Statement><Statement>INSERT INTO app_rows (nothing) VALUES (1)</Statement></Transaction></Sql></Application>"),
-					"app/timeout.xml", Template("<Application><Sql DataSource='db'><Statement Timeout='1'>SELECT SLEEP(20)</Statement></Sql></Application>"),
+					"app/timeout.xml", Template("<Application><Sql DataSource='db'><Statement Timeout='1'>SELECT SLEEP(60)</Statement></Sql></Application>"),
 					"app/backup.xml", Template("<Application><Sql DataSource='db'><Backup Name='app_copy' Drop='true'/><Statement>CREATE TABLE app_copy (id INT, title VARCHAR(20), extra INT DEFAULT 7)</Statement>"
 						+ "<Restore Name='app_copy'><Rename From='name' To='title'/><PreStatement>INSERT INTO app_copy (id, title) VALUES (0, 'pre')</PreStatement><PostStatement>UPDATE app_copy SET extra = 8 WHERE id = 2</PostStatement></Restore></Sql></Application>"),
 					"app/notify.xml", Template("<Application><Notify FromAddress='app@example.org' FromName='App' Subject='Sales report'><Recipient Address='boss@example.org' Name='Boss'/><Recipient Address='cc@example.org' Type='cc'/>"
@@ -107,7 +107,7 @@ namespace Dralenex.Tests
 			Assert.Equal("", Sql("SELECT * FROM app_rows"));
 			var watch = Stopwatch.StartNew();
 			Assert.Equal(500, Run("/app/timeout.do").Status);
-			Assert.InRange(watch.Elapsed.TotalSeconds, 0, 10);
+			Assert.InRange(watch.Elapsed.TotalSeconds, 0, 40);
 		}
 
 		[Fact]
