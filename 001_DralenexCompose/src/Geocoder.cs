@@ -80,8 +80,8 @@ namespace Dralenex.Compose
 
             if( parent.MoveNext() )
             {
-               IDataBufferColumn longitude = parent.Columns["Map.Longitude"];
-               IDataBufferColumn latitude = parent.Columns["Map.Latitude"];
+               IDataBufferColumn longitude = parent.Columns[(Tag)"Map.Longitude"];
+               IDataBufferColumn latitude = parent.Columns[(Tag)"Map.Latitude"];
 
                if( longitude != null && latitude != null )
                {

@@ -53,7 +53,7 @@ namespace Dralenex.Compose
                     // DataSetParameters, so they can read the group values and totals.
                     if (column.Value != null)
                     {
-                        if (column.Type == DataTypeCode.DateTime)
+                        if (column.Type == DataTypeCode.Date)
                         {
                             return column.Value.Execute<DateTime>(this);
                         }

@@ -90,9 +90,9 @@ namespace Dralenex.Compose
 					_Tiles = new Dictionary<Point, TileValue>[MaxZoom + MaxTileSize + 1];
 					_Scales = new List<TileScaleValue>[MaxZoom + MaxTileSize + 1];
 
-					IDataBufferColumn c1 = cursor.Columns["Map.Geometry"];
-					IDataBufferColumn c2 = cursor.Columns["Map.Longitude"];
-					IDataBufferColumn c3 = cursor.Columns["Map.Latitude"];
+					IDataBufferColumn c1 = cursor.Columns[(Tag)"Map.Geometry"];
+					IDataBufferColumn c2 = cursor.Columns[(Tag)"Map.Longitude"];
+					IDataBufferColumn c3 = cursor.Columns[(Tag)"Map.Latitude"];
 
 					Dictionary<Point, TileValue> tiles = new Dictionary<Point, TileValue>();
 					

@@ -407,9 +407,9 @@ namespace Dralenex.Compose
       /// </summary>
       private void WriteImage(Configuration configuration, ceTe.DynamicPDF.Page page, Dictionary<string, Style> styles, XmlNode column, XmlNode firstChild, float x, float y, float width, float height, float reportScale)
       {
-         // The handler is called with no HTTP context and no user, and an unregistered Url throws
-         // a KeyNotFoundException.
-         HttpBinaryWriter httpImage = (HttpBinaryWriter)configuration.HttpHandlers[firstChild.Attributes["Url"].Value].CreateResponse(configuration, (HttpContext)null, firstChild.Attributes["Url"].Value, (User)null).ProcessRequest();
+         // The handler is called with no HTTP context, an empty query and no user, and an
+         // unregistered Url throws a KeyNotFoundException.
+         HttpBinaryWriter httpImage = (HttpBinaryWriter)configuration.HttpHandlers[firstChild.Attributes["Url"].Value].CreateResponse(configuration, (HttpContext)null, firstChild.Attributes["Url"].Value, new global::System.Collections.Specialized.NameValueCollection(), null, (User)null).ProcessRequest();
          MemoryStream image = new MemoryStream();
 
          httpImage.WriteTo(image);

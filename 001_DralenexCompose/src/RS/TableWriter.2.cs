@@ -419,24 +419,24 @@ namespace Dralenex.Compose.RS {
 					stringBuilder.Append("None");
 				}
 				// In the header the criteria sit at a fixed y of 1.7, just above the header rule
-				// at 2. In the footer they sit one band of 0.15 × PdfHeight above the page bottom,
+				// at 2. In the footer they sit one band of 1.5 × PdfHeight above the page bottom,
 				// shifted by yOffset.
 				if (string.Equals(location, "Header", StringComparison.OrdinalIgnoreCase)) {
 					y = 1.7m;
 				} else {
-					y = (decimal) (page.Dimensions.Body.Height / scale) - 0.15m * (decimal) (criteria.PdfHeight ?? 1) + yOffset;
+					y = (decimal) (page.Dimensions.Body.Height / scale) - 1.5m * (decimal) (criteria.PdfHeight ?? 1) + yOffset;
 				}
 				// Multi-line criteria, where PdfHeight is greater than 1, align to the top so the
 				// first line stays in place. A single line aligns to the bottom.
-				WriteLabel(page, (criteria.Label ?? "Criteria") + ": " + stringBuilder.ToString(), 1, 0, y, (decimal) (page.Dimensions.Body.Width / scale), 0.15m * (decimal) (criteria.PdfHeight ?? 1), scale, "left", (criteria.PdfHeight ?? 1) > 1 ? "top" : "bottom", null, false, false);
+				WriteLabel(page, (criteria.Label ?? "Criteria") + ": " + stringBuilder.ToString(), 1, 0, y, (decimal) (page.Dimensions.Body.Width / scale), 1.5m * (decimal) (criteria.PdfHeight ?? 1), scale, "left", (criteria.PdfHeight ?? 1) > 1 ? "top" : "bottom", null, false, false);
 			}
 
 			private static void WriteDetail(ceTe.DynamicPDF.Page pdfPage, ReportColumn column, TableWriter.Page page, decimal pdfPageX, decimal pdfPageY, float reportScale) {
-				WriteLabel(pdfPage, FormatValue(column.GetDataType(), page[column.Index], column.GetFormat()), 1, pdfPageX, pdfPageY, column.GetWidth(), 0.15m, reportScale, column.GetAlignment(), page.Evaluate<string>(column.GetColor()), column.GetBold() ?? false, column.GetItalic() ?? false);
+				WriteLabel(pdfPage, FormatValue(column.GetDataType(), page[column.Index], column.GetFormat()), 1, pdfPageX, pdfPageY, column.GetWidth(), 1.5m, reportScale, column.GetAlignment(), page.Evaluate<string>(column.GetColor()), column.GetBold() ?? false, column.GetItalic() ?? false);
 			}
 
 			private static void WriteGroupFooter(ceTe.DynamicPDF.Page page, GroupProperties group, int indent, decimal y, float scale) {
-				WriteLabel(page, group.Cursor.Evaluate<string>(group.Footer.Text), 1, indent, y, 100, 0.15m, scale, "left", null, group.Footer.Bold ?? false, group.Footer.Italic ?? false);
+				WriteLabel(page, group.Cursor.Evaluate<string>(group.Footer.Text), 1, indent, y, 100, 1.5m, scale, "left", null, group.Footer.Bold ?? false, group.Footer.Italic ?? false);
 			}
 
 			private static void WriteGroupHeader(ceTe.DynamicPDF.Page page, GroupProperties group, int indent, decimal y, float scale) {
@@ -492,23 +492,23 @@ namespace Dralenex.Compose.RS {
 
 			private static void WritePageFooter(ceTe.DynamicPDF.Page page, CriteriaProperties criteria, NameValueCollection queryString, VersionProperties version, float scale, decimal criteriaHeight) {
 				if (criteria != null) {
-					// When the run stamp is also printed, the footer criteria are lifted 0.15 so
+					// When the run stamp is also printed, the footer criteria are lifted 1.5 so
 					// they sit on the line above the stamp.
-					WriteCriteria(page, criteria, queryString, "Footer", scale, version != null && criteriaHeight > 0 ? -0.15m : 0);
+					WriteCriteria(page, criteria, queryString, "Footer", scale, version != null && criteriaHeight > 0 ? -1.5m : 0);
 				}
 				if (version != null) {
-					// The stamp always takes the last 0.15 of the page. It is right-aligned only
+					// The stamp always takes the last 1.5 of the page. It is right-aligned only
 					// when no criteria space is reserved, because otherwise it shares the line
 					// with the criteria text.
-					WriteLabel(page, "Run: " + DateTime.Now.ToString("g") + (!string.IsNullOrEmpty(version.Label) ? "  " + version.Label : ""), 1, 0, (decimal) (page.Dimensions.Body.Height / scale) - 0.15m, (decimal) (page.Dimensions.Body.Width / scale), 0.15m, scale, criteriaHeight == 0 ? "right" : "left", null, false, false);
+					WriteLabel(page, "Run: " + DateTime.Now.ToString("g") + (!string.IsNullOrEmpty(version.Label) ? "  " + version.Label : ""), 1, 0, (decimal) (page.Dimensions.Body.Height / scale) - 1.5m, (decimal) (page.Dimensions.Body.Width / scale), 1.5m, scale, criteriaHeight == 0 ? "right" : "left", null, false, false);
 				}
 				// The footer rule sits above both the stamp line and the reserved criteria height.
-				WriteLine(page, 0, (decimal) (page.Dimensions.Body.Height / scale) - 0.15m - criteriaHeight, (decimal) (page.Dimensions.Body.Width / scale), (decimal) (page.Dimensions.Body.Height / scale) - 0.15m - criteriaHeight, 0.08m, scale);
+				WriteLine(page, 0, (decimal) (page.Dimensions.Body.Height / scale) - 1.5m - criteriaHeight, (decimal) (page.Dimensions.Body.Width / scale), (decimal) (page.Dimensions.Body.Height / scale) - 1.5m - criteriaHeight, 0.08m, scale);
 			}
 
 			private static void WritePageHeader(ceTe.DynamicPDF.Page pdfPage, string title, float reportScale, int pageNbr, int totalPages, decimal criteriaHeight) {
 				WriteLabel(pdfPage, title, 1.5m, 0, 0, (decimal) (pdfPage.Dimensions.Body.Width / reportScale), 1.75m, reportScale, "left", null, true, false);
-				WriteLabel(pdfPage, "Page " + pageNbr + " of " + totalPages, 1, 0, 0, (decimal) (pdfPage.Dimensions.Body.Width / reportScale), 0.15m, reportScale, "right", null, false, false);
+				WriteLabel(pdfPage, "Page " + pageNbr + " of " + totalPages, 1, 0, 0, (decimal) (pdfPage.Dimensions.Body.Width / reportScale), 1.5m, reportScale, "right", null, false, false);
 				// The header rule moves down by the criteria height so it sits below any header
 				// criteria.
 				WriteLine(pdfPage, 0, 2 + criteriaHeight, (decimal) (pdfPage.Dimensions.Body.Width / reportScale), 2 + criteriaHeight, 0.16m, reportScale);

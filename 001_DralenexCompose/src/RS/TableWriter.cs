@@ -59,7 +59,7 @@ namespace Dralenex.Compose.RS {
 				// Yields the class prefix, a hyphen and the suffix when one is given, then the
 				// IFrame name, trimmed. Example: with YUI 3, "page" and no IFrame it gives
 				// "compose-table-page"; with an empty suffix it gives just the prefix.
-				return ((YuiVersion == 2 ? "report" : "compose-table") + (!string.IsNullOrEmpty(@class) ? "-"  : "") + @class + " " + (_Context.IFrame ?? "")).Trim();
+				return ((YuiVersion == 2 ? "report" : "compose-table") + (!string.IsNullOrEmpty(@class) ? "-"  : "") + @class + " " + ((_Context == null ? null : _Context.IFrame) ?? "")).Trim();
 			}
 
 			[HttpMethod]

@@ -94,7 +94,7 @@ namespace Dralenex.Compose.Report.DataSet
                     // Type.
                     if (_columns[name].Value != null)
                     {
-                        if (_columns[name].Type == DataTypeCode.DateTime)
+                        if (_columns[name].Type == DataTypeCode.Date)
                         {
                             return _columns[name].Value.Execute<DateTime>(this);
                         }
