@@ -189,26 +189,14 @@ namespace Dralenex.Host
 
 		public override void FlushResponse(bool finalFlush) { }
 
-		/// <summary>
-		/// Mono's base class answers null here (.NET's answers the URI path), which breaks HttpRequest.FilePath and Request[name].
-		/// </summary>
-		public override string GetFilePath()
-		{
-			return GetUriPath();
-		}
-
 		public override string GetHttpVerbName()
 		{
 			return "GET";
 		}
 
-		/// <summary>
-		/// HTTP/1.0, so that Mono's HttpResponse sends no chunked transfer: it announces chunks for 1.1 but writes an
-		/// unbuffered response (PDF, XLS, CSV) without their frames, which SendResponseFromMemory could not parse.
-		/// </summary>
 		public override string GetHttpVersion()
 		{
-			return "HTTP/1.0";
+			return "HTTP/1.1";
 		}
 
 		public override string GetKnownRequestHeader(int index)
