@@ -51,6 +51,7 @@ namespace Dralenex.Tests
 						<Print>{String.PadLeftZeros(42, 5)}</Print> <Print>{String.ProperCase('hello wORLD')}</Print> <Print>{String.Substring('abcdef', 2, 3)}</Print>
 						<Print>{String.Join('-', String.Split('a;b;c', ';'))}</Print> <Print>{String.Hash('abc', 'MD5')}</Print>
 						<Print>{String.FormatIdentifier('OrderID', 20)}</Print> <Print>{String.Entropy('HigH$EnTrOpY')}</Print>"),
+					"random.xml", Template("<Print>{String.Random(8)}</Print>"),
 					"list.xml", Template(@"<Print>{List.Count({1, 2, 3})}</Print> <Print>{List.Lookup('b', {'a', 'b'}, {1, 2})}</Print>
 						<Print>{String.Join(',', List.Slice({1, 2, 3, 4, 5}, 1, 2))}</Print> <Print>{String.Join(',', List.Union({1, 2}, {2, 3}))}</Print>
 						<Print>{String.Join(',', List.Remove({1, 2, 3, 2}, 2))}</Print> <Print>{List.Coalesce(null, null, 7)}</Print>
@@ -165,6 +166,7 @@ namespace Dralenex.Tests
 		{
 			Assert.Equal(new[] { "8005551212", "1,234.50", "00042", "Hello WORLD", "cde", "a-b-c", "kAFQmDzST7DWlj99KOF/cg==", "Order ID", "16" },
 				Lines("/string.txt"));
+			Assert.NotEqual(_Site.Get("/random.txt").Text, _Site.Get("/random.txt").Text);
 		}
 
 		[Fact]

@@ -404,7 +404,8 @@ namespace Dralenex.System
 
         [ReturnType("String"),
          ScriptFunctionDocumentation("Given a number of bytes, returns a random base64 string."),
-         ScriptFunctionExample("")]
+         ScriptFunctionExample(""),
+         Nondeterministic]
         public static ScriptValue Random(ScriptValue numberOfBytes)
         {
             var provider = new RNGCryptoServiceProvider();
