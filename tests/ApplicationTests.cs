@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
-using MySql.Data.MySqlClient;
 using Xunit;
 
 namespace Dralenex.Tests
@@ -15,8 +13,6 @@ namespace Dralenex.Tests
 	/// </summary>
 	public class ApplicationTests : IClassFixture<ApplicationTests.ApplicationSite>
 	{
-		const string Db = "Server=127.0.0.1;Database=dralenex;Uid=dralenex;Pwd=dralenex;SslMode=None";
-
 		public class ApplicationSite
 		{
 			public readonly string Files = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "app-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -28,32 +24,26 @@ namespace Dralenex.Tests
 					"Configuration.xml", File.ReadAllText(Path.Combine(Repo.Root, "site", "Configuration.xml"))
 						.Replace("<Settings>", "<DataProviders><DataProvider Name='MySql.Data' Assembly='MySql.Data' ConnectionType='MySql.Data.MySqlClient.MySqlConnection' ConnectionStringBuilderType='MySql.Data.MySqlClient.MySqlConnectionStringBuilder'/></DataProviders>"
 							// the tasks tables are named [Dralenex].[Tasks]...: the provider's SQL Server mode takes the brackets
-							+ "<DataSources><DataSource Name='db' Type='MySQL' ConnectionString='" + Db + "'/><DataSource Name='dralenex' Type='MySQL' ConnectionString='" + Db + ";Sql Server Mode=true'/></DataSources>"
+							+ "<DataSources><DataSource Name='db' Type='MySQL' ConnectionString='" + Repo.Db + "'/><DataSource Name='dralenex' Type='MySQL' ConnectionString='" + Repo.Db + ";Sql Server Mode=true'/></DataSources>"
 							+ "<Settings><Setting Name='NotifyPickupPath' Value='" + Directory.CreateDirectory(Path.Combine(Files, "mail")).FullName + "'/>")
-						.Replace("<HttpHandlers>", "<HttpHandlers><HttpHandler ID='StartTask' Url='/task/start.sys' ResponseType='Dralenex.Application.StartTask, Dralenex.Application' Access='AllUsers'/>"
-							+ "<HttpHandler ID='CancelTask' Url='/task/cancel.sys' ResponseType='Dralenex.Application.CancelTask, Dralenex.Application' Access='AllUsers'/>"),
-					"app/insert.xml", Template("<Application><Geocode/><Sql DataSource='db'><Statements Items='{1, 2}' Identifier='n'><Statement Timeout='5'>INSERT INTO app_rows (id, name) VALUES (:n:, :name:)</Statement></Statements></Sql></Application>"),
-					"app/rollback.xml", Template("<Application><Sql DataSource='db'><Transaction><Statement>INSERT INTO app_rows (id, name) VALUES (9, 'lost')</Statement><Statement>INSERT INTO app_rows (nothing) VALUES (1)</Statement></Transaction></Sql></Application>"),
-					"app/timeout.xml", Template("<Application><Sql DataSource='db'><Statement Timeout='1'>SELECT SLEEP(60)</Statement></Sql></Application>"),
-					"app/backup.xml", Template("<Application><Sql DataSource='db'><Backup Name='app_copy' Drop='true'/><Statement>CREATE TABLE app_copy (id INT, title VARCHAR(20), extra INT DEFAULT 7)</Statement>"
+						.Replace("<HttpHandlers>", "<HttpHandlers><HttpHandler ID='StartTask' Url='/task/start.sys' ResponseType='Dralenex.Application.StartTask, Dralenex.Application' Access='AllUsers'/>"),
+					"app/insert.xml", Hosting.Template("", "<Application><Geocode/><Sql DataSource='db'><Statements Items='{1, 2}' Identifier='n'><Statement Timeout='5'>INSERT INTO app_rows (id, name) VALUES (:n:, :name:)</Statement></Statements></Sql></Application>"),
+					"app/rollback.xml", Hosting.Template("", "<Application><Sql DataSource='db'><Transaction><Statement>INSERT INTO app_rows (id, name) VALUES (9, 'lost')</Statement><Statement>INSERT INTO app_rows (nothing) VALUES (1)</Statement></Transaction></Sql></Application>"),
+					"app/timeout.xml", Hosting.Template("", "<Application><Sql DataSource='db'><Statement Timeout='1'>SELECT SLEEP(60)</Statement></Sql></Application>"),
+					"app/backup.xml", Hosting.Template("", "<Application><Sql DataSource='db'><Backup Name='app_copy' Drop='true'/><Statement>CREATE TABLE app_copy (id INT, title VARCHAR(20), extra INT DEFAULT 7)</Statement>"
 						+ "<Restore Name='app_copy'><Rename From='name' To='title'/><PreStatement>INSERT INTO app_copy (id, title) VALUES (0, 'pre')</PreStatement><PostStatement>UPDATE app_copy SET extra = 8 WHERE id = 2</PostStatement></Restore></Sql></Application>"),
-					"app/notify.xml", Template("<Application><Notify FromAddress='app@example.org' FromName='App' Subject='Sales report'><Recipient Address='boss@example.org' Name='Boss'/><Recipient Address='cc@example.org' Type='cc'/>"
+					"app/notify.xml", Hosting.Template("", "<Application><Notify FromAddress='app@example.org' FromName='App' Subject='Sales report'><Recipient Address='boss@example.org' Name='Boss'/><Recipient Address='cc@example.org' Type='cc'/>"
 						+ "<Body Html='true'><![CDATA[<p>Sales <img src=\"cid:logo\"></p>]]></Body><LinkedResource Id='logo' Url='/images/logo.png'/><Attachment Url='/report.pdf' Name='report.pdf'/></Notify></Application>"),
-					"app/task.xml", Template("<Application><Task Name='Nightly' Description='Parts' Async='true' AsyncThreads='2' Log='true' RedirectUrl='/done.html'>"
+					"app/task.xml", Hosting.Template("", "<Application><Task Name='Nightly' Description='Parts' Async='true' AsyncThreads='2' Log='true' RedirectUrl='/done.html'>"
 						+ "<Steps Items=\"{'a', 'b'}\" Identifier='x'><Step Name=\"{'part ', x}\" Url=\"{'/part.txt?x=', x}\" ResponsePath='" + Files + "' ResponseFileName=\"{x, '.txt'}\"/></Steps>"
 						+ "<Step Name='logo' Url='/images/logo.png' ResponsePath='" + Files + "'/><Step Name='insert' Url='/app/insert.do?name=step'/><Step Name='broken' Url='/nothing.txt'/></Task></Application>"),
-					"app/started.xml", Template("<Application><Task Name='Started'><Step Name='one' Url='/part.txt?x=started' ResponsePath='" + Files + "' ResponseFileName='started.txt'/></Task></Application>"),
-					"run.xml", Template("<Tutorial><Print>{[Run]}</Print></Tutorial>"),
-					"form.xml", Template("<Present><Form Title='Run'><Button.Execute Identifier='Run' Url='/app/insert.do?name=button'/></Form></Present>"),
-					"part.xml", Template("<Tutorial><Print>{'part ', x}</Print></Tutorial>"),
-					"report.xml", Template("<Compose><Document><Layout><Row><Column><Label Text='Sales report'/></Column></Row></Layout></Document></Compose>"),
+					"app/started.xml", Hosting.Template("", "<Application><Task Name='Started'><Step Name='one' Url='/part.txt?x=started' ResponsePath='" + Files + "' ResponseFileName='started.txt'/></Task></Application>"),
+					"run.xml", Hosting.Template("", "<Tutorial><Print>{[Run]}</Print></Tutorial>"),
+					"form.xml", Hosting.Template("", "<Present><Form Title='Run'><Button.Execute Identifier='Run' Url='/app/insert.do?name=button'/></Form></Present>"),
+					"part.xml", Hosting.Template("", "<Tutorial><Print>{'part ', x}</Print></Tutorial>"),
+					"report.xml", Hosting.Template("", "<Compose><Document><Layout><Row><Column><Label Text='Sales report'/></Column></Row></Layout></Document></Compose>"),
 					"images/logo.png", "PNG");
 			}
-		}
-
-		static string Template(string body)
-		{
-			return "<Template xmlns='http://telvato.com/suite' Access='AllUsers'>" + body + "</Template>";
 		}
 
 		readonly ApplicationSite _Fixture;
@@ -65,23 +55,6 @@ namespace Dralenex.Tests
 			_Site = site.Site;
 		}
 
-		static string Sql(string sql)
-		{
-			var rows = new List<string>();
-			using (var connection = new MySqlConnection(Db))
-			{
-				connection.Open();
-				using (var reader = new MySqlCommand(sql, connection).ExecuteReader())
-					while (reader.Read())
-					{
-						var values = new object[reader.FieldCount];
-						reader.GetValues(values);
-						rows.Add(string.Join("|", values));
-					}
-			}
-			return string.Join(",", rows);
-		}
-
 		/// <summary>Runs an action URL through a page that executes it with ExecuteUrl ([url] in a script).</summary>
 		Response Run(string url)
 		{
@@ -91,20 +64,20 @@ namespace Dralenex.Tests
 		[Fact]
 		public void ApplicationRunsThroughExecuteUrlAndExecuteButton()
 		{
-			Sql("DROP TABLE IF EXISTS app_rows; CREATE TABLE app_rows (id INT, name VARCHAR(20))");
+			Repo.Sql("DROP TABLE IF EXISTS app_rows; CREATE TABLE app_rows (id INT, name VARCHAR(20))");
 			Assert.Equal(200, Run("/app/insert.do?name=page").Status);
 			Assert.Equal(200, _Site.Get("/form.html").Status);
-			Assert.Equal("1|page,2|page", Sql("SELECT * FROM app_rows ORDER BY name, id"));
+			Assert.Equal("1|page,2|page", Repo.Sql("SELECT * FROM app_rows ORDER BY name, id"));
 			Assert.Equal(200, _Site.Post("/form.html", "_=Run").Status);
-			Assert.Equal("1|button,2|button,1|page,2|page", Sql("SELECT * FROM app_rows ORDER BY name, id"));
+			Assert.Equal("1|button,2|button,1|page,2|page", Repo.Sql("SELECT * FROM app_rows ORDER BY name, id"));
 		}
 
 		[Fact]
 		public void SqlTransactionRollsBackAFailingStatementAndTimeoutStopsAStatement()
 		{
-			Sql("DROP TABLE IF EXISTS app_rows; CREATE TABLE app_rows (id INT, name VARCHAR(20))");
+			Repo.Sql("DROP TABLE IF EXISTS app_rows; CREATE TABLE app_rows (id INT, name VARCHAR(20))");
 			Assert.Equal(500, Run("/app/rollback.do").Status);
-			Assert.Equal("", Sql("SELECT * FROM app_rows"));
+			Assert.Equal("", Repo.Sql("SELECT * FROM app_rows"));
 			var watch = Stopwatch.StartNew();
 			Assert.Equal(500, Run("/app/timeout.do").Status);
 			Assert.InRange(watch.Elapsed.TotalSeconds, 0, 40);
@@ -113,10 +86,10 @@ namespace Dralenex.Tests
 		[Fact]
 		public void BackupCopiesAndDropsTheTableAndRestoreRenamesColumnsAroundPreAndPostStatements()
 		{
-			Sql("DROP TABLE IF EXISTS app_copy, app_copy_bak; CREATE TABLE app_copy (id INT, name VARCHAR(20)); INSERT INTO app_copy VALUES (1, 'one'), (2, 'two')");
+			Repo.Sql("DROP TABLE IF EXISTS app_copy, app_copy_bak; CREATE TABLE app_copy (id INT, name VARCHAR(20)); INSERT INTO app_copy VALUES (1, 'one'), (2, 'two')");
 			Assert.Equal(200, Run("/app/backup.do").Status);
-			Assert.Equal("0|pre|7,1|one|7,2|two|8", Sql("SELECT * FROM app_copy ORDER BY id"));
-			Assert.Equal("app_copy", Sql("SHOW TABLES LIKE 'app_copy%'"));
+			Assert.Equal("0|pre|7,1|one|7,2|two|8", Repo.Sql("SELECT * FROM app_copy ORDER BY id"));
+			Assert.Equal("app_copy", Repo.Sql("SHOW TABLES LIKE 'app_copy%'"));
 		}
 
 		[Fact]
@@ -138,7 +111,7 @@ namespace Dralenex.Tests
 		[Fact]
 		public void TaskRunsStepsSavesResponsesAndLogsItsStepsAndErrors()
 		{
-			Sql("DROP TABLE IF EXISTS app_rows, Dralenex.Tasks, Dralenex.TaskInstances, Dralenex.TaskInstanceSteps; CREATE TABLE app_rows (id INT, name VARCHAR(20));"
+			Repo.Sql("DROP TABLE IF EXISTS app_rows, Dralenex.Tasks, Dralenex.TaskInstances, Dralenex.TaskInstanceSteps; CREATE TABLE app_rows (id INT, name VARCHAR(20));"
 				+ "CREATE TABLE Dralenex.Tasks (TaskId VARCHAR(200), TaskName VARCHAR(100));"
 				+ "CREATE TABLE Dralenex.TaskInstances (TaskId VARCHAR(200), TaskInstanceId INT, TaskDescription VARCHAR(200), UserID VARCHAR(100), UpdatedAt DATETIME(3), StartedAt DATETIME(3), EndedAt DATETIME(3),"
 				+ " State VARCHAR(20), StepCount INT, CompletedStepCount INT, ErrorCount INT, Cancel CHAR(1), CurrentStepNumber INT, CurrentStepName VARCHAR(100), CurrentStepDescription VARCHAR(200));"
@@ -150,11 +123,11 @@ namespace Dralenex.Tests
 			Assert.Equal("part a", File.ReadAllText(Path.Combine(_Fixture.Files, "a.txt")).Trim());
 			Assert.Equal("part b", File.ReadAllText(Path.Combine(_Fixture.Files, "b.txt")).Trim());
 			Assert.Equal("PNG", File.ReadAllText(Path.Combine(_Fixture.Files, "logo.png")));
-			Assert.Equal("1|step,2|step", Sql("SELECT * FROM app_rows ORDER BY id"));
-			Assert.Equal("/app/task.xml|Nightly", Sql("SELECT * FROM Dralenex.Tasks"));
-			Assert.Equal("1|Parts|Incomplete|5|4|1", Sql("SELECT TaskInstanceId, TaskDescription, State, StepCount, CompletedStepCount, ErrorCount FROM Dralenex.TaskInstances WHERE EndedAt IS NOT NULL"));
-			Assert.Equal("broken,insert,logo,part a,part b", Sql("SELECT StepName FROM Dralenex.TaskInstanceSteps WHERE EndedAt IS NOT NULL ORDER BY StepName"));
-			Assert.Contains("No handler was found for '/nothing.txt'.", Sql("SELECT ErrorMessage FROM Dralenex.TaskInstanceSteps WHERE ErrorMessage IS NOT NULL AND StepName = 'broken'"));
+			Assert.Equal("1|step,2|step", Repo.Sql("SELECT * FROM app_rows ORDER BY id"));
+			Assert.Equal("/app/task.xml|Nightly", Repo.Sql("SELECT * FROM Dralenex.Tasks"));
+			Assert.Equal("1|Parts|Incomplete|5|4|1", Repo.Sql("SELECT TaskInstanceId, TaskDescription, State, StepCount, CompletedStepCount, ErrorCount FROM Dralenex.TaskInstances WHERE EndedAt IS NOT NULL"));
+			Assert.Equal("broken,insert,logo,part a,part b", Repo.Sql("SELECT StepName FROM Dralenex.TaskInstanceSteps WHERE EndedAt IS NOT NULL ORDER BY StepName"));
+			Assert.Contains("No handler was found for '/nothing.txt'.", Repo.Sql("SELECT ErrorMessage FROM Dralenex.TaskInstanceSteps WHERE ErrorMessage IS NOT NULL AND StepName = 'broken'"));
 		}
 
 		[Fact]
@@ -165,7 +138,6 @@ namespace Dralenex.Tests
 			Assert.Equal("/done.html", response.RedirectUrl);
 			Assert.Contains("Url '/part.txt' does not perform a task.", _Site.Get("/task/start.sys?Url=/part.txt").Error);
 			Assert.Contains("No handler was found for url '/nothing.txt'.", _Site.Get("/task/start.sys?Url=/nothing.txt").Error);
-			Assert.Equal("", _Site.Get("/task/cancel.sys").Text);
 			var started = Path.Combine(_Fixture.Files, "started.txt");
 			for (var i = 0; i < 600 && !File.Exists(started); i++)
 				Thread.Sleep(100);

@@ -25,7 +25,7 @@ namespace Dralenex.Tests
 				File.WriteAllText(Path.Combine(data, "returns.csv"), "Region,City,Day,Amount\nEast,Boston,2024-03-01,20\n");
 				File.WriteAllText(Path.Combine(data, "budget.csv"), "Region,City,Day,Amount\nEast,Boston,2024-01-01,1000\nWest,Denver,2024-01-01,1000\n");
 				File.WriteAllText(Path.Combine(data, "geo.csv"), "City,Latitude,Longitude\nBoston,42.36,-71.06\nAlbany,42.65,-73.75\nDenver,39.74,-104.99\nSeattle,47.61,-122.33\n");
-				Func<string, string, string> select = (file, columns) => Template("<Select><Query><CsvFile Path='" + data + "' FileName='" + file + "' FirstRowContainsFieldNames='true'" + columns + "</CsvFile></Query></Select>");
+				Func<string, string, string> select = (file, columns) => Hosting.Template("", "<Select><Query><CsvFile Path='" + data + "' FileName='" + file + "' FirstRowContainsFieldNames='true'" + columns + "</CsvFile></Query></Select>");
 				var sales = "><Column Name='Region'/><Column Name='City'/><Column Name='Day' Type='Date'/><Column Name='Amount' Type='Number'/>";
 				var geo = "><Column Name='City'/><Column Name='Latitude' Type='Number' Tags='Map.Latitude'/><Column Name='Longitude' Type='Number' Tags='Map.Longitude'/>";
 				var table = "<DataSet Url='/data/sales.xml'/><Group Name='Region'><Column Name='Region'/><Header Text='{Region}'/><Footer Text=\"{'Total ', Region}\"/></Group><Column Name='City'/><Column Name='Amount'><Total/></Column>";
@@ -42,27 +42,22 @@ namespace Dralenex.Tests
 					"data/regions.xml", select("regions.csv", sales),
 					"data/geo.xml", select("geo.csv", " RowFilter='{City = Where}'" + geo),
 					"data/cities.xml", select("geo.csv", geo),
-					"document.xml", Template("<Compose><Document><Style Name='big' Value='font-size: 2em'/><Layout><Row><Column><Label Text='Sales report' Style=\"{'big'}\"/></Column><Column><Image Url=\"{'/images/logo.png'}\" Height='{20}' Width='{40}'/></Column></Row>"
+					"document.xml", Hosting.Template("", "<Compose><Document><Style Name='big' Value='font-size: 2em'/><Layout><Row><Column><Label Text='Sales report' Style=\"{'big'}\"/></Column><Column><Image Url=\"{'/images/logo.png'}\" Height='{20}' Width='{40}'/></Column></Row>"
 						+ "<Row><Column ColumnSpan='{2}'><Report><DataSet Url=\"{'/data/sales.xml'}\"><Column Name='City'><Title Text=\"{'Town'}\"/></Column><Column Name='Month' Type='Date' Value='{String.Trim(Day)}' Format=\"{'MMM'}\"/><Column Name='Amount'><Title Text=\"{'Sum'}\"/><Total/></Column></DataSet>"
 						+ "<Group Name='Region'><Column Name='Region'/><Header Text='{Region}'/><Footer Text=\"{'Total ', Region}\"/></Group></Report></Column></Row></Layout></Document></Compose>"),
-					"pages.xml", Template("<Compose><Document><Layout><Row><Column><Label Text='First page'/></Column></Row><Row><Column><PageBreak/></Column></Row><Row><Column><Label Text='Second page'/></Column></Row></Layout></Document></Compose>"),
-					"parent.xml", Template("<Compose><Document><Layout><Row><Column Url=\"{'/pages.html'}\"/></Row><Row><Column><Label Text=\"{String.Join('/', ['/cities.xml'])}\"/></Column></Row></Layout></Document></Compose>"),
-					"table.xml", Template("<Compose><Table Title='Sales'>" + table + "<Column Name='Balance' Value='{Amount}' RunningBalance='true'/><Criteria><Parameter Name='Year' Label='Sales year'/></Criteria></Table></Compose>"),
-					"combined.xml", Template("<Compose><Table Title='Combined'>" + table + "<DataSet Url='/data/returns.xml' CombineTotalAsNegative='true'/><DataSet Url='/data/budget.xml' ExcludeFromTotal='true'/></Table></Compose>"),
-					"paged.xml", Template("<Compose><Table Title='Paged'>" + paged + "</Table></Compose>"),
-					"long.xml", Template("<Compose><Table Title='Long'>" + paged.Replace("/data/sales.xml", "/data/regions.xml") + "</Table></Compose>"),
-					"aggregate.xml", Template("<Compose><Table Title='By city' Aggregate='true'><DataSet Url='/data/sales.xml'/><Group Name='City'><Column Name='City'/><Detail><Column Name='Town' Value='{City}'/></Detail></Group><Column Name='Amount'><Total/></Column></Table></Compose>"),
-					"cities.xml", Template("<Compose><Table Title='Cities'><DataSet Url='/data/cities.xml'/><Column Name='City'/></Table></Compose>"),
-					"list.xml", Template("<Compose><List Title='Sales list'><DataSet Url='/data/sales.xml'><Section Identifier=\"{'s', City}\" Description='{City}'><Item Name='Amount'/></Section></DataSet><Item Name='Note' Value=\"{'end of list'}\"/></List></Compose>"),
-					"map.xml", Template("<Compose><Map Title='Sales map'><DataSet Name='Sales' Url='/data/sales.xml' Value='{Amount}' ValueLabel='Amount'><Geocode Name='City' Url=\"{'/data/geo.xml?Where=', City}\"/></DataSet></Map></Compose>"));
+					"pages.xml", Hosting.Template("", "<Compose><Document><Layout><Row><Column><Label Text='First page'/></Column></Row><Row><Column><PageBreak/></Column></Row><Row><Column><Label Text='Second page'/></Column></Row></Layout></Document></Compose>"),
+					"parent.xml", Hosting.Template("", "<Compose><Document><Layout><Row><Column Url=\"{'/pages.html'}\"/></Row><Row><Column><Label Text=\"{String.Join('/', ['/cities.xml'])}\"/></Column></Row></Layout></Document></Compose>"),
+					"table.xml", Hosting.Template("", "<Compose><Table Title='Sales'>" + table + "<Column Name='Balance' Value='{Amount}' RunningBalance='true'/><Criteria><Parameter Name='Year' Label='Sales year'/></Criteria></Table></Compose>"),
+					"combined.xml", Hosting.Template("", "<Compose><Table Title='Combined'>" + table + "<DataSet Url='/data/returns.xml' CombineTotalAsNegative='true'/><DataSet Url='/data/budget.xml' ExcludeFromTotal='true'/></Table></Compose>"),
+					"paged.xml", Hosting.Template("", "<Compose><Table Title='Paged'>" + paged + "</Table></Compose>"),
+					"long.xml", Hosting.Template("", "<Compose><Table Title='Long'>" + paged.Replace("/data/sales.xml", "/data/regions.xml") + "</Table></Compose>"),
+					"aggregate.xml", Hosting.Template("", "<Compose><Table Title='By city' Aggregate='true'><DataSet Url='/data/sales.xml'/><Group Name='City'><Column Name='City'/><Detail><Column Name='Town' Value='{City}'/></Detail></Group><Column Name='Amount'><Total/></Column></Table></Compose>"),
+					"cities.xml", Hosting.Template("", "<Compose><Table Title='Cities'><DataSet Url='/data/cities.xml'/><Column Name='City'/></Table></Compose>"),
+					"list.xml", Hosting.Template("", "<Compose><List Title='Sales list'><DataSet Url='/data/sales.xml'><Section Identifier=\"{'s', City}\" Description='{City}'><Item Name='Amount'/></Section></DataSet><Item Name='Note' Value=\"{'end of list'}\"/></List></Compose>"),
+					"map.xml", Hosting.Template("", "<Compose><Map Title='Sales map'><DataSet Name='Sales' Url='/data/sales.xml' Value='{Amount}' ValueLabel='Amount'><Geocode Name='City' Url=\"{'/data/geo.xml?Where=', City}\"/></DataSet></Map></Compose>"));
 				Directory.CreateDirectory(Path.Combine(Site.Root, "images"));
 				using (var bitmap = new global::System.Drawing.Bitmap(4, 4))
 					bitmap.Save(Path.Combine(Site.Root, "images", "logo.png"), global::System.Drawing.Imaging.ImageFormat.Png);
-			}
-
-			static string Template(string body)
-			{
-				return "<Template xmlns='http://telvato.com/suite' Access='AllUsers'>" + body + "</Template>";
 			}
 		}
 

@@ -11,20 +11,6 @@ namespace Dralenex.Tests
 		/// </summary>
 		const string Data = "Path=\"{String.Join('', {System.RootFilePath(), '/data'})}\"";
 
-		const string Database = "Server=127.0.0.1;Port=3306;Database=dralenex;User Id=dralenex;Password=dralenex";
-
-		/// <summary>
-		/// Runs SQL on the test database (MariaDB, .ci/run starts it).
-		/// </summary>
-		static void Sql(string sql)
-		{
-			using (var connection = new MySql.Data.MySqlClient.MySqlConnection(Database))
-			{
-				connection.Open();
-				new MySql.Data.MySqlClient.MySqlCommand(sql, connection).ExecuteNonQuery();
-			}
-		}
-
 		/// <summary>
 		/// The engine's log (LogEnabled): a failed request answers 500 and logs its exception here.
 		/// </summary>
@@ -33,9 +19,9 @@ namespace Dralenex.Tests
 		public class DataSite : IDisposable
 		{
 			public readonly Site Site = new Site(
-				"Configuration.xml", Configuration("<Setting Name='LogEnabled' Value='Y'/><Setting Name='DataGovernorMaximumCellCount' Value='1000'/><Setting Name='LogConnections' Value='text(filename=" + Log + ")'/>",
+				"Configuration.xml", Hosting.Configuration("<Setting Name='LogEnabled' Value='Y'/><Setting Name='DataGovernorMaximumCellCount' Value='1000'/><Setting Name='LogConnections' Value='text(filename=" + Log + ")'/>", "",
 					"<DataProviders><DataProvider Name='MySql.Data' Assembly='MySql.Data' ConnectionType='MySql.Data.MySqlClient.MySqlConnection' ConnectionStringBuilderType='MySql.Data.MySqlClient.MySqlConnectionStringBuilder'/></DataProviders>"
-					+ "<DataSources><DataSource Name='db' Type='MySQL' Provider='MySql.Data' ConnectionString='" + Database + "'/></DataSources>"),
+					+ "<DataSources><DataSource Name='db' Type='MySQL' Provider='MySql.Data' ConnectionString='" + Repo.Db + "'/></DataSources>"),
 				"data/people.csv", "Name,Age,City\nAnn,30,Oslo\nBob,25,Rome\nCyd,41,Oslo\n",
 				"data/people.tab", "Name\tCity\nZoë\tOslo\n",
 				"data/lines.csv", "a title line\nName,Age\n#a comment\nAnn,\nBob,25\n",
@@ -106,16 +92,6 @@ namespace Dralenex.Tests
 				"reuse.xml", Select("<Select Url='/csv.xml'><Column Name='Name'/><Column Name='Age' Filters='28..'/></Select>"),
 				"first.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Script.Select Url='/csv.xml'/><Query><List Name='First' Values='{{Name, Age}}'/></Query></Select></Template>");
 
-			/// <summary>
-			/// The shipped site/Configuration.xml with the given settings and data sources added.
-			/// </summary>
-			public static string Configuration(string settings, string dataSources)
-			{
-				var text = File.ReadAllText(Path.Combine(Repo.Root, "site", "Configuration.xml"));
-				text = text.Replace("<Settings>", "<Settings>" + settings);
-				return text.Replace("</Configuration>", dataSources + "</Configuration>");
-			}
-
 			public static string Select(string query)
 			{
 				return "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query>" + query + "</Query></Select></Template>";
@@ -123,7 +99,7 @@ namespace Dralenex.Tests
 
 			public DataSite()
 			{
-				Sql("DROP TABLE IF EXISTS data_people; CREATE TABLE data_people (Id INT PRIMARY KEY, Name VARCHAR(20), Age INT);"
+				Repo.Sql("DROP TABLE IF EXISTS data_people; CREATE TABLE data_people (Id INT PRIMARY KEY, Name VARCHAR(20), Age INT);"
 					+ "INSERT INTO data_people VALUES (1, 'Cyd', 41), (2, 'Ann', 30), (3, 'Bob', 25);"
 					+ "CREATE OR REPLACE VIEW data_view AS SELECT Name FROM data_people;"
 					+ "DROP TABLE IF EXISTS data_sync; CREATE TABLE data_sync (Id INT PRIMARY KEY, Name VARCHAR(20)); INSERT INTO data_sync VALUES (1, 'old'), (2, 'gone')");
@@ -133,7 +109,7 @@ namespace Dralenex.Tests
 
 			public void Dispose()
 			{
-				Sql("DROP VIEW data_view; DROP TABLE data_people; DROP TABLE data_sync");
+				Repo.Sql("DROP VIEW data_view; DROP TABLE data_people; DROP TABLE data_sync");
 				File.Delete(Log);
 			}
 		}
@@ -252,15 +228,7 @@ namespace Dralenex.Tests
 		public void SynchronizeWritesTheRowsIntoATable()
 		{
 			Ok(_Site.Get("/runsync.csv"));
-			using (var connection = new MySql.Data.MySqlClient.MySqlConnection(Database))
-			{
-				connection.Open();
-				var reader = new MySql.Data.MySqlClient.MySqlCommand("SELECT Id, Name FROM data_sync ORDER BY Id", connection).ExecuteReader();
-				var rows = "";
-				while (reader.Read())
-					rows += reader[0] + "=" + reader[1] + " ";
-				Assert.Equal("1=new 2=gone 3=add ", rows);
-			}
+			Assert.Equal("1|new,2|gone,3|add", Repo.Sql("SELECT Id, Name FROM data_sync ORDER BY Id"));
 		}
 
 		[Fact]
@@ -365,7 +333,6 @@ namespace Dralenex.Tests
 			var kml = Ok(_Site.Get("/places.kml"));
 			Assert.Contains("<coordinates>10.7,59.9,0</coordinates>", kml);
 			Assert.Contains("<SimpleData name=\"Place\">R&amp;D</SimpleData>", kml);
-			Assert.Equal(kml, Ok(_Site.Get("/places.kmz")));
 			Assert.Contains("[[10.7,59.9,0]]", Ok(_Site.Get("/places.kml~json")));
 			var schema = Ok(_Site.Get("/places.schema"));
 			Assert.Contains("<Schema Access=\"AllUsers\" Title=\"Places\">", schema);

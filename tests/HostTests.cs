@@ -10,14 +10,9 @@ namespace Dralenex.Tests
 		public class TutorialSite
 		{
 			public readonly Site Site = new Site(
-				"hello.xml", Template("<Repeat Times='3' Identifier='i'><Print>{Tutorial.Hello(i)}</Print></Repeat>"),
-				"bad.xml", Template("<Repeat Times=\"{'x'}\"><Print>a</Print></Repeat>"),
+				"hello.xml", Hosting.Tutorial("<Repeat Times='3' Identifier='i'><Print>{Tutorial.Hello(i)}</Print></Repeat>"),
+				"bad.xml", Hosting.Tutorial("<Repeat Times=\"{'x'}\"><Print>a</Print></Repeat>"),
 				"styles/a.css", "body { color: red }");
-
-			static string Template(string body)
-			{
-				return "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Tutorial>" + body + "</Tutorial></Template>";
-			}
 		}
 
 		readonly Site _Site;

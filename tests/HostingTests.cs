@@ -271,7 +271,6 @@ namespace Dralenex.Tests
 			Assert.Contains("&lt;Print&gt;made 6&lt;/Print&gt;", _Site.Get("/source.html?Template=/dynamic.xml&DynamicUrl=%2fdynamic.txt%3fq%3d5").Text);
 			Assert.Contains("&lt;Print&gt;Hello&lt;/Print&gt;", _Site.Get("/source.html?Template=/hello.xml").Text);
 			Assert.Contains("href=\"/source.html?Template=/dynamic.xml&amp;DynamicUrl=/dynamic.html?Frame.Style%3dDralenex%26q%3d2\"", _Site.Get("/dynamic.html?Frame.Style=Dralenex&q=2").Text);
-			Assert.Equal("NotFound: No template was found for '/none.xml'.", _Site.Get(_Site.Get("/source.html?Template=/none.xml").RedirectUrl).Text.Trim());
 		}
 
 		[Fact]

@@ -2,15 +2,12 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
-using MySql.Data.MySqlClient;
 using Xunit;
 
 namespace Dralenex.Tests
 {
 	public class PresentTests : IClassFixture<PresentTests.PresentSite>
 	{
-		const string Db = "Server=127.0.0.1;Database=dralenex;Uid=dralenex;Pwd=dralenex;SslMode=None";
-
 		public class PresentSite
 		{
 			public readonly Site Site = new Site(
@@ -18,7 +15,7 @@ namespace Dralenex.Tests
 					.Replace("<Settings>", "<Settings><Setting Name='Motto' Value='Be brief'/><Setting Name='HelpFolder' Value='/help'/>")
 					.Replace("<HttpHandlers>", "<HttpHandlers><HttpHandler ID='Help' Url='/help/[^?]*.htm' ResponseType='Dralenex.System.Html, Dralenex.System' Access='AllUsers'/>")
 					.Replace("</Configuration>", "<DataProviders><DataProvider Name='MySql.Data' Assembly='MySql.Data' ConnectionType='MySql.Data.MySqlClient.MySqlConnection' ConnectionStringBuilderType='MySql.Data.MySqlClient.MySqlConnectionStringBuilder'/></DataProviders>"
-						+ "<DataSources><DataSource Name='Db' Type='MySQL' ConnectionString='" + Db + "'/></DataSources></Configuration>"),
+						+ "<DataSources><DataSource Name='Db' Type='MySQL' ConnectionString='" + Repo.Db + "'/></DataSources></Configuration>"),
 				"page.xml", Present("<Redirect Url='/home.html' When=\"{Old = 'Y'}\"/><Html><![CDATA[<p id='inline'>Hi</p>]]></Html><Text>a &lt; b</Text>", "FrameStyle='Dralenex'"),
 				"include.xml", Present("<Html Url='/part.shtml'/><Text Url='/part.shtml'/>"),
 				"part.xml", Present("<Html><![CDATA[<b>part</b>]]></Html>"),
@@ -146,24 +143,6 @@ namespace Dralenex.Tests
 			_Site = site.Site;
 		}
 
-		static void Sql(string sql)
-		{
-			using (var connection = new MySqlConnection(Db))
-			{
-				connection.Open();
-				new MySqlCommand(sql, connection).ExecuteNonQuery();
-			}
-		}
-
-		static object Scalar(string sql)
-		{
-			using (var connection = new MySqlConnection(Db))
-			{
-				connection.Open();
-				return new MySqlCommand(sql, connection).ExecuteScalar();
-			}
-		}
-
 		string Read(string file)
 		{
 			return File.ReadAllText(Path.Combine(_Site.Root, file));
@@ -268,13 +247,13 @@ namespace Dralenex.Tests
 		[Fact]
 		public void ExecuteButtonRunsAnApplicationUrlAndNavigateButtonRedirects()
 		{
-			Sql("DROP TABLE IF EXISTS present_log; CREATE TABLE present_log (note VARCHAR(40))");
+			Repo.Sql("DROP TABLE IF EXISTS present_log; CREATE TABLE present_log (note VARCHAR(40))");
 			Assert.Contains("data-identifier=\"Run\"", _Site.Get("/buttons.shtml").Text);
-			Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM present_log"));
+			Assert.Equal(0L, Repo.Scalar("SELECT COUNT(*) FROM present_log"));
 			Assert.Equal(200, _Site.Post("/buttons.shtml", "Note=hi&_=Run").Status);
-			Assert.Equal("hi", Scalar("SELECT note FROM present_log"));
+			Assert.Equal("hi", Repo.Scalar("SELECT note FROM present_log"));
 			Assert.Equal("/away.html", _Site.Post("/buttons.shtml", "Note=hi&_=Away").RedirectUrl);
-			Sql("DROP TABLE present_log");
+			Repo.Sql("DROP TABLE present_log");
 		}
 
 		[Fact]
@@ -297,19 +276,19 @@ namespace Dralenex.Tests
 		[Fact]
 		public void SynchronizeFormAddsAndChangesOneRowAndKeepsItsKeyConstraints()
 		{
-			Sql("DROP TABLE IF EXISTS present_people; CREATE TABLE present_people (id INT PRIMARY KEY, name VARCHAR(40))");
+			Repo.Sql("DROP TABLE IF EXISTS present_people; CREATE TABLE present_people (id INT PRIMARY KEY, name VARCHAR(40))");
 			Assert.Contains("<span class=\"-title\">New Person</span>", _Site.Get("/person.shtml?id=1").Text);
 			_Site.Post("/person.shtml", "$id=1&id=1&name=Ann&_=Insert");
-			Assert.Equal("Ann", Scalar("SELECT name FROM present_people WHERE id = 1"));
+			Assert.Equal("Ann", Repo.Scalar("SELECT name FROM present_people WHERE id = 1"));
 			var edit = _Site.Get("/person.shtml?id=1").Text;
 			Assert.Contains("<span class=\"-title\">Edit Person</span>", edit);
 			Assert.Contains("data-identifier=\"Update\"", edit);
 			Assert.Contains("data-identifier=\"Delete\"", edit);
 			_Site.Post("/person.shtml", "$id=1&id=1&name=Bo&_=Update");
-			Assert.Equal("Bo", Scalar("SELECT name FROM present_people WHERE id = 1"));
+			Assert.Equal("Bo", Repo.Scalar("SELECT name FROM present_people WHERE id = 1"));
 			Assert.Contains("Id '1' already exists.", _Site.Post("/person.shtml", "id=1&name=Cy&_=Insert").Error);
 			Assert.Contains("Id is required.", _Site.Post("/person.shtml", "name=Cy&_=Insert").Error);
-			Sql("DROP TABLE present_people");
+			Repo.Sql("DROP TABLE present_people");
 		}
 
 		[Fact]

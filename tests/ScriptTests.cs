@@ -22,9 +22,9 @@ namespace Dralenex.Tests
 			public ScriptSite()
 			{
 				var configuration = File.ReadAllText(Path.Combine(Repo.Root, "site", "Configuration.xml"))
-					.Replace("<Settings>", "<Settings>" + Setting("FiscalYearBeginMonth", "7") + Setting("PasswordMinimumLength", "8")
-						+ Setting("PasswordMinimumStrength", "5") + Setting("AuthenticationMethods", "Fixed") + Setting("AuthenticationPassword", "admin")
-						+ Setting("LogEnabled", "Y") + Setting("LogAccessAttributes", "AllUsers") + Setting("LogConnections", "text(filename=" + Log + ")"))
+					.Replace("<Settings>", "<Settings>" + Hosting.Setting("FiscalYearBeginMonth", "7") + Hosting.Setting("PasswordMinimumLength", "8")
+						+ Hosting.Setting("PasswordMinimumStrength", "5") + Hosting.Setting("AuthenticationMethods", "Fixed") + Hosting.Setting("AuthenticationPassword", "admin")
+						+ Hosting.Setting("LogEnabled", "Y") + Hosting.Setting("LogAccessAttributes", "AllUsers") + Hosting.Setting("LogConnections", "text(filename=" + Log + ")"))
 					.Replace("<HttpHandlers>", "<HttpHandlers><HttpHandler ID='Eval' Url='/eval.sys' ResponseType='Dralenex.System.Eval' Access='AllUsers' />")
 					.Replace("</Configuration>", "<Scripts><Script Name='Rate' Value='{0.25}' /></Scripts>"
 						+ "<UserExceptionHandlers><UserExceptionHandler Type='Check' Url='/error.txt' /></UserExceptionHandlers></Configuration>");
@@ -33,74 +33,64 @@ namespace Dralenex.Tests
 					"Passwords.xml", "<Passwords xmlns='http://telvato.com/suite/passwords'><Password Name='admin' Value='pw' />"
 						+ "<Password Name='Plain' Value='secret' /><MaskedPassword Name='Masked' Value='cHc=' /></Passwords>",
 					"data.xml", "<Root><Item Name='a'>one</Item><Item Name='b'>two</Item><Other /></Root>",
-					"hello.xml", Template("<Print>{Tutorial.Hello(n)}</Print>"),
-					"admin.xml", Template("<Print>secret</Print>").Replace("AllUsers", "Admins"),
-					"language.xml", Template(@"<Script>مدينة {'القاهرة'}</Script>
+					"hello.xml", Hosting.Tutorial("<Print>{Tutorial.Hello(n)}</Print>"),
+					"admin.xml", Hosting.Tutorial("<Print>secret</Print>").Replace("AllUsers", "Admins"),
+					"language.xml", Hosting.Tutorial(@"<Script>مدينة {'القاهرة'}</Script>
 						<Print>{1 + 2 * 3 - 4 / 2}</Print> <Print>{(1 + 2) * 3}</Print> <Print>{2 * 3 >= 6 and not 1 = 2}</Print>
 						<Print>{1 when 1 > 2, 2 when 3 > 2, else 3}</Print> <Print>{x {x * 2} apply 21}</Print> <Print>{'it''s'}</Print>
 						<Print>{Date.AddDays(#2/28/2004#, 1)}</Print> <Print>{مدينة}</Print> <Print>{String.Length('日本語')}</Print>"),
-					"syntax.xml", Template("<Print>{1 + }</Print>"),
-					"unknown.xml", Template("<Print>{Nope.Nope(1)}</Print>"),
-					"type.xml", Template("<Print>{Date.AddDays('x', 1)}</Print>"),
-					"date.xml", Template(@"<Print>{Date.AddMonths(#1/31/2003#, 1)}</Print> <Print>{Date.DayOfWeek(#1/2/2003#)}</Print>
+					"syntax.xml", Hosting.Tutorial("<Print>{1 + }</Print>"),
+					"unknown.xml", Hosting.Tutorial("<Print>{Nope.Nope(1)}</Print>"),
+					"type.xml", Hosting.Tutorial("<Print>{Date.AddDays('x', 1)}</Print>"),
+					"date.xml", Hosting.Tutorial(@"<Print>{Date.AddMonths(#1/31/2003#, 1)}</Print> <Print>{Date.DayOfWeek(#1/2/2003#)}</Print>
 						<Print>{Date.MonthEnd(#2/20/2004#)}</Print> <Print>{String.Join(',', Date.Months(#1/15/2003#, #4/1/2003#))}</Print>
 						<Print>{Date.FilterDescription('4/1/2009..6/30/2009')}</Print> <Print>{String.Join(',', Date.Trend('1/1/2010..1/31/2010', 2))}</Print>
 						<Print>{Date.FiscalYear(#8/2/2003#)}</Print> <Print>{Date.FiscalMonth(#3/2/2003#)}</Print>
 						<Print>{Date.FiscalYearBegin(#1/2/2003#)}</Print> <Print>{Date.FilterDescription('7/1/2002..6/30/2003')}</Print>"),
-					"string.xml", Template(@"<Print>{String.Clean('(800) 555-1212', '(', ')', '-', ' ')}</Print> <Print>{String.Format(1234.5, 'N2')}</Print>
+					"string.xml", Hosting.Tutorial(@"<Print>{String.Clean('(800) 555-1212', '(', ')', '-', ' ')}</Print> <Print>{String.Format(1234.5, 'N2')}</Print>
 						<Print>{String.PadLeftZeros(42, 5)}</Print> <Print>{String.ProperCase('hello wORLD')}</Print> <Print>{String.Substring('abcdef', 2, 3)}</Print>
 						<Print>{String.Join('-', String.Split('a;b;c', ';'))}</Print> <Print>{String.Hash('abc', 'MD5')}</Print>
 						<Print>{String.FormatIdentifier('OrderID', 20)}</Print> <Print>{String.Entropy('HigH$EnTrOpY')}</Print>"),
-					"random.xml", Template("<Print>{String.Random(8)}</Print>"),
-					"list.xml", Template(@"<Print>{List.Count({1, 2, 3})}</Print> <Print>{List.Lookup('b', {'a', 'b'}, {1, 2})}</Print>
+					"random.xml", Hosting.Tutorial("<Print>{String.Random(8)}</Print>"),
+					"list.xml", Hosting.Tutorial(@"<Print>{List.Count({1, 2, 3})}</Print> <Print>{List.Lookup('b', {'a', 'b'}, {1, 2})}</Print>
 						<Print>{String.Join(',', List.Slice({1, 2, 3, 4, 5}, 1, 2))}</Print> <Print>{String.Join(',', List.Union({1, 2}, {2, 3}))}</Print>
 						<Print>{String.Join(',', List.Remove({1, 2, 3, 2}, 2))}</Print> <Print>{List.Coalesce(null, null, 7)}</Print>
 						<Print>{List.IndexOf({'a', 'b'}, 'b')}</Print> <Print>{List.Max({3, 9, 2})}</Print>
 						<Print>{String.Join(',', List.Map({'a', 'b'}, '/hello.txt', 'n'))}</Print>"),
-					"url.xml", Template(@"<Print>{Url.Build('/a.html', {'x', 'y'}, 1, 'b c')}</Print> <Print>{Url.ChangeExtension('/a/b.html?x=1', 'txt')}</Print>
+					"url.xml", Hosting.Tutorial(@"<Print>{Url.Build('/a.html', {'x', 'y'}, 1, 'b c')}</Print> <Print>{Url.ChangeExtension('/a/b.html?x=1', 'txt')}</Print>
 						<Print>{Url.SetParameter('/a/b.html?x=1', 'y', 2)}</Print> <Print>{Url.GetParameter('/a/b.html?x=1', 'x')}</Print> <Print>{Url.GetPath('/a/b.html?x=1')}</Print>
 						<Print>{Url.NormalizeQueryString('/a/b.html?y=2&amp;x=1')}</Print> <Print>{Url.MergeQueryStrings('x=1&amp;y=2', 'y=3&amp;z=4')}</Print>
 						<Print>{String.Join(',', Url.Split('/a/b.html', true))}</Print> <Print>{Url.GetName(Url.This)}</Print>
 						<Print>{Url.Execute('/hello.txt?n=Cy')}</Print>"),
-					"select.xml", Template(@"<Print>{String.Join(',', Select.Filter({1, 5, 10, 20}, {'5..10'}))}</Print>
+					"select.xml", Hosting.Tutorial(@"<Print>{String.Join(',', Select.Filter({1, 5, 10, 20}, {'5..10'}))}</Print>
 						<Print>{String.Join(',', Select.Filter({'apple', 'banana', 'cherry'}, {'!b*'}))}</Print>
 						<Print>{Select.FilterEncode('a.b*')}</Print> <Print>{Select.DataSourceExists('Nothing')}</Print>"),
-					"math.xml", Template(@"<Print>{Math.Ceiling(1.2)}</Print> <Print>{Math.Floor(-1.2)}</Print> <Print>{Math.Round(2.345, 2)}</Print>
+					"math.xml", Hosting.Tutorial(@"<Print>{Math.Ceiling(1.2)}</Print> <Print>{Math.Floor(-1.2)}</Print> <Print>{Math.Round(2.345, 2)}</Print>
 						<Print>{Math.Round(2.5, 0)}</Print> <Print>{Math.Max({1, 5, 3})}</Print> <Print>{Math.Min({4, 2})}</Print>
 						<Print>{Number.MaximumValue()}</Print> <Print>{Number.MinmumValue()}</Print>"),
-					"map.xml", Template(@"<Print>{Map.Latitude('&lt;Point>&lt;coordinates>10,40,0&lt;/coordinates>&lt;/Point>')}</Print>
+					"map.xml", Hosting.Tutorial(@"<Print>{Map.Latitude('&lt;Point>&lt;coordinates>10,40,0&lt;/coordinates>&lt;/Point>')}</Print>
 						<Print>{Map.Longitude('&lt;Point>&lt;coordinates>10,40,0&lt;/coordinates>&lt;/Point>')}</Print>
 						<Print>{Map.ToPoint('&lt;LineString>&lt;coordinates>10,40,0 20,50,0&lt;/coordinates>&lt;/LineString>')}</Print>"),
-					"user.xml", Template(@"<Print>{User.Id}</Print> <Print>{String.Join(',', User.Access)}</Print>
+					"user.xml", Hosting.Tutorial(@"<Print>{User.Id}</Print> <Print>{String.Join(',', User.Access)}</Print>
 						<Print>{String.Join(',', User.GetAttributeNames(User.Id))}</Print> <Print>{List.Coalesce(User.GetId('other'), 'none')}</Print>"),
-					"check.xml", Template("<Check Identifier='n' Required='true' Message='Give n.' /><Print>{n}</Print>"),
-					"error.xml", Template(@"<Print>{Exception.Type}</Print> <Print>{Exception.Message}</Print> <Print>{Exception.Url}</Print>
+					"check.xml", Hosting.Tutorial("<Check Identifier='n' Required='true' Message='Give n.' /><Print>{n}</Print>"),
+					"error.xml", Hosting.Tutorial(@"<Print>{Exception.Type}</Print> <Print>{Exception.Message}</Print> <Print>{Exception.Url}</Print>
 						<Print>{Exception.GetMessage(__Exception)}</Print> <Print>{Exception.GetType('unknown')}</Print>"),
-					"xml.xml", Template(@"<Print>{System.RootFilePath()}</Print>
+					"xml.xml", Hosting.Tutorial(@"<Print>{System.RootFilePath()}</Print>
 						<Print>{String.Join(',', Xml.SelectNodes(System.RootFilePath(), 'data.xml', null, '//Item/@Name'))}</Print>
 						<Print>{String.Join(',', Xml.SelectNodeNames(System.RootFilePath(), 'data.xml', null, '/Root/*'))}</Print>
 						<Print>{Xml.SelectNodes(System.RootFilePath(), 'data.xml', null, '//Nothing/text()', null, null, 'none')}</Print>"),
-					"password.xml", Template(@"<Print>{Password.GetPassword('Plain')}</Print> <Print>{Password.GetPassword('Masked')}</Print>
+					"password.xml", Hosting.Tutorial(@"<Print>{Password.GetPassword('Plain')}</Print> <Print>{Password.GetPassword('Masked')}</Print>
 						<Print>{Password.MaskPassword('pw')}</Print> <Print>{Password.HashPassword('pw', 'salt')}</Print>"),
-					"validate.xml", Template(@"<Print>{Validate.NewPassword('u', 'short', 'short')}</Print> <Print>{Validate.NewPassword('u', 'aaaaaaaaaa', null)}</Print>
+					"validate.xml", Hosting.Tutorial(@"<Print>{Validate.NewPassword('u', 'short', 'short')}</Print> <Print>{Validate.NewPassword('u', 'aaaaaaaaaa', null)}</Print>
 						<Print>{Validate.NewPassword('u', 'Str0ng!Pass#Word', null)}</Print> <Print>{Validate.Password('admin', 'pw')}</Print>"),
-					"scripts.xml", Template(@"<Script>a {2} b {a * 3} lazy {k * 10}</Script> <Script Evaluate='true'>eager {List.Count(k)}</Script>
+					"scripts.xml", Hosting.Tutorial(@"<Script>a {2} b {a * 3} lazy {k * 10}</Script> <Script Evaluate='true'>eager {List.Count(k)}</Script>
 						<Print>{b}</Print> <Print>{@Rate * 4}</Print> <Repeat Times='2' Identifier='k'><Print>~lazy~ ~eager~</Print></Repeat>"),
-					"trace.xml", Template(@"<Watch Identifier='w' /> <Script Evaluate='true'>w {6 * 7} t {'x'}</Script>
+					"trace.xml", Hosting.Tutorial(@"<Watch Identifier='w' /> <Script Evaluate='true'>w {6 * 7} t {'x'}</Script>
 						<Trace Message='traced here' Color='Red' /> <Trace.Identifier Identifier='t' /> <Print>done</Print>"),
-					"scripturl.xml", Template(@"<Script.Url Identifier='u' BaseUrl='/a/b.html' Extension='txt'><Parameter Name='x' Value='{1 + 1}' /><Parameter Name='y' /></Script.Url>
+					"scripturl.xml", Hosting.Tutorial(@"<Script.Url Identifier='u' BaseUrl='/a/b.html' Extension='txt'><Parameter Name='x' Value='{1 + 1}' /><Parameter Name='y' /></Script.Url>
 						<Script>y {'z w'}</Script> <Print>{u}</Print>"),
-					"call.xml", Template("<Print>{['/hello.txt?n=', 'Bob']}</Print> <Print>{['/admin.txt']}</Print>"));
-			}
-
-			static string Setting(string name, string value)
-			{
-				return "<Setting Name='" + name + "' Value='" + value + "' />";
-			}
-
-			static string Template(string body)
-			{
-				return "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Tutorial>" + body + "</Tutorial></Template>";
+					"call.xml", Hosting.Tutorial("<Print>{['/hello.txt?n=', 'Bob']}</Print> <Print>{['/admin.txt']}</Print>"));
 			}
 		}
 

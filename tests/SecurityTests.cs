@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Web;
-using MySql.Data.MySqlClient;
 using Xunit;
 
 namespace Dralenex.Tests
@@ -188,22 +187,20 @@ namespace Dralenex.Tests
 	/// </summary>
 	public class SecurityDatabaseTests : IClassFixture<SecurityDatabaseTests.DatabaseSite>
 	{
-		const string Db = "Server=127.0.0.1;Database=Dralenex;Uid=dralenex;Pwd=dralenex";
-
 		public class DatabaseSite : IDisposable
 		{
 			public readonly Site Site;
 
 			public DatabaseSite()
 			{
-				Sql("DROP TABLE IF EXISTS Passwords, AuthenticationTickets, Users");
-				Sql("CREATE TABLE Passwords (UserId varchar(50), Password varchar(100), Salt varchar(50), Algorithm varchar(20), SetOn datetime, SetBy varchar(50))");
-				Sql("CREATE TABLE AuthenticationTickets (Id varchar(50) PRIMARY KEY, UserId varchar(50), UserData text, AuthenticationMethod varchar(20), IPAddress varchar(50), CreatedOn datetime, RenewedOn datetime, DeletedOn datetime)");
-				Sql("CREATE TABLE Users (Id varchar(50), Data text)");
-				Sql("INSERT INTO Passwords VALUES ('ann', '" + Hash("Ann-pass-1salt") + "', 'salt', 'SHA256', NOW() - INTERVAL 1 DAY, 'ann'), ('bob', '" + Hash("Bob-pass-1") + "', NULL, NULL, NOW() - INTERVAL 1 DAY, 'admin'),"
+				Repo.Sql("DROP TABLE IF EXISTS Passwords, AuthenticationTickets, Users", "Dralenex");
+				Repo.Sql("CREATE TABLE Passwords (UserId varchar(50), Password varchar(100), Salt varchar(50), Algorithm varchar(20), SetOn datetime, SetBy varchar(50))", "Dralenex");
+				Repo.Sql("CREATE TABLE AuthenticationTickets (Id varchar(50) PRIMARY KEY, UserId varchar(50), UserData text, AuthenticationMethod varchar(20), IPAddress varchar(50), CreatedOn datetime, RenewedOn datetime, DeletedOn datetime)", "Dralenex");
+				Repo.Sql("CREATE TABLE Users (Id varchar(50), Data text)", "Dralenex");
+				Repo.Sql("INSERT INTO Passwords VALUES ('ann', '" + Hash("Ann-pass-1salt") + "', 'salt', 'SHA256', NOW() - INTERVAL 1 DAY, 'ann'), ('bob', '" + Hash("Bob-pass-1") + "', NULL, NULL, NOW() - INTERVAL 1 DAY, 'admin'),"
 					+ " ('cyd', '" + Hash("Cyd-pass-1") + "', NULL, NULL, NOW() - INTERVAL 85 DAY, 'cyd'), ('dan', '" + Hash("Dan-pass-1") + "', NULL, NULL, NOW() - INTERVAL 95 DAY, 'dan'),"
-					+ " ('svc', '" + Hash("token-1") + "', NULL, NULL, NOW() - INTERVAL 1 DAY, 'svc')");
-				Sql("INSERT INTO Users VALUES ('ann', '<User Access=\"Staff\" Email=\"ann@example.org\"><AccessCriteria Type=\"Region\" Region=\"North\"/></User>')");
+					+ " ('svc', '" + Hash("token-1") + "', NULL, NULL, NOW() - INTERVAL 1 DAY, 'svc')", "Dralenex");
+				Repo.Sql("INSERT INTO Users VALUES ('ann', '<User Access=\"Staff\" Email=\"ann@example.org\"><AccessCriteria Type=\"Region\" Region=\"North\"/></User>')", "Dralenex");
 				Site = new Site(
 					"Configuration.xml", Security.Configuration(
 						"<Setting Name='AuthenticationMethods' Value='Dralenex'/><Setting Name='AuthenticationTokensEnabled' Value='Y'/><Setting Name='PasswordExpirationDays' Value='90'/>"
@@ -226,7 +223,7 @@ namespace Dralenex.Tests
 
 			public void Dispose()
 			{
-				Sql("DROP TABLE IF EXISTS Passwords, AuthenticationTickets, Users");
+				Repo.Sql("DROP TABLE IF EXISTS Passwords, AuthenticationTickets, Users", "Dralenex");
 			}
 		}
 
@@ -235,24 +232,6 @@ namespace Dralenex.Tests
 		public SecurityDatabaseTests(DatabaseSite site)
 		{
 			_Site = site.Site;
-		}
-
-		static void Sql(string sql)
-		{
-			using (var connection = new MySqlConnection(Db))
-			{
-				connection.Open();
-				new MySqlCommand(sql, connection).ExecuteNonQuery();
-			}
-		}
-
-		static object Value(string sql)
-		{
-			using (var connection = new MySqlConnection(Db))
-			{
-				connection.Open();
-				return new MySqlCommand(sql, connection).ExecuteScalar();
-			}
 		}
 
 		static string Hash(string text)
@@ -265,7 +244,7 @@ namespace Dralenex.Tests
 		{
 			var login = _Site.Post("/whoami.txt", "__LoginUserId=ann&__LoginPassword=Ann-pass-1");
 			Assert.Equal("ann|AllUsersAuthenticatedUsersStaff|ann@example.org", Security.Lines(login));
-			Assert.Equal("ann", Value("SELECT UserId FROM AuthenticationTickets WHERE Id = '" + Security.Ticket(login).Split('=')[1] + "'"));
+			Assert.Equal("ann", Repo.Scalar("SELECT UserId FROM AuthenticationTickets WHERE Id = '" + Security.Ticket(login).Split('=')[1] + "'", "Dralenex"));
 			Assert.Equal("LoginFailed", Security.Follow(_Site, _Site.Post("/whoami.txt", "__LoginUserId=ann&__LoginPassword=wrong")));
 			Assert.Equal("LoginFailed", Security.Follow(_Site, _Site.Post("/whoami.txt", "__LoginUserId=dan&__LoginPassword=Dan-pass-1")));
 		}
@@ -289,11 +268,11 @@ namespace Dralenex.Tests
 		[Fact]
 		public void SharedTicketsAreRestoredRenewedAndExpire()
 		{
-			Sql("INSERT INTO AuthenticationTickets VALUES ('shared-1', 'eve', '<User Access=\"AllUsers,AuthenticatedUsers,Staff\"/>', 'Dralenex', '10.0.0.9', NOW() - INTERVAL 2 HOUR, NOW() - INTERVAL 1 HOUR, NULL),"
+			Repo.Sql("INSERT INTO AuthenticationTickets VALUES ('shared-1', 'eve', '<User Access=\"AllUsers,AuthenticatedUsers,Staff\"/>', 'Dralenex', '10.0.0.9', NOW() - INTERVAL 2 HOUR, NOW() - INTERVAL 1 HOUR, NULL),"
 				+ " ('shared-2', 'eve', '<User Access=\"AllUsers,AuthenticatedUsers\"/>', 'Dralenex', '10.0.0.9', NOW() - INTERVAL 30 HOUR, NOW() - INTERVAL 25 HOUR, NULL),"
-				+ " ('shared-3', 'eve', '<User Access=\"AllUsers,AuthenticatedUsers\"/>', 'Dralenex', '10.0.0.9', NOW() - INTERVAL 2 HOUR, NOW() - INTERVAL 1 HOUR, NOW())");
+				+ " ('shared-3', 'eve', '<User Access=\"AllUsers,AuthenticatedUsers\"/>', 'Dralenex', '10.0.0.9', NOW() - INTERVAL 2 HOUR, NOW() - INTERVAL 1 HOUR, NOW())", "Dralenex");
 			Assert.Equal("eve|AllUsersAuthenticatedUsersStaff", Security.Lines(_Site.Get("/whoami.txt", "Dralenex/AuthenticationTicketId=shared-1")));
-			Assert.InRange(Convert.ToDouble(Value("SELECT TIMESTAMPDIFF(SECOND, NOW(), RenewedOn) FROM AuthenticationTickets WHERE Id = 'shared-1'")), -60, 60);
+			Assert.InRange(Convert.ToDouble(Repo.Scalar("SELECT TIMESTAMPDIFF(SECOND, NOW(), RenewedOn) FROM AuthenticationTickets WHERE Id = 'shared-1'", "Dralenex")), -60, 60);
 			Assert.Equal("Unauthorized", Security.Follow(_Site, _Site.Get("/whoami.txt", "Dralenex/AuthenticationTicketId=shared-2")));
 			Assert.Equal("Unauthorized", Security.Follow(_Site, _Site.Get("/whoami.txt", "Dralenex/AuthenticationTicketId=shared-3")));
 		}
@@ -303,7 +282,7 @@ namespace Dralenex.Tests
 		{
 			var ticket = Security.Ticket(_Site.Post("/whoami.txt", "__LoginUserId=ann&__LoginPassword=Ann-pass-1"));
 			Assert.Equal("/home.html", _Site.Get("/logout.sys", ticket).RedirectUrl);
-			Assert.NotNull(Value("SELECT DeletedOn FROM AuthenticationTickets WHERE Id = '" + ticket.Split('=')[1] + "'"));
+			Assert.IsType<DateTime>(Repo.Scalar("SELECT DeletedOn FROM AuthenticationTickets WHERE Id = '" + ticket.Split('=')[1] + "'", "Dralenex"));
 			Assert.Equal("Unauthorized", Security.Follow(_Site, _Site.Get("/whoami.txt", ticket)));
 		}
 

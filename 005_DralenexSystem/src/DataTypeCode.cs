@@ -9,8 +9,7 @@ namespace Dralenex.System
 		Number = 2,
 		Boolean = 3,
 		Date = 4,
-		// Other names callers use for the same codes (DataType maps decimal to Number).
-		Character = String,
+		// Another name callers use for the same code (DataType maps decimal to Number).
 		Decimal = Number,
 		// Label types that the layout writer puts out by name, so each keeps a value of its own.
 		DateTime = 5,

@@ -8,11 +8,8 @@ namespace Dralenex.System
 	[AttributeUsage(AttributeTargets.Method)]
 	public sealed class MethodAspectAttribute : Attribute
 	{
-		public readonly Type AspectType;
-
 		public MethodAspectAttribute(Type aspectType)
 		{
-			this.AspectType = aspectType;
 		}
 	}
 }

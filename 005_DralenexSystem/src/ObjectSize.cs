@@ -4,8 +4,6 @@ namespace Dralenex.System
 	{
 		Small,
 		Large,
-		VeryLarge,
-		// LongLivedObjectManager keeps three size classes; a medium object is kept with the large ones.
-		Medium = Large
+		VeryLarge
 	}
 }

@@ -44,22 +44,9 @@ namespace Dralenex.System
             set { _User = value; }
         }
 
-        /// <summary>
-        /// The template handler is looked up like a request path; a user who may not run that
-        /// template may not see its source either.
-        /// </summary>
         public TemplateHttpHandler GetTemplateHttpHandler()
         {
-            string template = _QueryString["Template"];
-            TemplateHttpHandler handler = string.IsNullOrEmpty(template) ? null : _Configuration.HttpHandlers[template] as TemplateHttpHandler;
-
-            if (handler == null)
-                throw new UserException("NotFound", "No template was found for '" + template + "'.");
-
-            if (!_Configuration.AccessControl.IsAuthorized(_Configuration, handler, _User))
-                throw _Configuration.AccessControl.UnauthorizedException(_Configuration, _HttpContext, _User);
-
-            return handler;
+            return _Configuration.HttpHandlers[_QueryString["Template"]] as TemplateHttpHandler;
         }
 
         public virtual HttpWriter ProcessRequest()

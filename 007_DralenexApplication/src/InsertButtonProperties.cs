@@ -15,7 +15,7 @@ namespace Dralenex.Application
 
             HttpCookie cookie = context.HttpContext.Request.Cookies["Dralenex/LoginRedirectUrl"];
             if (cookie != null && !string.IsNullOrEmpty(cookie.Value))
-                Url = new ScriptClosure((Script)cookie.Value, context);
+                Url = new ScriptClosure((Script)("{'" + cookie.Value.Replace("'", "''") + "'}"), context);
             else
                 Url = new ScriptClosure((Script)context.Configuration.Settings["DefaultPage"], context);
         }

@@ -1,5 +1,5 @@
 // Stands in for the PostSharp aspect types (PostSharp.Aspects) that Dralenex derives from, overrides and calls.
-// Plain types only: there is no weaving, so no aspect runs by itself; a caller may build the args and call the advice.
+// Plain types only: there is no weaving, so no aspect runs and nothing builds the args.
 using System;
 using System.Reflection;
 using PostSharp.Reflection;
@@ -8,59 +8,37 @@ namespace PostSharp.Aspects
 {
 	public class AdviceArgs
 	{
-		public object Instance { get; set; }
-
-		public AdviceArgs(object instance)
-		{
-			Instance = instance;
-		}
+		public object Instance { get; private set; }
 	}
 
 	public class Arguments
 	{
-		private readonly object[] _Values;
-
-		public Arguments(params object[] values)
-		{
-			_Values = values ?? new object[0];
-		}
+		private object[] _Values;
 
 		public object[] ToArray()
 		{
-			return (object[])_Values.Clone();
+			return _Values;
 		}
 	}
 
 	public class MethodExecutionArgs : AdviceArgs
 	{
-		public MethodBase Method { get; set; }
+		public MethodBase Method { get; private set; }
 		public Arguments Arguments { get; private set; }
-		public Exception Exception { get; set; }
-
-		public MethodExecutionArgs(object instance, Arguments arguments) : base(instance)
-		{
-			Arguments = arguments;
-		}
+		public Exception Exception { get; private set; }
 	}
 
 	public class LocationInterceptionArgs : AdviceArgs
 	{
-		public LocationInfo Location { get; private set; }
-		public object Value { get; set; }
-
-		public LocationInterceptionArgs(object instance, LocationInfo location) : base(instance)
-		{
-			Location = location;
-		}
+		private LocationInfo _Location;
 
 		public object GetCurrentValue()
 		{
-			return Location.FieldInfo.GetValue(Instance);
+			return _Location.FieldInfo.GetValue(Instance);
 		}
 
 		public void ProceedGetValue()
 		{
-			Value = GetCurrentValue();
 		}
 	}
 

@@ -7,11 +7,6 @@ namespace PostSharp.Reflection
 	{
 		public FieldInfo FieldInfo { get; private set; }
 
-		public LocationInfo(FieldInfo fieldInfo)
-		{
-			FieldInfo = fieldInfo;
-		}
-
 		public string Name
 		{
 			get { return FieldInfo.Name; }

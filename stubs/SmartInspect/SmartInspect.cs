@@ -33,7 +33,6 @@ namespace Gurock.SmartInspect
 
 	public enum SourceId
 	{
-		Sql,
 		Xml
 	}
 
@@ -108,20 +107,17 @@ namespace Gurock.SmartInspect
 		{
 			Parent = parent;
 			Name = name;
-			Active = true;
 		}
 
 		public SmartInspect Parent { get; private set; }
 
 		public string Name { get; private set; }
 
-		public bool Active { get; set; }
-
 		public Color Color { get; set; }
 
 		public bool IsOn()
 		{
-			return Active && Parent.Enabled;
+			return Parent.Enabled;
 		}
 
 		public void ResetColor()

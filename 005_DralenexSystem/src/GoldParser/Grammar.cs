@@ -16,13 +16,6 @@ namespace GoldParser
 	{
 		private const string FileHeader = "GOLD Parser Tables/v1.0";
 
-		private string m_name;
-		private string m_version;
-		private string m_author;
-		private string m_about;
-		private bool m_caseSensitive;
-		private int m_startSymbolIndex;
-
 		internal Symbol[] m_symbols;
 		internal string[] m_charSets;
 		internal Rule[] m_rules;
@@ -38,41 +31,6 @@ namespace GoldParser
 			if (reader == null)
 				throw new ArgumentNullException("reader");
 			Load(reader);
-		}
-
-		public string Name
-		{
-			get { return m_name; }
-		}
-
-		public bool CaseSensitive
-		{
-			get { return m_caseSensitive; }
-		}
-
-		public Symbol StartSymbol
-		{
-			get { return m_symbols[m_startSymbolIndex]; }
-		}
-
-		public int SymbolCount
-		{
-			get { return m_symbols.Length; }
-		}
-
-		public Symbol GetSymbol(int index)
-		{
-			return m_symbols[index];
-		}
-
-		public int RuleCount
-		{
-			get { return m_rules.Length; }
-		}
-
-		public Rule GetRule(int index)
-		{
-			return m_rules[index];
 		}
 
 		private void Load(BinaryReader reader)
@@ -98,12 +56,6 @@ namespace GoldParser
 				switch ((char) (byte) entries[0])
 				{
 					case 'P':
-						m_name = (string) entries[1];
-						m_version = (string) entries[2];
-						m_author = (string) entries[3];
-						m_about = (string) entries[4];
-						m_caseSensitive = (bool) entries[5];
-						m_startSymbolIndex = (int) entries[6];
 						break;
 					case 'T':
 						m_symbols = new Symbol[(int) entries[1]];
@@ -151,7 +103,7 @@ namespace GoldParser
 				for (int i = 0; i < rhs.Length; i++)
 					rhs[i] = m_symbols[(int) entries[4 + i]];
 				int index = (int) entries[1];
-				m_rules[index] = new Rule(index, m_symbols[(int) entries[2]], rhs);
+				m_rules[index] = new Rule(m_symbols[(int) entries[2]], rhs);
 			}
 
 			// DFA states: Index, Accept-state, Accept symbol, Empty, then (Charset, Target, Empty)*.

@@ -35,11 +35,6 @@ namespace GoldParser
 			}
 		}
 
-		public int Count
-		{
-			get { return m_first.Length; }
-		}
-
 		/// <summary>
 		/// The value mapped to the key, or null if there is none.
 		/// </summary>

@@ -47,11 +47,6 @@ namespace GoldParser
 			m_lrStack.Add(new Token { State = grammar.m_lrInitialState });
 		}
 
-		public Grammar Grammar
-		{
-			get { return m_grammar; }
-		}
-
 		/// <summary>
 		/// When true, a rule whose right-hand side is a single nonterminal is reduced without a
 		/// Reduction message: the child's syntax node stands for the head.

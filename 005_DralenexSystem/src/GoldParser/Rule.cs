@@ -5,24 +5,17 @@ namespace GoldParser
 	using System;
 
 	/// <summary>
-	/// A production: its index, the head (left-hand side) symbol and the right-hand side symbols.
+	/// A production: the head (left-hand side) symbol and the right-hand side symbols.
 	/// </summary>
 	public class Rule
 	{
-		private int m_index;
 		private Symbol m_lhs;
 		private Symbol[] m_rhs;
 
-		internal Rule(int index, Symbol lhs, Symbol[] rhs)
+		internal Rule(Symbol lhs, Symbol[] rhs)
 		{
-			m_index = index;
 			m_lhs = lhs;
 			m_rhs = rhs;
-		}
-
-		public int Index
-		{
-			get { return m_index; }
 		}
 
 		/// <summary>
@@ -41,14 +34,6 @@ namespace GoldParser
 		public Symbol[] Rhs
 		{
 			get { return m_rhs; }
-		}
-
-		public override string ToString()
-		{
-			string text = Name + " ::=";
-			foreach (Symbol symbol in m_rhs)
-				text += " " + symbol.ToString();
-			return text;
 		}
 	}
 }

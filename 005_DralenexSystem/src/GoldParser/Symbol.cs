@@ -34,10 +34,5 @@ namespace GoldParser
 		{
 			get { return m_symbolType; }
 		}
-
-		public override string ToString()
-		{
-			return m_symbolType == SymbolType.NonTerminal ? "<" + m_name + ">" : m_name;
-		}
 	}
 }

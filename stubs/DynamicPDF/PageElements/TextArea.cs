@@ -1,22 +1,19 @@
-// Stands in for ceTe DynamicPDF's TextArea: text wrapped at the area width from its top-left
-// corner; GetRequiredHeight measures the wrapped lines with the font's real metrics.
+// Stands in for ceTe DynamicPDF's TextArea, which the callers only measure: GetRequiredHeight measures the wrapped lines with the font's real metrics.
 using PdfSharp.Drawing;
 using ceTe.DynamicPDF.Text;
 
 namespace ceTe.DynamicPDF.PageElements
 {
-	public class TextArea : PageElement
+	public class TextArea
 	{
 		private readonly string _Text;
-		private readonly float _X, _Y, _Width, _Height;
+		private readonly float _Width, _Height;
 		private readonly Font _Font;
 		private readonly float _FontSize;
 
 		public TextArea(string text, float x, float y, float width, float height, Font font, float fontSize)
 		{
 			_Text = text;
-			_X = x;
-			_Y = y;
 			_Width = width;
 			_Height = height;
 			_Font = font;
@@ -29,11 +26,6 @@ namespace ceTe.DynamicPDF.PageElements
 			XFont font = _Font.ToXFont(_FontSize);
 			using (XGraphics measure = XGraphics.CreateMeasureContext(new XSize(_Width, _Height), XGraphicsUnit.Point, XPageDirection.Downwards))
 				return (float)(TextLayout.Wrap(measure, _Text, font, _Width).Count * font.GetHeight());
-		}
-
-		internal override void Draw(XGraphics graphics)
-		{
-			TextLayout.Draw(graphics, _Text, _Font, _FontSize, RgbColor.Black, _X, _Y, _Width, _Height, TextAlign.Left, VAlign.Top);
 		}
 	}
 }

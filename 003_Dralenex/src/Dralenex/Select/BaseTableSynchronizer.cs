@@ -8,6 +8,7 @@ using static Dralenex.System.Configuration;
 using Dralenex.Select;
 using Dralenex.Select.Util;
 using Dralenex.Select.Update;
+using BaseTable = Dralenex.Select.Update.BaseTable;
 
 namespace Dralenex.Select
 {
@@ -61,14 +62,14 @@ namespace Dralenex.Select
         {
             private DataCursor _SourceDataCursor;
             List<Insert> _Inserts;
-            Dralenex.Select.Update.BaseTable.ConstraintProperties _Constraint;
+            BaseTable.ConstraintProperties _Constraint;
             DateTime _Timestamp;
 
             public InsertParameterProvider
             (
                 DataCursor sourceDataCursor,
                 List<Insert> inserts,
-                Dralenex.Select.Update.BaseTable.ConstraintProperties constraint,
+                BaseTable.ConstraintProperties constraint,
                 DateTime timestamp
             )
             {
@@ -120,14 +121,14 @@ namespace Dralenex.Select
         {
             private DataCursor _SourceDataCursor;
             List<Update> _Updates;
-            Dralenex.Select.Update.BaseTable.ConstraintProperties _Constraint;
+            BaseTable.ConstraintProperties _Constraint;
             DateTime _Timestamp;
 
             public UpdateParameterProvider
             (
                 DataCursor sourceDataCursor,
                 List<Update> updates,
-                Dralenex.Select.Update.BaseTable.ConstraintProperties constraint,
+                BaseTable.ConstraintProperties constraint,
                 DateTime timestamp
             )
             {
@@ -172,12 +173,12 @@ namespace Dralenex.Select
         private class DeleteParameterProvider : ISqlParameterProvider, ISqlParameterValidator
         {
             List<Delete> _Deletes;
-            Dralenex.Select.Update.BaseTable.ConstraintProperties _Constraint;
+            BaseTable.ConstraintProperties _Constraint;
 
             public DeleteParameterProvider
             (
                 List<Delete> deletes,
-                Dralenex.Select.Update.BaseTable.ConstraintProperties constraint
+                BaseTable.ConstraintProperties constraint
             )
             {
                 _Deletes = deletes;
@@ -223,14 +224,14 @@ namespace Dralenex.Select
         {
             private DataCursor _SourceDataCursor;
             List<Replace> _Replaces;
-            Dralenex.Select.Update.BaseTable.ConstraintProperties _Constraint;
+            BaseTable.ConstraintProperties _Constraint;
             DateTime _Timestamp;
 
             public ReplaceParameterProvider
             (
                 DataCursor sourceDataCursor,
                 List<Replace> replaces,
-                Dralenex.Select.Update.BaseTable.ConstraintProperties constraint,
+                BaseTable.ConstraintProperties constraint,
                 DateTime timestamp
             )
             {
@@ -343,7 +344,7 @@ namespace Dralenex.Select
                     // Key columns are looked up by name in the old reader. Updatable non-key
                     // columns are mapped in both the new data and the old reader, so index i in
                     // the two lists refers to the same column.
-                    foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
+                    foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
                         if (column.Key)
                         {
                             keyColumnNames.Add(column.Name);
@@ -501,7 +502,7 @@ namespace Dralenex.Select
 
                             oldColumnNumbers = new List<Int32>();
 
-                            foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
+                            foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
                                 if (column.Key)
                                     oldColumnNumbers.Add(oldDataReader.GetOrdinal(column.Name));
 
@@ -564,7 +565,7 @@ namespace Dralenex.Select
             separator = " WHERE ";
             ordinal = 0;
 
-            foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
+            foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
             {
                 if (column.Key)
                 {
@@ -597,7 +598,7 @@ namespace Dralenex.Select
 
             // Every configured column is inserted from the new-data column with the same name,
             // plus the timestamp column when one is configured.
-            foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
+            foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
             {
                 columnList.Add(column.Name);
                 parameterList.Add(":P" + newDataCursor.Columns.IndexOf(column.Name) + ":");
@@ -632,7 +633,7 @@ namespace Dralenex.Select
 
             separator = "";
 
-            foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
+            foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
             {
                 stmt.Sql(SqlStatement.ContinueLine, separator, dc.DataSource.DelimitIdentifier(column.Name), " = :P", newDataCursor.Columns.IndexOf(column.Name), ":");
 
@@ -652,7 +653,7 @@ namespace Dralenex.Select
 
             ordinal = 0;
 
-            foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
+            foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
             {
                 if (column.Key)
                 {
@@ -679,7 +680,7 @@ namespace Dralenex.Select
         /// </summary>
         private void ExecuteUpdates(DataContext dc, DataCursor newDataCursor, List<Update> updates)
         {
-            foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
+            foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
             {
                 if (!column.Key && column.Updatable)
                 {
@@ -710,7 +711,7 @@ namespace Dralenex.Select
 
                         separator = " WHERE ";
 
-                        foreach (Dralenex.Select.Update.BaseTable.ColumnProperties baseTableColumn in _BaseTable.Columns)
+                        foreach (BaseTable.ColumnProperties baseTableColumn in _BaseTable.Columns)
                         {
                             if (baseTableColumn.Key)
                             {
@@ -759,7 +760,7 @@ namespace Dralenex.Select
 
                     separator = "";
 
-                    foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
+                    foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
                     {
                         if (!column.Key && column.Updatable)
                         {
@@ -778,7 +779,7 @@ namespace Dralenex.Select
 
                     separator = " WHERE ";
 
-                    foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
+                    foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
                     {
                         if (column.Key)
                         {
@@ -825,7 +826,7 @@ namespace Dralenex.Select
                 columnList = new List<String>();
                 filterList = new List<String>();
 
-                foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in _BaseTable.Columns)
+                foreach (BaseTable.ColumnProperties column in _BaseTable.Columns)
                 {
                     DataRow schemaRow;
 

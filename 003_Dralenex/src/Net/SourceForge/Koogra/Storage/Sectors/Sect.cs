@@ -8,11 +8,6 @@ namespace Net.SourceForge.Koogra.Storage.Sectors
 	{
 		private uint _value;
 
-		public Sect(uint value)
-		{
-			_value = value;
-		}
-
 		public bool IsEndOfChain
 		{
 			get { return _value == 0xFFFFFFFE; }

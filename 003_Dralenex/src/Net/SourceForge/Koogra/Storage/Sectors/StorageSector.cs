@@ -5,11 +5,6 @@ namespace Net.SourceForge.Koogra.Storage.Sectors
 	{
 		private byte[] _data;
 
-		public StorageSector(byte[] data)
-		{
-			_data = data;
-		}
-
 		public byte[] Data
 		{
 			get { return _data; }
