@@ -36,6 +36,7 @@ namespace Dralenex.Tests
 						<Options Items=""{'g','b'}"" Identifier='c'><Option Value='{c}' Label='{String.UpperCase(c)}'/></Options>
 					</Options.DropDownList>
 					<Options.List Identifier='Size' Description='Size' Options=""{'S','M','L'}""/>
+					<Options.List Identifier='Sizes' Description='Sizes' Multiple='true' Options=""{'S','M','L'}""/>
 					<Options.RadioButton Identifier='Ship' Description='Ship' Options=""{'air','sea'}"" OptionLabels=""{'By air','By sea'}""/>
 					<Options.CheckBox Identifier='Extras' Description='Extras' Options=""{'x','y'}""/>
 					<Context Identifier='Step' InitialValue='1'/>
@@ -207,6 +208,13 @@ namespace Dralenex.Tests
 			Assert.Contains("checked=\"checked\" name=\"Extras\" type=\"checkbox\" value=\"y\"", html);
 			Assert.Contains("<input name=\"Step\" type=\"hidden\" value=\"1\">", html);
 			Assert.Contains("<span class=\"present-form-disclaimer\">No warranty</span>", html);
+		}
+
+		[Fact]
+		public void FormPostKeepsEveryValueOfAMultipleList()
+		{
+			var html = _Site.Post("/controls.shtml", "Name=&Sizes=S&Sizes=L&_=Save").Text;
+			Assert.Contains("<option selected=\"selected\" value=\"S\">S<option value=\"M\">M<option selected=\"selected\" value=\"L\">L", html);
 		}
 
 		[Fact]

@@ -97,13 +97,13 @@ namespace Dralenex.Present.Form
 	public class ListOptionsProperties : OptionsInputProperties
 	{
 		/// <summary>
-		/// Multiple selection forces Scalar before the base initialization runs, so the value is
-		/// read as a single string and then split below.
+		/// Multiple selection forces Scalar off before the base initialization defaults it on, so the
+		/// value is read as its comma-delimited text and then split below.
 		/// </summary>
 		public override void Initialize(Template template, ITemplateContext context)
 		{
 			if (Multiple)
-				Scalar = true;
+				Scalar = false;
 
 			base.Initialize(template, context);
 
