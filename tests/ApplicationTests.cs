@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -26,7 +28,8 @@ namespace Dralenex.Tests
 							// the tasks tables are named [Dralenex].[Tasks]...: the provider's SQL Server mode takes the brackets
 							+ "<DataSources><DataSource Name='db' Type='MySQL' ConnectionString='" + Repo.Db + "'/><DataSource Name='dralenex' Type='MySQL' ConnectionString='" + Repo.Db + ";Sql Server Mode=true'/></DataSources>"
 							+ "<Settings><Setting Name='NotifyPickupPath' Value='" + Directory.CreateDirectory(Path.Combine(Files, "mail")).FullName + "'/>")
-						.Replace("<HttpHandlers>", "<HttpHandlers><HttpHandler ID='StartTask' Url='/task/start.sys' ResponseType='Dralenex.Application.StartTask, Dralenex.Application' Access='AllUsers'/>"),
+						.Replace("<HttpHandlers>", "<HttpHandlers><HttpHandler ID='StartTask' Url='/task/start.sys' ResponseType='Dralenex.Application.StartTask, Dralenex.Application' Access='AllUsers'/>"
+							+ "<HttpHandler ID='CancelTask' Url='/task/cancel.sys' ResponseType='Dralenex.Application.CancelTask, Dralenex.Application' Access='AllUsers'/>"),
 					"app/insert.xml", Hosting.Template("", "<Application><Geocode/><Sql DataSource='db'><Statements Items='{1, 2}' Identifier='n'><Statement Timeout='5'>INSERT INTO app_rows (id, name) VALUES (:n:, :name:)</Statement></Statements></Sql></Application>"),
 					"app/rollback.xml", Hosting.Template("", "<Application><Sql DataSource='db'><Transaction><Statement>INSERT INTO app_rows (id, name) VALUES (9, 'lost')</Statement><Statement>INSERT INTO app_rows (nothing) VALUES (1)</Statement></Transaction></Sql></Application>"),
 					"app/timeout.xml", Hosting.Template("", "<Application><Sql DataSource='db'><Statement Timeout='1'>SELECT SLEEP(60)</Statement></Sql></Application>"),
@@ -37,6 +40,10 @@ namespace Dralenex.Tests
 					"app/task.xml", Hosting.Template("", "<Application><Task Name='Nightly' Description='Parts' Async='true' AsyncThreads='2' Log='true' RedirectUrl='/done.html'>"
 						+ "<Steps Items=\"{'a', 'b'}\" Identifier='x'><Step Name=\"{'part ', x}\" Url=\"{'/part.txt?x=', x}\" ResponsePath='" + Files + "' ResponseFileName=\"{x, '.txt'}\"/></Steps>"
 						+ "<Step Name='logo' Url='/images/logo.png' ResponsePath='" + Files + "'/><Step Name='insert' Url='/app/insert.do?name=step'/><Step Name='broken' Url='/nothing.txt'/></Task></Application>"),
+					"app/text.xml", Hosting.Template("", "<Application><Notify FromAddress='app@example.org' Subject='Plain'><Recipient Address='boss@example.org'/><Body>Plain words</Body><Attachment Url='/report.pdf' Name='report.pdf'/></Notify></Application>"),
+					"app/sleep.xml", Hosting.Template("", "<Application><Sql DataSource='db'><Statement>SELECT SLEEP(3)</Statement></Sql></Application>"),
+					"app/slow.xml", Hosting.Template("", "<Application><Task Name='Slow' Log='true'><Step Name='sleep' Url='/app/sleep.do'/>"
+						+ "<Step Name='late' Url='/part.txt?x=late' ResponsePath='" + Files + "' ResponseFileName='late.txt'/></Task></Application>"),
 					"app/started.xml", Hosting.Template("", "<Application><Task Name='Started'><Step Name='one' Url='/part.txt?x=started' ResponsePath='" + Files + "' ResponseFileName='started.txt'/></Task></Application>"),
 					"run.xml", Hosting.Template("", "<Tutorial><Print>{[Run]}</Print></Tutorial>"),
 					"form.xml", Hosting.Template("", "<Present><Form Title='Run'><Button.Execute Identifier='Run' Url='/app/insert.do?name=button'/></Form></Present>"),
@@ -92,16 +99,23 @@ namespace Dralenex.Tests
 			Assert.Equal("app_copy", Repo.Sql("SHOW TABLES LIKE 'app_copy%'"));
 		}
 
+		/// <summary>The message with this subject in the pickup folder.</summary>
+		string Mail(string subject)
+		{
+			return Directory.GetFiles(Path.Combine(_Fixture.Files, "mail")).Select(File.ReadAllText).Single(text => text.Contains("Subject: " + subject + "\r\n"));
+		}
+
 		[Fact]
 		public void NotifyWritesTheMessageWithAPdfAttachmentToThePickupFolder()
 		{
 			Assert.Equal(200, Run("/app/notify.do").Status);
-			var mail = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_Fixture.Files, "mail"))));
+			var mail = Mail("Sales report");
 			Assert.Contains("From: \"App\" <app@example.org>", mail);
 			Assert.Contains("To: \"Boss\" <boss@example.org>", mail);
 			Assert.Contains("Cc: cc@example.org", mail);
 			Assert.Contains("Subject: Sales report", mail);
-			Assert.Contains("Content-Type: text/html", mail);
+			Assert.Contains("content-type: text/html", mail);
+			Assert.Contains("content-ID: <logo>", mail);
 			Assert.Contains("<p>Sales <img src=3D\"cid:logo\"></p>", mail);
 			Assert.Contains("content-disposition: attachment; filename=report.pdf", mail);
 			var pdf = mail.Substring(mail.IndexOf("filename=report.pdf") + 19).Trim().Split('-')[0];
@@ -109,14 +123,39 @@ namespace Dralenex.Tests
 		}
 
 		[Fact]
+		public void NotifyWritesATextBodyBesideItsAttachmentAsMimeParts()
+		{
+			Assert.Equal(200, Run("/app/text.do").Status);
+			var text = Mail("Plain");
+			var boundary = Regex.Match(text, "boundary=\"?([^\";\r\n]+)").Groups[1].Value;
+			var parts = text.Split(new[] { "--" + boundary }, StringSplitOptions.None);
+			Assert.Equal(4, parts.Length); // before the first part, the body, the attachment, after the last
+			Assert.Contains("content-type: text/plain", parts[1]);
+			Assert.Contains("Plain words", parts[1]);
+			Assert.Contains("filename=report.pdf", parts[2]);
+		}
+
+		[Fact]
+		public void CancelTaskStopsAStartedLoggedTaskBeforeItsNextStep()
+		{
+			Repo.Sql("DELETE FROM Dralenex.Tasks; DELETE FROM Dralenex.TaskInstances; DELETE FROM Dralenex.TaskInstanceSteps");
+			Assert.Equal(200, _Site.Get("/task/start.sys?Url=/app/slow.xml").Status);
+			for (var i = 0; i < 600 && Repo.Scalar("SELECT CurrentStepName FROM Dralenex.TaskInstances") as string != "sleep"; i++)
+				Thread.Sleep(100);
+			Assert.Equal(303, _Site.Get("/task/cancel.sys?TaskId=/app/slow.xml&TaskInstanceId=1&RedirectUrl=/tasks.html").Status);
+			Assert.Contains("'TaskInstanceId' is required.", _Site.Get("/task/cancel.sys?TaskId=/app/slow.xml").Error);
+			for (var i = 0; i < 600 && Repo.Scalar("SELECT EndedAt FROM Dralenex.TaskInstances") is DBNull; i++)
+				Thread.Sleep(100);
+			Assert.Equal("Y|Incomplete|2|1", Repo.Sql("SELECT Cancel, State, StepCount, CompletedStepCount FROM Dralenex.TaskInstances", "Dralenex"));
+			Assert.Equal("sleep", Repo.Sql("SELECT StepName FROM Dralenex.TaskInstanceSteps"));
+			Assert.False(File.Exists(Path.Combine(_Fixture.Files, "late.txt")));
+		}
+
+		[Fact]
 		public void TaskRunsStepsSavesResponsesAndLogsItsStepsAndErrors()
 		{
-			Repo.Sql("DROP TABLE IF EXISTS app_rows, Dralenex.Tasks, Dralenex.TaskInstances, Dralenex.TaskInstanceSteps; CREATE TABLE app_rows (id INT, name VARCHAR(20));"
-				+ "CREATE TABLE Dralenex.Tasks (TaskId VARCHAR(200), TaskName VARCHAR(100));"
-				+ "CREATE TABLE Dralenex.TaskInstances (TaskId VARCHAR(200), TaskInstanceId INT, TaskDescription VARCHAR(200), UserID VARCHAR(100), UpdatedAt DATETIME(3), StartedAt DATETIME(3), EndedAt DATETIME(3),"
-				+ " State VARCHAR(20), StepCount INT, CompletedStepCount INT, ErrorCount INT, Cancel CHAR(1), CurrentStepNumber INT, CurrentStepName VARCHAR(100), CurrentStepDescription VARCHAR(200));"
-				+ "CREATE TABLE Dralenex.TaskInstanceSteps (TaskId VARCHAR(200), TaskInstanceId INT, StepNumber INT, StepName VARCHAR(100), StepDescription VARCHAR(200), StepUrl VARCHAR(200),"
-				+ " StartedAt DATETIME(3), EndedAt DATETIME(3), ErrorMessage TEXT)");
+			Repo.Sql("DROP TABLE IF EXISTS app_rows; CREATE TABLE app_rows (id INT, name VARCHAR(20));"
+				+ "DELETE FROM Dralenex.Tasks; DELETE FROM Dralenex.TaskInstances; DELETE FROM Dralenex.TaskInstanceSteps");
 			var response = _Site.Get("/app/task.xml");
 			Assert.Equal(303, response.Status);
 			Assert.Equal("/done.html", response.RedirectUrl);

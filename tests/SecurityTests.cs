@@ -193,10 +193,7 @@ namespace Dralenex.Tests
 
 			public DatabaseSite()
 			{
-				Repo.Sql("DROP TABLE IF EXISTS Passwords, AuthenticationTickets, Users", "Dralenex");
-				Repo.Sql("CREATE TABLE Passwords (UserId varchar(50), Password varchar(100), Salt varchar(50), Algorithm varchar(20), SetOn datetime, SetBy varchar(50))", "Dralenex");
-				Repo.Sql("CREATE TABLE AuthenticationTickets (Id varchar(50) PRIMARY KEY, UserId varchar(50), UserData text, AuthenticationMethod varchar(20), IPAddress varchar(50), CreatedOn datetime, RenewedOn datetime, DeletedOn datetime)", "Dralenex");
-				Repo.Sql("CREATE TABLE Users (Id varchar(50), Data text)", "Dralenex");
+				Empty();
 				Repo.Sql("INSERT INTO Passwords VALUES ('ann', '" + Hash("Ann-pass-1salt") + "', 'salt', 'SHA256', NOW() - INTERVAL 1 DAY, 'ann'), ('bob', '" + Hash("Bob-pass-1") + "', NULL, NULL, NOW() - INTERVAL 1 DAY, 'admin'),"
 					+ " ('cyd', '" + Hash("Cyd-pass-1") + "', NULL, NULL, NOW() - INTERVAL 85 DAY, 'cyd'), ('dan', '" + Hash("Dan-pass-1") + "', NULL, NULL, NOW() - INTERVAL 95 DAY, 'dan'),"
 					+ " ('svc', '" + Hash("token-1") + "', NULL, NULL, NOW() - INTERVAL 1 DAY, 'svc')", "Dralenex");
@@ -221,9 +218,15 @@ namespace Dralenex.Tests
 					"expiring.xml", Security.Template("AllUsers", "<Print>{Exception.Type}</Print>"));
 			}
 
+			/// <summary>Empties the tables that .ci/run lays from 007_DralenexApplication/Dralenex.sql.</summary>
+			static void Empty()
+			{
+				Repo.Sql("DELETE FROM Passwords; DELETE FROM AuthenticationTickets; DELETE FROM Users", "Dralenex");
+			}
+
 			public void Dispose()
 			{
-				Repo.Sql("DROP TABLE IF EXISTS Passwords, AuthenticationTickets, Users", "Dralenex");
+				Empty();
 			}
 		}
 
