@@ -132,7 +132,8 @@ namespace Dralenex.Application.Notify
 			public override BodyProperties Execute(Template template, BodyProperties body, ITemplateContext context)
 			{
 				MailMessage message = (MailMessage)context["$Message"];
-				message.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(body.Value, new global::System.Net.Mime.ContentType(body.Html ? "text/html" : "text/plain")));
+				message.Body = body.Value;
+				message.IsBodyHtml = body.Html;
 				return body;
 			}
 		}
@@ -157,6 +158,8 @@ namespace Dralenex.Application.Notify
 				linkedResource.Stream = new global::System.IO.MemoryStream();
 				root.Http.WriteTo(linkedResource.Stream);
 				linkedResource.Stream.Position = 0;
+				if (message.AlternateViews.Count == 0) // the body's view, which holds the linked resources
+					message.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(message.Body, new global::System.Net.Mime.ContentType(message.IsBodyHtml ? "text/html" : "text/plain")));
 				message.AlternateViews[0].LinkedResources.Add(new LinkedResource(linkedResource.Stream, new global::System.Net.Mime.ContentType(root.Http.ContentType))
 				{
 					ContentId = linkedResource.Id,

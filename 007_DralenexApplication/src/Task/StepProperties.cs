@@ -47,6 +47,17 @@ namespace Dralenex.Application.Task
         //Retrieve the reference to the task shared across steps
         TaskProperties task = (TaskProperties)context["$Task"];
 
+        //A logged task stops before each step once its instance is cancelled (CancelTask sets [Cancel] to 'Y')
+        if (task.Log == true)
+        {
+          NativeSqlStatement selectCancel = new NativeSqlStatement();
+          selectCancel.Sql("SELECT [Cancel] FROM [Dralenex].[TaskInstances] WHERE [TaskId] = :TaskId: AND [TaskInstanceId] = :TaskInstanceId:");
+          selectCancel.SetParameter("TaskId", task.Id);
+          selectCancel.SetParameter("TaskInstanceId", task.InstanceId);
+          context.Configuration.DataSources["dralenex"].Execute(selectCancel, out global::System.Data.DataRow cancelRow);
+          if (cancelRow != null && "Y".Equals(cancelRow["Cancel"])) { step.Steps = new List<StepProperties>(); return step; }
+        }
+
         //Assign a step number by incrementing the current step number in the task instance
         int stepNumber;
         // The post-increment hands this step the number before the increment, so the first step
