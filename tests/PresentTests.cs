@@ -218,6 +218,14 @@ namespace Dralenex.Tests
 		}
 
 		[Fact]
+		public void FormPostChecksEveryPostedCheckBoxOption()
+		{
+			var html = _Site.Post("/controls.shtml", "Name=&Extras=x&Extras=y&_=Save").Text;
+			Assert.Contains("checked=\"checked\" name=\"Extras\" type=\"checkbox\" value=\"x\"", html);
+			Assert.Contains("checked=\"checked\" name=\"Extras\" type=\"checkbox\" value=\"y\"", html);
+		}
+
+		[Fact]
 		public void FormPostShowsTheFirstFailedValidationOnly()
 		{
 			Assert.Contains("<div class=\"present-form-errors\"><span>Name is required.</span></div>", _Site.Post("/controls.shtml", "Name=&Age=x&_=Save").Text);

@@ -302,6 +302,8 @@ namespace Dralenex.Present.Form
 	{
 		public override void Initialize(Template template, ITemplateContext context)
 		{
+			if (Scalar == null)
+				Scalar = false;
 			base.Initialize(template, context);
 			if (Value != null)
 				Values = Value.Split(',').ToList().ConvertAll((string v) => v.Trim()).ToArray();
