@@ -129,7 +129,10 @@ namespace Dralenex.Tests
 					<TextBox.LoginPassword Description='Password'/>
 					<TextBox.LoginToken Description='Token'/>
 					<Button.LoginRedirect Identifier='Continue'/>
-				</Form>"));
+				</Form>"),
+				"entry.xml", Present(@"<MultiPageForm Identifier='Entries' Path='{System.RootFilePath()}' FileName='entries.xml'>
+					<Page Identifier='Entry' Title='Entry' Action='Insert'><TextBox Identifier='Item' Description='Item'/><Button.Save Identifier='Save' Label='Save'/></Page>
+				</MultiPageForm>"));
 
 			static string Present(string body, string attributes = "")
 			{
@@ -322,6 +325,14 @@ namespace Dralenex.Tests
 			Assert.Contains("<input name=\"Order.Orders._Predicate\" type=\"hidden\" value=\"@Order.Item=&#39;pen&#39;\">", _Site.Get("/quantity.shtml").Text);
 			_Site.Post("/quantity.shtml", "Order.Qty=3&Order.Orders._Predicate=@Order.Item='pen'&_ActivePage=1&_=_Next");
 			Assert.Contains("<Order Order.Item=\"pen\" Order.Qty=\"3\" />", Read("orders.xml.tmp"));
+		}
+
+		[Fact]
+		public void MultiPageFormGetWritesNoRecordBeforeItsPageIsPosted()
+		{
+			_Site.Get("/entry.shtml");
+			_Site.Post("/entry.shtml", "Entry.Item=pen&_ActivePage=1&_=Save");
+			Assert.EndsWith("<Entries>\n  <Entry Entry.Item=\"pen\" />\n</Entries>", Read("entries.xml").Replace("\r", ""));
 		}
 
 		[Fact]

@@ -181,7 +181,7 @@ namespace Dralenex.Present.MultiPageForm
 					if (page.Action != null)
 					{
 						// Data changes apply only on the page being submitted.
-						if (form.ActivePage == pageNum)
+						if (form.ActivePage == pageNum && ((IScriptContext) context)["_ActivePage"] != null)
 						{
 							if (page.Action.Equals("Delete", StringComparison.OrdinalIgnoreCase))
 							{
