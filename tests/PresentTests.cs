@@ -128,6 +128,7 @@ namespace Dralenex.Tests
 					<TextBox.LoginUserID Description='User'/>
 					<TextBox.LoginPassword Description='Password'/>
 					<TextBox.LoginToken Description='Token'/>
+					<TextBox Identifier='Pin' Description='Pin' Password='true'/>
 					<Button.LoginRedirect Identifier='Continue'/>
 				</Form>"),
 				"entry.xml", Present(@"<MultiPageForm Identifier='Entries' Path='{System.RootFilePath()}' FileName='entries.xml'>
@@ -404,6 +405,12 @@ namespace Dralenex.Tests
 			Assert.Contains("name=\"__LoginToken\" type=\"text\"", html);
 			Assert.Equal("/back.html", _Site.Post("/login.shtml", "_=Continue", new[] { "Dralenex/LoginRedirectUrl=/back.html" }).RedirectUrl);
 			Assert.Equal("/home.html", _Site.Post("/login.shtml", "_=Continue").RedirectUrl);
+		}
+
+		[Fact]
+		public void PostedPasswordsAreNeverEchoed()
+		{
+			Assert.DoesNotContain("secret", _Site.Post("/login.shtml", "__LoginPassword=secret&Pin=secret").Text);
 		}
 	}
 }

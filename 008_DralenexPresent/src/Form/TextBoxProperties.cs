@@ -58,9 +58,9 @@ namespace Dralenex.Present.Form
           html.Input("id=?; type=?; class=-textbox tab; input.$width=?em; size=?; autocomplete=?; readonly", id, Password ? "password" : "text", Width.HasValue ? (HtmlAttributeValue)Width.Value : null, Width.HasValue ? (HtmlAttributeValue)Width.Value : null, AutoComplete ? "on" : "off");
           html.Input("name=?; class=-value; type=hidden; value=?", Identifier, Password ? "" : Value);
         }
-        // The span repeats the value as text beside the input and takes the next id derived from
-        // the input's id.
-        html.Span((HtmlInnerText)(Value ?? ""), "id=?; class=-textbox", html.GetNextId(id));
+        // The span repeats the value (blank for a password) as text beside the input and takes the
+        // next id derived from the input's id.
+        html.Span((HtmlInnerText)(Password ? "" : Value ?? ""), "id=?; class=-textbox", html.GetNextId(id));
         if (Assist)
         {
           // Assist lookups are requested as JSON, so the assist URL's extension is overwritten
