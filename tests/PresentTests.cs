@@ -133,7 +133,8 @@ namespace Dralenex.Tests
 				</Form>"),
 				"entry.xml", Present(@"<MultiPageForm Identifier='Entries' Path='{System.RootFilePath()}' FileName='entries.xml'>
 					<Page Identifier='Entry' Title='Entry' Action='Insert'><TextBox Identifier='Item' Description='Item'/><Button.Save Identifier='Save' Label='Save'/></Page>
-				</MultiPageForm>"));
+				</MultiPageForm>"),
+				"condition.xml", Present(@"<Form><TextBox Identifier='Qty' Description='Qty'/><Validate Identifier='Qty' Condition=""{Qty = 'many'}""/></Form>"));
 
 			static string Present(string body, string attributes = "")
 			{
@@ -227,6 +228,13 @@ namespace Dralenex.Tests
 			var html = _Site.Post("/controls.shtml", "Name=&Extras=x&Extras=y&_=Save").Text;
 			Assert.Contains("checked=\"checked\" name=\"Extras\" type=\"checkbox\" value=\"x\"", html);
 			Assert.Contains("checked=\"checked\" name=\"Extras\" type=\"checkbox\" value=\"y\"", html);
+		}
+
+		[Fact]
+		public void FormPostFailsAValidateConditionThatIsFalse()
+		{
+			Assert.Contains("<div class=\"present-form-errors\"><span>Qty is not valid.</span></div>", _Site.Post("/condition.shtml", "Qty=few").Text);
+			Assert.DoesNotContain("present-form-errors", _Site.Post("/condition.shtml", "Qty=many").Text);
 		}
 
 		[Fact]

@@ -86,8 +86,8 @@ namespace Dralenex.Present.Form {
             scriptValue = ScriptValue.Null;
         }
 
-        // Required and Prohibited run before the null guard below; every later check is skipped
-        // for a null value.
+        // Required and Prohibited run before the null guard below; every later check but Condition
+        // is skipped for a null value.
         if (!validate.Failed && validate.Required && scriptValue.IsNull) {
           validate.Failed = true;
           if (validate.Message == null)
@@ -193,6 +193,12 @@ namespace Dralenex.Present.Form {
             if (validate.Failed && validate.Message == null)
               validate.Message = (validate.Description ?? (string)validate.Identifier) + " is not valid.";
           }
+        }
+
+        if (!validate.Failed && validate.Condition != null) {
+          validate.Failed = !validate.Condition.Value;
+          if (validate.Failed && validate.Message == null)
+            validate.Message = (validate.Description ?? (string)validate.Identifier) + " is not valid.";
         }
 
         return validate;
