@@ -134,7 +134,8 @@ namespace Dralenex.Tests
 				"entry.xml", Present(@"<MultiPageForm Identifier='Entries' Path='{System.RootFilePath()}' FileName='entries.xml'>
 					<Page Identifier='Entry' Title='Entry' Action='Insert'><TextBox Identifier='Item' Description='Item'/><Button.Save Identifier='Save' Label='Save'/></Page>
 				</MultiPageForm>"),
-				"condition.xml", Present(@"<Form><TextBox Identifier='Qty' Description='Qty'/><Validate Identifier='Qty' Condition=""{Qty = 'many'}""/></Form>"));
+				"condition.xml", Present(@"<Form><TextBox Identifier='Qty' Description='Qty'/><Validate Identifier='Qty' Condition=""{Qty = 'many'}""/></Form>"),
+				"shortcuts.xml", Present("<Form><Shortcuts Description='Go to' OptionsUrl='/rows.html' Width='20'/></Form>"));
 
 			static string Present(string body, string attributes = "")
 			{
@@ -235,6 +236,12 @@ namespace Dralenex.Tests
 		{
 			Assert.Contains("<div class=\"present-form-errors\"><span>Qty is not valid.</span></div>", _Site.Post("/condition.shtml", "Qty=few").Text);
 			Assert.DoesNotContain("present-form-errors", _Site.Post("/condition.shtml", "Qty=many").Text);
+		}
+
+		[Fact]
+		public void ShortcutsListsTheCurrentPageAndItsShortcuts()
+		{
+			Assert.Contains("class=\"-shortcuts tab\" name=\"ShortcutUrl\" style=\"width: 20em\"><option value=\"/shortcuts.shtml\"><option value=\"/a.html\">Alpha<option value=\"/b.html\">Beta</select>", _Site.Get("/shortcuts.shtml").Text);
 		}
 
 		[Fact]

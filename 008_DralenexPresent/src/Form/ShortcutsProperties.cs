@@ -27,11 +27,28 @@ namespace Dralenex.Present.Form
 		[OptionalTemplateAttribute]
 		public int? Width;
 
+		public override void WriteInput(ITemplateContext context, HtmlWriter html, string id, DataCursor options)
+		{
+			html.SelectBeg("id=?; class=-shortcuts tab; name=ShortcutUrl; select.$width=?em", id, Width ?? 30);
+			html.Option("", "value=?", context.ResourcePathAndName);
+			while (options.MoveNext())
+				html.Option(options[1].ToString(), "value=?; selected=?", HtmlAttributeValue.Create(options[0]), options[1].ToString().Equals(Value, StringComparison.OrdinalIgnoreCase) ? "selected" : null);
+			html.SelectEnd();
+		}
+
 		public new sealed class Interpreter : TemplateInterpreter<ShortcutsProperties>
 		{
 			public override ShortcutsProperties Execute(Template template, ShortcutsProperties shortcuts, ITemplateContext context)
 			{
 				HtmlWriter html = (HtmlWriter) context["$HtmlWriter"];
+				// The table layout below is kept only for YUI 2 pages; every other version goes
+				// through the shared Write path.
+				if (html.YuiVersion != 2)
+				{
+					SelectProperties options = ExecuteUrl<SelectProperties>(shortcuts.OptionsUrl ?? "/administer/shortcuts/select.html?Select=Url,Description", context);
+					shortcuts.Write(context, html, "-shortcuts", new DataCursor(options.Results, options.ResultsIndex), null, false, false);
+					return shortcuts;
+				}
 				FormProperties form = (FormProperties) context["$Form"];
 				// One id is shared by the label and the select so the label points at the control.
 				string id = html.GetNextId();
