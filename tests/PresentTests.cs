@@ -128,8 +128,14 @@ namespace Dralenex.Tests
 					<TextBox.LoginUserID Description='User'/>
 					<TextBox.LoginPassword Description='Password'/>
 					<TextBox.LoginToken Description='Token'/>
+					<TextBox Identifier='Pin' Description='Pin' Password='true'/>
 					<Button.LoginRedirect Identifier='Continue'/>
-				</Form>"));
+				</Form>"),
+				"entry.xml", Present(@"<MultiPageForm Identifier='Entries' Path='{System.RootFilePath()}' FileName='entries.xml'>
+					<Page Identifier='Entry' Title='Entry' Action='Insert'><TextBox Identifier='Item' Description='Item'/><Button.Save Identifier='Save' Label='Save'/></Page>
+				</MultiPageForm>"),
+				"condition.xml", Present(@"<Form><TextBox Identifier='Qty' Description='Qty'/><Validate Identifier='Qty' Condition=""{Qty = 'many'}""/></Form>"),
+				"shortcuts.xml", Present("<Form><Shortcuts Description='Go to' OptionsUrl='/rows.html' Width='20'/></Form>"));
 
 			static string Present(string body, string attributes = "")
 			{
@@ -215,6 +221,27 @@ namespace Dralenex.Tests
 		{
 			var html = _Site.Post("/controls.shtml", "Name=&Sizes=S&Sizes=L&_=Save").Text;
 			Assert.Contains("<option selected=\"selected\" value=\"S\">S<option value=\"M\">M<option selected=\"selected\" value=\"L\">L", html);
+		}
+
+		[Fact]
+		public void FormPostChecksEveryPostedCheckBoxOption()
+		{
+			var html = _Site.Post("/controls.shtml", "Name=&Extras=x&Extras=y&_=Save").Text;
+			Assert.Contains("checked=\"checked\" name=\"Extras\" type=\"checkbox\" value=\"x\"", html);
+			Assert.Contains("checked=\"checked\" name=\"Extras\" type=\"checkbox\" value=\"y\"", html);
+		}
+
+		[Fact]
+		public void FormPostFailsAValidateConditionThatIsFalse()
+		{
+			Assert.Contains("<div class=\"present-form-errors\"><span>Qty is not valid.</span></div>", _Site.Post("/condition.shtml", "Qty=few").Text);
+			Assert.DoesNotContain("present-form-errors", _Site.Post("/condition.shtml", "Qty=many").Text);
+		}
+
+		[Fact]
+		public void ShortcutsListsTheCurrentPageAndItsShortcuts()
+		{
+			Assert.Contains("class=\"-shortcuts tab\" name=\"ShortcutUrl\" style=\"width: 20em\"><option value=\"/shortcuts.shtml\"><option value=\"/a.html\">Alpha<option value=\"/b.html\">Beta</select>", _Site.Get("/shortcuts.shtml").Text);
 		}
 
 		[Fact]
@@ -317,6 +344,14 @@ namespace Dralenex.Tests
 		}
 
 		[Fact]
+		public void MultiPageFormGetWritesNoRecordBeforeItsPageIsPosted()
+		{
+			_Site.Get("/entry.shtml");
+			_Site.Post("/entry.shtml", "Entry.Item=pen&_ActivePage=1&_=Save");
+			Assert.EndsWith("<Entries>\n  <Entry Entry.Item=\"pen\" />\n</Entries>", Read("entries.xml").Replace("\r", ""));
+		}
+
+		[Fact]
 		public void XmlFormShowsItsDocumentAndSavesIt()
 		{
 			var html = _Site.Get("/xml.shtml").Text;
@@ -385,6 +420,12 @@ namespace Dralenex.Tests
 			Assert.Contains("name=\"__LoginToken\" type=\"text\"", html);
 			Assert.Equal("/back.html", _Site.Post("/login.shtml", "_=Continue", new[] { "Dralenex/LoginRedirectUrl=/back.html" }).RedirectUrl);
 			Assert.Equal("/home.html", _Site.Post("/login.shtml", "_=Continue").RedirectUrl);
+		}
+
+		[Fact]
+		public void PostedPasswordsAreNeverEchoed()
+		{
+			Assert.DoesNotContain("secret", _Site.Post("/login.shtml", "__LoginPassword=secret&Pin=secret").Text);
 		}
 	}
 }
