@@ -94,7 +94,7 @@ namespace Dralenex.Tests
 					"error.xml", Hosting.Tutorial("<Print>~Exception.GetType(__Exception)~: ~Exception.GetMessage(__Exception)~</Print>"),
 					"check.xml", Hosting.Tutorial("<Print>~a~ ~Exception.GetType(__Exception)~</Print>"),
 					"framed.xml", Hosting.Tutorial("<Frame Title='Framed title' SearchUrl='/hello.html'><Link Url='/parent.html' Description='Parent'/></Frame><Print>Body</Print>"),
-					"plain.xml", Hosting.Tutorial("<Frame Menu='False'/><Print>Plain</Print>"),
+					"plain.xml", Hosting.Tutorial("<Frame Menu='False' WindowTitle='Plain window'/><Print>Plain</Print>"),
 					"images/toolbar_medium/source_enabled.gif", "GIF89a",
 					"file.xml", Hosting.Template("", "<File PathAndFileName='" + DataFile + "' ContentType='text/csv'/>"),
 					"missing.xml", Hosting.Template("", "<File PathAndFileName='" + DataFile + ".none'/>"),
@@ -205,7 +205,9 @@ namespace Dralenex.Tests
 			Assert.Contains("<a class=\"frame-menu-item\" href=\"/hello.html?Frame.Style=Dralenex&amp;_Extension=.html\"", page);
 			Assert.Matches("<a class=\"frame-menu-item\" href=\"/source.html\\?Template=/framed.xml\" title=\"View template source code\" target=\"\"><img class=\"frame-menu-item\" src=\"/images/toolbar_medium/source_enabled.gif\\?\\d{14}\"", page);
 			Assert.Contains("<img class=\"frame-menu-item-disabled\" src=\"/images/toolbar_medium/map_disabled.gif\">", page);
-			Assert.Contains("class=\"frame-menu-empty dock-left\"", _Site.Get("/plain.html?Frame.Style=Dralenex").Text);
+			var plain = _Site.Get("/plain.html?Frame.Style=Dralenex").Text;
+			Assert.Contains("class=\"frame-menu-empty dock-left\"", plain);
+			Assert.Contains("<title>Plain window</title>", plain);
 			Assert.Contains("<meta name=\"viewport\"", _Site.Get("/framed.html?Frame.Style=Datapp").Text);
 			Assert.Equal("Body", _Site.Get("/framed.html?Frame.Style=None").Text.Trim());
 			Assert.DoesNotContain("frame-header", _Site.Get("/framed.html").Text);

@@ -480,7 +480,7 @@ namespace Dralenex.Application
 
 				windowTitle.Append(Configuration.Settings["ApplicationTitle"] ?? Initializer.Version);
 
-				return windowTitle.ToString();
+				return Frame.WindowTitle ?? windowTitle.ToString();
 			}
 		}
 	}

@@ -344,7 +344,7 @@ namespace Dralenex.System
     {
       get
       {
-        return this.ApplicationTitle;
+        return this.Frame.WindowTitle ?? this.ApplicationTitle;
       }
     }
 

@@ -26,6 +26,7 @@ namespace Dralenex.System {
         httpHtmlWriter.Frame["Menu"] = frame.Menu;
         httpHtmlWriter.Frame["Style"] = frame.Style;
         httpHtmlWriter.Frame["Title"] = frame.Title;
+        httpHtmlWriter.Frame["WindowTitle"] = frame.WindowTitle;
         httpHtmlWriter.Frame["Extensions"] = frame.Extensions;
         // Extra attributes are applied after the fixed keys, so an extra attribute with the same
         // name replaces the fixed value. Null extras are skipped.
