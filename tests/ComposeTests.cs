@@ -260,6 +260,7 @@ namespace Dralenex.Tests
 			Assert.Contains("Albany", html);
 			Assert.Contains("200.00", html);
 			Assert.Contains("end of list", html);
+			new XmlDocument { XmlResolver = null }.LoadXml(Get("/list.xhtml", "application/xhtml+xml").Text);
 			Assert.Contains("tr.i td.n {width: 5em;text-align: left;}", Get("/list.css", "text/css").Text);
 			var pdf = PdfText(Get("/list.pdf", "application/pdf"));
 			Assert.Matches("Albany", pdf);

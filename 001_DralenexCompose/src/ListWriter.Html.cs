@@ -42,8 +42,7 @@ namespace Dralenex.Compose
                         // The empty "s" cell spaces the label column from the value column, so
                         // every row spans the three columns the title and section rows claim with
                         // colspan.
-                        http.Write("<tr class=\"i\"><td class=\"n\">" + HttpUtility.HtmlAttributeEncode(item.Label) + "<td class=\"s\"/>");
-                        if (http.Xhtml) http.Write("</td>");
+                        http.Write("<tr class=\"i\"><td class=\"n\">" + HttpUtility.HtmlAttributeEncode(item.Label) + (http.Xhtml ? "</td>" : "") + "<td class=\"s\"/>");
                         // An inline text-align is emitted only when the item differs from the
                         // list-wide value alignment, which the CSS writer already applies to td.v.
                         http.Write("<td class=\"v\"" + (item.Alignment != (string)context["$ValueAlignment"] ? " style=\"text-align:" + HttpUtility.HtmlAttributeEncode(item.Alignment) + ";\"" : "") + ">");
@@ -61,7 +60,7 @@ namespace Dralenex.Compose
                         // A section ends with an empty spacer row, matching the extra unit the PDF
                         // layout adds after each section.
                         http.Write("<tr><td class=\"s\"/>");
-                        if (http.Xhtml) http.Write("</td></tr>");
+                        if (http.Xhtml) http.Write("</tr>");
                     }
                 }
             }

@@ -218,7 +218,7 @@ namespace Dralenex.System
           // Several URLs become one request to the combining handler, with each URL query-encoded
           // and joined by "&". For example, group ["/a.css", "/b.css"] with path "/combine"
           // becomes "/combine?" followed by the two encoded URLs. A single URL is used as it is.
-          string url = urlGroups[ i ].Count > 1 ? resourcePaths[ i ] + "?" + String.Join( "&", urlGroups[ i ].ConvertAll<string>( s => HttpUtility.QueryStringEncode( s ) ).ToArray() ) : urlGroups[ i ][ 0 ];
+          string url = urlGroups[ i ].Count > 1 ? resourcePaths[ i ] + "?" + String.Join( this.Xhtml ? "&amp;" : "&", urlGroups[ i ].ConvertAll<string>( s => HttpUtility.QueryStringEncode( s ) ).ToArray() ) : urlGroups[ i ][ 0 ];
           // Absolute external URLs are left alone, and relative ones are resolved against the
           // application root.
           this.Write( "<link href=\"" + ( url.StartsWith( "http://" ) || url.StartsWith( "https://" ) ? url : Root.AppendPath( url ) ) + "\" rel=\"stylesheet\" type=\"text/css\"" + ( this.Xhtml ? " /" : "" ) + ">", true );
@@ -317,7 +317,7 @@ namespace Dralenex.System
 
       for ( int i = 0; i < resourcePaths.Count; i++ )
       {
-        string url = urlGroups[ i ].Count > 1 ? resourcePaths[ i ] + "?" + String.Join( "&", urlGroups[ i ].ConvertAll<string>( s => HttpUtility.QueryStringEncode( s ) ).ToArray() ) : urlGroups[ i ][ 0 ];
+        string url = urlGroups[ i ].Count > 1 ? resourcePaths[ i ] + "?" + String.Join( this.Xhtml ? "&amp;" : "&", urlGroups[ i ].ConvertAll<string>( s => HttpUtility.QueryStringEncode( s ) ).ToArray() ) : urlGroups[ i ][ 0 ];
         this.Write( "<script src=\"" + ( url.StartsWith( "http://" ) || url.StartsWith( "https://" ) ? url : Root.AppendPath( url ) ) + "\" type=\"text/javascript\"></script>", true );
         this.AddRelatedResource( url );
       }
