@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using Xunit;
 
 namespace Dralenex.Tests
@@ -334,6 +335,15 @@ namespace Dralenex.Tests
 			Assert.Contains("<coordinates>10.7,59.9,0</coordinates>", kml);
 			Assert.Contains("<SimpleData name=\"Place\">R&amp;D</SimpleData>", kml);
 			Assert.Contains("[[10.7,59.9,0]]", Ok(_Site.Get("/places.kml~json")));
+			var kmz = _Site.Get("/places.kmz");
+			Assert.Equal("application/vnd.google-earth.kmz", kmz.ContentType);
+			using (var zip = Ionic.Zip.ZipFile.Read(new MemoryStream(kmz.Bytes)))
+			{
+				var doc = new MemoryStream();
+				Assert.Single(zip.Entries);
+				zip["doc.kml"].Extract(doc);
+				Assert.Equal(kml, Encoding.UTF8.GetString(doc.ToArray()));
+			}
 			var schema = Ok(_Site.Get("/places.schema"));
 			Assert.Contains("<Schema Access=\"AllUsers\" Title=\"Places\">", schema);
 			Assert.Contains("<Column Name=\"Place\" Type=\"String\" Title=\"Where\" Assist=\"N\" />", schema);

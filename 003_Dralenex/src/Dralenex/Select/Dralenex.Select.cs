@@ -128,7 +128,7 @@ namespace Dralenex.Select
 					}
 					else if (ext.Equals(".kmz", StringComparison.OrdinalIgnoreCase))
 					{
-						select.CreateHttpBinaryWriter(context, "application/vnd.google-earth.kml+xml");
+						select.CreateHttpBinaryWriter(context, "application/vnd.google-earth.kmz");
 						Kml.WriteResults(select, context, true, false);
 					}
 					else if (ext.Equals(".kml~json", StringComparison.OrdinalIgnoreCase))
@@ -565,9 +565,8 @@ namespace Dralenex.Select
 					// which turns coordinates elements into arrays through EncodeCoordinates.
 					if (!json)
 					{
+						sb.Append("<?xml version=\"1.0\"?>" + Environment.NewLine);
 						writer = global::System.Xml.XmlWriter.Create(sb, new global::System.Xml.XmlWriterSettings() { Indent = true, IndentChars = "  ", OmitXmlDeclaration = true });
-						http.Write("<?xml version=\"1.0\"?>");
-						http.Write(Environment.NewLine);
 					}
 					else
 					{
@@ -699,7 +698,18 @@ namespace Dralenex.Select
 					writer.WriteEndElement();
 					writer.WriteEndDocument();
 					writer.Flush();
-					http.Write(sb.ToString());
+					if (zip)
+					{
+						using (Ionic.Zip.ZipFile kmz = new Ionic.Zip.ZipFile())
+						{
+							kmz.AddEntry("doc.kml", global::System.Text.Encoding.UTF8.GetBytes(sb.ToString()));
+							kmz.Save(http.GetStream());
+						}
+					}
+					else
+					{
+						http.Write(sb.ToString());
+					}
 				}
 			}
 
