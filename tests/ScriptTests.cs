@@ -45,7 +45,7 @@ namespace Dralenex.Tests
 					"date.xml", Hosting.Tutorial(@"<Print>{Date.AddMonths(#1/31/2003#, 1)}</Print> <Print>{Date.DayOfWeek(#1/2/2003#)}</Print>
 						<Print>{Date.MonthEnd(#2/20/2004#)}</Print> <Print>{String.Join(',', Date.Months(#1/15/2003#, #4/1/2003#))}</Print>
 						<Print>{Date.FilterDescription('4/1/2009..6/30/2009')}</Print> <Print>{String.Join(',', Date.Trend('1/1/2010..1/31/2010', 2))}</Print>
-						<Print>{Date.FiscalYear(#8/2/2003#)}</Print> <Print>{Date.FiscalMonth(#3/2/2003#)}</Print>
+						<Print>{Date.FiscalYear(#8/2/2003#)}</Print> <Print>{Date.FiscalYear(#9/10/2020#, 1)}</Print> <Print>{Date.FiscalMonth(#3/2/2003#)}</Print>
 						<Print>{Date.FiscalYearBegin(#1/2/2003#)}</Print> <Print>{Date.FilterDescription('7/1/2002..6/30/2003')}</Print>"),
 					"string.xml", Hosting.Tutorial(@"<Print>{String.Clean('(800) 555-1212', '(', ')', '-', ' ')}</Print> <Print>{String.Format(1234.5, 'N2')}</Print>
 						<Print>{String.PadLeftZeros(42, 5)}</Print> <Print>{String.ProperCase('hello wORLD')}</Print> <Print>{String.Substring('abcdef', 2, 3)}</Print>
@@ -148,7 +148,7 @@ namespace Dralenex.Tests
 		public void DateFunctions()
 		{
 			Assert.Equal(new[] { "02/28/2003", "5", "02/29/2004", "01/01/2003,02/01/2003,03/01/2003", "Q2 2009",
-				"01/01/2010..01/31/2010,02/01/2010..02/28/2010", "2004", "9", "07/01/2002", "FY 2002-03" }, Lines("/date.txt"));
+				"01/01/2010..01/31/2010,02/01/2010..02/28/2010", "2004", "2020", "9", "07/01/2002", "FY 2002-03" }, Lines("/date.txt"));
 		}
 
 		[Fact]

@@ -212,8 +212,8 @@ namespace Dralenex.System
             Int32 calendarYear = date.Year;
             // The year is bumped by 1 when the date's month is at or past the begin month. With 7,
             // August 2003 gives 2004 and March 2003 gives 2003. With a begin month of 1 every date
-            // gets its calendar year plus 1.
-            Int32 fiscalYear = fiscalYearBeginMonth.AsInt().GetValueOrDefault(1) > value.AsDateTime().GetValueOrDefault().Month ? 0 : 1;
+            // gets its calendar year, the year its fiscal year ends.
+            Int32 fiscalYear = fiscalYearBeginMonth.AsInt().GetValueOrDefault(1) > value.AsDateTime().GetValueOrDefault().Month || fiscalYearBeginMonth.AsInt().GetValueOrDefault(1) == 1 ? 0 : 1;
 
             return calendarYear + fiscalYear;
         }
