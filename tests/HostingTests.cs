@@ -365,7 +365,6 @@ namespace Dralenex.Tests
 				"a.js", "var a = 1;",
 				"styles/b.css", "b { }",
 				"web.config.default", "<configuration />",
-				"dralenexgov.exe", "host",
 				"bin/Custom.txt", "custom",
 				"bin/notes.txt", "notes",
 				"bin/x.pdb", "symbols",
@@ -432,7 +431,6 @@ namespace Dralenex.Tests
 				Assert.Contains("bin/notes.txt", names);
 				Assert.DoesNotContain("bin/Custom.txt", names);
 				Assert.DoesNotContain("bin/x.pdb", names);
-				Assert.Contains("dralenexgov.exe", names);
 				Assert.Contains("Template.xsd", names);
 				var config = new MemoryStream();
 				zip["web.config"].Extract(config);

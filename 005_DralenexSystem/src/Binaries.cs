@@ -57,7 +57,9 @@ namespace Dralenex.System
 				} else {
 					zip.AddFile(sitePath + "/web.config", "\\");
 				}
-				zip.AddFile(sitePath + "/" + Initializer.Version.ToLower().Replace("/", "") + ".exe", "\\");
+				if (File.Exists(sitePath + "/" + Initializer.Version.ToLower().Replace("/", "") + ".exe")) {
+					zip.AddFile(sitePath + "/" + Initializer.Version.ToLower().Replace("/", "") + ".exe", "\\");
+				}
 				if (File.Exists(datappPath + "/helloworld.xml")) {
 					zip.AddFile(datappPath + "/helloworld.xml", "\\");
 				}
