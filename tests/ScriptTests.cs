@@ -82,8 +82,8 @@ namespace Dralenex.Tests
 						<Print>{Xml.SelectNodes(System.RootFilePath(), 'data.xml', null, '//Nothing/text()', null, null, 'none')}</Print>"),
 					"password.xml", Hosting.Tutorial(@"<Print>{Password.GetPassword('Plain')}</Print> <Print>{Password.GetPassword('Masked')}</Print>
 						<Print>{Password.MaskPassword('pw')}</Print> <Print>{Password.HashPassword('pw', 'salt')}</Print>"),
-					"validate.xml", Hosting.Tutorial(@"<Print>{Validate.NewPassword('u', 'short', 'short')}</Print> <Print>{Validate.NewPassword('u', 'aaaaaaaaaa', null)}</Print>
-						<Print>{Validate.NewPassword('u', 'Str0ng!Pass#Word', null)}</Print> <Print>{Validate.Password('admin', 'pw')}</Print>"),
+					"validate.xml", Hosting.Tutorial(@"<Print>{Validate.NewPassword('u', 'short', 'short')}</Print> <Print>{Validate.NewPassword('u', 'aaaaaaaaaa', 'aaaaaaaaaa')}</Print>
+						<Print>{Validate.NewPassword('u', 'Str0ng!Pass#Word', 'Str0ng!Pass#Word')}</Print> <Print>{Validate.Password('admin', 'pw')}</Print>"),
 					"scripts.xml", Hosting.Tutorial(@"<Script>a {2} b {a * 3} lazy {k * 10}</Script> <Script Evaluate='true'>eager {List.Count(k)}</Script>
 						<Print>{b}</Print> <Print>{@Rate * 4}</Print> <Repeat Times='2' Identifier='k'><Print>~lazy~ ~eager~</Print></Repeat>"),
 					"trace.xml", Hosting.Tutorial(@"<Watch Identifier='w' /> <Script Evaluate='true'>w {6 * 7} t {'x'}</Script>

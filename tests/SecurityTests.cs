@@ -215,7 +215,8 @@ namespace Dralenex.Tests
 					"rows.xml", "<Template xmlns='http://telvato.com/suite' Access='AuthenticatedUsers'><Select><Query><Table UserAccessCriteriaType='Region'>"
 						+ "<Column Name='Region' Values=\"{{'North', 'South', 'North'}}\"/><Column Name='N' Values='{{1, 2, 3}}' Type='Number'/></Table></Query></Select></Template>",
 					"validate.xml", Security.Template("AllUsers", "<Print>{Validate.NewPassword('ann', 'Ann-pass-1', 'Ann-pass-1')}</Print><Print>{Validate.NewPassword('ann', 'New-pass-2', 'New-pass-2')}</Print>"
-						+ "<Print>{Validate.NewPassword('bob', 'Bob-pass-1', 'Bob-pass-1')}</Print><Print>{Validate.Password('ann', 'Ann-pass-1')}</Print><Print>{Validate.Password('ann', 'New-pass-2')}</Print>"),
+						+ "<Print>{Validate.NewPassword('bob', 'Bob-pass-1', 'Bob-pass-1')}</Print><Print>{Validate.Password('ann', 'Ann-pass-1')}</Print><Print>{Validate.Password('ann', 'New-pass-2')}</Print>"
+						+ "<Print>{Validate.NewPassword('ann', null, null)}</Print><Print>{Validate.NewPassword('ann', 'New-pass-2', 'New-pass-3')}</Print>"),
 					"error.xml", Security.Template("AllUsers", "<Print>{Exception.Type}</Print>"),
 					"newpassword.xml", Security.Template("AllUsers", "<Print>{Exception.Type}</Print>"),
 					"expiring.xml", Security.Template("AllUsers", "<Print>{Exception.Type}</Print>"));
@@ -289,7 +290,7 @@ namespace Dralenex.Tests
 		[Fact]
 		public void ValidateFunctionsRefuseReusedPasswordsAndCheckTheTable()
 		{
-			Assert.Equal("N|Y|N|Y|N", Security.Lines(_Site.Get("/validate.txt")));
+			Assert.Equal("N|Y|N|Y|N|N|N", Security.Lines(_Site.Get("/validate.txt")));
 		}
 
 		[Fact]

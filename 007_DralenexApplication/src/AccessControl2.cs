@@ -348,7 +348,7 @@ namespace Dralenex.Application
 
 		public bool ValidateNewPassword(Configuration configuration, string userId, string newPassword)
 		{
-			if (newPassword.Length < Convert.ToInt32(configuration.Settings["PasswordMinimumLength"]))
+			if (string.IsNullOrEmpty(newPassword) || newPassword.Length < Convert.ToInt32(configuration.Settings["PasswordMinimumLength"]))
 			{
 				return false;
 			}

@@ -8,7 +8,7 @@ namespace Dralenex.Application
     {
         public static ScriptValue NewPassword(Configuration configuration, ScriptValue userId, ScriptValue newPassword, ScriptValue verifyNewPassword)
         {
-            return ((AccessControl2)configuration.AccessControl).ValidateNewPassword(configuration, userId.AsString(), newPassword.AsString());
+            return newPassword.AsString() == verifyNewPassword.AsString() && ((AccessControl2)configuration.AccessControl).ValidateNewPassword(configuration, userId.AsString(), newPassword.AsString());
         }
 
         public static ScriptValue Password(Configuration configuration, ScriptValue userId, ScriptValue password)
