@@ -370,10 +370,10 @@ namespace Dralenex.Compose
                     }
                     else if (extension.Equals(".csv", StringComparison.OrdinalIgnoreCase))
                     {
-                        // With a parent context, the raw layout bytes may be written through the
-                        // binary writer. At top level, the text writer is what CsvReportWriter
+                        // With a report parent context, the raw layout bytes may be written through
+                        // the binary writer. Otherwise, the text writer is what CsvReportWriter
                         // expects.
-                        compose.Http = context.ParentContext != null
+                        compose.Http = context.ParentContext != null && context.ParentContext.GetType() == typeof(ReportContext)
                             ? (HttpWriter)new HttpBinaryWriter(context.HttpContext, "application/vnd.ms-excel")
                             : (HttpWriter)new HttpTextWriter(context.HttpContext, "application/vnd.ms-excel");
                         scope["$HttpWriter"] = compose.Http;
