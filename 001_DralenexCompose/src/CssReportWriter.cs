@@ -299,7 +299,7 @@ namespace Dralenex.Compose
                 if (group1.Detail == null)
                 {
                     StyleBeg(selector + (_AdjacentSelector ? "" : "CollapsedGroup"));
-                    if (group1.Header.Width != null)
+                    if (group1.Header != null && group1.Header.Width != null)
                     {
                         Property("width", group1.Header.Width.Execute<string>((IScriptClosureParameters) context.Parameters) + "em");
                     }
@@ -367,7 +367,7 @@ namespace Dralenex.Compose
                 if (group1.Detail == null)
                 {
                     StyleBeg(selector + (_AdjacentSelector ? "" : "CollapsedGroup") + " div");
-                    if (group1.Header.Width != null)
+                    if (group1.Header != null && group1.Header.Width != null)
                     {
                         Property("width", group1.Header.Width.Execute<string>((IScriptClosureParameters) context.Parameters) + "em");
                     }
