@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Drawing;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -134,9 +135,9 @@ namespace Dralenex.Compose
 									
 									if (text != null)
 									{
-										String[] parts = text.Split(' ', ',');
-										double[] numbers = Array.ConvertAll(parts, new Converter<String, double>(s => Convert.ToDouble(s)));
-										if (numbers.Length == 3)
+										String[] parts = text.Split(new char[] { ' ', ',', '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+										double[] numbers = Array.ConvertAll(parts, new Converter<String, double>(s => Convert.ToDouble(s, CultureInfo.InvariantCulture)));
+										if (numbers.Length == 2 || numbers.Length == 3)
 										{
 											lng = numbers[0];
 											lat = numbers[1];
