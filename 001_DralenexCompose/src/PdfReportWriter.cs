@@ -413,6 +413,7 @@ namespace Dralenex.Compose
          MemoryStream image = new MemoryStream();
 
          httpImage.WriteTo(image);
+         image.Position = 0;
 
          // The image is placed at a fixed 0.75 scale, independent of reportScale and the cell
          // size.
@@ -436,14 +437,14 @@ namespace Dralenex.Compose
 
             if (pdfStyle.LeftBorder != null)
             {
-               // LeftBorder is drawn on the right edge and RightBorder on the left edge; the same
+               // LeftBorder is drawn on the left edge and RightBorder on the right edge; the same
                // mapping is used in WriteLabel.
-               DrawBorder(x + width, y, x + width, y + height, pdfStyle.LeftBorder, page.Elements, reportScale);
+               DrawBorder(x, y, x, y + height, pdfStyle.LeftBorder, page.Elements, reportScale);
             }
 
             if (pdfStyle.RightBorder != null)
             {
-               DrawBorder(x, y, x, y + height, pdfStyle.RightBorder, page.Elements, reportScale);
+               DrawBorder(x + width, y, x + width, y + height, pdfStyle.RightBorder, page.Elements, reportScale);
             }
          }
 
@@ -479,12 +480,12 @@ namespace Dralenex.Compose
 
             if (pdfStyle.LeftBorder != null)
             {
-               DrawBorder(x + width, y, x + width, y + height, pdfStyle.LeftBorder, page.Elements, reportScale);
+               DrawBorder(x, y, x, y + height, pdfStyle.LeftBorder, page.Elements, reportScale);
             }
 
             if (pdfStyle.RightBorder != null)
             {
-               DrawBorder(x, y, x, y + height, pdfStyle.RightBorder, page.Elements, reportScale);
+               DrawBorder(x + width, y, x + width, y + height, pdfStyle.RightBorder, page.Elements, reportScale);
             }
          }
          else
