@@ -250,7 +250,7 @@ namespace Dralenex.Compose.RS
       return new NameValueCollection
       {
         {"Report Column: Name", _Name},
-        {"Report Column: Data Type", _DataType.ToString()}
+        {"Report Column: Data Type", _DataType != null ? _DataType.ToString() : null}
       };
     }
 
