@@ -391,7 +391,7 @@ namespace Dralenex.Compose.RS
 
             // Sorting happens only for rows loaded one by one. The buffer is rebuilt by copying
             // the rows in index order, so row numbers end up matching sorted order. _RowDataSets
-            // is not reordered by this copy.
+            // is reordered alongside this copy.
             if (_DataViews.Count == 0)
             {
                 if (sort != null && sort.Count > 0)
@@ -421,13 +421,16 @@ namespace Dralenex.Compose.RS
                     _DataBufferInitializer = (DataBuffer.Initializer) ((DataBuffer)_DataBuffer).CreateInitializer();
                     _DataBufferInitializer.BeginLoadData(columnNames, columnTypes);
                     cursor.Reset();
+                    var rowDataSets = new List<DataSetProperties>();
 
                     while (cursor.MoveNext())
                     {
                         _DataBufferInitializer.LoadData(cursor.DataBuffer, cursor.RowNumber);
+                        rowDataSets.Add(_RowDataSets[cursor.RowNumber]);
                     }
 
                     _DataBufferInitializer.EndLoadData();
+                    _RowDataSets = rowDataSets;
                 }
             }
             else if (_DataViews.Count == 1)
