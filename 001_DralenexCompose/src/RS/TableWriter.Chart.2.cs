@@ -180,7 +180,7 @@ namespace Dralenex.Compose.RS
                 http.Write("<span class=\"compose-chart-version\">Run: " + HttpUtility.HtmlEncode(DateTime.Now.ToString("g")) + "</span>");
                 if (report.Version != null && report.Version.Label != null)
                 {
-                    http.Write("<span class=\"compose-chart-version\">&nbsp;&nbsp;" + report.Version.Label + "</span>");
+                    http.Write("<span class=\"compose-chart-version\">&nbsp;&nbsp;" + HttpUtility.HtmlEncode(report.Version.Label) + "</span>");
                 }
                 http.Write("</div>"); // .compose-chart-version
 
