@@ -115,7 +115,7 @@ namespace Dralenex.Compose.RS
                         if (xType == ScriptType.Date)
                         {
                             DateTime utcDate = labels[i].AsDateTime().Value;
-                            sb.Append("{v: new Date(" + utcDate.Year + ", " + utcDate.Month + ", " + utcDate.Day + "), f: '" + utcDate.ToString("d") + "'}");
+                            sb.Append("{v: new Date(" + utcDate.Year + ", " + (utcDate.Month - 1) + ", " + utcDate.Day + "), f: '" + utcDate.ToString("d") + "'}");
                         }
                         else if (xType == ScriptType.Number)
                         {
@@ -479,7 +479,7 @@ namespace Dralenex.Compose.RS
                 }
 
                 decimal range = max - min;
-                decimal scale = 1000 / range;
+                decimal scale = range != 0 ? 1000 / range : 1;
 
                 for (int i = 0; i < series.Count; i++)
                 {
