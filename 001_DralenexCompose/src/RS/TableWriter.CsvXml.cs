@@ -84,9 +84,12 @@ namespace Dralenex.Compose.RS
                                     value = gp.Cursor.Evaluate<object>(dc.Value);
                                 else if (rp.Cursor.Columns.Contains(dc.Name))
                                     value = rp.Cursor[rp.Cursor.Columns.IndexOf(dc.Name)];
-                                // This lookup throws if a detail column was not mapped above,
-                                // which happens when it has no expression and no cursor column.
-                                xml.WriteStartElement(dictionary[dc.Name]);
+                                // A detail column not mapped above, which happens when it has no
+                                // expression and no cursor column, gets its encoded name here.
+                                string name;
+                                if (!dictionary.TryGetValue(dc.Name, out name))
+                                    name = __EncodeColumnName(dc.Name.Replace("$GroupCode", "").Replace("$GroupTitle", "_Title"));
+                                xml.WriteStartElement(name);
                                 if (value != null)
                                     xml.WriteValue(value);
                                 xml.WriteEndElement();
