@@ -201,11 +201,11 @@ namespace Dralenex.Compose.RS
                     if (value is global::System.Collections.Generic.List<object>)
                         foreach (var item in (global::System.Collections.Generic.List<object>)value)
                         {
-                            sb.Append(new System.ScriptValue(item).Format(format) + "<br>");
+                            sb.Append(__Encode(new System.ScriptValue(item).Format(format)) + "<br>");
                         }
                     else
                     {
-                        sb.Append(new System.ScriptValue(value).Format(format));
+                        sb.Append(__Encode(new System.ScriptValue(value).Format(format)));
                         // If the format shows negatives in parentheses (it is probed by formatting
                         // -1), a non-negative number gets a hidden ")" in an s element so its
                         // digits line up with negatives.
