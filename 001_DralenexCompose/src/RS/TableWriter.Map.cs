@@ -198,7 +198,7 @@ namespace Dralenex.Compose.RS
                         http.Write(" data-icon=\"" + DralenexSystem.Root.AppendPath("/images/government.png") + "\"");
                         http.Write(">");
 
-                        http.Write(DralenexSystem.HttpUtility.HtmlEncode(report.Cursor[labelColumn].ToString()));
+                        http.Write(DralenexSystem.HttpUtility.HtmlEncode(Convert.ToString(report.Cursor[labelColumn])));
                         
                         if (valueColumn != -1)
                         {
