@@ -203,7 +203,7 @@ namespace Dralenex.Compose.RS {
 						foreach (char c in pageTitle) {
 							// These characters cannot appear in a worksheet name, so they are
 							// dropped.
-							if (c != '\\' && c != '/' && c != '?' && c != '*' && c != '[' && c != ']') {
+							if (c != '\\' && c != '/' && c != '?' && c != '*' && c != '[' && c != ']' && c != ':') {
 								sheetNameBuilder.Append(c);
 							}
 						}
@@ -458,7 +458,7 @@ namespace Dralenex.Compose.RS {
 				}
 				else if (column.GetDataType() == Dralenex.System.DataType.Date && value != null) {
 					xml.WriteAttributeString("ss", "Type", null, "DateTime");
-					xml.WriteString(((DateTime)value).ToString("yyyy-MM-dd"));
+					xml.WriteString(((DateTime)value).ToString("yyyy-MM-dd'T'00:00:00.000"));
 				}
 				else {
 					xml.WriteAttributeString("ss", "Type", null, "String");
