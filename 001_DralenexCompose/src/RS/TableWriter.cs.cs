@@ -97,13 +97,16 @@ namespace Dralenex.Compose.RS {
             }
           }
           
-          // If no X column varies, x stays null and the category pass below fails on x.Index.
+          // If no X column varies, the first X column is used.
           if (xs.Count > 1) {
             for (int i = 0; i < xs.Count; i++) {
               if (xValues[i].Count > 1) {
                 x = xs[i];
                 break;
               }
+            }
+            if (x == null) {
+              x = xs[0];
             }
           }
           else {
@@ -157,13 +160,16 @@ namespace Dralenex.Compose.RS {
         if (seriesColumn != null) {
           ReportColumn valueColumn = null;
           // With no filter column, the Chart request value instead names the Y column to plot; if
-          // no Y column has that name, valueColumn stays null.
+          // no Y column has that name, the first Y column is used.
           if (f == null && !chart.IsNull) {
             foreach (ReportColumn c in ys) {
               if (chart.Equals((ScriptValue)c.Name)) {
                 valueColumn = c;
                 break;
               }
+            }
+            if (valueColumn == null) {
+              valueColumn = ys[0];
             }
           }
           else {
