@@ -117,7 +117,7 @@ namespace Dralenex.Compose.Report.DataSet
                     return _dataCursor[_columns[name].SourceName ?? name];
                 }
 
-                if (_dataCursor.Columns.IndexOf(name) != -1)
+                if (_dataCursor != null && _dataCursor.Columns.IndexOf(name) != -1)
                 {
                     return _dataCursor[name];
                 }
