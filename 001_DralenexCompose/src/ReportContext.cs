@@ -133,6 +133,11 @@ namespace Dralenex.Compose
 
         public bool IsValueDefined(string name)
         {
+            if (_Parameters != null && _Parameters.Names.Contains(name))
+            {
+                return true;
+            }
+
             return _Context.IsValueDefined(name);
         }
     }
