@@ -519,10 +519,10 @@ namespace Dralenex.Compose
                         columnIndex++;
                     }
 
-                    // Counts down the row spans after each row. This stops at maxColumnIndex,
-                    // which is exclusive, so a span at the highest index seen so far is not
+                    // Counts down the row spans after each row, up to and including
+                    // maxColumnIndex, so a span at the highest index seen so far is also
                     // decremented here.
-                    for (int spanIndex = 0; spanIndex < maxColumnIndex; spanIndex++)
+                    for (int spanIndex = 0; spanIndex <= maxColumnIndex; spanIndex++)
                     {
                         if (rowSpans.ContainsKey(spanIndex) && rowSpans[spanIndex] > 0)
                         {
