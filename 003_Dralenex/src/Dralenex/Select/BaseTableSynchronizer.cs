@@ -459,7 +459,7 @@ namespace Dralenex.Select
                                     keyValues = new Object[oldKeyColumnNumbers.Count];
 
                                     for (Int32 j = 0; j < oldKeyColumnNumbers.Count; j++)
-                                        keyValues[j] = newDataCursor[oldKeyColumnNumbers[j]];
+                                        keyValues[j] = newDataCursor[newDataCursor.Columns.IndexOf(keyColumnNames[j])];
 
                                     // The index is built with the key columns, so Seek lands on
                                     // the row it holds for these key values. If that is not row i,
