@@ -23,7 +23,7 @@ namespace Dralenex.Select.Query
         #region Create a DataBufferBuilder instance
 
         string[] columnNames = { "Namespace", "Name", "ParameterCount", "Parameters", "VariableParameterCount", "ReturnType", "Nonpublic", "Nondeterministic", "Memoized", "Documentation", "Example1", "Example2", "Example3", "Source" };
-        DataType[] columnTypes = { DataType.String, DataType.String, DataType.Number, DataType.String, DataType.Boolean, DataType.String, DataType.Boolean, DataType.Boolean, DataType.Boolean, DataType.String, DataType.String, DataType.String, DataType.String, DataType.String, DataType.String };
+        DataType[] columnTypes = { DataType.String, DataType.String, DataType.Number, DataType.String, DataType.Boolean, DataType.String, DataType.Boolean, DataType.Boolean, DataType.Boolean, DataType.String, DataType.String, DataType.String, DataType.String, DataType.String };
 
         // Specify Columns if any child elements are present...
         scriptFunctions.Columns = new List<ScriptFunctions.ColumnProperties>(ExecuteChildren<ScriptFunctions.ColumnProperties>(template, context));
