@@ -254,7 +254,7 @@ namespace Dralenex.Select.Query
                         bool stringApplies = false;
                         bool dateApplies = false;
                         bool booleanApplies = false;
-                        bool numberApplies = true;
+                        bool numberApplies = false;
 
                         // Up to 32 rows are scanned from the data start. The scan is shorter when
                         // LastRow is smaller than 32.
