@@ -158,11 +158,19 @@ namespace Dralenex.Select.Query
                     using (StreamReader fileReader = new StreamReader(fixedWidthFile.PathAndFileName, Encoding.ASCII, false, buffer.Length))
                     {
                         int rowIndex = 0;
+                        int count;
 
-                        // A short final read still leaves the previous record's characters in the
-                        // rest of the buffer, and those are parsed as if they were current.
-                        while (fileReader.Read(buffer, 0, buffer.Length) != 0)
+                        // A short final record is padded with spaces, so none of the previous
+                        // record's characters are parsed again; a blank remainder, such as a
+                        // trailing line break, is ignored.
+                        while ((count = fileReader.ReadBlock(buffer, 0, buffer.Length)) != 0)
                         {
+                            for (int i = count; i < buffer.Length; i++)
+                                buffer[i] = ' ';
+
+                            if (count < buffer.Length && new string(buffer).Trim().Length == 0)
+                                break;
+
                             object[] values = new object[columnNames.Count];
                             int startIndex = 0;
                             int columnIndex = 0;
@@ -211,9 +219,10 @@ namespace Dralenex.Select.Query
                                         columnIndex += 1;
                                     }
 
-                                    // Only columns without a Value advance the read position.
-                                    startIndex += column.Width;
                                 }
+
+                                // Every column advances the read position, including those with a Value.
+                                startIndex += column.Width;
                             }
 
                             if (!dataBufferBuilder.LoadData(values))
