@@ -173,7 +173,7 @@ namespace Dralenex.Select.Query
             {
               // Only columns without a fixed Value can set a source column's type, matched by
               // SourceName or Name, ignoring case.
-              return c.Value == null && ( c.SourceName ?? c.Name ).Equals( sourceColumnNames[ ( int )i1 ], StringComparison.OrdinalIgnoreCase );
+              return c.Value == null && ( xlsFile.FirstRowContainsFieldNames ? c.SourceName ?? c.Name : c.Name ).Equals( sourceColumnNames[ ( int )i1 ], StringComparison.OrdinalIgnoreCase );
             } );
 
           if ( column1 == null || column1.Type == null )
