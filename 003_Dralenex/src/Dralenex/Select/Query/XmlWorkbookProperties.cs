@@ -86,7 +86,10 @@ namespace Dralenex.Select.Query
                     xmlDocument.XmlResolver = null;
                     // The whole file is read into memory, and NUL characters are removed first
                     // because XML does not allow them and LoadXml would reject the document.
-                    xmlDocument.LoadXml(new StreamReader(global::System.IO.Path.Combine(xmlWorkbook.Path, xmlWorkbook.FileName)).ReadToEnd().Replace("\0", ""));
+                    using (StreamReader streamReader = new StreamReader(global::System.IO.Path.Combine(xmlWorkbook.Path, xmlWorkbook.FileName)))
+                    {
+                        xmlDocument.LoadXml(streamReader.ReadToEnd().Replace("\0", ""));
+                    }
                     
                     global::System.Xml.XmlNamespaceManager namespaceManager = new global::System.Xml.XmlNamespaceManager(xmlDocument.NameTable);
                     
