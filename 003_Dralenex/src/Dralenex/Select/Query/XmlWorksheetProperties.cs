@@ -243,9 +243,10 @@ namespace Dralenex.Select.Query
                                                 {
                                                     DateTime date;
                                                         
-                                                    // Only the round-trip "o" pattern is accepted; any
-                                                    // other text becomes null.
-                                                    if (DateTime.TryParseExact(cellValueNode.InnerText, "o", null, global::System.Globalization.DateTimeStyles.None, out date))
+                                                    // Only the round-trip "o" pattern and the spreadsheet
+                                                    // pattern with milliseconds are accepted; any other
+                                                    // text becomes null.
+                                                    if (DateTime.TryParseExact(cellValueNode.InnerText, new[] { "o", "yyyy-MM-ddTHH:mm:ss.fff" }, null, global::System.Globalization.DateTimeStyles.None, out date))
                                                     {
                                                         row[columnCount * 3] = date;
                                                     }
@@ -331,6 +332,7 @@ namespace Dralenex.Select.Query
                 
 	            dataBufferBuilder.BeginLoadData(xmlWorksheet.SampleOnly, xmlWorksheet.SampleSize);
 	            
+	            if (cursor.RowNumber != -1)
 	            do
 	            {
 	                object[] row = new object[cursor.Columns.Count + 2];
