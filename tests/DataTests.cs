@@ -346,7 +346,7 @@ namespace Dralenex.Tests
 			}
 			var schema = Ok(_Site.Get("/places.schema"));
 			Assert.Contains("<Schema Access=\"AllUsers\" Title=\"Places\">", schema);
-			Assert.Contains("<Column Name=\"Place\" Type=\"String\" Title=\"Where\" Assist=\"N\" />", schema);
+			Assert.Contains("<Column Name=\"Place\" Type=\"String\" Title=\"Where\" Assist=\"Y\" />", schema);
 			Assert.Contains("<Column Name=\"Lat\" Type=\"Number\" Tags=\"Map.Latitude\" />", schema);
 			// A nested .xml Select hands its rows to the caller (see SelectReusesAnotherSelect); asked for itself it writes CSV text.
 			var xml = _Site.Get("/places.xml");

@@ -105,11 +105,11 @@ namespace Dralenex.Select.Schema {
 
     /// <summary>
     /// Plain bool, so unlike the bool? flags above it has no unset state; the field starts as
-    /// false.
+    /// true.
     /// </summary>
     [OptionalTemplateAttributeAttribute]
     [TemplateDocumentationAttribute("A true/false value that indicates whether input assistance is enabled for the column (ex. Assist=\"N\"). Assistance is enabled by default.")]
-    public bool Assist;
+    public bool Assist = true;
 
     [OptionalTemplateAttributeAttribute]
     [TemplateDocumentationAttribute("A string that specifies the url of the assist query (ex. AssistUrl=\"/select.xml\"). The default assist url is the current select template.")]
