@@ -326,14 +326,14 @@ namespace Dralenex.Select.Update.BaseTable.Constraint
 		public Constraint.Access.DeleteProperties Delete;
 		
 		/// <summary>
-		/// Insert, Update and Delete are each dereferenced here, so an Access constraint used this
-		/// way needs all three defined.
+		/// Each of Insert, Update and Delete that is defined is checked here; any of them may be
+		/// omitted.
 		/// </summary>
 		public override bool References(UpdateProperties update, BaseTableProperties baseTable)
 		{
-			if (Insert.References(update, baseTable)) return true;
-			if (this.Update.References(update, baseTable)) return true;
-			if (Delete.References(update, baseTable)) return true;
+			if (!object.ReferenceEquals(Insert, null) && Insert.References(update, baseTable)) return true;
+			if (!object.ReferenceEquals(this.Update, null) && this.Update.References(update, baseTable)) return true;
+			if (!object.ReferenceEquals(Delete, null) && Delete.References(update, baseTable)) return true;
 			return false;
 		}
 		
@@ -432,7 +432,15 @@ namespace Dralenex.Select.Update.BaseTable.Constraint
 				
 				if (this.Name != null)
 				{
-					// An empty oldKeyValues array skips the Update access check entirely.
+					// An empty oldKeyValues array means the key values are taken from the new data.
+					if (oldKeyValues.Length == 0)
+					{
+						List<object> keys = new List<object>();
+						foreach (Dralenex.Select.Update.BaseTable.ColumnProperties column in baseTable.Columns)
+							if (column.Key) keys.Add(newData[column.Name]);
+						oldKeyValues = keys.ToArray();
+					}
+					
 					if (oldKeyValues.Length > 0)
 					{
 						System.DataCursor oldData = QueryOldAccessData(oldKeyValues, update, baseTable, dc);
@@ -585,7 +593,9 @@ namespace Dralenex.Select.Update.BaseTable.Constraint
 				
 				System.DataBuffer data;
 				dc.Execute(stmt, out data);
-				return new System.DataCursor(data);
+				System.DataCursor cursor = new System.DataCursor(data);
+				cursor.MoveNext();
+				return cursor;
 			}
 
 			public bool References(Dralenex.Select.UpdateProperties update, BaseTableProperties baseTable)
@@ -833,6 +843,7 @@ namespace Dralenex.Select.Update
 						initializer.EndLoadData();
 						
 						fullData = new System.DataCursor(oldData);
+						fullData.MoveNext();
 					}
 					else // INSERT
 					{
