@@ -559,6 +559,10 @@ namespace Dralenex.Select.Util
 						}
 					
 					case DataTypeCode.Number:
+						if(_Value is Pattern)
+						{
+							return ((Pattern)_Value).Matches(Convert.ToString(o));
+						}
 						if(o is decimal)
 						{
 							return ((decimal)_Value).Equals((decimal)o);
@@ -875,7 +879,7 @@ namespace Dralenex.Select.Util
 						{
 							s.Append('_');
 						}
-						else if(c.Chararacter == '[' || c.Chararacter == ']')
+						else if(c.Chararacter == '[' || c.Chararacter == ']' || c.Chararacter == '%' || c.Chararacter == '_' || c.Chararacter == '\\')
 						{
 							s.Append('\\');
 							s.Append(c.Chararacter);
