@@ -8,7 +8,7 @@ namespace Net.SourceForge.Koogra.Excel.ValueTypes
     public enum Version : ushort
     {
         Unsupported = 0x0,
-        Biff5_7 = 0x0,
+        Biff5_7 = 0x0500,
         Biff8 = 0x0600
     }
 }
