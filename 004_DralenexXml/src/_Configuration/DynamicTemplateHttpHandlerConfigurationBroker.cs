@@ -75,11 +75,13 @@ namespace Dralenex.Xml._Configuration
 			string File = "/temp/" + Convert.ToBase64String(new SHA1CryptoServiceProvider().ComputeHash(Encoding.UTF8.GetBytes(url))).Replace('/', '_').Replace('+', '-') + ".xml";
 			if (!__HttpHandlers.ContainsKey(File))
 			{
-				// The template runs outside the lock. Two first calls for one url can both reach
-				// Add, and the second throws on the duplicate key.
+				// The template runs outside the lock. Two first calls for one url can both run it,
+				// so the key is checked again under the lock.
 				XmlProperties xml = TemplateInterpreter.ExecuteUrl<XmlProperties>(url, new TemplateContext { Configuration = configuration });
-				lock (__HttpHandlers)
+				lock (__Lock)
 				{
+					if (__HttpHandlers.ContainsKey(File))
+						return File;
 					// The writer's stream was left at its end after generation, so it is rewound
 					// before the root attributes are read.
 					xml.Xml.BaseStream.Position = 0;
