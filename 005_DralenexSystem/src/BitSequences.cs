@@ -77,10 +77,10 @@ namespace Dralenex.System
           _LastTrueCount = bitSequence.TrueCount; //<+
           _LastFalseCount = bitSequence.FalseCount; //<+
         }
-        else if (remainder < bitSequence.TrueCount)
+        else if (remainder > bitSequence.FalseCount)
         {
-          _Bits.Add(new BitSequence((ushort)(bitSequence.TrueCount - remainder),0)); //<
-          _LastTrueCount = remainder; //<+
+          _Bits.Add(new BitSequence((ushort)(bitSequence.Count - remainder),0)); //<
+          _LastTrueCount = remainder - bitSequence.FalseCount; //<+
           _LastFalseCount = bitSequence.FalseCount; //<+
         }
         else
@@ -202,6 +202,7 @@ namespace Dralenex.System
         _Bits = new List<BitSequence>(bitSequences),
         _SliceOffsets = new List<int>(sliceOffsets), //<
         _Count = count,
+        _SliceCount = results[results.Length - 1]._Count,
         _LastFalseCount = results[results.Length - 1]._LastFalseCount, //<
         _LastTrueCount = results[results.Length - 1]._LastTrueCount //<
       };
