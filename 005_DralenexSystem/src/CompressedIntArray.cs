@@ -295,8 +295,14 @@ namespace Dralenex.System
           if (_RunLength > 0)
           {
             bool ok = select(_RunValue); //<
-            // A whole run yields one sequence, because all its values give the same result.
-            bitSequences.Add(new BitSequence((ushort)(ok ? _RunLength : 0),(ushort)(!ok ? _RunLength : 0))); //<
+            // A whole run yields sequences of one kind only, because all its values give the same
+            // result; each sequence holds at most one slice, BitSequence.MaxCount values.
+            for (int remaining = _RunLength; remaining > 0; )
+            {
+              ushort part = (ushort)Math.Min(remaining,BitSequence.MaxCount);
+              bitSequences.Add(new BitSequence((ushort)(ok ? part : 0),(ushort)(!ok ? part : 0))); //<
+              remaining -= part;
+            }
           }
           if (_RightNode != null) //<
           { bitSequences.Add(_RightNode.Select(select)); } //<
