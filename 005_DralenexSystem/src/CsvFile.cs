@@ -144,7 +144,7 @@ namespace Dralenex.System
                         for (int c = 0; c < _ColumnCount; c++)
                         {
                             Value value = _Blocks[0].GetValue(0, c);
-                            string name = value.ToString();
+                            string name = value.Data == null ? string.Empty : value.ToString();
                             // Only an outer pair of quotes is removed from a header name; quotes
                             // inside the name are kept.
                             if (name.Length >= 2 && name[0] == _Quote && name[name.Length - 1] == _Quote) name = name.Substring(1, name.Length - 2);
@@ -508,7 +508,7 @@ namespace Dralenex.System
 
                 private int _ParseInteger(byte[] data, int offset, int length)
                 {
-                    return int.Parse(Encoding.UTF8.GetString(data, offset, length), NumberStyles.Integer);
+                    return int.Parse(Encoding.UTF8.GetString(data, offset, length), NumberStyles.Currency);
                 }
 
                 private NumericString _ParseNumericString(byte[] data, int offset, int length)
@@ -660,7 +660,7 @@ namespace Dralenex.System
                             // This reads row + 1, which always exists because Parse adds a
                             // sentinel row holding the block length.
                             length = _Offsets[row + 1, 0] - offset - 1;
-                            if (_Data[offset + length - 1] == '\r') length = length - 1;
+                            if (length > 0 && _Data[offset + length - 1] == '\r') length = length - 1;
                         }
                     }
                 }
@@ -733,7 +733,7 @@ namespace Dralenex.System
                                 int lastColumnWithOffset = -1;
                                 for (int i = 0; i < columnCount - 1; i++)
                                 {
-                                    if (offsets[lineNumber, i] == -1) break;
+                                    if (offsets[lineNumber, i + 1] == -1) break;
                                     columnLength = offsets[lineNumber, i + 1] - offsets[lineNumber, i] - 1;
                                     if (columnLength > maximumColumnLengths[i]) maximumColumnLengths[i] = columnLength;
                                     lastColumnWithOffset = i;
@@ -742,7 +742,7 @@ namespace Dralenex.System
                                 columnLength = offsets[lineNumber + 1, 0] - offsets[lineNumber, lastColumnWithOffset] - 1;
                                 // For a CRLF line the carriage return is not counted in the last
                                 // field's length.
-                                if (_Data[offsets[lineNumber + 1, 0] - 2] == '\r') columnLength--; // if \r\n
+                                if (columnLength > 0 && _Data[offsets[lineNumber + 1, 0] - 2] == '\r') columnLength--; // if \r\n
                                 if (columnLength > maximumColumnLengths[lastColumnWithOffset]) maximumColumnLengths[lastColumnWithOffset] = columnLength;
                             }
                         }
