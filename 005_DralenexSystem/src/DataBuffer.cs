@@ -174,16 +174,22 @@ namespace Dralenex.System
 			/// </remarks>
 			public void LoadData(DataBuffer dataBuffer)
 			{
-				// Source columns with no same-named column here are skipped, so target columns
-				// without a match receive no values while RowCount still grows by the full source
-				// count.
-				for (int i = 0; i < dataBuffer._Columns.Length; i++)
+				// Source columns with no same-named column here are skipped, and target columns
+				// without a match receive a null for each source row.
+				for (int j = 0; j < _Object._Columns.Length; j++)
 				{
-					int j = _Object.GetColumnIndex(dataBuffer._Columns[i].Name);
+					int i = dataBuffer.GetColumnIndex(_Object._Columns[j].Name);
 
-					if (j != -1)
+					if (i != -1)
 					{
 						_Object._Columns[j].LoadData(dataBuffer._Columns[i]);
+					}
+					else
+					{
+						for (int r = 0; r < dataBuffer._RowCount; r++)
+						{
+							_Object._Columns[j].LoadData((object)null);
+						}
 					}
 				}
 
@@ -207,13 +213,17 @@ namespace Dralenex.System
 			/// </remarks>
 			public void LoadData(DataBuffer dataBuffer, int rowNumber)
 			{
-				for (int i = 0; i < dataBuffer._Columns.Length; i++)
+				for (int j = 0; j < _Object._Columns.Length; j++)
 				{
-					int j = _Object.GetColumnIndex(dataBuffer._Columns[i].Name);
+					int i = dataBuffer.GetColumnIndex(_Object._Columns[j].Name);
 
-					if (j != -1)
+					if (i != -1)
 					{
 						_Object._Columns[j].LoadData(dataBuffer._Columns[i], rowNumber);
+					}
+					else
+					{
+						_Object._Columns[j].LoadData((object)null);
 					}
 				}
 
