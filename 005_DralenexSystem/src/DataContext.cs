@@ -73,10 +73,10 @@ namespace Dralenex.System
 			if (_Rollback) throw new InvalidOperationException();
 			if (InTransaction)
 			{
-				_TransactionCount--;
 				// Only the outermost commit reaches the database; inner commits just decrement the
 				// depth.
-				if (_TransactionCount == 0) _Transaction.Commit();
+				if (_TransactionCount == 1) _Transaction.Commit();
+				_TransactionCount--;
 				// BeginTransaction called Connect, so each commit releases that connection
 				// reference.
 				Disconnect();
