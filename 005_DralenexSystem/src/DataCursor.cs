@@ -198,9 +198,9 @@ namespace Dralenex.System
 				}
 			}
 
-			// In reverse order the sentinel is the row count, not -1, so after reaching the end
-			// this still returns true.
-			return !(this._RowNumber == -1);
+			// In reverse order the sentinel is the row count, not -1, so the end is detected by
+			// comparing against the sentinel.
+			return !(this._RowNumber == this._SentinalRowNumber);
 		}
 
 		public void Reset()
