@@ -310,9 +310,9 @@ namespace Dralenex.System
 			out object value
 		)
 		{
-			// The scale is 0, so the encoding is 135, or 167 for negatives with data kept signed.
+			// The scale is 0, so the encoding is 135, or 167 for negatives with data holding the magnitude.
 			encoding = (byte)((int_ < 0 ? 32 : 0) + EncodingRange_Number_Start);
-			data = int_;
+			data = (int_ < 0 ? unchecked(-int_) : int_);
 			value = null;
 		}
 
@@ -467,7 +467,7 @@ namespace Dralenex.System
 				// decodes to a decimal first.
 				if (bEncoding1 == bEncoding2 && bEncoding1 == Encoding_Number_0)
 				{
-					iResult = iData1.CompareTo(iData2);
+					iResult = ((uint)iData1).CompareTo((uint)iData2);
 					blResult = true;
 				}
 				break;
@@ -555,7 +555,7 @@ namespace Dralenex.System
 					// against an equal value stored differently.
 					return false;
 				case EncodingType.Number:
-					if (bEncoding1 == Encoding_Number_0)
+					if (bEncoding1 == Encoding_Number_0 && bEncoding2 == Encoding_Number_0)
 					{
 						return false;
 					}
@@ -610,7 +610,7 @@ namespace Dralenex.System
 			case EncodingType.Number:
 				if (bEncoding == Encoding_Number_0)
 				{
-					iHashCode = 37 * iHashCode + iData;
+					iHashCode = 37 * iHashCode + ((decimal)(uint)iData).GetHashCode();
 				}
 				else
 				{
