@@ -737,20 +737,31 @@ namespace Dralenex.System
                         || (sort.Count == 1
                             && sort[0].ColumnName.Equals(column.Name, StringComparison.OrdinalIgnoreCase))))
                 {
-                    int[] keys = new int[columnData.ValueCount];
+                    SortedSet<int> presentKeys = new SortedSet<int>();
+
+                    for (int r = 0; r < _Rows.Count; r++)
+                    {
+                        int k = columnData.GetKey(_Rows[r] + r);
+
+                        if (k >= 0)
+                            presentKeys.Add(k);
+                    }
+
+                    int[] sortedKeys = presentKeys.ToArray();
+                    int[] keys = new int[sortedKeys.Length];
 
                     if (sort.Count == 0 || !sort[0].SortDescending)
                     {
-                        // Value lists are kept sorted, so keys 0 to n-1 list the distinct values
-                        // in ascending order. Reversing them gives descending order. For example,
-                        // 3 values give 2, 1, 0.
+                        // Value lists are kept sorted, so the keys present in the view, in
+                        // ascending order, list its distinct values in ascending order. Reversing
+                        // them gives descending order. For example, keys 0, 1, 2 give 2, 1, 0.
                         for (int i = 0; i < keys.Length; i++)
-                            keys[i] = i;
+                            keys[i] = sortedKeys[i];
                     }
                     else
                     {
                         for (int i = 0; i < keys.Length; i++)
-                            keys[i] = keys.Length - 1 - i;
+                            keys[i] = sortedKeys[keys.Length - 1 - i];
                     }
 
                     DataView projectView = new DataView(new Column[] { new Column(column.Name, columnData.Compact(keys), column.Tags) });
@@ -1756,10 +1767,12 @@ namespace Dralenex.System
                             }
                     }
 
-                    // Every entry of columnData is cast to ColumnData<T> here, including null
-                    // columns.
+                    // Null columns have no value list, so they are left as they are.
                     for (int i = 0; i < columnData.Length; i++)
                     {
+                        if (columnData[i] is NullColumnData)
+                            continue;
+
                         ColumnData<T> c = (ColumnData<T>)columnData[i];
                         int[] map = new int[c._Values.Count];
                         int mi = 0;
@@ -1825,7 +1838,7 @@ namespace Dralenex.System
 
                     foreach (Select.Equal s in selectors)
                     {
-                        keys.AddRange(s.GetKeys<T>(_Values, _Comparer));
+                        keys.AddRange(s.GetKeys<T>(_Values, _Comparer).Where(k => k >= 0));
 
                         // Beyond 32 matching keys, a list lookup per row costs more than a
                         // compiled range test, so the normal path is used.
@@ -2281,10 +2294,10 @@ namespace Dralenex.System
                             {
                                 ulong valueMask = 0;
 
-                                // Each row's mask is the sum of its value bits. For example,
+                                // Each row's mask is the bitwise OR of its value bits. For example,
                                 // values a, b, c have bits 1, 2, 4, so the row "a;c" becomes 5.
                                 for (int j = 0; j < valueKeys.Count; j++)
-                                    valueMask += valueMasks[valueKeys[j]];
+                                    valueMask |= valueMasks[valueKeys[j]];
 
                                 keys.Add(valueMask);
                             }
@@ -2437,11 +2450,14 @@ namespace Dralenex.System
                 foreach (Select.ISelector s in selectors)
                 {
                     if (s is Select.NotNull)
-                        keys.Add(-1);
+                        includeMask = ulong.MaxValue;
                     else if (!s.Exclude)
                         foreach (int index in s.Select<T>(_Values, _Comparer))
                             includeMask |= _ValueMasks[index];
                 }
+
+                if (!selectors.Any(sel => !sel.Exclude))
+                    includeMask = ulong.MaxValue;
 
                 foreach (Select.ISelector s in selectors)
                     if (s.Exclude)
@@ -2700,13 +2716,18 @@ namespace Dralenex.System
 
             public IColumnData Compact(int[] keys)
             {
-                return new SequenceColumnData(keys.Length);
+                return new SequenceColumnData(keys);
             }
 
             public IColumnData Compact(CompressedIntArray rows)
             {
-                // Stores the offsets array from rows as explicit keys.
-                return new SequenceColumnData(rows.ToArray());
+                // Stores the value of each view row as explicit keys.
+                int[] keys = new int[rows.Count];
+
+                for (int i = 0; i < keys.Length; i++)
+                    keys[i] = GetKey(rows[i] + i);
+
+                return new SequenceColumnData(keys);
             }
 
             public IColumnData Convert(DataType type, string dateFormat, string multiValueDelimiter)
@@ -2730,7 +2751,7 @@ namespace Dralenex.System
                 T[] values = new T[_RowCount];
 
                 for (int i = 0; i < values.Length; i++)
-                    values[i] = (T)global::System.Convert.ChangeType(_Keys[i], typeof(T));
+                    values[i] = (T)global::System.Convert.ChangeType(_Keys == null ? i : _Keys[i], typeof(T));
 
                 return values;
             }
