@@ -144,6 +144,13 @@ namespace Dralenex.System
             for (DateTime date = dateStart; date < dateEnd; date = date.AddDays(1))
             {
                 dates.Add(date);
+
+                // Stop once the next day would reach the end, so the step never passes the last
+                // representable date.
+                if (dateEnd - date <= TimeSpan.FromDays(1))
+                {
+                    break;
+                }
             }
 
             // Flip the list of dates if start and end were flipped earlier.
@@ -474,6 +481,12 @@ namespace Dralenex.System
             for (DateTime date = dateStart; date < dateEnd; date = date.AddMonths(1))
             {
                 dates.Add(date);
+
+                // Stop once the next month would pass the last representable date.
+                if (date > DateTime.MaxValue.AddMonths(-1))
+                {
+                    break;
+                }
             }
 
             // Flip the list of dates if start and end were flipped earlier.
@@ -547,6 +560,12 @@ namespace Dralenex.System
             for (DateTime date = dateStart; date < dateEnd; date = date.AddMonths(3))
             {
                 dates.Add(date);
+
+                // Stop once the next quarter would pass the last representable date.
+                if (date > DateTime.MaxValue.AddMonths(-3))
+                {
+                    break;
+                }
             }
 
             // Flip the list of dates if start and end were flipped earlier.
