@@ -22,8 +22,8 @@ namespace Dralenex.System
 			this._Context.Add("Data Command", dbCommand.CommandText);
 			foreach (DbParameter dbParameter in dbCommand.Parameters)
 			{
-				// A parameter whose Value is null makes this call throw.
-				this._Context.Add("Data Command: " + dbParameter.ParameterName, dbParameter.Value.ToString());
+				// A parameter whose Value is null is recorded with a null value.
+				this._Context.Add("Data Command: " + dbParameter.ParameterName, dbParameter.Value == null ? null : dbParameter.Value.ToString());
 			}
 		}
 		
