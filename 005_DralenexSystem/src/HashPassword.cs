@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Security;
 using System.Web;
 
 namespace Dralenex.System
@@ -31,7 +32,7 @@ namespace Dralenex.System
 			var password = HashedPassword.Create (plainPassword);
 
 			var writer = new HttpTextWriter (_HttpContext, "text/xml");
-			writer.Write ("<HashedPassword Name=\"" + name + "\" Value=\"" + password.EncryptedPassword + "\" Salt=\"" + password.Salt + "\" />");
+			writer.Write ("<HashedPassword Name=\"" + SecurityElement.Escape (name) + "\" Value=\"" + password.EncryptedPassword + "\" Salt=\"" + password.Salt + "\" />");
 			return writer;
 		}
 
@@ -69,7 +70,7 @@ namespace Dralenex.System
 			var password = MaskedPassword.Create (plainPassword);
 
 			var writer = new HttpTextWriter (_HttpContext, "text/xml");
-			writer.Write ("<MaskedPassword Name=\"" + name + "\" Value=\"" + password.EncryptedPassword + "\" />");
+			writer.Write ("<MaskedPassword Name=\"" + SecurityElement.Escape (name) + "\" Value=\"" + password.EncryptedPassword + "\" />");
 			return writer;
 		}
 
@@ -154,7 +155,7 @@ namespace Dralenex.System
 			var password = ProtectedPassword.Create (plainPassword);
 
 			var writer = new HttpTextWriter (_HttpContext, "text/xml");
-			writer.Write ("<ProtectedPassword Name=\"" + name + "\" Value=\"" + password.EncryptedPassword + "\" />");
+			writer.Write ("<ProtectedPassword Name=\"" + SecurityElement.Escape (name) + "\" Value=\"" + password.EncryptedPassword + "\" />");
 			return writer;
 		}
 
