@@ -63,7 +63,8 @@ namespace Dralenex.System {
 			var current = HttpRequestStatic.Current;
 			var @object = null as Object;
 			lock (current._ObjectsLock) {
-				current._Objects.TryGetValue(typeof(T), out @object);
+				if (!current._Objects.TryGetValue(typeof(T), out @object))
+					return default(T);
 				return (T)@object;
 			}
 		}
