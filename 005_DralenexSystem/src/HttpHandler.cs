@@ -439,8 +439,10 @@ namespace Dralenex.System {
                         throw exception;
                       }
                     }
-                    else
+                    else {
+                      responseMethodName = ProcessRequestMethodName;
                       throw new HttpRedirectException (NotFound);
+                    }
                     
                   }
                   
