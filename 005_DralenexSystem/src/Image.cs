@@ -78,6 +78,7 @@ namespace Dralenex.System
                 graphic.InterpolationMode = global::System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                 graphic.DrawImage(bitmap, 0, 0, width, height);
             }
+            bitmap.Dispose();
 
             // Now, convert to memory stream, and write to the stream object.
             foreach (ImageCodecInfo encoder in ImageCodecInfo.GetImageEncoders())
@@ -94,6 +95,7 @@ namespace Dralenex.System
                 contentType = "image/jpeg";
             }
 
+            bitmap2.Dispose();
             return stream.ToArray();
         }
     }
