@@ -121,7 +121,7 @@ namespace Dralenex.System
 		[ScriptFunctionDocumentation("Given a list, returns the first item in the list.")]
 		public static ScriptValue First(ScriptValue list)
 		{
-			if (list.IsNull)
+			if (list.IsNull || list.AsList().Count == 0)
 			{
 				return ScriptValue.Null;
 			}
@@ -189,7 +189,7 @@ namespace Dralenex.System
 		[ScriptFunctionDocumentation("Given a list, returns the last item in the list.")]
 		public static ScriptValue Last(ScriptValue list)
 		{
-			if (list.IsNull)
+			if (list.IsNull || list.AsList().Count == 0)
 			{
 				return ScriptValue.Null;
 			}
@@ -279,7 +279,7 @@ namespace Dralenex.System
 		[ScriptFunctionDocumentation("Given a list, returns the maximum value of the items in the list.")]
 		public static ScriptValue Max(ScriptValue list)
 		{
-			if (list.IsNull)
+			if (list.IsNull || list.AsList().Count == 0)
 			{
 				return ScriptValue.Null;
 			}
@@ -303,7 +303,7 @@ namespace Dralenex.System
 		[ScriptFunctionDocumentation("Given a list, returns the minimum value of the items in the list.")]
 		public static ScriptValue Min(ScriptValue list)
 		{
-			if (list.IsNull)
+			if (list.IsNull || list.AsList().Count == 0)
 			{
 				return ScriptValue.Null;
 			}
