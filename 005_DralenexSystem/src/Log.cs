@@ -274,7 +274,12 @@ namespace Dralenex.System
     public static void Purge(object state = null)
     {
       lock (__SmartInspectsLock)
+      {
+        foreach (SmartInspect smartInspect in __SmartInspects.Values)
+          smartInspect.Dispose();
+
         __SmartInspects.Clear();
+      }
     }
 
     /// <summary>

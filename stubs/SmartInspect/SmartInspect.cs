@@ -36,7 +36,7 @@ namespace Gurock.SmartInspect
 		Xml
 	}
 
-	public class SmartInspect
+	public class SmartInspect : IDisposable
 	{
 		private static readonly Regex __Protocol = new Regex(@"\b(?:file|text)\s*\((?<options>(?:""[^""]*""|[^)])*)\)", RegexOptions.IgnoreCase);
 		private static readonly Regex __FileName = new Regex(@"(?:^|,)\s*filename\s*=\s*(?:""(?<name>[^""]*)""|(?<name>[^,]*))", RegexOptions.IgnoreCase);
@@ -71,6 +71,12 @@ namespace Gurock.SmartInspect
 						_FileName = fileName.Groups["name"].Value.Trim();
 				}
 			}
+		}
+
+		// Nothing is held open between entries, so disposing only stops further entries.
+		public void Dispose()
+		{
+			Enabled = false;
 		}
 
 		internal void Write(string sessionName, LogEntryType type, string title, string details)
