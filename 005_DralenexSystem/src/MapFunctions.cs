@@ -43,7 +43,7 @@ namespace Dralenex.System {
 			decimal north = -decimal.MaxValue;
 			List<decimal> coordinates = __GetCoordinates (geometry.AsString ());
 			// Points are taken as longitude, latitude, altitude triples; a point written with only
-			// two numbers shifts every later triple.
+			// two numbers is read with an altitude of zero.
 			for (int i = 0; i < coordinates.Count; i += 3) {
 				if (coordinates[i] > east)
 					east = coordinates[i];
@@ -75,8 +75,12 @@ namespace Dralenex.System {
 				// skipped.
 				string[] points = element.InnerText.Split (new char[] { ' ' });
 				foreach (string point in points) {
-					if (!string.IsNullOrEmpty (point))
-						coordinates.AddRange (Array.ConvertAll (point.Split (new char[] { ',' }), s => Convert.ToDecimal (s)));
+					if (!string.IsNullOrEmpty (point)) {
+						decimal[] values = Array.ConvertAll (point.Split (new char[] { ',' }), s => Convert.ToDecimal (s));
+						coordinates.AddRange (values);
+						if (values.Length == 2)
+							coordinates.Add (0m);
+					}
 				}
 			}
 			return coordinates;
