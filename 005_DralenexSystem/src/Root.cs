@@ -95,7 +95,7 @@ namespace Dralenex.System
             // checks compare full paths.
             if (!Path.IsPathRooted(__FilePath))
             {
-                __FilePath = new DirectoryInfo(Path.Combine(filePath, __FilePath)).FullName;
+                __FilePath = new DirectoryInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, __FilePath)).FullName;
             }
 
             __FilePath = __Trim(__FilePath);
