@@ -105,9 +105,9 @@ namespace Dralenex.System
 				case global::System.Data.DbType.Date:
 				case global::System.Data.DbType.DateTime:
 				case global::System.Data.DbType.Time:
-					// A fixed invariant month/day/year pattern with milliseconds keeps the literal
-					// independent of the current culture.
-					return "'" + ((DateTime)value).ToString("MM/dd/yyyy HH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
+					// A fixed invariant ISO 8601 pattern with milliseconds keeps the literal
+					// independent of the current culture and the session date format.
+					return "'" + ((DateTime)value).ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
 
 				case global::System.Data.DbType.Byte:
 				case global::System.Data.DbType.Currency:
