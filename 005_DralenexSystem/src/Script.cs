@@ -287,6 +287,8 @@ namespace Dralenex.System
                     if (c != ',')
                       value.Append('`');
                   }
+                  else
+                    value.Append(' '); // Trimmed below; the value no longer starts with '@'.
 
                   value.Append(c);
                   state = 0;
