@@ -602,6 +602,20 @@ namespace Dralenex.System
 								else
 									identifierValue = context[((String) instructions[instructionPointer])];
 
+								// The public check runs before the value is evaluated or spliced.
+								// A UserIdentifier passes only when it names a Script whose User is
+								// set; any other kind of value throws.
+								if (op == Op.UserIdentifier)
+								{
+									if (identifierValue is Script)
+									{
+										if (((Script) identifierValue).User == null)
+											throw new InvalidScriptException("Identifier is not public.");
+									}
+									else
+										throw new InvalidScriptException("Identifier is not public.");
+								}
+
 								if (identifierValue is ScriptValue)
 									identifierResult = (ScriptValue) identifierValue;
 								else if (identifierValue is Script)
@@ -632,21 +646,6 @@ namespace Dralenex.System
 								}
 								else
 									identifierResult = new ScriptValue(identifierValue);
-
-								// The public check runs only after the value has already been
-								// resolved and evaluated. A UserIdentifier passes only when it
-								// names a Script whose User is set; any other kind of value
-								// throws.
-								if (op == Op.UserIdentifier)
-								{
-									if (identifierValue is Script)
-									{
-										if (((Script) identifierValue).User == null)
-											throw new InvalidScriptException("Identifier is not public.");
-									}
-									else
-										throw new InvalidScriptException("Identifier is not public.");
-								}
 							}
 							else
 								identifierResult = ScriptValue.Null;
@@ -1286,6 +1285,7 @@ namespace Dralenex.System
 						case Op.Apply:
 						{
 							stack[stackPointer] = ScriptType.List;
+							instructionPointer += 2;
 							break;
 						}
 						case Op.Compare:
