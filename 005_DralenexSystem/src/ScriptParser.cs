@@ -107,7 +107,7 @@ namespace Dralenex.System
 						throw new InvalidScriptException("Internal error.");
 					case ParseMessage.NotLoadedError:
 						// Something went wrong loading.
-						break;
+						throw new InvalidScriptException("Grammar not loaded.");
 					case ParseMessage.SyntaxError:
 						// Badly formatted file.
 						StringBuilder expected_text = new StringBuilder();
