@@ -293,9 +293,9 @@ namespace Dralenex.System
 		/// </summary>
 		public static implicit operator ScriptValue(Exception e)
 		{
-			// Stores the exception as given, without wrapping; the throw sites cast the stored
-			// value to ScriptException.
-			return new ScriptValue(ScriptType.Error, e);
+			// Stores the exception wrapped as a ScriptException, because the throw sites cast the
+			// stored value to ScriptException.
+			return new ScriptValue(ScriptType.Error, e.Wrap<ScriptException>());
 		}
 
 		#endregion
@@ -322,7 +322,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			return ToBoolean().AsBool();
+			var b = ToBoolean();
+			if (b.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a boolean.");
+			}
+			return b.AsBool();
 		}
 		
 		/// <summary>
@@ -345,7 +350,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 
-			return ToDate().AsDateTime();
+			var d = ToDate();
+			if (d.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a date.");
+			}
+			return d.AsDateTime();
 		}
 
 		/// <summary>
@@ -414,7 +424,7 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			return ToLambda().AsLambda();
+			throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a lambda.");
 		}
 		
 		/// <summary>
@@ -450,7 +460,7 @@ namespace Dralenex.System
 				return null;
 			}
 			
-			if (IsBoolean || IsDate || IsNumber || IsString || IsUrl)
+			if (IsBoolean || IsDate || IsNumber || IsString || IsUrl || IsLambda)
 			{
 				return _Value;
 			}
@@ -596,7 +606,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			return ToUrl().AsUrl();
+			var u = ToUrl();
+			if (u.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a url.");
+			}
+			return u.AsUrl();
 		}
 		
 		/// <summary>
