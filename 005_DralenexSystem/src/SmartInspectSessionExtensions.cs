@@ -21,7 +21,7 @@ namespace Dralenex.System
                 sb.Append("\n-- ");
                 sb.Append(parameter.ParameterName);
                 sb.Append(" = ");
-                if (parameter.Value == DBNull.Value)
+                if (parameter.Value == null || parameter.Value == DBNull.Value)
                 {
                     sb.Append("NULL");
                 }
@@ -79,13 +79,13 @@ namespace Dralenex.System
             {
                 valueList.AppendLine("Form");
                 foreach (string key in request.Form.AllKeys)
-                    valueList.AppendKeyValue("  " + key, request.Form[key]);
+                    valueList.AppendKeyValue("  " + key, IsSensitiveKey(key) ? "***" : request.Form[key]);
             }
             if (request.Headers.Count > 0)
             {
                 valueList.AppendLine("Headers");
                 foreach (string key in request.Headers.AllKeys)
-                    valueList.AppendKeyValue("  " + key, request.Headers[key]);
+                    valueList.AppendKeyValue("  " + key, IsSensitiveKey(key) ? "***" : request.Headers[key]);
             }
             session.LogCustomContext(message, LogEntryType.WebContent, valueList);
         }
@@ -169,6 +169,15 @@ namespace Dralenex.System
                 }
             }
             session.LogCustomContext(message, LogEntryType.Message, valueList);
+        }
+
+        private static bool IsSensitiveKey(string key)
+        {
+            return key != null
+                && (key.IndexOf("pass", StringComparison.OrdinalIgnoreCase) >= 0
+                    || key.Equals("Cookie", StringComparison.OrdinalIgnoreCase)
+                    || key.Equals("Authorization", StringComparison.OrdinalIgnoreCase)
+                    || key.Equals("Proxy-Authorization", StringComparison.OrdinalIgnoreCase));
         }
 
     }
