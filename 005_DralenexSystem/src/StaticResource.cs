@@ -101,6 +101,7 @@ namespace Dralenex.System
                     if (_HttpContext.Items["AspNetCachedResponse"] != null)
                     {
                         ((MemoryStream)_HttpContext.Items["AspNetCachedResponse"]).WriteTo(cache);
+                        cache.WriteByte((byte)'\n');
                     }
                     else
                     {
