@@ -508,7 +508,7 @@ namespace Dralenex.System
             string s = value.AsString() ?? "";
             var l = length.AsInt() ?? 0;
             // A length of 0 or null means up to the end of the string, measured from start.
-            if (l == 0) l = s.Length - (start.AsInt() ?? 0);
+            if (l == 0 || l > s.Length - (start.AsInt() ?? 0)) l = s.Length - (start.AsInt() ?? 0);
             return (value.AsString()??"").Substring(start.AsInt() ?? 0, l);
         }
 
