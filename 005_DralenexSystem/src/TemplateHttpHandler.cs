@@ -180,11 +180,11 @@ namespace Dralenex.System
       {
         try
         {
-          if (_ConfiguredResource != null)
+          if (_Template == null && _ConfiguredResource != null)
           {
             _Template = TemplateParser.Parse(_Configuration, _ConfiguredResource.Object);
           }
-          else
+          else if (_Template == null)
           {
             _Template = TemplateParser.Parse(_Configuration, _Xml);
           }
