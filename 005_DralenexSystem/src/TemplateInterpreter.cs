@@ -395,7 +395,7 @@ namespace Dralenex.System
             foreach (var resultItem in results)
                 if (resultItem != null)
                 {
-                    if (resultItem.GetType().IsSubclassOf(typeof(IEnumerable<TemplateProperties>)))
+                    if (resultItem is IEnumerable<TemplateProperties>)
                         foreach (TemplateProperties childP in (IEnumerable<TemplateProperties>)resultItem)
                             childPropertiesList.Add((TProperties)childP);
                     else
@@ -476,6 +476,9 @@ namespace Dralenex.System
 
             if (url.Host != "localhost")
             {
+                if (checkAccess)
+                    throw context.Configuration.AccessControl.UnauthorizedException(context.Configuration, context.HttpContext, context.User);
+
                 Log.Url("Processing web request", url);
 
                 properties = new RootTemplateProperties();
