@@ -78,7 +78,8 @@ namespace Dralenex.System
 					{
 						if (!interfaceMap.ContainsKey(interfaceType))
 							interfaceMap.Add(interfaceType, new List<Type>());
-						interfaceMap[interfaceType].Add(adaType);
+						if (!interfaceMap[interfaceType].Contains(adaType))
+							interfaceMap[interfaceType].Add(adaType);
 					}
 				}
 			}
