@@ -73,8 +73,8 @@ namespace Dralenex.System
         }
 
         /// <summary>
-        /// The query collection is the same object as the source's, so the merged values also
-        /// appear in the source Url. The form stays null.
+        /// The query collection is a copy of the source's, so the merged values do not appear
+        /// in the source Url. The form stays null.
         /// </summary>
         public Url(Url url, NameValueCollection queryString)
         {
@@ -83,7 +83,7 @@ namespace Dralenex.System
             _Port = url._Port;
             _ResourcePath = url._ResourcePath;
             _ResourceName = url._ResourceName;
-            _QueryString = url._QueryString;
+            _QueryString = new NameValueCollection(url._QueryString);
             if (queryString != null)
             {
                 foreach (string key in queryString.Keys)
