@@ -62,7 +62,12 @@ namespace Dralenex.System {
             foreach (IdentityReference group in identity.Groups) {
                 // Translate throws IdentityNotMappedException for a group SID that cannot be
                 // mapped to an account name.
-                accessAttribute = group.Translate(typeof(NTAccount)).Value;
+                // Such groups are skipped.
+                try {
+                    accessAttribute = group.Translate(typeof(NTAccount)).Value;
+                } catch (IdentityNotMappedException) {
+                    continue;
+                }
                 // Only domain-qualified names such as "DOMAIN\Group" are kept. Names without a
                 // prefix, such as "Everyone", are skipped.
                 if (accessAttribute.IndexOf('\\') != -1) {
