@@ -57,15 +57,24 @@ namespace Dralenex.System._Configuration
 
 							passwordElement.SetAttribute ("Value", "********");
 
+							if (prefix == "OAuth2")
+							{
+								passwordElement.SetAttribute ("AccessToken", "********");
+								passwordElement.SetAttribute ("RefreshToken", "********");
+								passwordElement.SetAttribute ("AccessCode", "********");
+							}
+
 							// return ConfiguredObject
 
 							passwords.Add (new ConfiguredObject <Password>
 								(new Context (passwordElement.OuterXml, configuredResource.Context), password, false));
 
-							return passwords;
+							goto nextResource;
 						}
 					}
 				}
+
+				nextResource: ;
 			}
 
 			return passwords;
