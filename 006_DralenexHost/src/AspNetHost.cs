@@ -223,8 +223,11 @@ namespace Dralenex.Host
 					}
 					else if (Array.FindIndex(acceptedEncodings, s => s.Trim().StartsWith("deflate", StringComparison.OrdinalIgnoreCase)) != -1)
 					{
-						responseStream = aspNetCachedResponse.ResponseStream;
-						stream = new DeflateStream(context.Response.OutputStream, CompressionMode.Compress, true);
+						responseStream = new MemoryStream();
+						stream = new DeflateStream(responseStream, CompressionMode.Compress, true);
+						aspNetCachedResponse.ResponseStream.WriteTo(stream);
+						stream.Close();
+						stream = context.Response.OutputStream;
 						context.Response.AppendHeader("content-encoding", "deflate");
 					}
 					else
