@@ -162,7 +162,10 @@ namespace Dralenex.Host
 			{
 				HostWorkerRequest request;
 				// Each resource is fetched once per process and reused by later archives.
-				if (!__CachedRequests.ContainsKey(relatedResourceUrl))
+				bool cached;
+				lock (__CachedRequests)
+					cached = __CachedRequests.ContainsKey(relatedResourceUrl);
+				if (!cached)
 				{
 					request = new HostWorkerRequest(relatedResourceUrl, cookies.Values);
 					var context = new HttpContext(request);
@@ -172,9 +175,10 @@ namespace Dralenex.Host
 					if (!Host.ProcessRequest(rootUrlPath, rootFilePath, context, handleException) || request.ResponseStream == null)
 						continue;
 
-					__CachedRequests.Add(relatedResourceUrl, request);
+					lock (__CachedRequests)
+						__CachedRequests[relatedResourceUrl] = request;
 				}
-				else request = __CachedRequests[relatedResourceUrl];
+				else lock (__CachedRequests) request = __CachedRequests[relatedResourceUrl];
 				mhtml.AppendResource(request._Uri.PathAndQuery, request.ContentType, request.ResponseStream);
 			}
 
