@@ -63,6 +63,7 @@ namespace Dralenex.Application
                     dataContext.Execute(statement, ref count);
                     if (count == 0)
                     {
+                        statement = new System.NativeSqlStatement();
                         statement.Sql("INSERT INTO [Dralenex].[Users] ([UserID], [UserData]) VALUES (:UserID:, :UserData:)");
                         statement.SetParameter("UserID", user.Id);
                         statement.SetParameter("UserData", SerializeUserData(user));
@@ -70,6 +71,7 @@ namespace Dralenex.Application
                     }
                     else if (updateUser)
                     {
+                        statement = new System.NativeSqlStatement();
                         statement.Sql("UPDATE [Dralenex].[Users] SET [UserData] = :UserData: WHERE [UserID] = :UserID:");
                         statement.SetParameter("UserData", SerializeUserData(user));
                         statement.SetParameter("UserID", user.Id);
