@@ -161,8 +161,7 @@ namespace Dralenex.Application.Task
             //If the response is not a file result then write it to the response file name
             if (rootProperties.Http.FilePathAndName == null)
             {
-              // FileMode.Create overwrites an existing file, while the File.Copy branch throws if
-              // the target already exists.
+              // FileMode.Create overwrites an existing file, as does the File.Copy branch.
               using (FileStream output = File.Open(responseFileName, FileMode.Create)) { rootProperties.Http.WriteTo(output); }
             }
             else
@@ -171,7 +170,7 @@ namespace Dralenex.Application.Task
               rootProperties.Http.CloseFile();
               
               //Copy the result file to the response file name
-              File.Copy(rootProperties.Http.FilePathAndName, responseFileName);
+              File.Copy(rootProperties.Http.FilePathAndName, responseFileName, true);
             }
           }
 
