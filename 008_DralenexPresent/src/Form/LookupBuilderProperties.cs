@@ -81,13 +81,14 @@ namespace Dralenex.Present.Form
 
                var parameterNames = new List<string>();
                // YUI 3 mode writes no markup here. It only fills Properties for WriteBuilder's
-               // configuration block, and it leaves out searchParameterName.
+               // configuration block.
                lookupBuilder.BuildParameterNames(lookupBuilder.Url.Identifiers, context, parameterNames);
                
                lookupBuilder.Properties=new Dictionary<string,object>();
                lookupBuilder.Properties["root"] = Root.AppendPath("/");
                lookupBuilder.Properties["url"] = lookupBuilder.Url.ToQueryString();
                lookupBuilder.Properties["parameterNames"] = parameterNames;
+               lookupBuilder.Properties["searchParameterName"] = lookupBuilder.SearchParameterName;
             }
             
             return lookupBuilder;
