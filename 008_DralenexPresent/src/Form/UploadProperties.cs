@@ -33,9 +33,15 @@ namespace Dralenex.Present.Form
 				
 				if (context[upload.SourceIdentifier] != null)
 				{
-					string path = global::System.IO.Path.Combine(ScriptInterpreter.Evaluate((Script) upload.Path, context).AsString(), global::System.IO.Path.GetFileName(((Script) context[upload.Identifier]).Quote()));
-					if (context.HttpContext.Request.HttpMethod == "POST")
-						context.HttpContext.Request.Files[upload.SourceIdentifier].SaveAs(path);
+					string name = global::System.IO.Path.GetFileName(((Script) context[upload.Identifier]).Quote());
+					string bare = name.Trim('"', '\'');
+					Guid parsed;
+					if (upload.FileName != null ? bare == upload.FileName : Guid.TryParse(bare, out parsed))
+					{
+						string path = global::System.IO.Path.Combine(ScriptInterpreter.Evaluate((Script) upload.Path, context).AsString(), name);
+						if (context.HttpContext.Request.HttpMethod == "POST")
+							context.HttpContext.Request.Files[upload.SourceIdentifier].SaveAs(path);
+					}
 				}
 
 				if (upload.FileName == null)
