@@ -33,7 +33,7 @@ namespace Dralenex.Present
 
         actionUrl.AddRootPath();
 
-        writer.DivBeg("id=?; class=?", form.Id, String.Concat("present-form ", HttpRequestStatic.IFrame, form.Style != null && form.Style.Equals("Dialog", StringComparison.OrdinalIgnoreCase) ? "present-form-dialog" : ""));
+        writer.DivBeg("class=?", String.Concat("present-form ", HttpRequestStatic.IFrame, form.Style != null && form.Style.Equals("Dialog", StringComparison.OrdinalIgnoreCase) ? "present-form-dialog" : ""));
         writer.FormBeg("action=?; method=post; enctype=?", actionUrl.ToString(), uploadPresent ? "multipart/form-data" : null);
 
         // INDEX
@@ -173,6 +173,7 @@ namespace Dralenex.Present
 
         writer.FormEnd();
 
+        writer.DivEnd();
         writer.DivEnd();
 
         return form;
