@@ -60,8 +60,10 @@ namespace Dralenex.Present
 					queryTemplateProperties = properties;
 					PresentElementProperties elementProp = (PresentElementProperties)queryTemplateProperties.Properties;
 					List<Template> contentTemplates;
-					// A null ContentType makes ContainsKey throw ArgumentNullException, so every
-					// grouped child must set one.
+					// A child without a ContentType cannot be looked up by cells, so it is not
+					// grouped.
+					if (elementProp.ContentType == null)
+						continue;
 					if (contentTemplatesByContentType.ContainsKey(elementProp.ContentType))
 						contentTemplates = contentTemplatesByContentType[elementProp.ContentType];
 					else
