@@ -47,8 +47,8 @@ namespace Dralenex.Present.Util
 		// ---------------------------------------------------------------------
 		public string EncodedValue
 		{
-			// Returns Value unchanged; no encoding is applied here.
-			get { return Value; }
+			// Returns Value with HTML markup characters encoded.
+			get { return global::System.Net.WebUtility.HtmlEncode(Value); }
 		}
 
 		// ---------------------------------------------------------------------
