@@ -698,7 +698,7 @@ namespace Dralenex.Present.Util
             // Common attributes.
             if (id != null)
             {
-                Write(" id=\"" + id + "\"");
+                Write(" id=\"" + HttpUtility.HtmlAttributeEncode(id) + "\"");
             }
 
             List<string> names = new List<string>();
