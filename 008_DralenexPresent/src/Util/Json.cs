@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
+using System.Globalization;
 using Dralenex.System;
 
 namespace Dralenex.Present.Util
@@ -47,14 +48,14 @@ namespace Dralenex.Present.Util
       // ToString and are quoted as strings.
       if (o is Decimal || o is Int32)
       {
-        return o.ToString();
+        return Convert.ToString(o, CultureInfo.InvariantCulture);
       }
 
       if (o is DateTime)
       {
         // Emits a JavaScript Date constructor, not strict JSON: milliseconds since 1970-01-01,
         // each tick being 100 ns, so 10000 ticks make 1 ms.
-        return "new Date(" + (((DateTime)o).ToUniversalTime().Ticks - (new DateTime(1970, 1, 1)).ToUniversalTime().Ticks) / 10000 + ")";
+        return "new Date(" + (((DateTime)o).ToUniversalTime().Ticks - (new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks) / 10000 + ")";
       }
 
       if (o is Boolean)
