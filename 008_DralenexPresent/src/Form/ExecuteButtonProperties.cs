@@ -14,7 +14,7 @@ namespace Dralenex.Present.Form
 		
 		public override void Click(ITemplateContext context, FormProperties form)
 		{
-			var url = Url.Evaluate().AsString();
+			var url = Url != null ? Url.Evaluate().AsString() : null;
 			if (!String.IsNullOrEmpty(url))
 				TemplateInterpreter.ExecuteUrl(url, context);
 		}
@@ -41,7 +41,7 @@ namespace Dralenex.Present.Form
 
 				if (clicked)
 				{
-					var url = button.Url.Evaluate().AsString();
+					var url = button.Url != null ? button.Url.Evaluate().AsString() : null;
 					if (!String.IsNullOrEmpty(url))
 						ExecuteUrl(url, context);
 				}
