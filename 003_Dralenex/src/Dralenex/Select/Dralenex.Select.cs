@@ -420,14 +420,14 @@ namespace Dralenex.Select
 					{
 						// Decimals are written bare. Other non-string types fall through to their
 						// quoted ToString text.
-						return o.ToString();
+						return ((decimal)o).ToString(global::System.Globalization.CultureInfo.InvariantCulture);
 					}
 					else if (o is DateTime)
 					{
 						// The value is milliseconds since 1970-01-01 UTC. One tick is 100 ns, so
 						// ticks are divided by 10000: midnight UTC on 1970-01-02 gives new
 						// Date(86400000).
-						return "new Date(" + (((DateTime)o).ToUniversalTime().Ticks - new DateTime(1970, 1, 1).ToUniversalTime().Ticks) / 10000L + ")";
+						return "new Date(" + (((DateTime)o).ToUniversalTime().Ticks - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks) / 10000L + ")";
 					}
 					else if (o is bool)
 					{
