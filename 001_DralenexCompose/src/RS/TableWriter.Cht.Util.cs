@@ -54,7 +54,7 @@ namespace Dralenex.Compose.RS
                             sb.Append("'" + __EncodeJavaScriptString(axisSeriesPair.Key.AsString()) + "'");
                         }
                         sb.Append(", ");
-                        sb.Append(axisSeriesPair.Value.Value.ToString());
+                        sb.Append(axisSeriesPair.Value.Value.ToString(global::System.Globalization.CultureInfo.InvariantCulture));
                         sb.Append("]");
 
                         chartIndex++;
@@ -137,7 +137,7 @@ namespace Dralenex.Compose.RS
                         sb.Append(", ");
                         if (value != null)
                         {
-                            sb.Append("{v: " + value.ToString() + "}");
+                            sb.Append("{v: " + value.Value.ToString(global::System.Globalization.CultureInfo.InvariantCulture) + "}");
                         }
                         else
                         {
