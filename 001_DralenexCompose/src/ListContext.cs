@@ -126,6 +126,11 @@ namespace Dralenex.Compose
 
         public Boolean IsValueDefined (String name)
         {
+            if (_Parameters != null && new List<String> (_Parameters.Names).Contains (name))
+            {
+                return true;
+            }
+
             return _Context.IsValueDefined (name);
         }
         #endregion
