@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Xml;
 using Dralenex.System;
@@ -58,7 +59,7 @@ namespace Dralenex.System {
 			value.Append ("<Point>");
 			// The centre of the bounding box, with altitude fixed at zero. Example: longitudes 10
 			// and 20, latitudes 40 and 50 give "15,45,0".
-			value.Append ("<coordinates>" + (((east + west) / 2).ToString ()) + "," + (((north + south) / 2).ToString ()) + ",0</coordinates>");
+			value.Append ("<coordinates>" + (((east + west) / 2).ToString (CultureInfo.InvariantCulture)) + "," + (((north + south) / 2).ToString (CultureInfo.InvariantCulture)) + ",0</coordinates>");
 			value.Append ("</Point>");
 			return value.ToString ();
 		}
@@ -71,12 +72,12 @@ namespace Dralenex.System {
 			document.LoadXml (geometry);
 			XmlNodeList list = document.SelectNodes ("//coordinates");
 			foreach (XmlElement element in list) {
-				// Points are separated by single spaces; empty pieces from repeated spaces are
-				// skipped.
-				string[] points = element.InnerText.Split (new char[] { ' ' });
+				// Points are separated by spaces, tabs or line breaks; empty pieces from repeated
+				// separators are skipped.
+				string[] points = element.InnerText.Split (new char[] { ' ', '\n', '\r', '\t' });
 				foreach (string point in points) {
 					if (!string.IsNullOrEmpty (point)) {
-						decimal[] values = Array.ConvertAll (point.Split (new char[] { ',' }), s => Convert.ToDecimal (s));
+						decimal[] values = Array.ConvertAll (point.Split (new char[] { ',' }), s => Convert.ToDecimal (s, CultureInfo.InvariantCulture));
 						coordinates.AddRange (values);
 						if (values.Length == 2)
 							coordinates.Add (0m);
