@@ -1012,7 +1012,7 @@ namespace Dralenex.Compose
 				{
 					if (_Context.Map.Version.Label != null)
 					{
-						this.Write("<span class=\"" + CssClass("version") + "\">&nbsp;&nbsp;" + _Context.Map.Version.Label + "</span>");
+						this.Write("<span class=\"" + CssClass("version") + "\">&nbsp;&nbsp;" + __Encode(_Context.Map.Version.Label) + "</span>");
 					}
 				}
 				this.Unindent();

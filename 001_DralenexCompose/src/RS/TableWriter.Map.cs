@@ -246,7 +246,7 @@ namespace Dralenex.Compose.RS
                 http.Write("<td class=\"report-version\" style=\"width: 100%\">");
                 http.Write("<span class=\"report-version\">Run: " + DralenexSystem.HttpUtility.HtmlEncode(DateTime.Now.ToString("g")) + "</span>");
                 if (report.Version != null && report.Version.Label != null)
-                    http.Write("<span class=\"report-version\">&nbsp;&nbsp;" + report.Version.Label + "</span>");
+                    http.Write("<span class=\"report-version\">&nbsp;&nbsp;" + DralenexSystem.HttpUtility.HtmlEncode(report.Version.Label) + "</span>");
                 // Neither the table cells nor the row is closed; the closing table tag ends them.
                 http.Write("<td class=\"report-statistics\">");
                 http.Write("<span class=\"report-statistics\">" + report.RowsProcessed.ToString("#,##0") + " rows in " + report.ElapsedTime.TotalSeconds.ToString("0.0") + " seconds</span>");

@@ -616,9 +616,8 @@ namespace Dralenex.Compose.RS {
 				Write("<td class=\"" + CssClass("version") + "\" style=\"width: 100%\">", Indent.Indent);
 				Write("<span class=\"" + CssClass("version") + "\">Run: " + __Encode(DateTime.Now.ToString("g")) + "</span>");
 				if (_Context.Report.Version != null && _Context.Report.Version.Label != null) {
-					// The version label is written without HTML encoding, unlike the run time
-					// above.
-					Write("<span class=\"" + CssClass("version") + "\">&nbsp;&nbsp;" + _Context.Report.Version.Label + "</span>");
+					// The version label is HTML-encoded, like the run time above.
+					Write("<span class=\"" + CssClass("version") + "\">&nbsp;&nbsp;" + __Encode(_Context.Report.Version.Label) + "</span>");
 				}
 				Unindent();
 				// The report's own Statistics flag wins; without one, the
