@@ -46,13 +46,16 @@ namespace Dralenex.Tests
 						+ "<Row><Column ColumnSpan='{2}'><Report><DataSet Url=\"{'/data/sales.xml'}\"><Column Name='City'><Title Text=\"{'Town'}\"/></Column><Column Name='Month' Type='Date' Value='{String.Trim(Day)}' Format=\"{'MMM'}\"/><Column Name='Amount'><Title Text=\"{'Sum'}\"/><Total/></Column></DataSet>"
 						+ "<Group Name='Region'><Column Name='Region'/><Header Text='{Region}'/><Footer Text=\"{'Total ', Region}\"/></Group></Report></Column></Row></Layout></Document></Compose>"),
 					"pages.xml", Hosting.Template("", "<Compose><Document><Layout><Row><Column><Label Text='First page'/></Column></Row><Row><Column><PageBreak/></Column></Row><Row><Column><Label Text='Second page'/></Column></Row></Layout></Document></Compose>"),
+					"days.xml", Hosting.Template("", "<Compose><Table Title='Days'><DataSet Url='/data/returns.xml'/><Column Name='City'/><Column Name='Day'/></Table></Compose>"),
 					"parent.xml", Hosting.Template("", "<Compose><Document><Layout><Row><Column Url=\"{'/pages.html'}\"/></Row><Row><Column><Label Text=\"{String.Join('/', ['/cities.xml'])}\"/></Column></Row></Layout></Document></Compose>"),
 					"table.xml", Hosting.Template("", "<Compose><Table Title='Sales'>" + table + "<Column Name='Balance' Value='{Amount}' RunningBalance='true'/><Criteria><Parameter Name='Year' Label='Sales year'/></Criteria></Table></Compose>"),
 					"combined.xml", Hosting.Template("", "<Compose><Table Title='Combined'>" + table + "<DataSet Url='/data/returns.xml' CombineTotalAsNegative='true'/><DataSet Url='/data/budget.xml' ExcludeFromTotal='true'/></Table></Compose>"),
+					"sorted.xml", Hosting.Template("", "<Compose><Table Title='Sorted'>" + table.Replace("<Column Name='City'/>", "<Column Name='City' Value='{City}' Sort='true'/>") + "<DataSet Url='/data/returns.xml' CombineTotalAsNegative='true'/></Table></Compose>"),
 					"paged.xml", Hosting.Template("", "<Compose><Table Title='Paged'>" + paged + "</Table></Compose>"),
 					"long.xml", Hosting.Template("", "<Compose><Table Title='Long'>" + paged.Replace("/data/sales.xml", "/data/regions.xml") + "</Table></Compose>"),
 					"aggregate.xml", Hosting.Template("", "<Compose><Table Title='By city' Aggregate='true'><DataSet Url='/data/sales.xml'/><Group Name='City'><Column Name='City'/><Detail><Column Name='Town' Value='{City}'/></Detail></Group><Column Name='Amount'><Total/></Column></Table></Compose>"),
 					"cities.xml", Hosting.Template("", "<Compose><Table Title='Cities'><DataSet Url='/data/cities.xml'/><Column Name='City'/></Table></Compose>"),
+					"onerow.xml", Hosting.Template("", "<Compose><Table Title='One row'><DataSet Url='/data/returns.xml'/><Column Name='Region' Chart='X'/><Column Name='City' Chart='X'/><Column Name='Amount' Chart='Y'/></Table></Compose>"),
 					"list.xml", Hosting.Template("", "<Compose><List Title='Sales list'><DataSet Url='/data/sales.xml'><Section Identifier=\"{'s', City}\" Description='{City}'><Item Name='Amount'/></Section></DataSet><Item Name='Note' Value=\"{'end of list'}\"/></List></Compose>"),
 					"map.xml", Hosting.Template("", "<Compose><Map Title='Sales map'><DataSet Name='Sales' Url='/data/sales.xml' Value='{Amount}' ValueLabel='Amount'><Geocode Name='City' Url=\"{'/data/geo.xml?Where=', City}\"/></DataSet></Map></Compose>"));
 				Directory.CreateDirectory(Path.Combine(Site.Root, "images"));
@@ -184,6 +187,16 @@ namespace Dralenex.Tests
 		}
 
 		[Fact]
+		public void TableAsSpreadsheetWritesDatesAsSpreadsheetDateTimes()
+		{
+			var xls = new XmlDocument();
+			xls.LoadXml(Get("/days.xls", "application/vnd.ms-excel").Text);
+			var ss = new XmlNamespaceManager(xls.NameTable);
+			ss.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
+			Assert.Equal("2024-03-01T00:00:00.000", xls.SelectSingleNode("//ss:Data[@ss:Type='DateTime']", ss).InnerText);
+		}
+
+		[Fact]
 		public void TableAsPdfPutsEachRowOnItsOwnLine()
 		{
 			var pdf = PdfText(Get("/table.pdf?Year=2024", "application/pdf"));
@@ -201,6 +214,14 @@ namespace Dralenex.Tests
 			var cht = Get("/table.cht", "text/html").Text;
 			Assert.Contains("categories: ['East', 'West']", cht);
 			Assert.Contains("{name: 'Amount', data: [['East', 350], ['West', 100]]}", cht);
+		}
+
+		[Fact]
+		public void ChartOfOneRowWithTwoXColumnsUsesTheFirst()
+		{
+			var cht = Get("/onerow.cht", "text/html").Text;
+			Assert.Contains("categories: ['East']", cht);
+			Assert.Contains("{name: 'Amount', data: [['East', 20]]}", cht);
 		}
 
 		[Fact]
@@ -227,6 +248,14 @@ namespace Dralenex.Tests
 			Assert.Contains("East,Boston,1000\r\n", csv);
 			var rows = Flat(PdfText(Get("/combined.pdf", "application/pdf")));
 			Assert.Contains("Total East 330", rows);
+			Assert.Contains("Total West 100", rows);
+		}
+
+		[Fact]
+		public void RowsSortedAcrossDataSetsKeepTheirDataSetsTotals()
+		{
+			var rows = Flat(PdfText(Get("/sorted.pdf", "application/pdf")));
+			Assert.Contains("Albany 200 Boston 20 Boston 100 Boston 50 Total East 330", rows);
 			Assert.Contains("Total West 100", rows);
 		}
 

@@ -135,7 +135,9 @@ namespace Dralenex.Tests
 					<Page Identifier='Entry' Title='Entry' Action='Insert'><TextBox Identifier='Item' Description='Item'/><Button.Save Identifier='Save' Label='Save'/></Page>
 				</MultiPageForm>"),
 				"condition.xml", Present(@"<Form><TextBox Identifier='Qty' Description='Qty'/><Validate Identifier='Qty' Condition=""{Qty = 'many'}""/></Form>"),
-				"shortcuts.xml", Present("<Form><Shortcuts Description='Go to' OptionsUrl='/rows.html' Width='20'/></Form>"));
+				"shortcuts.xml", Present("<Form><Shortcuts Description='Go to' OptionsUrl='/rows.html' Width='20'/></Form>"),
+				"stay.xml", Present("<Form><TextBox Identifier='Note' Description='Note'/><Button.Navigate Identifier='Stay'/></Form>"),
+				"loose.xml", Present("<Layout><Row TextContent='Top'/><Html><![CDATA[<i>loose</i>]]></Html></Layout>"));
 
 			static string Present(string body, string attributes = "")
 			{
@@ -402,6 +404,20 @@ namespace Dralenex.Tests
 			Assert.Contains("<span class=\"menu-group-header\">Fixed</span></div><div class=\"menu-item\"><a class=\"menu-item\" href=\"/home.html\">Home</a><span class=\"menu-item-alternatelinks\"> ( </span><a class=\"menu-item-alternatelinks\" href=\"/home.pdf\">Print</a>", html);
 			Assert.Contains("<span class=\"menu-group-header\">Listed</span></div><div class=\"menu-item\"><a class=\"menu-item\" href=\"/a.html\">Alpha</a></div></div>", html);
 			Assert.DoesNotContain("Beta", html);
+		}
+
+		[Fact]
+		public void NavigateButtonWithoutAUrlKeepsTheFormOnItsPage()
+		{
+			var stay = _Site.Post("/stay.shtml", "Note=hi&_=Stay");
+			Assert.Null(stay.RedirectUrl);
+			Assert.Contains("name=\"Note\" type=\"text\" value=\"hi\"", stay.Text);
+		}
+
+		[Fact]
+		public void LayoutLeavesOutAChildWithoutAContentType()
+		{
+			Assert.Equal("<div class=\"present-layout\"><div><div style=\"\"><span style=\"\">Top</span></div></div></div>", _Site.Get("/loose.shtml").Text.Trim());
 		}
 
 		[Fact]
