@@ -45,7 +45,10 @@ namespace Dralenex.Select.Query
                 global::System.Xml.XmlDocument xmlDocument = new global::System.Xml.XmlDocument();
                 xmlDocument.XmlResolver = null;
                 
-                xmlDocument.LoadXml(new StreamReader(global::System.IO.Path.Combine(xmlWorksheet.Path, xmlWorksheet.FileName)).ReadToEnd().Replace("\0", ""));
+                using (StreamReader streamReader = new StreamReader(global::System.IO.Path.Combine(xmlWorksheet.Path, xmlWorksheet.FileName)))
+                {
+                    xmlDocument.LoadXml(streamReader.ReadToEnd().Replace("\0", ""));
+                }
                 
                 global::System.Xml.XmlNamespaceManager namespaceManager = new global::System.Xml.XmlNamespaceManager(xmlDocument.NameTable);
                 namespaceManager.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
