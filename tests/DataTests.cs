@@ -32,6 +32,8 @@ namespace Dralenex.Tests
 					+ "<Worksheet ss:Name='People'><Table><Row><Cell><Data ss:Type='String'>Ann</Data></Cell><Cell><Data ss:Type='Number'>30</Data></Cell></Row>"
 					+ "<Row><Cell><Data ss:Type='String'>Bob</Data></Cell><Cell><Data ss:Type='Number'>25</Data></Cell></Row></Table></Worksheet>"
 					+ "<Worksheet ss:Name='Empty'/></Workbook>",
+				"data/born.xml", "<?xml version='1.0'?><Workbook xmlns='urn:schemas-microsoft-com:office:spreadsheet' xmlns:ss='urn:schemas-microsoft-com:office:spreadsheet'>"
+					+ "<Worksheet ss:Name='Born'><Table><Row><Cell><Data ss:Type='String'>Ann</Data></Cell><Cell><Data ss:Type='DateTime'>1994-05-01T00:00:00.000</Data></Cell></Row></Table></Worksheet></Workbook>",
 				"csv.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='Age' Type='Number'/><Column Name='City'/></CsvFile>"),
 				"lines.xml", Select("<CsvFile " + Data + " FileName='lines.csv' FirstRowContainsFieldNames='Y' StartRowNumber='2' LineFilter=\"{String.Left(Line, 1) != '#'}\">"
 					+ "<AutoCorrect><Column Name='Age' Type='Number' MissingValue='0'/></AutoCorrect></CsvFile>"),
@@ -40,12 +42,16 @@ namespace Dralenex.Tests
 				"csvview.xml", Select("<CsvView " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='City' Sort='Y'/></CsvView>"),
 				"tabview.xml", Select("<TabDelimitedView " + Data + " FileName='people.tab' FirstRowContainsFieldNames='Y'/>"),
 				"fixed.xml", Select("<FixedWidthFile " + Data + " FileName='fixed.txt'><Column Name='Name' Width='3'/><Column Name='Age' Width='3' Type='Number'/><Column Name='Filler' Width='1'/></FixedWidthFile>"),
+				"data/coded.txt", "XAnn030\nXBob025",
+				"coded.xml", Select("<FixedWidthFile " + Data + " FileName='coded.txt'><Column Name='Kind' Width='1' Value=\"{'person'}\"/><Column Name='Name' Width='3'/><Column Name='Age' Width='3' Type='Number'/><Column Name='Filler' Width='1'/></FixedWidthFile>"),
 				"xls.xml", Select("<XlsFile " + Data + " FileName='people.xls' FirstRowContainsFieldNames='Y'/>"),
 				"xlssheets.xml", Select("<XlsFile.Worksheets " + Data + " FileName='people.xls'/>"),
 				"xlsx.xml", Select("<XlsxFile " + Data + " FileName='people.xlsx' FirstRowContainsFieldNames='Y' InferDataTypes='Y'/>"),
 				"xlsxtext.xml", Select("<XlsxFile " + Data + " FileName='people.xlsx' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='Born'/></XlsxFile>"),
 				"xlsxsheets.xml", Select("<XlsxFile.Worksheets " + Data + " FileName='people.xlsx'/>"),
 				"xmlbook.xml", Select("<XmlWorkbook " + Data + " FileName='book.xml'/>"),
+				"xmlborn.xml", Select("<XmlWorksheet " + Data + " FileName='born.xml' WorksheetName='Born'><Column Name='Name' Index='1'/><Column Name='Born' Index='2' Type='Date'/></XmlWorksheet>"),
+				"xmlempty.xml", Select("<XmlWorksheet " + Data + " FileName='book.xml' WorksheetName='Empty'><Column Name='Name' Index='1'/><Column Name='Age' Index='2' Type='Number'/></XmlWorksheet>"),
 				"xmlsheet.xml", Select("<XmlWorksheet " + Data + " FileName='book.xml' WorksheetName='People'><Column Name='Name' Index='1'/><Column Name='Age' Index='2' Type='Number'/></XmlWorksheet>"),
 				"xmlfile.xml", Select("<Xml " + Data + " FileName='people.xml' XPath='/People/Person'><Column Name='Name'/><Column Name='Age' Type='Number'/></Xml>"),
 				"directory.xml", Select("<Directory " + Data + " DefaultSelect='N'><Column Name='FileName' Select='Y' Filters='people.*' Sort='Y'/></Directory>"),
@@ -66,6 +72,7 @@ namespace Dralenex.Tests
 				"runsync.xml", Select("<List Name='Result' Values=\"{{['/sync.xml']}}\"/>"),
 				"group.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' Group='Y'><Column Name='City' Sort='Y'/><Column Name='Age' Type='Number' Sum='Y'/></CsvFile>"),
 				"rowfilter.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' RowFilter='{Age &gt; 26}'><Column Name='Name'/><Column Name='Age' Type='Number'/></CsvFile>"),
+				"agefilter.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='Age' Type='Number' Filters='3*'/></CsvFile>"),
 				"filters.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name' Filters=\"{{'A*', '!*n', 'Bob'}}\"/><Column Name='Age' Type='Number' Filters='..30'/></CsvFile>"),
 				"transpose.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' TransposeColumns='Y' RowLimit='3'><Column Name='Name'/>"
 					+ "<Column Name='Field' TransposeName='Y' Filters=\"{{'Age', 'City'}}\"/><Column Name='Value' TransposeValue='Y'/></CsvFile>"),
@@ -176,6 +183,12 @@ namespace Dralenex.Tests
 		}
 
 		[Fact]
+		public void FixedWidthFileSkipsTheWidthOfAValueColumnAndKeepsALastRecordWithoutItsLineBreak()
+		{
+			Assert.Equal("Kind,Name,Age|person,Ann,30|person,Bob,25|", Csv("/coded.csv"));
+		}
+
+		[Fact]
 		public void XlsFileAndItsWorksheets()
 		{
 			Assert.Equal("Name,Age,Born|Ann,30,05/01/1994|Bob,25,12/31/1999|", Csv("/xls.csv"));
@@ -196,6 +209,13 @@ namespace Dralenex.Tests
 		{
 			Assert.Equal("WorksheetName,RowCount,ColumnCount|People,2,0|Empty,0,0|", Csv("/xmlbook.csv"));
 			Assert.Equal("Name,Age|Ann,30|Bob,25|", Csv("/xmlsheet.csv"));
+		}
+
+		[Fact]
+		public void XmlWorksheetReadsSpreadsheetDatesAndAnEmptySheet()
+		{
+			Assert.Equal("Name,Born|Ann,05/01/1994|", Csv("/xmlborn.csv"));
+			Assert.Equal("Name,Age|", Csv("/xmlempty.csv"));
 		}
 
 		[Fact]
@@ -250,6 +270,12 @@ namespace Dralenex.Tests
 			Assert.Equal("Name,Age|Ann,30|Cyd,41|", Csv("/rowfilter.csv"));
 			// Name: A* or Bob but not ending in n; Age: up to 30.
 			Assert.Equal("Name,Age|Bob,25|", Csv("/filters.csv"));
+		}
+
+		[Fact]
+		public void AWildcardFilterOnANumberColumn()
+		{
+			Assert.Equal("Name,Age|Ann,30|", Csv("/agefilter.csv"));
 		}
 
 		[Fact]
