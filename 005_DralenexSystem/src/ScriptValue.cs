@@ -378,7 +378,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 
-			return ToNumber().AsDecimal();
+			var n = ToNumber();
+			if (n.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a number.");
+			}
+			return n.AsDecimal();
 		}
 
 		/// <summary>
@@ -401,7 +406,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 
-			return ToNumber().AsInt();
+			var n = ToNumber();
+			if (n.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a number.");
+			}
+			return n.AsInt();
 		}
 
 		/// <summary>
@@ -447,7 +457,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			return ToList().AsList();
+			var l = ToList();
+			if (l.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a list.");
+			}
+			return l.AsList();
 		}
 
 		/// <summary>
@@ -493,7 +508,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			return ToString().AsString();
+			var s = ToString();
+			if (s.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a string.");
+			}
+			return s.AsString();
 		}
 
 		/// <summary>
