@@ -884,6 +884,9 @@ namespace Dralenex.System
 								else
 									identifierValue = context[((String) instructions[instructionPointer])];
 
+								if ((op == Op.UserQuotedIdentifier || op == Op.UserDoubleQuotedIdentifier) && !(identifierValue is Script && ((Script) identifierValue).User != null))
+									throw new InvalidScriptException("Identifier is not public.");
+
 								if (identifierValue is ScriptValue)
 									stack[stackPointer] = ((ScriptValue) identifierValue).Quote(op == Op.DoubleQuotedIdentifier);
 								else if (identifierValue is Script)
