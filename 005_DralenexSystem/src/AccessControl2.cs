@@ -350,7 +350,15 @@ namespace Dralenex.System
         {
           // Translate can throw IdentityNotMappedException for a group that cannot be resolved.
           // Only names in the "DOMAIN\name" form are kept as attributes.
-          String accessAttribute = group.Translate(typeof(NTAccount)).Value;
+          String accessAttribute;
+          try
+          {
+            accessAttribute = group.Translate(typeof(NTAccount)).Value;
+          }
+          catch (IdentityNotMappedException)
+          {
+            continue;
+          }
           if (accessAttribute.IndexOf('\\') != -1)
             user.AddAccessAttribute(accessAttribute);
         }
