@@ -145,6 +145,15 @@ namespace Dralenex.Tests
 		}
 
 		[Fact]
+		public void ValuesThatCannotBeConvertedAreErrors()
+		{
+			Assert.Equal(500, _Site.Get(Eval("{not #1/2/2003#}")).Status);
+			Assert.Contains("A script value of type 'Date' cannot be converted to a boolean.", File.ReadAllText(_Fixture.Log));
+			Assert.Equal(500, _Site.Get(Eval("{x {x * 2}}")).Status);
+			Assert.Contains("A script value of type 'Lambda' cannot be converted to a string.", File.ReadAllText(_Fixture.Log));
+		}
+
+		[Fact]
 		public void DateFunctions()
 		{
 			Assert.Equal(new[] { "02/28/2003", "5", "02/29/2004", "01/01/2003,02/01/2003,03/01/2003", "Q2 2009",
@@ -157,6 +166,12 @@ namespace Dralenex.Tests
 			Assert.Equal(new[] { "8005551212", "1,234.50", "00042", "Hello WORLD", "cde", "a-b-c", "kAFQmDzST7DWlj99KOF/cg==", "Order ID", "16" },
 				Lines("/string.txt"));
 			Assert.NotEqual(_Site.Get("/random.txt").Text, _Site.Get("/random.txt").Text);
+		}
+
+		[Fact]
+		public void SubstringLongerThanTheRestGivesTheRest()
+		{
+			Assert.Equal("cdef", _Site.Get(Eval("{String.Substring('abcdef', 2, 10)}")).Text);
 		}
 
 		[Fact]
