@@ -27,6 +27,7 @@ namespace Dralenex.Tests
 				"data/people.tab", "Name\tCity\nZoë\tOslo\n",
 				"data/lines.csv", "a title line\nName,Age\n#a comment\nAnn,\nBob,25\n",
 				"data/fixed.txt", "Ann030\nBob025\n",
+				"data/amounts.csv", "Name,Amount\nAnn,\"1,200\"\nBob,30\n",
 				"data/people.xml", "<People><Person Name='Ann' Age='30'/><Person Name='Bob' Age='25'/></People>",
 				"data/book.xml", "<?xml version='1.0'?><Workbook xmlns='urn:schemas-microsoft-com:office:spreadsheet' xmlns:ss='urn:schemas-microsoft-com:office:spreadsheet'>"
 					+ "<Worksheet ss:Name='People'><Table><Row><Cell><Data ss:Type='String'>Ann</Data></Cell><Cell><Data ss:Type='Number'>30</Data></Cell></Row>"
@@ -41,6 +42,7 @@ namespace Dralenex.Tests
 				"tabascii.xml", Select("<TabDelimitedFile " + Data + " FileName='people.tab' FirstRowContainsFieldNames='Y'/>"),
 				"csvview.xml", Select("<CsvView " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='City' Sort='Y'/></CsvView>"),
 				"tabview.xml", Select("<TabDelimitedView " + Data + " FileName='people.tab' FirstRowContainsFieldNames='Y'/>"),
+				"amounts.xml", Select("<CsvView " + Data + " FileName='amounts.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='Amount' Type='Number'/></CsvView>"),
 				"fixed.xml", Select("<FixedWidthFile " + Data + " FileName='fixed.txt'><Column Name='Name' Width='3'/><Column Name='Age' Width='3' Type='Number'/><Column Name='Filler' Width='1'/></FixedWidthFile>"),
 				"data/coded.txt", "XAnn030\nXBob025",
 				"coded.xml", Select("<FixedWidthFile " + Data + " FileName='coded.txt'><Column Name='Kind' Width='1' Value=\"{'person'}\"/><Column Name='Name' Width='3'/><Column Name='Age' Width='3' Type='Number'/><Column Name='Filler' Width='1'/></FixedWidthFile>"),
@@ -56,6 +58,7 @@ namespace Dralenex.Tests
 				"xmlfile.xml", Select("<Xml " + Data + " FileName='people.xml' XPath='/People/Person'><Column Name='Name'/><Column Name='Age' Type='Number'/></Xml>"),
 				"directory.xml", Select("<Directory " + Data + " DefaultSelect='N'><Column Name='FileName' Select='Y' Filters='people.*' Sort='Y'/></Directory>"),
 				"table.xml", Select("<Table><Column Name='A' Values='{{1, 2, 3}}' Type='Number'/><Column Name='B' Values=\"{{'x', 'y', 'z'}}\"/></Table>"),
+				"bignumbers.xml", Select("<Table><Column Name='N' Type='Number' Values='{{3000000000, 5}}' Sort='Y'/></Table>"),
 				"places.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query><Table>"
 					+ "<Column Name='Place' Values=\"{{'Oslo', 'R&amp;D'}}\"/><Column Name='Lat' Type='Number' Values='{{59.9, 41.9}}' Tags='Map.Latitude'/>"
 					+ "<Column Name='Lon' Type='Number' Values='{{10.7, 12.5}}' Tags='Map.Longitude'/></Table></Query>"
@@ -89,6 +92,8 @@ namespace Dralenex.Tests
 					+ "<Update DataSource='nope'><BaseTable Name='data_sync'><Column Name='Id' Key='Y'/></BaseTable></Update></Synchronize></Template>",
 				"runnosource.xml", Select("<List Name='Result' Values=\"{{['/nosource.xml']}}\"/>"),
 				"merged.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query><List Name='X' Values=\"{{'a', 'b'}}\"/></Query><Query><List Name='X' Values=\"{{'c'}}\"/></Query></Select></Template>",
+				"mergedcolumns.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query><Table><Column Name='X' Values=\"{{'a', 'b'}}\"/><Column Name='Y' Values=\"{{'1', '2'}}\"/></Table></Query>"
+					+ "<Query><List Name='X' Values=\"{{'c'}}\"/></Query></Select></Template>",
 				"nested.xml", Select("<Table><Column Name='Town' Values=\"{{'Rome', 'Oslo'}}\"/></Table><Query><CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='City' Filters='{{Town}}'/></CsvFile></Query>"),
 				"list.xml", Select("<List Name='Fruit' Values=\"{{'pear', 'apple'}}\" Sort='Y'/>"),
 				"handlers.xml", Select("<HttpHandlers DefaultSelect='N'><Column Name='ID' Select='Y' Filters='Logout'/><Column Name='Url' Select='Y'/></HttpHandlers>"),
@@ -174,6 +179,12 @@ namespace Dralenex.Tests
 		{
 			Assert.Equal("Name,City|Ann,Oslo|Cyd,Oslo|Bob,Rome|", Csv("/csvview.csv"));
 			Assert.Equal("Name,City|Zoë,Oslo|", Csv("/tabview.csv"));
+		}
+
+		[Fact]
+		public void CsvViewReadsANumberWithAThousandsSeparator()
+		{
+			Assert.Equal("Name,Amount|Ann,1200|Bob,30|", Csv("/amounts.csv"));
 		}
 
 		[Fact]
@@ -330,10 +341,22 @@ namespace Dralenex.Tests
 		}
 
 		[Fact]
+		public void QueriesMergeIntoTheFirstQuerysColumns()
+		{
+			Assert.Equal("X,Y|a,1|b,2|c,|", Csv("/mergedcolumns.csv"));
+		}
+
+		[Fact]
 		public void TableAndList()
 		{
 			Assert.Equal("A,B|1,x|2,y|3,z|", Csv("/table.csv"));
 			Assert.Equal("Fruit|apple|pear|", Csv("/list.csv"));
+		}
+
+		[Fact]
+		public void SortsANumberAboveTheIntRange()
+		{
+			Assert.Equal("N|5|3000000000|", Csv("/bignumbers.csv"));
 		}
 
 		[Fact]
