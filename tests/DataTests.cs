@@ -27,11 +27,14 @@ namespace Dralenex.Tests
 				"data/people.tab", "Name\tCity\nZoë\tOslo\n",
 				"data/lines.csv", "a title line\nName,Age\n#a comment\nAnn,\nBob,25\n",
 				"data/fixed.txt", "Ann030\nBob025\n",
+				"data/amounts.csv", "Name,Amount\nAnn,\"1,200\"\nBob,30\n",
 				"data/people.xml", "<People><Person Name='Ann' Age='30'/><Person Name='Bob' Age='25'/></People>",
 				"data/book.xml", "<?xml version='1.0'?><Workbook xmlns='urn:schemas-microsoft-com:office:spreadsheet' xmlns:ss='urn:schemas-microsoft-com:office:spreadsheet'>"
 					+ "<Worksheet ss:Name='People'><Table><Row><Cell><Data ss:Type='String'>Ann</Data></Cell><Cell><Data ss:Type='Number'>30</Data></Cell></Row>"
 					+ "<Row><Cell><Data ss:Type='String'>Bob</Data></Cell><Cell><Data ss:Type='Number'>25</Data></Cell></Row></Table></Worksheet>"
 					+ "<Worksheet ss:Name='Empty'/></Workbook>",
+				"data/born.xml", "<?xml version='1.0'?><Workbook xmlns='urn:schemas-microsoft-com:office:spreadsheet' xmlns:ss='urn:schemas-microsoft-com:office:spreadsheet'>"
+					+ "<Worksheet ss:Name='Born'><Table><Row><Cell><Data ss:Type='String'>Ann</Data></Cell><Cell><Data ss:Type='DateTime'>1994-05-01T00:00:00.000</Data></Cell></Row></Table></Worksheet></Workbook>",
 				"csv.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='Age' Type='Number'/><Column Name='City'/></CsvFile>"),
 				"lines.xml", Select("<CsvFile " + Data + " FileName='lines.csv' FirstRowContainsFieldNames='Y' StartRowNumber='2' LineFilter=\"{String.Left(Line, 1) != '#'}\">"
 					+ "<AutoCorrect><Column Name='Age' Type='Number' MissingValue='0'/></AutoCorrect></CsvFile>"),
@@ -39,17 +42,23 @@ namespace Dralenex.Tests
 				"tabascii.xml", Select("<TabDelimitedFile " + Data + " FileName='people.tab' FirstRowContainsFieldNames='Y'/>"),
 				"csvview.xml", Select("<CsvView " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='City' Sort='Y'/></CsvView>"),
 				"tabview.xml", Select("<TabDelimitedView " + Data + " FileName='people.tab' FirstRowContainsFieldNames='Y'/>"),
+				"amounts.xml", Select("<CsvView " + Data + " FileName='amounts.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='Amount' Type='Number'/></CsvView>"),
 				"fixed.xml", Select("<FixedWidthFile " + Data + " FileName='fixed.txt'><Column Name='Name' Width='3'/><Column Name='Age' Width='3' Type='Number'/><Column Name='Filler' Width='1'/></FixedWidthFile>"),
+				"data/coded.txt", "XAnn030\nXBob025",
+				"coded.xml", Select("<FixedWidthFile " + Data + " FileName='coded.txt'><Column Name='Kind' Width='1' Value=\"{'person'}\"/><Column Name='Name' Width='3'/><Column Name='Age' Width='3' Type='Number'/><Column Name='Filler' Width='1'/></FixedWidthFile>"),
 				"xls.xml", Select("<XlsFile " + Data + " FileName='people.xls' FirstRowContainsFieldNames='Y'/>"),
 				"xlssheets.xml", Select("<XlsFile.Worksheets " + Data + " FileName='people.xls'/>"),
 				"xlsx.xml", Select("<XlsxFile " + Data + " FileName='people.xlsx' FirstRowContainsFieldNames='Y' InferDataTypes='Y'/>"),
 				"xlsxtext.xml", Select("<XlsxFile " + Data + " FileName='people.xlsx' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='Born'/></XlsxFile>"),
 				"xlsxsheets.xml", Select("<XlsxFile.Worksheets " + Data + " FileName='people.xlsx'/>"),
 				"xmlbook.xml", Select("<XmlWorkbook " + Data + " FileName='book.xml'/>"),
+				"xmlborn.xml", Select("<XmlWorksheet " + Data + " FileName='born.xml' WorksheetName='Born'><Column Name='Name' Index='1'/><Column Name='Born' Index='2' Type='Date'/></XmlWorksheet>"),
+				"xmlempty.xml", Select("<XmlWorksheet " + Data + " FileName='book.xml' WorksheetName='Empty'><Column Name='Name' Index='1'/><Column Name='Age' Index='2' Type='Number'/></XmlWorksheet>"),
 				"xmlsheet.xml", Select("<XmlWorksheet " + Data + " FileName='book.xml' WorksheetName='People'><Column Name='Name' Index='1'/><Column Name='Age' Index='2' Type='Number'/></XmlWorksheet>"),
 				"xmlfile.xml", Select("<Xml " + Data + " FileName='people.xml' XPath='/People/Person'><Column Name='Name'/><Column Name='Age' Type='Number'/></Xml>"),
 				"directory.xml", Select("<Directory " + Data + " DefaultSelect='N'><Column Name='FileName' Select='Y' Filters='people.*' Sort='Y'/></Directory>"),
 				"table.xml", Select("<Table><Column Name='A' Values='{{1, 2, 3}}' Type='Number'/><Column Name='B' Values=\"{{'x', 'y', 'z'}}\"/></Table>"),
+				"bignumbers.xml", Select("<Table><Column Name='N' Type='Number' Values='{{3000000000, 5}}' Sort='Y'/></Table>"),
 				"places.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query><Table>"
 					+ "<Column Name='Place' Values=\"{{'Oslo', 'R&amp;D'}}\"/><Column Name='Lat' Type='Number' Values='{{59.9, 41.9}}' Tags='Map.Latitude'/>"
 					+ "<Column Name='Lon' Type='Number' Values='{{10.7, 12.5}}' Tags='Map.Longitude'/></Table></Query>"
@@ -66,6 +75,7 @@ namespace Dralenex.Tests
 				"runsync.xml", Select("<List Name='Result' Values=\"{{['/sync.xml']}}\"/>"),
 				"group.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' Group='Y'><Column Name='City' Sort='Y'/><Column Name='Age' Type='Number' Sum='Y'/></CsvFile>"),
 				"rowfilter.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' RowFilter='{Age &gt; 26}'><Column Name='Name'/><Column Name='Age' Type='Number'/></CsvFile>"),
+				"agefilter.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='Age' Type='Number' Filters='3*'/></CsvFile>"),
 				"filters.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name' Filters=\"{{'A*', '!*n', 'Bob'}}\"/><Column Name='Age' Type='Number' Filters='..30'/></CsvFile>"),
 				"transpose.xml", Select("<CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y' TransposeColumns='Y' RowLimit='3'><Column Name='Name'/>"
 					+ "<Column Name='Field' TransposeName='Y' Filters=\"{{'Age', 'City'}}\"/><Column Name='Value' TransposeValue='Y'/></CsvFile>"),
@@ -82,6 +92,8 @@ namespace Dralenex.Tests
 					+ "<Update DataSource='nope'><BaseTable Name='data_sync'><Column Name='Id' Key='Y'/></BaseTable></Update></Synchronize></Template>",
 				"runnosource.xml", Select("<List Name='Result' Values=\"{{['/nosource.xml']}}\"/>"),
 				"merged.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query><List Name='X' Values=\"{{'a', 'b'}}\"/></Query><Query><List Name='X' Values=\"{{'c'}}\"/></Query></Select></Template>",
+				"mergedcolumns.xml", "<Template xmlns='http://telvato.com/suite' Access='AllUsers'><Select><Query><Table><Column Name='X' Values=\"{{'a', 'b'}}\"/><Column Name='Y' Values=\"{{'1', '2'}}\"/></Table></Query>"
+					+ "<Query><List Name='X' Values=\"{{'c'}}\"/></Query></Select></Template>",
 				"nested.xml", Select("<Table><Column Name='Town' Values=\"{{'Rome', 'Oslo'}}\"/></Table><Query><CsvFile " + Data + " FileName='people.csv' FirstRowContainsFieldNames='Y'><Column Name='Name'/><Column Name='City' Filters='{{Town}}'/></CsvFile></Query>"),
 				"list.xml", Select("<List Name='Fruit' Values=\"{{'pear', 'apple'}}\" Sort='Y'/>"),
 				"handlers.xml", Select("<HttpHandlers DefaultSelect='N'><Column Name='ID' Select='Y' Filters='Logout'/><Column Name='Url' Select='Y'/></HttpHandlers>"),
@@ -170,9 +182,21 @@ namespace Dralenex.Tests
 		}
 
 		[Fact]
+		public void CsvViewReadsANumberWithAThousandsSeparator()
+		{
+			Assert.Equal("Name,Amount|Ann,1200|Bob,30|", Csv("/amounts.csv"));
+		}
+
+		[Fact]
 		public void FixedWidthFile()
 		{
 			Assert.Equal("Name,Age|Ann,30|Bob,25|", Csv("/fixed.csv"));
+		}
+
+		[Fact]
+		public void FixedWidthFileSkipsTheWidthOfAValueColumnAndKeepsALastRecordWithoutItsLineBreak()
+		{
+			Assert.Equal("Kind,Name,Age|person,Ann,30|person,Bob,25|", Csv("/coded.csv"));
 		}
 
 		[Fact]
@@ -196,6 +220,13 @@ namespace Dralenex.Tests
 		{
 			Assert.Equal("WorksheetName,RowCount,ColumnCount|People,2,0|Empty,0,0|", Csv("/xmlbook.csv"));
 			Assert.Equal("Name,Age|Ann,30|Bob,25|", Csv("/xmlsheet.csv"));
+		}
+
+		[Fact]
+		public void XmlWorksheetReadsSpreadsheetDatesAndAnEmptySheet()
+		{
+			Assert.Equal("Name,Born|Ann,05/01/1994|", Csv("/xmlborn.csv"));
+			Assert.Equal("Name,Age|", Csv("/xmlempty.csv"));
 		}
 
 		[Fact]
@@ -253,6 +284,12 @@ namespace Dralenex.Tests
 		}
 
 		[Fact]
+		public void AWildcardFilterOnANumberColumn()
+		{
+			Assert.Equal("Name,Age|Ann,30|", Csv("/agefilter.csv"));
+		}
+
+		[Fact]
 		public void TransposeSampleAndAutoQueryString()
 		{
 			Assert.Equal("Name,Field,Value|Ann,Age,30|Ann,City,Oslo|Bob,Age,25|", Csv("/transpose.csv"));
@@ -304,10 +341,22 @@ namespace Dralenex.Tests
 		}
 
 		[Fact]
+		public void QueriesMergeIntoTheFirstQuerysColumns()
+		{
+			Assert.Equal("X,Y|a,1|b,2|c,|", Csv("/mergedcolumns.csv"));
+		}
+
+		[Fact]
 		public void TableAndList()
 		{
 			Assert.Equal("A,B|1,x|2,y|3,z|", Csv("/table.csv"));
 			Assert.Equal("Fruit|apple|pear|", Csv("/list.csv"));
+		}
+
+		[Fact]
+		public void SortsANumberAboveTheIntRange()
+		{
+			Assert.Equal("N|5|3000000000|", Csv("/bignumbers.csv"));
 		}
 
 		[Fact]
@@ -346,7 +395,7 @@ namespace Dralenex.Tests
 			}
 			var schema = Ok(_Site.Get("/places.schema"));
 			Assert.Contains("<Schema Access=\"AllUsers\" Title=\"Places\">", schema);
-			Assert.Contains("<Column Name=\"Place\" Type=\"String\" Title=\"Where\" Assist=\"N\" />", schema);
+			Assert.Contains("<Column Name=\"Place\" Type=\"String\" Title=\"Where\" Assist=\"Y\" />", schema);
 			Assert.Contains("<Column Name=\"Lat\" Type=\"Number\" Tags=\"Map.Latitude\" />", schema);
 			// A nested .xml Select hands its rows to the caller (see SelectReusesAnotherSelect); asked for itself it writes CSV text.
 			var xml = _Site.Get("/places.xml");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Xml;
 using Dralenex.System;
@@ -43,7 +44,7 @@ namespace Dralenex.System {
 			decimal north = -decimal.MaxValue;
 			List<decimal> coordinates = __GetCoordinates (geometry.AsString ());
 			// Points are taken as longitude, latitude, altitude triples; a point written with only
-			// two numbers shifts every later triple.
+			// two numbers is read with an altitude of zero.
 			for (int i = 0; i < coordinates.Count; i += 3) {
 				if (coordinates[i] > east)
 					east = coordinates[i];
@@ -58,7 +59,7 @@ namespace Dralenex.System {
 			value.Append ("<Point>");
 			// The centre of the bounding box, with altitude fixed at zero. Example: longitudes 10
 			// and 20, latitudes 40 and 50 give "15,45,0".
-			value.Append ("<coordinates>" + (((east + west) / 2).ToString ()) + "," + (((north + south) / 2).ToString ()) + ",0</coordinates>");
+			value.Append ("<coordinates>" + (((east + west) / 2).ToString (CultureInfo.InvariantCulture)) + "," + (((north + south) / 2).ToString (CultureInfo.InvariantCulture)) + ",0</coordinates>");
 			value.Append ("</Point>");
 			return value.ToString ();
 		}
@@ -71,12 +72,16 @@ namespace Dralenex.System {
 			document.LoadXml (geometry);
 			XmlNodeList list = document.SelectNodes ("//coordinates");
 			foreach (XmlElement element in list) {
-				// Points are separated by single spaces; empty pieces from repeated spaces are
-				// skipped.
-				string[] points = element.InnerText.Split (new char[] { ' ' });
+				// Points are separated by spaces, tabs or line breaks; empty pieces from repeated
+				// separators are skipped.
+				string[] points = element.InnerText.Split (new char[] { ' ', '\n', '\r', '\t' });
 				foreach (string point in points) {
-					if (!string.IsNullOrEmpty (point))
-						coordinates.AddRange (Array.ConvertAll (point.Split (new char[] { ',' }), s => Convert.ToDecimal (s)));
+					if (!string.IsNullOrEmpty (point)) {
+						decimal[] values = Array.ConvertAll (point.Split (new char[] { ',' }), s => Convert.ToDecimal (s, CultureInfo.InvariantCulture));
+						coordinates.AddRange (values);
+						if (values.Length == 2)
+							coordinates.Add (0m);
+					}
 				}
 			}
 			return coordinates;

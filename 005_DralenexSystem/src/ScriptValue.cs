@@ -293,9 +293,9 @@ namespace Dralenex.System
 		/// </summary>
 		public static implicit operator ScriptValue(Exception e)
 		{
-			// Stores the exception as given, without wrapping; the throw sites cast the stored
-			// value to ScriptException.
-			return new ScriptValue(ScriptType.Error, e);
+			// Stores the exception wrapped as a ScriptException, because the throw sites cast the
+			// stored value to ScriptException.
+			return new ScriptValue(ScriptType.Error, e.Wrap<ScriptException>());
 		}
 
 		#endregion
@@ -322,7 +322,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			return ToBoolean().AsBool();
+			var b = ToBoolean();
+			if (b.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a boolean.");
+			}
+			return b.AsBool();
 		}
 		
 		/// <summary>
@@ -345,7 +350,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 
-			return ToDate().AsDateTime();
+			var d = ToDate();
+			if (d.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a date.");
+			}
+			return d.AsDateTime();
 		}
 
 		/// <summary>
@@ -368,7 +378,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 
-			return ToNumber().AsDecimal();
+			var n = ToNumber();
+			if (n.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a number.");
+			}
+			return n.AsDecimal();
 		}
 
 		/// <summary>
@@ -391,7 +406,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 
-			return ToNumber().AsInt();
+			var n = ToNumber();
+			if (n.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a number.");
+			}
+			return n.AsInt();
 		}
 
 		/// <summary>
@@ -414,7 +434,7 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			return ToLambda().AsLambda();
+			throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a lambda.");
 		}
 		
 		/// <summary>
@@ -437,7 +457,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			return ToList().AsList();
+			var l = ToList();
+			if (l.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a list.");
+			}
+			return l.AsList();
 		}
 
 		/// <summary>
@@ -450,7 +475,7 @@ namespace Dralenex.System
 				return null;
 			}
 			
-			if (IsBoolean || IsDate || IsNumber || IsString || IsUrl)
+			if (IsBoolean || IsDate || IsNumber || IsString || IsUrl || IsLambda)
 			{
 				return _Value;
 			}
@@ -483,7 +508,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			return ToString().AsString();
+			var s = ToString();
+			if (s.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a string.");
+			}
+			return s.AsString();
 		}
 
 		/// <summary>
@@ -596,7 +626,12 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			return ToUrl().AsUrl();
+			var u = ToUrl();
+			if (u.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a url.");
+			}
+			return u.AsUrl();
 		}
 		
 		/// <summary>

@@ -54,7 +54,7 @@ namespace Dralenex.Compose.RS
                             sb.Append("'" + __EncodeJavaScriptString(axisSeriesPair.Key.AsString()) + "'");
                         }
                         sb.Append(", ");
-                        sb.Append(axisSeriesPair.Value.Value.ToString());
+                        sb.Append(axisSeriesPair.Value.Value.ToString(global::System.Globalization.CultureInfo.InvariantCulture));
                         sb.Append("]");
 
                         chartIndex++;
@@ -115,7 +115,7 @@ namespace Dralenex.Compose.RS
                         if (xType == ScriptType.Date)
                         {
                             DateTime utcDate = labels[i].AsDateTime().Value;
-                            sb.Append("{v: new Date(" + utcDate.Year + ", " + utcDate.Month + ", " + utcDate.Day + "), f: '" + utcDate.ToString("d") + "'}");
+                            sb.Append("{v: new Date(" + utcDate.Year + ", " + (utcDate.Month - 1) + ", " + utcDate.Day + "), f: '" + utcDate.ToString("d") + "'}");
                         }
                         else if (xType == ScriptType.Number)
                         {
@@ -137,7 +137,7 @@ namespace Dralenex.Compose.RS
                         sb.Append(", ");
                         if (value != null)
                         {
-                            sb.Append("{v: " + value.ToString() + "}");
+                            sb.Append("{v: " + value.Value.ToString(global::System.Globalization.CultureInfo.InvariantCulture) + "}");
                         }
                         else
                         {
@@ -479,7 +479,7 @@ namespace Dralenex.Compose.RS
                 }
 
                 decimal range = max - min;
-                decimal scale = 1000 / range;
+                decimal scale = range != 0 ? 1000 / range : 1;
 
                 for (int i = 0; i < series.Count; i++)
                 {

@@ -45,7 +45,10 @@ namespace Dralenex.Select.Query
                 global::System.Xml.XmlDocument xmlDocument = new global::System.Xml.XmlDocument();
                 xmlDocument.XmlResolver = null;
                 
-                xmlDocument.LoadXml(new StreamReader(global::System.IO.Path.Combine(xmlWorksheet.Path, xmlWorksheet.FileName)).ReadToEnd().Replace("\0", ""));
+                using (StreamReader streamReader = new StreamReader(global::System.IO.Path.Combine(xmlWorksheet.Path, xmlWorksheet.FileName)))
+                {
+                    xmlDocument.LoadXml(streamReader.ReadToEnd().Replace("\0", ""));
+                }
                 
                 global::System.Xml.XmlNamespaceManager namespaceManager = new global::System.Xml.XmlNamespaceManager(xmlDocument.NameTable);
                 namespaceManager.AddNamespace("ss", "urn:schemas-microsoft-com:office:spreadsheet");
@@ -243,9 +246,10 @@ namespace Dralenex.Select.Query
                                                 {
                                                     DateTime date;
                                                         
-                                                    // Only the round-trip "o" pattern is accepted; any
-                                                    // other text becomes null.
-                                                    if (DateTime.TryParseExact(cellValueNode.InnerText, "o", null, global::System.Globalization.DateTimeStyles.None, out date))
+                                                    // Only the round-trip "o" pattern and the spreadsheet
+                                                    // pattern with milliseconds are accepted; any other
+                                                    // text becomes null.
+                                                    if (DateTime.TryParseExact(cellValueNode.InnerText, new[] { "o", "yyyy-MM-ddTHH:mm:ss.fff" }, null, global::System.Globalization.DateTimeStyles.None, out date))
                                                     {
                                                         row[columnCount * 3] = date;
                                                     }
@@ -331,6 +335,7 @@ namespace Dralenex.Select.Query
                 
 	            dataBufferBuilder.BeginLoadData(xmlWorksheet.SampleOnly, xmlWorksheet.SampleSize);
 	            
+	            if (cursor.RowNumber != -1)
 	            do
 	            {
 	                object[] row = new object[cursor.Columns.Count + 2];
