@@ -219,7 +219,7 @@ namespace Dralenex.Tests
 					"expiring.xml", Security.Template("AllUsers", "<Print>{Exception.Type}</Print>"));
 			}
 
-			/// <summary>Empties the tables that .ci/run lays from 007_DralenexApplication/Dralenex.sql.</summary>
+			/// <summary>Empties the tables that .ci/run lays from Dralenex.Application/Dralenex.sql.</summary>
 			static void Empty()
 			{
 				Repo.Sql("DELETE FROM Passwords; DELETE FROM AuthenticationTickets; DELETE FROM Users", "Dralenex");

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 # Stands in for the GOLD Parser Builder (GOLDBuild.exe, Windows-only freeware, not available here):
 # compiles a GOLD grammar source (.grm) into a Compiled Grammar Table in the CGT v1 format
-# ("GOLD Parser Tables/v1.0") that GoldParser.Grammar (005_DralenexSystem/src/GoldParser) reads.
+# ("GOLD Parser Tables/v1.0") that GoldParser.Grammar (Dralenex.System/src/GoldParser) reads.
 #
 #   python3 stubs/GoldBuilder/goldbuild.py in.grm out.cgt
 #

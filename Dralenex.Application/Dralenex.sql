@@ -1,6 +1,6 @@
 -- The engine's own tables, read and written through the data source named "Dralenex" (MariaDB/MySQL; the engine's
 -- [Dralenex].[...] names need "Sql Server Mode=true" in its connection string). Lay them into the database Dralenex:
---   mysql -u root Dralenex < 007_DralenexApplication/Dralenex.sql
+--   mysql -u root Dralenex < Dralenex.Application/Dralenex.sql
 
 -- Users and their passwords (AccessControl2.cs): the user's XML, one row for each password set.
 CREATE TABLE IF NOT EXISTS Users (Id varchar(50) PRIMARY KEY, Data text);
