@@ -175,21 +175,21 @@ namespace Dralenex.Compose.RS {
 					}
 				}
 				sheet = 1;
-				foreach (Page theWholeFuckingPage in pages) {
+				foreach (Page sheetPage in pages) {
 					pageTitle = "";
-					theWholeFuckingPage.Reset();
-					theWholeFuckingPage.MoveNext();
+					sheetPage.Reset();
+					sheetPage.MoveNext();
 					// The page title joins the PageTitle of each starting group, from the outer
 					// group inward, and stops at the page group so inner groups never name the
 					// sheet.
-					if (theWholeFuckingPage.StartGroup) {
-						for (i = 0; i < theWholeFuckingPage.StartGroups.Length; i++) {
-							if (theWholeFuckingPage.StartGroups[i] != null && theWholeFuckingPage.StartGroups[i].PageTitle != null) {
+					if (sheetPage.StartGroup) {
+						for (i = 0; i < sheetPage.StartGroups.Length; i++) {
+							if (sheetPage.StartGroups[i] != null && sheetPage.StartGroups[i].PageTitle != null) {
 								if (pageTitle.Length > 0) {
 									pageTitle += ", ";
 								}
-								pageTitle += theWholeFuckingPage.Evaluate<string>(report.Groups[i].PageTitle);
-								if (theWholeFuckingPage.StartGroups[i] == pageGroup)
+								pageTitle += sheetPage.Evaluate<string>(report.Groups[i].PageTitle);
+								if (sheetPage.StartGroups[i] == pageGroup)
 									break;
 							}
 						}
@@ -259,17 +259,17 @@ namespace Dralenex.Compose.RS {
 					// An empty result set still gets a title, criteria and column headings, but no
 					// data rows.
 					if (cursor.RowCount > 0) {
-						theWholeFuckingPage.Reset();
-						while (theWholeFuckingPage.MoveNext()) {
-							if (theWholeFuckingPage.StartGroup) {
+						sheetPage.Reset();
+						while (sheetPage.MoveNext()) {
+							if (sheetPage.StartGroup) {
 								// groupNumber counts only groups that have a header. It is the
 								// indent level used to choose the header style.
 								groupNumber = 0;
-								for (i = 0; i < theWholeFuckingPage.StartGroups.Length; i++) {
+								for (i = 0; i < sheetPage.StartGroups.Length; i++) {
 									if (report.Groups[i].Header != null) {
-										if (theWholeFuckingPage.StartGroups[i] != null) {
+										if (sheetPage.StartGroups[i] != null) {
 											xml.WriteStartElement("Row");
-											WriteHeader(xml, theWholeFuckingPage, theWholeFuckingPage.StartGroups[i], groupNumber);
+											WriteHeader(xml, sheetPage, sheetPage.StartGroups[i], groupNumber);
 											xml.WriteEndElement();
 											rowIndex++;
 										}
@@ -282,7 +282,7 @@ namespace Dralenex.Compose.RS {
 							xml.WriteStartElement("Cell");
 							xml.WriteEndElement();
 							foreach (DataColumn column in styleColumns) {
-								WriteDetail(xml, column.ReportColumn, theWholeFuckingPage);
+								WriteDetail(xml, column.ReportColumn, sheetPage);
 							}
 							xml.WriteEndElement();
 							detailRowIndexes.Add(rowIndex);
@@ -290,11 +290,11 @@ namespace Dralenex.Compose.RS {
 							// The buffer is flushed after every detail row, so large reports
 							// stream out instead of building up in memory.
 							Write(http, xml, xmlStringBuilder);
-							if (theWholeFuckingPage.EndGroup) {
+							if (sheetPage.EndGroup) {
 								// For footers the indent starts at the total number of header
 								// groups.
 								groupNumber = 0;
-								for (i = 0; i < theWholeFuckingPage.EndGroups.Length; i++) {
+								for (i = 0; i < sheetPage.EndGroups.Length; i++) {
 									if (report.Groups[i].Header != null) {
 										groupNumber++;
 									}
@@ -303,17 +303,17 @@ namespace Dralenex.Compose.RS {
 								// subtotals come before the totals that enclose them. Writing
 								// stops after the page-break group's footer, so outer totals never
 								// land on this sheet.
-								for (i = theWholeFuckingPage.EndGroups.Length - 1; i >= 0; i--) {
+								for (i = sheetPage.EndGroups.Length - 1; i >= 0; i--) {
 									if (report.Groups[i].Footer != null) {
-										if (theWholeFuckingPage.EndGroups[i] != null) {
+										if (sheetPage.EndGroups[i] != null) {
 											xml.WriteStartElement("Row");
-											WriteFooter(xml, theWholeFuckingPage, theWholeFuckingPage.EndGroups[i], groupNumber);
+											WriteFooter(xml, sheetPage, sheetPage.EndGroups[i], groupNumber);
 											foreach (DataColumn column in styleColumns) {
-												WriteFooter(xml, column.ReportColumn, theWholeFuckingPage, theWholeFuckingPage.EndGroups[i], theWholeFuckingPage.EndGroups[i].PageBreak ?? i == 0, rowIndex, detailRowIndexes);
+												WriteFooter(xml, column.ReportColumn, sheetPage, sheetPage.EndGroups[i], sheetPage.EndGroups[i].PageBreak ?? i == 0, rowIndex, detailRowIndexes);
 											}
 											xml.WriteEndElement();
 											rowIndex++;
-											if (theWholeFuckingPage.EndGroups[i].PageBreak == true) {
+											if (sheetPage.EndGroups[i].PageBreak == true) {
 												break;
 											}
 										}
