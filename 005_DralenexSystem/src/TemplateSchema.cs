@@ -63,23 +63,23 @@ namespace Dralenex.System
 			// or implement it.
 			Dictionary<Type, List<Type>> interfaceMap = new Dictionary<Type, List<Type>>();
 
-			foreach (Type adaType in Configuration.GetApplicationTypes(typeof(TemplateAttribute)))
+			foreach (Type templateType in Configuration.GetApplicationTypes(typeof(TemplateAttribute)))
 			{
 				// The walk stops only on reaching TemplateProperties, so every type carrying
 				// TemplateAttribute must derive from TemplateProperties. The class
 				// TemplateProperties itself is never a key.
-				for (Type type = adaType; type != typeof(TemplateProperties); type = type.BaseType)
+				for (Type type = templateType; type != typeof(TemplateProperties); type = type.BaseType)
 				{
 					if (!interfaceMap.ContainsKey(type))
 						interfaceMap.Add(type, new List<Type>());
 
-					interfaceMap[type].Add(adaType);
+					interfaceMap[type].Add(templateType);
 					foreach (Type interfaceType in type.GetInterfaces())
 					{
 						if (!interfaceMap.ContainsKey(interfaceType))
 							interfaceMap.Add(interfaceType, new List<Type>());
-						if (!interfaceMap[interfaceType].Contains(adaType))
-							interfaceMap[interfaceType].Add(adaType);
+						if (!interfaceMap[interfaceType].Contains(templateType))
+							interfaceMap[interfaceType].Add(templateType);
 					}
 				}
 			}
@@ -95,27 +95,27 @@ namespace Dralenex.System
 			// Each template is placed in at most one group, and the first matching test wins. A
 			// type that matches none of these groups still gets its own complexType below, but it
 			// is only reachable as a declared child of another template.
-			foreach (Type adaType in Configuration.GetApplicationTypes(typeof(TemplateAttribute)))
+			foreach (Type templateType in Configuration.GetApplicationTypes(typeof(TemplateAttribute)))
 			{
-				TemplateAttribute template = (TemplateAttribute)Attribute.GetCustomAttribute(adaType, typeof(TemplateAttribute));
+				TemplateAttribute template = (TemplateAttribute)Attribute.GetCustomAttribute(templateType, typeof(TemplateAttribute));
 
-				if (adaType == typeof(ScriptProperties) || adaType.IsSubclassOf(typeof(ScriptProperties)))
-					scriptTemplateTypes.Add(adaType);
-				else if (adaType == typeof(WatchProperties) || adaType.IsSubclassOf(typeof(WatchProperties)))
-					watchTemplateTypes.Add(adaType);
-				else if (adaType == typeof(TraceProperties) || adaType.IsSubclassOf(typeof(TraceProperties)))
-					traceTemplateTypes.Add(adaType);
-				else if (adaType == typeof(CheckProperties) || adaType.IsSubclassOf(typeof(CheckProperties)))
-					checkTemplateTypes.Add(adaType);
-				else if (adaType.IsSubclassOf(typeof(RootTemplateProperties)))
-					rootTemplateTypes.Add(adaType);
+				if (templateType == typeof(ScriptProperties) || templateType.IsSubclassOf(typeof(ScriptProperties)))
+					scriptTemplateTypes.Add(templateType);
+				else if (templateType == typeof(WatchProperties) || templateType.IsSubclassOf(typeof(WatchProperties)))
+					watchTemplateTypes.Add(templateType);
+				else if (templateType == typeof(TraceProperties) || templateType.IsSubclassOf(typeof(TraceProperties)))
+					traceTemplateTypes.Add(templateType);
+				else if (templateType == typeof(CheckProperties) || templateType.IsSubclassOf(typeof(CheckProperties)))
+					checkTemplateTypes.Add(templateType);
+				else if (templateType.IsSubclassOf(typeof(RootTemplateProperties)))
+					rootTemplateTypes.Add(templateType);
 
-				TemplateChildrenAttribute childrenAttribute = (TemplateChildrenAttribute)Attribute.GetCustomAttribute(adaType, typeof(TemplateChildrenAttribute));
+				TemplateChildrenAttribute childrenAttribute = (TemplateChildrenAttribute)Attribute.GetCustomAttribute(templateType, typeof(TemplateChildrenAttribute));
 
 				// Every template gets an entry, even with no children, because the schema pass
 				// below indexes childrenMap for every template type.
-				if (!childrenMap.ContainsKey(adaType))
-					childrenMap.Add(adaType, new List<Type>());
+				if (!childrenMap.ContainsKey(templateType))
+					childrenMap.Add(templateType, new List<Type>());
 
 				if (childrenAttribute != null)
 				{
@@ -124,7 +124,7 @@ namespace Dralenex.System
 						// Child types that no template derives from or implements are skipped
 						// without any error.
 						if (interfaceMap.ContainsKey(childType))
-							childrenMap[adaType].AddRange(interfaceMap[childType]);
+							childrenMap[templateType].AddRange(interfaceMap[childType]);
 					}
 				}
 			}
