@@ -1309,7 +1309,7 @@ namespace Dralenex.Compose
 
         }
 
-        protected virtual void GroupHeaders(List<GroupProperties> groups, ReportContext groupContext, int p, int p_4, string reportClassName, bool p_6, int detailIndentations)
+        protected virtual void GroupHeaders(List<GroupProperties> groups, ReportContext groupContext, int groupIndex, int colSpan, string reportClassName, bool collapseLastGroup, int detailIndentations)
         {
 
         }
