@@ -16,55 +16,54 @@ namespace Dralenex.System._Configuration
 
     public DataSourceConfigurationBroker(Configuration configuration) : base(configuration)
     {
-      this._DataSources = new Dictionary<string, List<ConfiguredObject<DataSource>>>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+      this._DataSources = new Dictionary<string, List<ConfiguredObject<DataSource>>>(StringComparer.OrdinalIgnoreCase);
       DataSource dataSource;
       // Several resources may define the same name; each definition is kept in its list in the
       // order the resources are enumerated.
-      foreach (ConfiguredObject<IResource> configuredObject1 in this.Configuration.Resources.GetConfiguredObjects("/Configuration.xml"))
+      foreach (ConfiguredObject<IResource> configuredResource in this.Configuration.Resources.GetConfiguredObjects("/Configuration.xml"))
       {
-        ConfiguredObject<IResource> configuredObject = configuredObject1;
-        XmlDocument xmlDocument = ((IResource)configuredObject.Object).ToXmlDocument();
+        XmlDocument xmlDocument = configuredResource.Object.ToXmlDocument();
         XmlNamespaceManager nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
         nsmgr.AddNamespace("ss", "http://telvato.com/suite/configuration");
-        XmlElement xmlElement1 = (XmlElement)xmlDocument.DocumentElement.SelectSingleNode("ss:DataSources", nsmgr);
-        if (xmlElement1 != null)
+        XmlElement dataSourcesElement = (XmlElement)xmlDocument.DocumentElement.SelectSingleNode("ss:DataSources", nsmgr);
+        if (dataSourcesElement != null)
         {
-          foreach (XmlElement xmlElement2 in xmlElement1.SelectNodes("ss:DataSource", nsmgr))
+          foreach (XmlElement dataSourceElement in dataSourcesElement.SelectNodes("ss:DataSource", nsmgr))
           {
-            string attribute1 = xmlElement2.GetAttribute("Name");
+            string name = dataSourceElement.GetAttribute("Name");
             // GetAttribute returns an empty string when Name is missing, so unnamed entries
             // collect under the empty key.
-            if (!this._DataSources.ContainsKey(attribute1))
-              this._DataSources.Add(attribute1, new List<ConfiguredObject<DataSource>>());
-            string attribute2 = xmlElement2.GetAttribute("Type");
-            string attribute3 = xmlElement2.GetAttribute("Provider");
-            string attribute4 = xmlElement2.GetAttribute("ConnectionString");
+            if (!this._DataSources.ContainsKey(name))
+              this._DataSources.Add(name, new List<ConfiguredObject<DataSource>>());
+            string type = dataSourceElement.GetAttribute("Type");
+            string dataProviderName = dataSourceElement.GetAttribute("Provider");
+            string connectionString = dataSourceElement.GetAttribute("ConnectionString");
             // An empty ConnectionString attribute falls back to the application's
             // connectionStrings entry with the same name, if one exists.
-            if (attribute4 == null || attribute4.Length == 0)
+            if (connectionString == null || connectionString.Length == 0)
             {
-              if (ConfigurationManager.ConnectionStrings[attribute1] != null)
-                attribute4 = ConfigurationManager.ConnectionStrings[attribute1].ConnectionString;
+              if (ConfigurationManager.ConnectionStrings[name] != null)
+                connectionString = ConfigurationManager.ConnectionStrings[name].ConnectionString;
             }
-            string attribute5 = xmlElement2.GetAttribute("TransactionIsolationLevel");
-            string attribute6 = xmlElement2.GetAttribute("Access");
+            string transactionIsolationLevel = dataSourceElement.GetAttribute("TransactionIsolationLevel");
+            string access = dataSourceElement.GetAttribute("Access");
             // Type is compared case-insensitively; a missing or unknown Type throws
             // NotSupportedException and aborts loading the whole broker.
-            if (attribute2.Equals("MySQL", StringComparison.OrdinalIgnoreCase))
-              dataSource = (DataSource)new MySQLDataSource(configuration, attribute1, attribute4, attribute3, attribute5, attribute6);
-            else if (attribute2.Equals("Odbc", StringComparison.OrdinalIgnoreCase))
-              dataSource = (DataSource)new OdbcDataSource(configuration, attribute1, attribute4, attribute3, attribute5, attribute6);
-            else if (attribute2.Equals("Oracle", StringComparison.OrdinalIgnoreCase))
-              dataSource = (DataSource)new OracleDataSource(configuration, attribute1, attribute4, attribute3, attribute5, attribute6);
-            else if (attribute2.Equals("SQLServer", StringComparison.OrdinalIgnoreCase))
-              dataSource = (DataSource)new SQLServerDataSource(configuration, attribute1, attribute4, attribute3, attribute5, attribute6);
-            else if (attribute2.Equals("SQLServerDebug", StringComparison.OrdinalIgnoreCase))
-              dataSource = (DataSource)new SQLServerDebugDataSource(configuration, attribute1, attribute4, attribute3, attribute5, attribute6);
+            if (type.Equals("MySQL", StringComparison.OrdinalIgnoreCase))
+              dataSource = new MySQLDataSource(configuration, name, connectionString, dataProviderName, transactionIsolationLevel, access);
+            else if (type.Equals("Odbc", StringComparison.OrdinalIgnoreCase))
+              dataSource = new OdbcDataSource(configuration, name, connectionString, dataProviderName, transactionIsolationLevel, access);
+            else if (type.Equals("Oracle", StringComparison.OrdinalIgnoreCase))
+              dataSource = new OracleDataSource(configuration, name, connectionString, dataProviderName, transactionIsolationLevel, access);
+            else if (type.Equals("SQLServer", StringComparison.OrdinalIgnoreCase))
+              dataSource = new SQLServerDataSource(configuration, name, connectionString, dataProviderName, transactionIsolationLevel, access);
+            else if (type.Equals("SQLServerDebug", StringComparison.OrdinalIgnoreCase))
+              dataSource = new SQLServerDebugDataSource(configuration, name, connectionString, dataProviderName, transactionIsolationLevel, access);
             else
               throw new NotSupportedException();
             // The element's XML and its resource context are kept so errors can name the exact
             // source element and override order can be decided.
-            this._DataSources[attribute1].Add(new ConfiguredObject<DataSource>((ConfiguredObjectContext)new DataSourceConfigurationBroker.Context(xmlElement2.OuterXml, configuredObject.Context), dataSource));
+            this._DataSources[name].Add(new ConfiguredObject<DataSource>(new DataSourceConfigurationBroker.Context(dataSourceElement.OuterXml, configuredResource.Context), dataSource));
           }
         }
       }
@@ -73,13 +72,13 @@ namespace Dralenex.System._Configuration
     public IEnumerable<ConfiguredObject<DataSource>> GetConfiguredObjects(string key)
     {
       if (!this._DataSources.ContainsKey(key))
-        return (IEnumerable<ConfiguredObject<DataSource>>)new ConfiguredObject<DataSource>[0];
-      return (IEnumerable<ConfiguredObject<DataSource>>)this._DataSources[key];
+        return new ConfiguredObject<DataSource>[0];
+      return this._DataSources[key];
     }
 
     public IEnumerable<string> GetKeys()
     {
-      return (IEnumerable<string>)this._DataSources.Keys;
+      return this._DataSources.Keys;
     }
 
     public class Context : ConfiguredObjectContext
