@@ -222,21 +222,21 @@ namespace Dralenex.Compose
             }
             #endregion
 
-            #region ignore first group if report is aggregate
+            #region ignore last group if report is aggregate
             // For an aggregate report, the last group is folded into the leading cells, but only
             // when every displayed column has a total. One column without a total cancels it.
-            GroupProperties group1 = null; // determine if first group has totals
+            GroupProperties aggregateGroup = null; // determine if last group has totals
             if (report.Aggregate)
             {
                 if (groups.Count > 0)
                 {
-                    group1 = groups[groups.Count - 1];
+                    aggregateGroup = groups[groups.Count - 1];
                 }
                 foreach (var columnName in allColumns)
                 {
                     if (columns.ContainsKey(columnName) && columns[columnName].Total == null)
                     {
-                        group1 = null;
+                        aggregateGroup = null;
                     }
                 }
             }
@@ -245,17 +245,17 @@ namespace Dralenex.Compose
             // Colspan is how many leading cells the folded group covers: one per detail column, or
             // a single cell when it has no detail.
             var colspan = 0;
-            if (group1 != null)
+            if (aggregateGroup != null)
             {
-                if (group1.Indent ?? true)
+                if (aggregateGroup.Indent ?? true)
                 {
                     // The folded group takes over its own indent cell, so that gutter is not
                     // counted twice.
                     indent--;
                 }
-                if (group1.Detail != null)
+                if (aggregateGroup.Detail != null)
                 {
-                    colspan += group1.Detail.Columns.Count;
+                    colspan += aggregateGroup.Detail.Columns.Count;
                 }
                 else
                 {
@@ -294,14 +294,14 @@ namespace Dralenex.Compose
                 }
             }
             #region spanned group gutter style
-            if (group1 != null)
+            if (aggregateGroup != null)
             {
-                if (group1.Detail == null)
+                if (aggregateGroup.Detail == null)
                 {
                     StyleBeg(selector + (_AdjacentSelector ? "" : "CollapsedGroup"));
-                    if (group1.Header != null && group1.Header.Width != null)
+                    if (aggregateGroup.Header != null && aggregateGroup.Header.Width != null)
                     {
-                        Property("width", group1.Header.Width.Execute<string>((IScriptClosureParameters) context.Parameters) + "em");
+                        Property("width", aggregateGroup.Header.Width.Execute<string>((IScriptClosureParameters) context.Parameters) + "em");
                     }
                     StyleEnd();
                     // With adjacent selectors, each written rule moves the selector one cell to
@@ -314,9 +314,9 @@ namespace Dralenex.Compose
                 }
                 else
                 {
-                    for (var detailColumnIndex = 0; detailColumnIndex < group1.Detail.Columns.Count; detailColumnIndex++)
+                    for (var detailColumnIndex = 0; detailColumnIndex < aggregateGroup.Detail.Columns.Count; detailColumnIndex++)
                     {
-                        var detailColumn = group1.Detail.Columns[detailColumnIndex];
+                        var detailColumn = aggregateGroup.Detail.Columns[detailColumnIndex];
                         StyleBeg(selector + (_AdjacentSelector ? "" : detailColumn.Name));
                         if (detailColumn.Width.HasValue)
                         {
@@ -362,14 +362,14 @@ namespace Dralenex.Compose
                 }
             }
             #region spanned group gutter style
-            if (group1 != null)
+            if (aggregateGroup != null)
             {
-                if (group1.Detail == null)
+                if (aggregateGroup.Detail == null)
                 {
                     StyleBeg(selector + (_AdjacentSelector ? "" : "CollapsedGroup") + " div");
-                    if (group1.Header != null && group1.Header.Width != null)
+                    if (aggregateGroup.Header != null && aggregateGroup.Header.Width != null)
                     {
-                        Property("width", group1.Header.Width.Execute<string>((IScriptClosureParameters) context.Parameters) + "em");
+                        Property("width", aggregateGroup.Header.Width.Execute<string>((IScriptClosureParameters) context.Parameters) + "em");
                     }
                     StyleEnd();
                     if (_AdjacentSelector)
@@ -379,9 +379,9 @@ namespace Dralenex.Compose
                 }
                 else
                 {
-                    for (var detailColumnIndex = 0; detailColumnIndex < group1.Detail.Columns.Count; detailColumnIndex++)
+                    for (var detailColumnIndex = 0; detailColumnIndex < aggregateGroup.Detail.Columns.Count; detailColumnIndex++)
                     {
-                        var detailColumn = group1.Detail.Columns[detailColumnIndex];
+                        var detailColumn = aggregateGroup.Detail.Columns[detailColumnIndex];
                         StyleBeg(selector + (_AdjacentSelector ? "" : detailColumn.Name) + " div");
                         if (detailColumn.Width != null)
                         {
@@ -427,7 +427,7 @@ namespace Dralenex.Compose
             // With a folded group, they start after its colspan cells. -1 means no footer rules
             // are written.
             var totalTableIndex = -1; // determine indes of totaling table columns
-            if (group1 == null)
+            if (aggregateGroup == null)
             {
                 foreach (var columnName in allColumns)
                 {
@@ -463,7 +463,7 @@ namespace Dralenex.Compose
                     // With a folded group, the loop starts at column 0, because the colspan offset
                     // is removed again. Every column then advances the selector, even those
                     // without a total, so positions stay aligned.
-                    for (var footerColumnIndex = totalTableIndex + (group1 != null ? -colspan : 0); footerColumnIndex < allColumns.Count; footerColumnIndex++)
+                    for (var footerColumnIndex = totalTableIndex + (aggregateGroup != null ? -colspan : 0); footerColumnIndex < allColumns.Count; footerColumnIndex++)
                     {
                         if (columns[allColumns[footerColumnIndex]].Total != null)
                         {
@@ -502,7 +502,7 @@ namespace Dralenex.Compose
             #region write group styles
             // The folded group is the last in the list, so it is left out here and handled after
             // the loop.
-            for (var groupIndex = 0; groupIndex < groups.Count + (group1 != null ? -1 : 0); groupIndex++)
+            for (var groupIndex = 0; groupIndex < groups.Count + (aggregateGroup != null ? -1 : 0); groupIndex++)
             {
                 if (groups[groupIndex].Header != null)
                 {
@@ -527,17 +527,17 @@ namespace Dralenex.Compose
                     }
                 }
             }
-            if (group1 != null && group1.Detail == null && group1.Header != null)
+            if (aggregateGroup != null && aggregateGroup.Detail == null && aggregateGroup.Header != null)
             {
-                if (group1.Header.Report != null)
+                if (aggregateGroup.Header.Report != null)
                 {
-                    WriteReportElement(group1.Header.Report, context, reportClassName + "-h-d");
+                    WriteReportElement(aggregateGroup.Header.Report, context, reportClassName + "-h-d");
                     // Only one of the folded group's inline report and URL is written.
                     return;
                 }
-                if (group1.Header.Url != null)
+                if (aggregateGroup.Header.Url != null)
                 {
-                    WriteSubReport(group1.Header.Url.Execute<string>((IScriptClosureParameters) context.Parameters), context);
+                    WriteSubReport(aggregateGroup.Header.Url.Execute<string>((IScriptClosureParameters) context.Parameters), context);
                     return;
                 }
             }
