@@ -54,13 +54,13 @@ namespace Dralenex.System
       this._SecureConnectionString = this._ConnectionString = this._RawConnectionString = connectionString;
       DbConnectionStringBuilder connectionStringBuilder = this._DataProvider.CreateConnectionStringBuilder();
       connectionStringBuilder.ConnectionString = connectionString;
-      string key = (string)null;
+      string key = null;
       // The first key named Password or Pwd, in any case, is the one resolved.
-      foreach (string index in connectionStringBuilder.Keys)
+      foreach (string keyName in connectionStringBuilder.Keys)
       {
-        if (index.Equals("Password", StringComparison.OrdinalIgnoreCase) || index.Equals("Pwd", StringComparison.OrdinalIgnoreCase))
+        if (keyName.Equals("Password", StringComparison.OrdinalIgnoreCase) || keyName.Equals("Pwd", StringComparison.OrdinalIgnoreCase))
         {
-          key = index;
+          key = keyName;
           break;
         }
       }
@@ -72,11 +72,11 @@ namespace Dralenex.System
       Password password = this.Configuration.Passwords[plainPassword];
       if (password != null)
         plainPassword = password.Decrypt();
-      connectionStringBuilder[key] = (object)plainPassword;
+      connectionStringBuilder[key] = plainPassword;
       this._ConnectionString = connectionStringBuilder.ToString();
       // Setting the key to null drops it, so SecureConnectionString carries no password and can be
       // shown in error context.
-      connectionStringBuilder[key] = (object)null;
+      connectionStringBuilder[key] = null;
       this._SecureConnectionString = connectionStringBuilder.ToString();
     }
 
@@ -105,7 +105,7 @@ namespace Dralenex.System
           command.Transaction = dc.Transaction;
         // The command is passed in so the statement text can bind parameters to that specific
         // command.
-        command.CommandText = sql.ToString((DataSource)this, index, (object)command);
+        command.CommandText = sql.ToString(this, index, command);
         yield return command;
       }
     }
@@ -158,7 +158,7 @@ namespace Dralenex.System
     {
       get
       {
-        return (string)null;
+        return null;
       }
     }
 
@@ -174,7 +174,7 @@ namespace Dralenex.System
       List<string> stringList = new List<string>();
       foreach (string identifier in identifiers)
         stringList.Add(this.DelimitIdentifier(identifier));
-      return (IEnumerable<string>)stringList;
+      return stringList;
     }
 
     public void Execute(SqlStatement sql)
@@ -263,7 +263,7 @@ namespace Dralenex.System
     {
       DataContext context = this.CreateContext();
       context.Connect();
-      int int32;
+      int count;
       try
       {
         DbCommand command = context.Connection.CreateCommand();
@@ -274,13 +274,13 @@ namespace Dralenex.System
         // COUNT(*) always returns one row; GetInt32 requires the provider to return it as a 32-bit
         // integer.
         dbDataReader.Read();
-        int32 = dbDataReader.GetInt32(0);
+        count = dbDataReader.GetInt32(0);
       }
       finally
       {
         context.Disconnect();
       }
-      return int32;
+      return count;
     }
 
     [DralenexException]
@@ -348,15 +348,15 @@ namespace Dralenex.System
         {
           Type fieldType = dataReader.GetFieldType(index);
           if (fieldType == typeof (string))
-            row[index] = (object) DataSource.NormalizeStringValue(dataReader.GetString(index), trim);
+            row[index] = DataSource.NormalizeStringValue(dataReader.GetString(index), trim);
           else if (fieldType == typeof (Decimal))
-            row[index] = (object) dataReader.GetDecimal(index);
+            row[index] = dataReader.GetDecimal(index);
           else if (fieldType == typeof (DateTime))
-            row[index] = (object) dataReader.GetDateTime(index);
+            row[index] = dataReader.GetDateTime(index);
           else if (fieldType == typeof (int) || fieldType == typeof (long) || (fieldType == typeof (short) || fieldType == typeof (ushort)) || fieldType == typeof (sbyte))
-            row[index] = (object) Convert.ToDecimal(dataReader.GetValue(index));
+            row[index] = Convert.ToDecimal(dataReader.GetValue(index));
           else if (fieldType == typeof (TimeSpan))
-            row[index] = (object) DateTime.MinValue.Add((TimeSpan) dataReader.GetValue(index));
+            row[index] = DateTime.MinValue.Add((TimeSpan) dataReader.GetValue(index));
           else
             row[index] = dataReader.GetValue(index);
         }
@@ -388,7 +388,7 @@ namespace Dralenex.System
         // Empty strings become null, after trimming when trim is set, so "  " with trim yields
         // null.
         if (value == "")
-          value = (string) null;
+          value = null;
       }
       return value;
     }
@@ -403,11 +403,11 @@ namespace Dralenex.System
         if (type != typeof (Decimal) && type != typeof (DateTime))
         {
           if (type == typeof (string))
-            value = (object) DataSource.NormalizeStringValue((string) value, trim);
+            value = DataSource.NormalizeStringValue((string) value, trim);
           else if (type == typeof (int) || type == typeof (long) || (type == typeof (short) || type == typeof (ushort)) || type == typeof (sbyte))
-            value = (object) Convert.ToDecimal(value);
+            value = Convert.ToDecimal(value);
           else if (type == typeof (TimeSpan))
-            value = (object) DateTime.MinValue.Add((TimeSpan) value);
+            value = DateTime.MinValue.Add((TimeSpan) value);
         }
       }
       return value;
