@@ -257,11 +257,11 @@ namespace Dralenex.Select.Query
                List<string> sqlPassThroughFields = new List<string>();
                List<string> sqlPassThroughFilters = new List<string>();
                List<string> sqlPassThroughGroups = new List<string>();
-               List<string> sqlPassThroughFilters2 = new List<string>();
+               List<string> sqlPassThroughHavings = new List<string>();
                List<string> sqlPassThroughSorts = new List<string>();
 
                dataBuffer.SqlPassThrough(dataSource, sql.ParameterManager, sqlPassThroughFields, sqlPassThroughFilters,
-                  sqlPassThroughGroups, sqlPassThroughFilters2, sqlPassThroughSorts);
+                  sqlPassThroughGroups, sqlPassThroughHavings, sqlPassThroughSorts);
 
                // With nothing pushed through, SELECT NULL keeps the statement valid so rows still
                // come back for counting.
@@ -303,10 +303,10 @@ namespace Dralenex.Select.Query
                   if (sqlPassThroughGroups.Count > 0)
                      sql.Sql(" GROUP BY ", sqlPassThroughGroups);
                   // The second filter list becomes HAVING, applying after GROUP BY.
-                  if (sqlPassThroughFilters2.Count == 1)
-                     sql.Sql(" HAVING ", sqlPassThroughFilters2[0]);
-                  else if (sqlPassThroughFilters2.Count > 1)
-                     sql.Sql(" HAVING (", string.Join(") AND (", sqlPassThroughFilters2.ToArray()), ")");
+                  if (sqlPassThroughHavings.Count == 1)
+                     sql.Sql(" HAVING ", sqlPassThroughHavings[0]);
+                  else if (sqlPassThroughHavings.Count > 1)
+                     sql.Sql(" HAVING (", string.Join(") AND (", sqlPassThroughHavings.ToArray()), ")");
                   if (sqlPassThroughSorts.Count > 0)
                      sql.Sql(" ORDER BY ", sqlPassThroughSorts);
                }
