@@ -236,8 +236,7 @@ namespace Dralenex.System {
 			}
 
 			// Throw.
-			var smx = new DralenexException(reason, "An error occurred while " + action + ".", exception, contexts.ToArray());
-			throw smx;
+			throw new DralenexException(reason, "An error occurred while " + action + ".", exception, contexts.ToArray());
 		}
 
 		private static void Throw_AddScriptContext(List<IDralenexExceptionContext> contexts, Script script, IScriptContext scriptContext, List<Script> scripts) {
