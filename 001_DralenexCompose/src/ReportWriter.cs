@@ -576,7 +576,7 @@ namespace Dralenex.Compose
         /// and in pageBreaks. Nested layouts are placed recursively, offset by their alignment
         /// inside the cell.
         /// </summary>
-        public void SetPositions(XmlNode table, decimal tableX, decimal tableY, List<decimal> horizontalBounaries, 
+        public void SetPositions(XmlNode table, decimal tableX, decimal tableY, List<decimal> horizontalBoundaries, 
             List<decimal> verticalBoundaries, List<decimal> groupHeaderBoundaries, List<decimal> bodyBoundaries, List<decimal> reportBoundaries, 
             Dictionary<decimal, string> pageBreaks, Dictionary<PointF, XmlNode> columns)
         {
@@ -623,18 +623,18 @@ namespace Dralenex.Compose
                     
                     columns[new PointF((float)x, (float)y)] = columnNode;
 
-                    if (!horizontalBounaries.Contains(x))
+                    if (!horizontalBoundaries.Contains(x))
                     {
-                        horizontalBounaries.Add(x);
+                        horizontalBoundaries.Add(x);
                     }
 
                     if (columnNode.Attributes["Width"] != null)
                     {   
                         decimal offsetX = x + Convert.ToDecimal(columnNode.Attributes["Width"].Value);
 
-                        if (!horizontalBounaries.Contains(offsetX))
+                        if (!horizontalBoundaries.Contains(offsetX))
                         {
-                            horizontalBounaries.Add(offsetX);
+                            horizontalBoundaries.Add(offsetX);
                         }
                     }
 
@@ -695,7 +695,7 @@ namespace Dralenex.Compose
                                 }
                             }
 
-                            SetPositions(childNode, x + offsetX, y + offsetY, horizontalBounaries, verticalBoundaries, 
+                            SetPositions(childNode, x + offsetX, y + offsetY, horizontalBoundaries, verticalBoundaries, 
                                 groupHeaderBoundaries, bodyBoundaries, reportBoundaries, pageBreaks, columns);
                         }
                         else if (columnNode.FirstChild.Name == "GroupHeaderBeg" || columnNode.FirstChild.Name == "GroupHeaderEnd")

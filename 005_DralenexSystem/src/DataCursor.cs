@@ -18,7 +18,7 @@ namespace Dralenex.System
 		/// -1 when moving forward, or the row count when moving in reverse; marks "before first" or
 		/// "after last".
 		/// </summary>
-		private int _SentinalRowNumber;
+		private int _SentinelRowNumber;
 
 		// Construction
 
@@ -200,7 +200,7 @@ namespace Dralenex.System
 
 			// In reverse order the sentinel is the row count, not -1, so the end is detected by
 			// comparing against the sentinel.
-			return !(this._RowNumber == this._SentinalRowNumber);
+			return !(this._RowNumber == this._SentinelRowNumber);
 		}
 
 		public void Reset()
@@ -208,15 +208,15 @@ namespace Dralenex.System
 			// Sentinels sit one step outside the range on the starting side: -1 forwards, the row
 			// count backwards, e.g. 5 for a 5-row buffer.
 			if (!this._ReverseOrder)
-				this._SentinalRowNumber = -1;
+				this._SentinelRowNumber = -1;
 			else
 				if (this._DataIndex == null)
-					this._SentinalRowNumber = this._DataBuffer.RowCount;
+					this._SentinelRowNumber = this._DataBuffer.RowCount;
 				else
-					this._SentinalRowNumber = this._DataIndex.RowCount;
+					this._SentinelRowNumber = this._DataIndex.RowCount;
 
-			this._RowNumber         = this._SentinalRowNumber;
-			this._DataIndexRowNumber = this._SentinalRowNumber;
+			this._RowNumber         = this._SentinelRowNumber;
+			this._DataIndexRowNumber = this._SentinelRowNumber;
 		}
 
 		public bool ReverseOrder
@@ -256,11 +256,11 @@ namespace Dralenex.System
 			this._RowNumber = this._DataIndex.Seek(values);
 
 			if (this._RowNumber == -1)
-				this._RowNumber = this._SentinalRowNumber;
+				this._RowNumber = this._SentinelRowNumber;
 
-			this._DataIndexRowNumber = this._SentinalRowNumber;			
+			this._DataIndexRowNumber = this._SentinelRowNumber;			
 			
-			return !(this._RowNumber == this._SentinalRowNumber);
+			return !(this._RowNumber == this._SentinelRowNumber);
 		}
 
 		public class ColumnCollection: IEnumerable<IDataBufferColumn>

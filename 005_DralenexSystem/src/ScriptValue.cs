@@ -667,9 +667,9 @@ namespace Dralenex.System
 					// there.
 					return (ScriptValue)!__Precedes(l, r);
 				case ">":
-					return (ScriptValue)__Succeedes(l, r);
+					return (ScriptValue)__Succeeds(l, r);
 				case "<=":
-					return (ScriptValue)!__Succeedes(l, r);
+					return (ScriptValue)!__Succeeds(l, r);
 				default:
 					throw new ScriptException("'" + comparison + "' is not a valid comparison. Valid comparisons are '=', '!=', '<', '<=', '>', and '>='.");
 			}
@@ -1162,7 +1162,7 @@ namespace Dralenex.System
 			}
 		}
 
-		private static bool __Succeedes(ScriptValue l, ScriptValue r)
+		private static bool __Succeeds(ScriptValue l, ScriptValue r)
 		{
 			if (l.IsError)
 			{

@@ -24,9 +24,9 @@ namespace Dralenex.Select {
         // Only row 0 is read. With no rows, Value stays empty and no identifiers are assigned.
         if (result.RowCount > 0)
         {
-          for(int columnOridinal = 0; columnOridinal < result.ColumnCount; columnOridinal++)
+          for(int columnOrdinal = 0; columnOrdinal < result.ColumnCount; columnOrdinal++)
           {
-            IDataBufferColumn column = result.GetColumn(columnOridinal);
+            IDataBufferColumn column = result.GetColumn(columnOrdinal);
 
             if (str.Length > 0)
               str.Append(" ");

@@ -738,7 +738,7 @@ namespace Dralenex.Select.Util
 						}
 						else
 						{
-							_Characters.Add(new PatternChar(){Chararacter = c.Character});
+							_Characters.Add(new PatternChar(){Character = c.Character});
 						}
 					}
 
@@ -748,7 +748,7 @@ namespace Dralenex.Select.Util
 						StringBuilder prefix = new StringBuilder();
 						for(int i = 0; i != _Characters.Count - 1; i++)
 						{
-							prefix.Append(_Characters[i].Chararacter);
+							prefix.Append(_Characters[i].Character);
 						}
 						_Prefix = prefix.ToString();
 					}
@@ -757,7 +757,7 @@ namespace Dralenex.Select.Util
 						StringBuilder suffix = new StringBuilder();
 						for(int i = 1; i != _Characters.Count; i++)
 						{
-							suffix.Append(_Characters[i].Chararacter);
+							suffix.Append(_Characters[i].Character);
 						}
 						_Suffix = suffix.ToString();
 					}
@@ -766,7 +766,7 @@ namespace Dralenex.Select.Util
 						StringBuilder substring = new StringBuilder();
 						for(int i = 1; i != _Characters.Count - 1; i++)
 						{
-							substring.Append(_Characters[i].Chararacter);
+							substring.Append(_Characters[i].Character);
 						}
 						_Substring = substring.ToString();
 					}
@@ -790,11 +790,11 @@ namespace Dralenex.Select.Util
 								}
 							else
 							{
-								if(Array.IndexOf(b, c.Chararacter) != -1)
+								if(Array.IndexOf(b, c.Character) != -1)
 								{
 									r.Append('\\');
 								}
-								r.Append(c.Chararacter);
+								r.Append(c.Character);
 							}
 						}
 						// Singleline lets ".*" span newlines; other options come from
@@ -879,14 +879,14 @@ namespace Dralenex.Select.Util
 						{
 							s.Append('_');
 						}
-						else if(c.Chararacter == '[' || c.Chararacter == ']' || c.Chararacter == '%' || c.Chararacter == '_' || c.Chararacter == '\\')
+						else if(c.Character == '[' || c.Character == ']' || c.Character == '%' || c.Character == '_' || c.Character == '\\')
 						{
 							s.Append('\\');
-							s.Append(c.Chararacter);
+							s.Append(c.Character);
 						}
 						else
 						{
-							s.Append(c.Chararacter);
+							s.Append(c.Character);
 						}
 					}
 					return parameterManager.SetParameter(s.ToString());
@@ -914,7 +914,7 @@ namespace Dralenex.Select.Util
 
 			struct PatternChar
 			{
-				public char Chararacter;
+				public char Character;
 				public Wildcard? Wildcard;
 			}
 
