@@ -335,13 +335,13 @@ namespace Dralenex.System
                                 // Bytes 0x2c to 0x39 cover ',', '-', '.', '/' and the digits, so a
                                 // column made only of these, and at most 16 bytes long, is kept as
                                 // a NumericString.
-                                if (currentByte < 0x2c || currentByte > 0x39) numericStringCandidate = false;
+                                if (currentByte < NumericString.MinValue || currentByte > NumericString.MaxValue) numericStringCandidate = false;
                                 // Pure ASCII data can be compared ordinally without case, while
                                 // any byte above 0x7f falls back to the invariant culture
                                 // comparer.
                                 if (currentByte > 0x7f) ordinalComparerCandidate = false;
                             }
-                            if (numericStringCandidate && _MaximumLength <= 16) return _Convert(_ParseNumericString, null);
+                            if (numericStringCandidate && _MaximumLength <= NumericString.MaxLength) return _Convert(_ParseNumericString, null);
                             else if (ordinalComparerCandidate) return _Convert(_ParseString, StringComparer.OrdinalIgnoreCase);
                             else return _Convert(_ParseString, StringComparer.InvariantCultureIgnoreCase);
                         }

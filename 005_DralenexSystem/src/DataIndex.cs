@@ -204,7 +204,7 @@ namespace Dralenex.System
 			int columnIndex2;
 			
 			for (pageIndex = 0; pageIndex < _DataBuffer.PageCount; pageIndex++) {
-				pageOffset = pageIndex * 255;
+				pageOffset = pageIndex * DataBuffer.PageCapacity;
 				for (rowIndex = 0; rowIndex < _Columns[0].GetPage(pageIndex).Count; rowIndex++) {
 					key = new IndexKey(this);
 					for (columnIndex2 = 0; columnIndex2 < _Columns.Count; columnIndex2++) {
@@ -488,7 +488,7 @@ namespace Dralenex.System
 			/// </returns>
 			public object GetValue(byte encoding, int data)
 			{
-				if (encoding != 255) {
+				if (encoding != DataPage.MaxCapacity) {
 					return DataPageUtility.Decode(encoding, data);
 				} else {
 					return _Values[data];
@@ -508,7 +508,7 @@ namespace Dralenex.System
 			{
 				object value;
 				DataPageUtility.Encode(typeCode, o, out _Encoding[_Count], out _Data[_Count], out value);
-				if (_Encoding[_Count] == 255) {
+				if (_Encoding[_Count] == DataPage.MaxCapacity) {
 					if (_Values == null) {
 						_Values = new List<object>();
 					}
@@ -534,7 +534,7 @@ namespace Dralenex.System
 			public void LoadData(DataTypeCode typeCode, DataPage page, int rowIndex)
 			{
 				_Encoding[_Count] = page.GetEncoding(rowIndex);
-				if (_Encoding[_Count] != 255) {
+				if (_Encoding[_Count] != DataPage.MaxCapacity) {
 					_Data[_Count] = page.GetData(rowIndex);
 				} else {
 					if (_Values == null) {

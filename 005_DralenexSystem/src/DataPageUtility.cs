@@ -386,7 +386,7 @@ namespace Dralenex.System
 				}
 				if (blAlpha && string_.Length <= 6)
 				{
-					encoding = (byte)((string_.Length + 128));
+					encoding = (byte)((string_.Length + Encoding_AlphaString_A));
 					data = (int)lAlpha;
 					value = null;
 					return;

@@ -126,7 +126,7 @@ namespace Dralenex.Compose.RS
             // Integer sort orders are scaled into a fraction by dividing by int.MaxValue, so
             // 2147483647 maps to 1.0 and 0 maps to 0.0. Explicit column sort orders therefore
             // always land in the range 0 to 1.
-            column.SetSortOrder(ReportProperties.NullDataSet, reportColumn.SortOrder.HasValue ? (double?)reportColumn.SortOrder / 2147483647D : null);
+            column.SetSortOrder(ReportProperties.NullDataSet, reportColumn.SortOrder.HasValue ? (double?)reportColumn.SortOrder / int.MaxValue : null);
             column.SetTitle(ReportProperties.NullDataSet, reportColumn.Title);
             column.SetTooltip(ReportProperties.NullDataSet, reportColumn.Tooltip);
             column.SetTotal(ReportProperties.NullDataSet, reportColumn.Total);
@@ -148,7 +148,7 @@ namespace Dralenex.Compose.RS
             // Group columns are pushed ahead of every other sort key. A set order is mapped into
             // -1 to 0, for example 0 becomes -1.0 and int.MaxValue becomes 0.0. An unset order
             // becomes -2, so it sorts before all explicit group orders.
-            column.SetSortOrder(ReportProperties.NullDataSet, groupColumn.SortOrder.HasValue ? -1D + (double)groupColumn.SortOrder / 2147483647D : -2);
+            column.SetSortOrder(ReportProperties.NullDataSet, groupColumn.SortOrder.HasValue ? -1D + (double)groupColumn.SortOrder / int.MaxValue : -2);
 
             // Every column added up to this point counts as a group column, so group columns must
             // be added before the other columns.
@@ -179,7 +179,7 @@ namespace Dralenex.Compose.RS
             column.SetOrder(dataSet, dataSetColumn.Order);
             column.SetSort(dataSet, dataSetColumn.Sort);
             column.SetSortDescending(dataSet, dataSetColumn.SortDescending);
-            column.SetSortOrder(dataSet, dataSetColumn.SortOrder.HasValue ? (double?)dataSetColumn.SortOrder / 2147483647D : null);
+            column.SetSortOrder(dataSet, dataSetColumn.SortOrder.HasValue ? (double?)dataSetColumn.SortOrder / int.MaxValue : null);
             column.SetSourceName(dataSet, dataSetColumn.SourceName);
             column.SetTitle(dataSet, dataSetColumn.Title);
             column.SetTooltip(dataSet, dataSetColumn.Tooltip);

@@ -37,9 +37,9 @@ namespace Dralenex.System._Script {
 
         public readonly string Type;
 
-        public readonly int StartPosition = 2147483647;
+        public readonly int StartPosition = int.MaxValue;
 
-        public readonly int EndPosition = -2147483648;
+        public readonly int EndPosition = int.MinValue;
     }
 }
 
