@@ -153,7 +153,7 @@ namespace Dralenex.Xml
                         }
                         else
                         {
-                            Template.Xml = (XmlTextWriter)ExecuteUrl<XmlProperties>(Template.Url, context).Xml;
+                            Template.Xml = ExecuteUrl<XmlProperties>(Template.Url, context).Xml;
                         }
 
                         // The writer must be flushed first; it is always backed by a MemoryStream,

@@ -368,7 +368,7 @@ namespace Dralenex.System
 					}
 					if (blNumeric)
 					{
-						lNumeric = (lNumeric * 10) + ((int)(cChar - 48));
+						lNumeric = (lNumeric * 10) + (cChar - 48);
 					}
 					if (!blAlpha && !blNumeric)
 					{

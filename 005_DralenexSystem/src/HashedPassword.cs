@@ -21,7 +21,7 @@ namespace Dralenex.System
     {
       // The candidate is hashed with this instance's salt; a different salt would never produce an
       // equal digest.
-      return Compare((Password)HashedPassword.Create(plainPassword, _Salt));
+      return Compare(HashedPassword.Create(plainPassword, _Salt));
     }
 
     public static HashedPassword Create(string plainPassword)

@@ -212,7 +212,7 @@ namespace Dralenex.System {
 					// parameterNames must be at least as long as parameterValues; a null name
 					// skips that parameter.
 					if (parameterNames[i] != null) {
-						var parameter = (Object)parameterValues[i];
+						var parameter = parameterValues[i];
 						if (parameter != null) {
 							if (parameter is Script)
 								Throw_AddScriptContext(contexts, (Script)parameter, scriptContext, new List<Script>());

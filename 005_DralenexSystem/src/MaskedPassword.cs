@@ -14,7 +14,7 @@ namespace Dralenex.System
 
     public override bool Compare(string plainPassword)
     {
-      return Compare((Password)MaskedPassword.Create(plainPassword));
+      return Compare(MaskedPassword.Create(plainPassword));
     }
 
     public static MaskedPassword Create(string plainPassword)

@@ -16,7 +16,7 @@ namespace Dralenex.System
 
 		public override bool Compare(string plainPassword)
 		{
-			return Compare ((Password) Create (plainPassword));
+			return Compare (Create (plainPassword));
 		}
 
 		/// <summary>

@@ -1248,7 +1248,7 @@ namespace Dralenex.System
 			{
 				// A failed conversion is returned as an error value rather than thrown; the As
 				// methods throw it later.
-				return (ScriptException)new ScriptException("The script value " + Quote(true) + " cannot be converted to a boolean.", e);
+				return new ScriptException("The script value " + Quote(true) + " cannot be converted to a boolean.", e);
 			}
 		}
 		
@@ -1294,7 +1294,7 @@ namespace Dralenex.System
 			}
 			catch (Exception e)
 			{
-				return (ScriptException)new ScriptException("The script value " + Quote(true) + " cannot be converted to a date.", e);
+				return new ScriptException("The script value " + Quote(true) + " cannot be converted to a date.", e);
 			}
 		}
 		
@@ -1316,7 +1316,7 @@ namespace Dralenex.System
 			}
 			catch (Exception e)
 			{
-				return (ScriptException)new ScriptException("The script value " + Quote(true) + " cannot be converted to a lambda.", e);
+				return new ScriptException("The script value " + Quote(true) + " cannot be converted to a lambda.", e);
 			}
 		}
 		
@@ -1347,7 +1347,7 @@ namespace Dralenex.System
 			}
 			catch (Exception e)
 			{
-				return (ScriptException)new ScriptException("The script value " + Quote(true) + " cannot be converted to a list.", e);
+				return new ScriptException("The script value " + Quote(true) + " cannot be converted to a list.", e);
 			}
 		}
 		
@@ -1390,7 +1390,7 @@ namespace Dralenex.System
 			}
 			catch (Exception e)
 			{
-				return (ScriptException)new ScriptException("The script value " + Quote(true) + " cannot be converted to a number.", e);
+				return new ScriptException("The script value " + Quote(true) + " cannot be converted to a number.", e);
 			}
 		}
 
@@ -1447,7 +1447,7 @@ namespace Dralenex.System
 			}
 			catch (Exception e)
 			{
-				return (ScriptException)new ScriptException("The script value " + Quote(true) + " cannot be converted to a string.", e);
+				return new ScriptException("The script value " + Quote(true) + " cannot be converted to a string.", e);
 			}
 		}
 
@@ -1505,7 +1505,7 @@ namespace Dralenex.System
 			}
 			catch (Exception e)
 			{
-				return (ScriptException)new ScriptException("The script value " + Quote(true) + " cannot be converted to a url.", e);
+				return new ScriptException("The script value " + Quote(true) + " cannot be converted to a url.", e);
 			}
 		}
 

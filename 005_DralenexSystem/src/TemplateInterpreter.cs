@@ -612,7 +612,7 @@ namespace Dralenex.System
                                 var response = handler.CreateResponse(context.Configuration, request, resourcePathAndName, context.User);
 
                                 if (responseMethodName == "ProcessRequest")
-                                    properties.Http = (HttpWriter)response.ProcessRequest();
+                                    properties.Http = response.ProcessRequest();
                                 else if (handler.HasResponseMethod(responseMethodName) == true)
                                     try
                                     {
@@ -808,9 +808,9 @@ namespace Dralenex.System
                     name = name.Substring(1, name.Length - 2);
 
                 if (evaluate)
-                    scope[name] = (object)ScriptInterpreter.Evaluate(childScript, context);
+                    scope[name] = ScriptInterpreter.Evaluate(childScript, context);
                 else
-                    scope[name] = (object)childScript;
+                    scope[name] = childScript;
             }
         }
 
@@ -919,7 +919,7 @@ namespace Dralenex.System
                         {
                             var result = interpreter == null ? childTemplate.Interpreter.Execute(childTemplate, context) : interpreter.Execute(childTemplate, context);
                             if (result != null)
-                                return (TemplateProperties)result;
+                                return result;
                         }
 
                 return null;

@@ -142,7 +142,7 @@ namespace Dralenex.System {
 				return ScriptValue.Null;
 			// The url only guards against null; the result comes from the current request, not
 			// from the url.
-			return new ScriptValue ((object)HttpRequestStatic.IFrame);
+			return new ScriptValue (HttpRequestStatic.IFrame);
 		}
 
 		[ReturnType ("String")]

@@ -161,7 +161,7 @@ namespace Dralenex.System {
 		[InvokeDuringInitialization()]
 		private static void Initialize() {
 			__AuthenticationTickets = new Dictionary<string, AuthenticationTicket>();
-			__AnonymousUser = new User((string) null, new string[] { "AllUsers", "UnauthenticatedUsers" });
+			__AnonymousUser = new User(null, new string[] { "AllUsers", "UnauthenticatedUsers" });
 		}
 
 		public virtual void InitializeUser(Configuration configuration, HttpContext context, User user) {}

@@ -58,8 +58,8 @@ namespace Dralenex.Present
           form.Attributes = ExecuteChild<SynchronizeForm.AttributesProperties>(template, context);
           // The children are copied into concrete lists so that FindIndex can be used on them
           // below.
-          form.Controls = (List<Form.ControlProperties>)new List<Form.ControlProperties>(ExecuteChildren<Form.ControlProperties>(template, context, DataTemplateInterpreter));
-          form.Contexts = (List<Form.ContextProperties>)new List<Form.ContextProperties>(ExecuteChildren<Form.ContextProperties>(template, context));
+          form.Controls = new List<Form.ControlProperties>(ExecuteChildren<Form.ControlProperties>(template, context, DataTemplateInterpreter));
+          form.Contexts = new List<Form.ContextProperties>(ExecuteChildren<Form.ContextProperties>(template, context));
         }
 
         // Complete form properties.

@@ -288,7 +288,7 @@ namespace Dralenex.Compose.RS
                             {
                                 sb.Append(sb2.ToString());
                                 if (!(value is decimal))
-                                    value = (decimal)Convert.ToDecimal(value);
+                                    value = Convert.ToDecimal(value);
                                 var bo = (decimal)value < 0;
                                 if (numberFormat == "#")
                                     if (bo)

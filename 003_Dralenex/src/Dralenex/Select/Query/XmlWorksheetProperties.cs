@@ -135,7 +135,7 @@ namespace Dralenex.Select.Query
                     
                     if (column != null && initialColumns[i] != column)
                     {
-                        initialColumns[i] = (ColumnProperties)column;
+                        initialColumns[i] = column;
                     }
                 }
                 
