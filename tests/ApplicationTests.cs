@@ -10,7 +10,7 @@ using Xunit;
 namespace Dralenex.Tests
 {
 	/// <summary>
-	/// The application jobs (JOBS.md A1-A6) on MariaDB: actions run through ExecuteUrl, Button.Execute and task steps,
+	/// The application jobs on MariaDB: actions run through ExecuteUrl, Button.Execute and task steps,
 	/// SQL statements, backup and restore, e-mail into the pickup folder, tasks with logging, StartTask through ss.exe.
 	/// </summary>
 	public class ApplicationTests : IClassFixture<ApplicationTests.ApplicationSite>
