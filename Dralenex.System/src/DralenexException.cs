@@ -212,7 +212,7 @@ namespace Dralenex.System {
 					// parameterNames must be at least as long as parameterValues; a null name
 					// skips that parameter.
 					if (parameterNames[i] != null) {
-						var parameter = (Object)parameterValues[i];
+						var parameter = parameterValues[i];
 						if (parameter != null) {
 							if (parameter is Script)
 								Throw_AddScriptContext(contexts, (Script)parameter, scriptContext, new List<Script>());
@@ -236,8 +236,7 @@ namespace Dralenex.System {
 			}
 
 			// Throw.
-			var smx = new DralenexException(reason, "An error occurred while " + action + ".", exception, contexts.ToArray());
-			throw smx;
+			throw new DralenexException(reason, "An error occurred while " + action + ".", exception, contexts.ToArray());
 		}
 
 		private static void Throw_AddScriptContext(List<IDralenexExceptionContext> contexts, Script script, IScriptContext scriptContext, List<Script> scripts) {
