@@ -130,11 +130,11 @@ namespace Dralenex.System {
 		/// The first value for a name wins; later names that differ only in case are ignored.
 		/// </summary>
 		public void AddContext(IDralenexExceptionContext context) {
-			var contextCollection = context.GetExceptionContext();
-			var contextCollection2 = (NameValueCollection)this.Data["Context"];
-			foreach (var name in contextCollection.AllKeys) {
-				if (Array.FindIndex(contextCollection2.AllKeys, key => key.Equals(name, StringComparison.OrdinalIgnoreCase)) == -1)
-					contextCollection2.Add(name, contextCollection[name]);
+			var addedContext = context.GetExceptionContext();
+			var exceptionContext = (NameValueCollection)this.Data["Context"];
+			foreach (var name in addedContext.AllKeys) {
+				if (Array.FindIndex(exceptionContext.AllKeys, key => key.Equals(name, StringComparison.OrdinalIgnoreCase)) == -1)
+					exceptionContext.Add(name, addedContext[name]);
 			}
 		}
 

@@ -72,8 +72,8 @@ namespace Dralenex.System
             }
 
             MemoryStream stream = new MemoryStream();
-            Bitmap bitmap2 = new Bitmap(width, height);
-            using (Graphics graphic = Graphics.FromImage(bitmap2))
+            Bitmap resizedBitmap = new Bitmap(width, height);
+            using (Graphics graphic = Graphics.FromImage(resizedBitmap))
             {
                 graphic.InterpolationMode = global::System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                 graphic.DrawImage(bitmap, 0, 0, width, height);
@@ -85,17 +85,17 @@ namespace Dralenex.System
             {
                 if (encoder.MimeType.Equals(contentType, StringComparison.OrdinalIgnoreCase))
                 {
-                    bitmap2.Save(stream, encoder, null);
+                    resizedBitmap.Save(stream, encoder, null);
                     break;
                 }
             }
             if (stream.Length == 0L)
             {
-                bitmap2.Save(stream, ImageFormat.Jpeg);
+                resizedBitmap.Save(stream, ImageFormat.Jpeg);
                 contentType = "image/jpeg";
             }
 
-            bitmap2.Dispose();
+            resizedBitmap.Dispose();
             return stream.ToArray();
         }
     }

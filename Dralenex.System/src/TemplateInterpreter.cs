@@ -603,13 +603,13 @@ namespace Dralenex.System
                             }
                             else
                             {
-                                var request = new HttpContext(new InterpreterWorkerRequest((string)url, context.HttpContext != null ? context.HttpContext.Request.UserAgent : null));
+                                var httpContext = new HttpContext(new InterpreterWorkerRequest((string)url, context.HttpContext != null ? context.HttpContext.Request.UserAgent : null));
 
                                 properties = new RootTemplateProperties();
 
                                 // NOTE: HttpHandler instances are not thread safe so a new response must be created for each 
 
-                                var response = handler.CreateResponse(context.Configuration, request, resourcePathAndName, context.User);
+                                var response = handler.CreateResponse(context.Configuration, httpContext, resourcePathAndName, context.User);
 
                                 if (responseMethodName == "ProcessRequest")
                                     properties.Http = response.ProcessRequest();

@@ -396,16 +396,16 @@ namespace Dralenex.Select.Query
                     string format = _GetCellFormat(worksheet, oxcell);
                     if (format != null)
                     {
-                        object arg1 = value;
-                        string arg2 = null;
+                        object cellValue = value;
+                        string formattedValue = null;
                         // A negative result is a failed HRESULT. In that case the raw cell text is
                         // returned instead of the formatted text, as it is off Windows, where there is no oleaut32.dll.
-                        int result = Environment.OSVersion.Platform == PlatformID.Win32NT ? VarFormat(ref arg1, format, 0, 0, 0, ref arg2) : -1;
+                        int result = Environment.OSVersion.Platform == PlatformID.Win32NT ? VarFormat(ref cellValue, format, 0, 0, 0, ref formattedValue) : -1;
 
                         if (result < 0)
                             return value;
                         else
-                            return arg2;
+                            return formattedValue;
                     }
                     else
                         return value;
