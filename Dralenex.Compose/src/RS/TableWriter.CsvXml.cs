@@ -54,8 +54,7 @@ namespace Dralenex.Compose.RS
                 foreach (var gp in rp.Groups)
                     if (gp.Detail != null)
                         foreach (var dc in gp.Detail.Columns)
-                            if (dc.Value != null || rp.Cursor.Columns.Contains(dc.Name))
-                                dictionary[dc.Name] = __EncodeColumnName(dc.Name.Replace("$GroupCode", "").Replace("$GroupTitle", "_Title"));
+                            dictionary[dc.Name] = __EncodeColumnName(dc.Name.Replace("$GroupCode", "").Replace("$GroupTitle", "_Title"));
                 for (var i = 0; i < rcs.Count; i++)
                     dictionary[rcs[i].Name] = __EncodeColumnName(rcs[i].Name.Replace("$GroupCode", "").Replace("$GroupTitle", "_Title"));
 
@@ -84,12 +83,7 @@ namespace Dralenex.Compose.RS
                                     value = gp.Cursor.Evaluate<object>(dc.Value);
                                 else if (rp.Cursor.Columns.Contains(dc.Name))
                                     value = rp.Cursor[rp.Cursor.Columns.IndexOf(dc.Name)];
-                                // A detail column not mapped above, which happens when it has no
-                                // expression and no cursor column, gets its encoded name here.
-                                string name;
-                                if (!dictionary.TryGetValue(dc.Name, out name))
-                                    name = __EncodeColumnName(dc.Name.Replace("$GroupCode", "").Replace("$GroupTitle", "_Title"));
-                                xml.WriteStartElement(name);
+                                xml.WriteStartElement(dictionary[dc.Name]);
                                 if (value != null)
                                     xml.WriteValue(value);
                                 xml.WriteEndElement();
