@@ -322,12 +322,7 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			var b = ToBoolean();
-			if (b.IsType(_Type))
-			{
-				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a boolean.");
-			}
-			return b.AsBool();
+			return __Converted(ToBoolean(), "boolean").AsBool();
 		}
 		
 		/// <summary>
@@ -350,12 +345,7 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 
-			var d = ToDate();
-			if (d.IsType(_Type))
-			{
-				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a date.");
-			}
-			return d.AsDateTime();
+			return __Converted(ToDate(), "date").AsDateTime();
 		}
 
 		/// <summary>
@@ -378,12 +368,7 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 
-			var n = ToNumber();
-			if (n.IsType(_Type))
-			{
-				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a number.");
-			}
-			return n.AsDecimal();
+			return __Converted(ToNumber(), "number").AsDecimal();
 		}
 
 		/// <summary>
@@ -406,12 +391,7 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 
-			var n = ToNumber();
-			if (n.IsType(_Type))
-			{
-				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a number.");
-			}
-			return n.AsInt();
+			return __Converted(ToNumber(), "number").AsInt();
 		}
 
 		/// <summary>
@@ -457,12 +437,7 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			var l = ToList();
-			if (l.IsType(_Type))
-			{
-				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a list.");
-			}
-			return l.AsList();
+			return __Converted(ToList(), "list").AsList();
 		}
 
 		/// <summary>
@@ -508,12 +483,7 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			var s = ToString();
-			if (s.IsType(_Type))
-			{
-				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a string.");
-			}
-			return s.AsString();
+			return __Converted(ToString(), "string").AsString();
 		}
 
 		/// <summary>
@@ -626,12 +596,7 @@ namespace Dralenex.System
 				throw (ScriptException)_Value;
 			}
 			
-			var u = ToUrl();
-			if (u.IsType(_Type))
-			{
-				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a url.");
-			}
-			return u.AsUrl();
+			return __Converted(ToUrl(), "url").AsUrl();
 		}
 		
 		/// <summary>
@@ -741,6 +706,19 @@ namespace Dralenex.System
 		public static ScriptValue Equals(ScriptValue l, ScriptValue r)
 		{
 			return Compare(l, r, "=");
+		}
+
+		/// <summary>
+		/// A conversion that hands back this value's own type has nothing to convert to, so the As
+		/// method would call itself without end; that is refused.
+		/// </summary>
+		private ScriptValue __Converted(ScriptValue value, string typeName)
+		{
+			if (value.IsType(_Type))
+			{
+				throw new ScriptException("A script value of type '" + _Type + "' cannot be converted to a " + typeName + ".");
+			}
+			return value;
 		}
 
 		private static bool __Equals(ScriptValue l, ScriptValue r)
