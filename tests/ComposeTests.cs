@@ -49,6 +49,7 @@ namespace Dralenex.Tests
 					"days.xml", Hosting.Template("", "<Compose><Table Title='Days'><DataSet Url='/data/returns.xml'/><Column Name='City'/><Column Name='Day'/></Table></Compose>"),
 					"parent.xml", Hosting.Template("", "<Compose><Document><Layout><Row><Column Url=\"{'/pages.html'}\"/></Row><Row><Column><Label Text=\"{String.Join('/', ['/cities.xml'])}\"/></Column></Row></Layout></Document></Compose>"),
 					"table.xml", Hosting.Template("", "<Compose><Table Title='Sales'>" + table + "<Column Name='Balance' Value='{Amount}' RunningBalance='true'/><Criteria><Parameter Name='Year' Label='Sales year'/></Criteria></Table></Compose>"),
+					"criteria.xml", Hosting.Template("", "<Compose><Table Title='Sales'>" + table + "<Criteria CsvInclude='true'><Parameter Name='Year' Label='Sales year'/></Criteria></Table></Compose>"),
 					"combined.xml", Hosting.Template("", "<Compose><Table Title='Combined'>" + table + "<DataSet Url='/data/returns.xml' CombineTotalAsNegative='true'/><DataSet Url='/data/budget.xml' ExcludeFromTotal='true'/></Table></Compose>"),
 					"sorted.xml", Hosting.Template("", "<Compose><Table Title='Sorted'>" + table.Replace("<Column Name='City'/>", "<Column Name='City' Value='{City}' Sort='true'/>") + "<DataSet Url='/data/returns.xml' CombineTotalAsNegative='true'/></Table></Compose>"),
 					"paged.xml", Hosting.Template("", "<Compose><Table Title='Paged'>" + paged + "</Table></Compose>"),
@@ -56,6 +57,8 @@ namespace Dralenex.Tests
 					"aggregate.xml", Hosting.Template("", "<Compose><Table Title='By city' Aggregate='true'><DataSet Url='/data/sales.xml'/><Group Name='City'><Column Name='City'/><Detail><Column Name='Town' Value='{City}'/></Detail></Group><Column Name='Amount'><Total/></Column></Table></Compose>"),
 					"cities.xml", Hosting.Template("", "<Compose><Table Title='Cities'><DataSet Url='/data/cities.xml'/><Column Name='City'/></Table></Compose>"),
 					"onerow.xml", Hosting.Template("", "<Compose><Table Title='One row'><DataSet Url='/data/returns.xml'/><Column Name='Region' Chart='X'/><Column Name='City' Chart='X'/><Column Name='Amount' Chart='Y'/></Table></Compose>"),
+					"sections.xml", Hosting.Template("", "<Compose><List><DataSet Url='/data/sales.xml'><Section Identifier=\"{'s', City}\" Description='{City}'><Item Name='Region'/><Item Name='City'/><Item Name='Day'/><Item Name='Amount'/></Section></DataSet></List></Compose>"),
+					"headings.xml", Hosting.Template("", "<Compose><List><DataSet Url='/data/regions.xml'><Section Identifier=\"{'s', Region}\" Description='{Region}'/></DataSet></List></Compose>"),
 					"list.xml", Hosting.Template("", "<Compose><List Title='Sales list'><DataSet Url='/data/sales.xml'><Section Identifier=\"{'s', City}\" Description='{City}'><Item Name='Amount'/></Section></DataSet><Item Name='Note' Value=\"{'end of list'}\"/></List></Compose>"),
 					"map.xml", Hosting.Template("", "<Compose><Map Title='Sales map'><DataSet Name='Sales' Url='/data/sales.xml' Value='{Amount}' ValueLabel='Amount'><Geocode Name='City' Url=\"{'/data/geo.xml?Where=', City}\"/></DataSet></Map></Compose>"));
 				Directory.CreateDirectory(Path.Combine(Site.Root, "images"));
@@ -173,6 +176,7 @@ namespace Dralenex.Tests
 		public void TableAsCsvXmlAndSpreadsheet()
 		{
 			Assert.Equal("Region,City,Amount,Balance\r\nEast,Boston,100,100\r\nEast,Boston,50,150\r\nEast,Albany,200,350\r\nWest,Denver,70,70\r\nWest,Seattle,30,100\r\n", Get("/table.csv", "text/csv").Text);
+			Assert.StartsWith("#Criteria: Sales year = 2024\r\nRegion,City,Amount\r\n", Get("/criteria.csv?Year=2024", "text/csv").Text);
 			var xml = new XmlDocument();
 			xml.LoadXml(Get("/table.csv~xml", "text/xml").Text);
 			Assert.Equal("350", xml.SelectSingleNode("/Dataset/Row[City='Albany']/Balance").InnerText);
@@ -294,6 +298,11 @@ namespace Dralenex.Tests
 			var pdf = PdfText(Get("/list.pdf", "application/pdf"));
 			Assert.Matches("Albany", pdf);
 			Assert.Matches("Amount: +200.00", pdf);
+			foreach (var url in new[] { "/sections.pdf", "/headings.pdf" })
+			{
+				var pages = PdfText(Get(url, "application/pdf")).Split('\f');
+				Assert.Contains("Page 1 of " + (pages.Length - 1), pages[0]);
+			}
 		}
 
 		[Fact]

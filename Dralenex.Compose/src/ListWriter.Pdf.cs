@@ -140,14 +140,15 @@ namespace Dralenex.Compose
                 if (list.Title != null) y += 2.5M;
                 foreach (var height in heights)
                 {
-                    y += height;
                     // This pre-pass must break pages the same way WriteItems does to make "Page n
-                    // of m" correct; content starts at y 3, below the header rule at 2.
-                    if (y + height > bodyHeight)
+                    // of m" correct; content starts at y 3, below the header rule at 2. The unit
+                    // after a section, the only height of 1, is added there without a fit check.
+                    if (height != 1 && y + height > bodyHeight)
                     {
                         pages++;
                         y = 3;
                     }
+                    y += height;
                 }
 
                 var pageNbr = 1;

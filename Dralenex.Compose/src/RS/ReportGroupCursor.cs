@@ -41,7 +41,7 @@ namespace Dralenex.Compose.RS {
 
             public object this[int index] {
                 get {
-                    if (index < _GroupCursor._GroupColumnCount) return _GroupCursor[index];
+                    if (index < _GroupCursor._GroupColumnCount) return _GroupCursor._DataCursor.Columns[index].GetValue(_RowNumber);
                     return (_Cursor.Columns[index].GetTotal() != null) ? (object)_GroupCursor.GetTotalAmount(_Cursor.Columns[index], _RowNumber) :
                         (object)_GroupCursor.GetValues(_Cursor.Columns[index], _RowNumber);
                 }

@@ -103,10 +103,9 @@ namespace Dralenex.Compose.RS
                     sb.Append(__Encode(rcs[i].Name)
                         .Replace("$GroupCode", "").Replace("$GroupTitle", "_Title"));
                 }
+                WriteCriteria(http, compose.Report.Criteria, context.HttpContext.Request.QueryString);
                 http.Write(sb.ToString());
                 http.HardNewLine();
-                // The criteria line, if any, comes after the header row, not before it.
-                WriteCriteria(http, compose.Report.Criteria, context.HttpContext.Request.QueryString);
                 // The cursor is reset so that every row is written, whatever position it was left
                 // at.
                 rp.Cursor.Reset();
