@@ -222,6 +222,7 @@ namespace Dralenex.Tests
 			Assert.Contains("<a href=\"/documentation/template/Tutorial/Print/details.html\">Print</a>", _Site.Get("/documentation/template/Tutorial/details.html").Text);
 			Assert.Contains("Given a value, returns the number of characters in the string value.", _Site.Get("/documentation/function/String/Length/details.html").Text);
 			Assert.Contains("<form method=\"get\">", _Site.Get("/documentation/function/String/Length/test.html?value=abc").Text);
+			Assert.Contains("<a href=\"/documentation/template/System/Check/details.html\">System.Check</a>", _Site.Get("/documentation.html").Text);
 		}
 
 		[Fact]

@@ -86,6 +86,7 @@ namespace Dralenex.Tests
 						<Print>{Validate.NewPassword('u', 'Str0ng!Pass#Word', 'Str0ng!Pass#Word')}</Print> <Print>{Validate.Password('admin', 'pw')}</Print>"),
 					"scripts.xml", Hosting.Tutorial(@"<Script>a {2} b {a * 3} lazy {k * 10}</Script> <Script Evaluate='true'>eager {List.Count(k)}</Script>
 						<Print>{b}</Print> <Print>{@Rate * 4}</Print> <Repeat Times='2' Identifier='k'><Print>~lazy~ ~eager~</Print></Repeat>"),
+					"global.xml", Hosting.Tutorial(@"<Print>{List.Coalesce(@x, 'none')}</Print> <Repeat Times='2' Identifier='k'><Script>@x {k * 10}</Script><Print>{@x}</Print></Repeat>"),
 					"trace.xml", Hosting.Tutorial(@"<Watch Identifier='w' /> <Script Evaluate='true'>w {6 * 7} t {'x'}</Script>
 						<Trace Message='traced here' Color='Red' /> <Trace.Identifier Identifier='t' /> <Print>done</Print>"),
 					"scripturl.xml", Hosting.Tutorial(@"<Script.Url Identifier='u' BaseUrl='/a/b.html' Extension='txt'><Parameter Name='x' Value='{1 + 1}' /><Parameter Name='y' /></Script.Url>
@@ -248,6 +249,7 @@ namespace Dralenex.Tests
 		public void NamedAndGlobalScripts()
 		{
 			Assert.Equal(new[] { "6", "1.00", "10 0", "20 0" }, Lines("/scripts.txt"));
+			Assert.Equal(new[] { "none", "10", "20" }, Lines("/global.txt"));
 		}
 
 		[Fact]

@@ -447,11 +447,10 @@ namespace Dralenex.System
 
 					for (int k = 0; k < global::System.Math.Max(templateNamespaceParts.Length, previousTemplateNamespaceParts.Length); k++)
 					{
-						j = global::System.Math.Max(j, templateName.IndexOf('.', j) + 1);
-
 						if (k < templateNamespaceParts.Length && k < previousTemplateNamespaceParts.Length && templateNamespaceParts[k] == previousTemplateNamespaceParts[k])
 						{
 							writer.Write("<td class=\"s\">");
+							j = global::System.Math.Max(j, templateName.IndexOf('.', j) + 1);
 						}
 						else
 						{

@@ -267,8 +267,8 @@ namespace Dralenex.System
             break;
           }
         }
-        // Names starting with "@" are also looked up in the global list. A global hit overrides a
-        // scoped value of the same name.
+        // Names starting with "@" are also looked up in the global list. A cached configuration
+        // script overrides a scoped value of the same name; a cached miss leaves it.
         if (name.StartsWith("@"))
         {
           for (int i = _GlobalValues.Count - 1; i >= 0; i--)
@@ -277,7 +277,7 @@ namespace Dralenex.System
               _GlobalValues[i].Private == @private)
             {
               isGlobal = true;
-              value = _GlobalValues[i].Value;
+              value = _GlobalValues[i].Value ?? value;
               break;
             }
           }
@@ -297,12 +297,11 @@ namespace Dralenex.System
               value = script;
             }
             // The result is cached even when no script exists, so later lookups of the same name
-            // skip the configuration. Note that the cached value is then the scoped value, or
-            // null.
+            // skip the configuration; the cached value is then null.
             _GlobalValues.Add(new TemplateContextValue
             {
               Name = name,
-              Value = value
+              Value = script
             });
           }
         }
