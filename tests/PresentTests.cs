@@ -115,6 +115,10 @@ namespace Dralenex.Tests
 					<Step Name='Extras'><Form><CheckBox Identifier='Mail' Description='Mail'/></Form></Step>
 					<Step Name='Done'><Form><Text>Thanks</Text></Form></Step>
 				</Dialog>"),
+				"leak.xml", Present(@"<Dialog Title='Leak'>
+					<Step Name='One'><Form><TextBox Identifier='Note' Description='Note'/></Form></Step>
+					<Step Name='Two'><Script>Note {'from two'}</Script><Form><Text>{Note}</Text></Form></Step>
+				</Dialog>"),
 				"menu.xml", Present(@"<Menu Title='Places' Columns='2' DynamicLinksUrl='/rows.html'>
 					<Group Description='Fixed' Column='1'><Link Description='Home' Url='/home.html'><AlternateLink Description='Print' Url='/home.pdf'/></Link></Group>
 					<Group Description='Listed' Column='2'><DynamicLinks Description='{Description}' Url='{Url}' Include=""{Name != 'Bob'}""/></Group>
@@ -131,6 +135,9 @@ namespace Dralenex.Tests
 					<TextBox Identifier='Pin' Description='Pin' Password='true'/>
 					<Button.LoginRedirect Identifier='Continue'/>
 				</Form>"),
+				"ink.xml", Present(@"<MultiPageForm Identifier='Inks' Path='{System.RootFilePath()}' FileName='inks.xml'>
+					<Page Identifier='Ink' Title='Ink' Action='Update'><Key><Attribute Name='Ink.Color' Value='blue'/></Key><TextBox Identifier='Qty' Description='Qty'/></Page>
+				</MultiPageForm>"),
 				"entry.xml", Present(@"<MultiPageForm Identifier='Entries' Path='{System.RootFilePath()}' FileName='entries.xml'>
 					<Page Identifier='Entry' Title='Entry' Action='Insert'><TextBox Identifier='Item' Description='Item'/><Button.Save Identifier='Save' Label='Save'/></Page>
 				</MultiPageForm>"),
@@ -276,6 +283,7 @@ namespace Dralenex.Tests
 			Assert.Contains("<select class=\"-year -dropdownlist\" style=\"width: 4.2em\"><option value=\"2021\">2021<option value=\"2020\">2020</select>", html);
 			Assert.Contains("<option selected=\"selected\" value=\"Date.Yesterday()\">Yesterday", html);
 			Assert.Contains("<!--{\"required\": true, \"prefix\": \"to\"}-->", html);
+			Assert.Contains("-from-build\" type=\"button\" style=\"padding: 0px 2px; margin-left: 2px; margin-right: 0px\">...</button></div>", html);
 			Assert.Contains("{&quot;values&quot;: [&quot;N&quot;, &quot;S&quot;], &quot;labels&quot;: [&quot;North&quot;, &quot;South&quot;]", html);
 			Assert.Contains("\"parameterNames\": [\"Kind\"]", html);
 			Assert.Contains("<!--{\"defaultReportGroup\": false, \"labels\": {\"Region\": \"The region\"}, \"categories\": [[\"Place\", [[\"Region\", \"City\"]], null]]}-->", html);
@@ -343,6 +351,8 @@ namespace Dralenex.Tests
 			Assert.Contains("<input name=\"Order.Orders._Predicate\" type=\"hidden\" value=\"@Order.Item=&#39;pen&#39;\">", _Site.Get("/quantity.shtml").Text);
 			_Site.Post("/quantity.shtml", "Order.Qty=3&Order.Orders._Predicate=@Order.Item='pen'&_ActivePage=1&_=_Next");
 			Assert.Contains("<Order Order.Item=\"pen\" Order.Qty=\"3\" />", Read("orders.xml.tmp"));
+			Assert.Contains("name=\"Ink.Qty\" type=\"text\"", _Site.Get("/ink.shtml").Text);
+			Assert.Contains("Update key returned no node.", _Site.Post("/ink.shtml", "Ink.Qty=3&_ActivePage=1&_=_Next").Error);
 		}
 
 		[Fact]
@@ -395,6 +405,7 @@ namespace Dralenex.Tests
 			Assert.Contains("You have completed the Join dialog.", complete);
 			Assert.Equal("/bye.html", _Site.Post("/dialog.shtml", "__Step=__Complete&__ExitUrl=/bye.html&_=__Continue").RedirectUrl);
 			Assert.Equal("/bye.html", _Site.Post("/dialog.shtml", "__Step=Plan&_=__Exit").RedirectUrl);
+			Assert.Contains("name=\"Note\" type=\"text\" style=\"\">", _Site.Get("/leak.shtml").Text);
 		}
 
 		[Fact]

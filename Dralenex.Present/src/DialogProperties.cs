@@ -625,17 +625,17 @@ namespace Dralenex.Present
 
                         //  Assign identifiers for this step
 
-                        using (stepContextScope = context.BeginScope())
+                        using (var identifiersContextScope = context.BeginScope())
                         {
                             if (String.Equals(currentStepName, ((StepProperties)stepTemplate).Name, StringComparison.OrdinalIgnoreCase))
                             {
                                 //  These get rendered to the form and don't come back
-                                stepContextScope["$Identifiers", true] = dialog.ActiveStepIdentifiers;
+                                identifiersContextScope["$Identifiers", true] = dialog.ActiveStepIdentifiers;
                             }
                             else
                             {
                                 //  These get stored until we complete the dialog
-                                stepContextScope["$Identifiers", true] = dialog.InactiveStepIdentifiers;
+                                identifiersContextScope["$Identifiers", true] = dialog.InactiveStepIdentifiers;
                             }
 
                             ExecuteChild<FormProperties>(template, context, new StepFormDataTemplateInterpreter());

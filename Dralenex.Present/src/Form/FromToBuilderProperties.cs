@@ -204,9 +204,6 @@ namespace Dralenex.Present.Form
             html.Input("type=text; class=-from-text -textbox; input.$width=12em; input.$display=none; title=Date Format: mm/dd/yyyy; readonly=?", AllowManual ? null : "readonly");
             html.DivBeg("div.$display=inline");
             html.Button("...", "button.type=button; button.class=present-button -from-build; button.$padding=0px 2px; button.$margin-left=2px; button.$margin-right=0px");
-            // This writes the calendar inside the From cell with whatever prefix is current. The
-            // prefixed writes below depend on the same id sequence.
-            Calendar.Write(context, html);
             html.DivEnd();
             html.DivEnd();
             html.TableCellEnd();
@@ -270,8 +267,8 @@ namespace Dralenex.Present.Form
          {
             // Each Write consumes ids from GetNextId, so the from and to calendars must be written
             // in this order after the buttons.
-            Calendar.Properties["prefix"] = "from"; Calendar.Write(context, html); // Write these again, if needed, to get the correct GetNextId() sequence.
-            Calendar.Properties["prefix"] = "to"; Calendar.Write(context, html); // Write these again, if needed, to get the correct GetNextId() sequence.
+            Calendar.Properties["prefix"] = "from"; Calendar.Write(context, html);
+            Calendar.Properties["prefix"] = "to"; Calendar.Write(context, html);
          }
       }      
    }

@@ -157,14 +157,14 @@ namespace Dralenex.Present.MultiPageForm
 						}
 
 						XmlNodeList nodes = form.XmlData.SelectNodes(xpath, form.XmlDataNamespace);
-						// More than one match means the key is not unique; zero matches is not
-						// handled here and nodes[0] would fail.
+						// More than one match means the key is not unique; zero matches leave
+						// nothing to load.
 						if (nodes.Count > 1)
 						{
 							throw new UserException("UniqueKey", "Update key returned more than one node.");
 						}
 
-						if (predicate)
+						if (predicate && nodes.Count > 0)
 						{
 							// Record attributes are loaded into scope so the child controls show
 							// stored values.
@@ -212,6 +212,10 @@ namespace Dralenex.Present.MultiPageForm
 								}
 
 								XmlNode node = form.XmlData.SelectSingleNode(xpath, form.XmlDataNamespace);
+								if (node == null)
+								{
+									throw new UserException("UniqueKey", "Update key returned no node.");
+								}
 
 								if (page.Key != null)
 								{
